@@ -1,0 +1,708 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using FenroDex.Models;
+using FenroDex.Services;
+
+
+namespace FenroDex.ViewModels
+{
+    public sealed partial class MainViewModel : INotifyPropertyChanged
+    {
+        private async Task RefreshTikFinityCarouselAsync()
+        {
+            TikFinityCarouselStatus = "Connecting to TikFinity…";
+            try
+            {
+                // Make sure the combined page and its small server are up before grabbing.
+                WriteTikFinityCarouselHtml();
+                _overlayServer.Start(OverlayServerPort);
+                RaiseOverlayUrlProperties();
+
+                var events = await GrabTikFinityConfigAsync().ConfigureAwait(false);
+                if (events == null)
+                {
+                    _dispatcher.Invoke(() => TikFinityCarouselStatus =
+                        "Couldn't reach TikFinity — is the desktop app running? (its API is 127.0.0.1:21213)");
+                    return;
+                }
+
+                var items = new List<object>();
+                foreach (var ev in events)
+                {
+                    if (ev.ValueKind != JsonValueKind.Object ||
+                        !ev.TryGetProperty("type", out var typeEl) ||
+                        !string.Equals(typeEl.GetString(), "event", StringComparison.OrdinalIgnoreCase))
+                        continue;
+                    if (ev.TryGetProperty("enabled", out var enabledEl) && enabledEl.ValueKind == JsonValueKind.False)
+                        continue;
+
+                    var trigger = ev.TryGetProperty("trigger", out var trig) && trig.ValueKind == JsonValueKind.Object
+                        ? trig : (JsonElement?)null;
+                    string trigType = trigger is { ValueKind: JsonValueKind.Object } tt && tt.TryGetProperty("type", out var tte)
+                        ? tte.GetString() ?? "" : "";
+
+                    string? triggerName = trigger is { ValueKind: JsonValueKind.Object } tt2 && tt2.TryGetProperty("name", out var tne)
+                        ? tne.GetString() : null;
+                    int? coins = trigger is { ValueKind: JsonValueKind.Object } tt3 && tt3.TryGetProperty("coins", out var ce) && ce.ValueKind == JsonValueKind.Number && ce.TryGetInt32(out var c)
+                        ? c : null;
+                    string? img = trigger is { ValueKind: JsonValueKind.Object } tt4 && tt4.TryGetProperty("imageUrl", out var ie)
+                        ? ie.GetString() : null;
+
+                    string desc = "Action";
+                    if (ev.TryGetProperty("actions", out var actEl) && actEl.ValueKind == JsonValueKind.Array)
+                    {
+                        var names = new List<string>();
+                        foreach (var act in actEl.EnumerateArray())
+                        {
+                            if (act.ValueKind != JsonValueKind.Object || !act.TryGetProperty("name", out var ane)) continue;
+                            var nm = ane.GetString();
+                            if (!string.IsNullOrWhiteSpace(nm)) names.Add(nm!);
+                        }
+                        if (names.Count > 0) desc = string.Join(", ", names);
+                    }
+
+                    items.Add(new
+                    {
+                        trigger = trigType,
+                        name = triggerName,
+                        coins,
+                        image = img,
+                        description = desc
+                    });
+                }
+
+                var overlayFolder = GetOverlayFolder();
+                Directory.CreateDirectory(overlayFolder);
+                var stateJson = JsonSerializer.Serialize(new { items });
+                await File.WriteAllTextAsync(Path.Combine(overlayFolder, "tikfinity-carousel-state.json"), stateJson).ConfigureAwait(false);
+
+                _dispatcher.Invoke(() => TikFinityCarouselStatus = items.Count > 0
+                    ? $"Loaded {items.Count} interaction(s) from TikFinity ✔  (the overlay updates automatically)"
+                    : "Connected, but TikFinity has no Actions & Events configured.");
+            }
+            catch (Exception ex)
+            {
+                DebugLog($"[TikFinity] carousel refresh failed: {ex}");
+                _dispatcher.Invoke(() => TikFinityCarouselStatus = "Refresh failed: " + ex.Message);
+            }
+        }
+
+        // Opens a short WebSocket to TikFinity's local api and reads until the "config" event that
+        // carries the Actions & Events (`data.events`). Returns a clone of that array, or null.
+        private static async Task<List<JsonElement>?> GrabTikFinityConfigAsync()
+        {
+            using var cws = new ClientWebSocket();
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+            try { await cws.ConnectAsync(new Uri($"ws://127.0.0.1:{21213}/"), cts.Token).ConfigureAwait(false); }
+            catch { return null; }
+
+            var buf = new byte[1 << 14];
+            var sb = new StringBuilder();
+            try
+            {
+                while (!cts.IsCancellationRequested)
+                {
+                    sb.Clear();
+                    WebSocketReceiveResult r;
+                    do
+                    {
+                        r = await cws.ReceiveAsync(new ArraySegment<byte>(buf), cts.Token).ConfigureAwait(false);
+                        if (r.MessageType == WebSocketMessageType.Close) return null;
+                        sb.Append(Encoding.UTF8.GetString(buf, 0, r.Count));
+                    } while (!r.EndOfMessage);
+
+                    try
+                    {
+                        using var doc = JsonDocument.Parse(sb.ToString());
+                        var root = doc.RootElement;
+                        if (root.ValueKind == JsonValueKind.Object
+                            && root.TryGetProperty("event", out var evName)
+                            && string.Equals(evName.GetString(), "config", StringComparison.OrdinalIgnoreCase)
+                            && root.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Object
+                            && data.TryGetProperty("events", out var evEl) && evEl.ValueKind == JsonValueKind.Array)
+                        {
+                            var list = new List<JsonElement>();
+                            foreach (var it in evEl.EnumerateArray()) list.Add(it.Clone());
+                            return list;
+                        }
+                    }
+                    catch { /* keep scanning */ }
+                }
+            }
+            catch { /* timeout / close */ }
+            finally
+            {
+                try { await cws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).ConfigureAwait(false); } catch { }
+            }
+            return null;
+        }
+
+        private string BuildWheelHtml()
+        {
+            var inv = CultureInfo.InvariantCulture;
+            var ids = new List<int> { 1 };
+            ids.AddRange(_extraWheelSnapshot.Select(w => w.Id));
+            var idsJson = "[" + string.Join(",", ids) + "]";
+            return WheelHtmlTemplate
+                .Replace("__STATE_BASE__", $"http://127.0.0.1:{OverlayServerPort}/")
+                .Replace("__WHEEL_IDS__", idsJson)
+                .Replace("__TPL__", WheelTemplateVersion.ToString())
+                .Replace("__SPIN_S__", 4.2.ToString("0.###", inv))
+                .Replace("__REVEAL_MS__", WheelRevealMs.ToString())
+                .Replace("__POLL_MS__", 150.ToString());
+        }
+
+        private void WriteWheelState(string user, List<WheelSegment> segments, int landed)
+        {
+            _ = Task.Run(() =>
+            {
+                try
+                {
+                    var folder = GetOverlayFolder();
+                    Directory.CreateDirectory(folder);
+
+                    File.WriteAllText(Path.Combine(folder, "wheel.html"), BuildWheelHtml());
+
+                    var id = Interlocked.Increment(ref _wheelStateId);
+                    var segArr = segments
+                        .Select(s => new
+                        {
+                            label = string.IsNullOrWhiteSpace(s.Label) ? s.DisplaySummary : s.Label!,
+                            color = string.IsNullOrWhiteSpace(s.Color) ? WheelSliceColor(s) : s.Color!,
+                            kind = s.Kind
+                        })
+                        .ToArray();
+
+                    var state = new
+                    {
+                        id,
+                        tpl = WheelTemplateVersion,
+                        landed,
+                        player = user,
+                        segments = segArr,
+                        wheelName = WheelDisplayName,
+                        wheelMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                        randToken = DateTime.Now.ToString("HH:mm:ss")
+                    };
+                    WriteOverlayStateAtomic(Path.Combine(folder, "wheel-state.json"),
+                        JsonSerializer.Serialize(state));
+                }
+                catch (Exception ex) { DebugLog("[Wheel] overlay write failed: " + ex.Message); }
+            });
+        }
+
+        // Fallback slice color per action kind.
+        private static string WheelSliceColor(WheelSegment s)
+        {
+            switch (s.Kind)
+            {
+                case "rage": return "#dc2626";
+                case "jumpscare": return "#7c3aed";
+                case "nothing": return "#334155";
+                case "openseason": return "#000000";
+                case "fuzzybuzzy": return "#000000";
+                case "triggerhappy": return "#000000";
+                case "doubletrouble": return "#000000";
+                case "shockbox": return "#c28a12";
+                case "tens": return "#0ea5e9";
+                case "megaultra": return "#dc2626";
+                case "beep": return "#0891b2";
+                case "vibrate":
+                    return s.Intensity <= 33 ? "#8b5cf6" : s.Intensity <= 66 ? "#7c3aed" : "#6d28d9";
+                default:
+                    var v = s.Intensity;
+                    if (v <= 0) return "#334155";
+                    if (v <= 15) return "#22c55e";
+                    if (v <= TriggerHappyFightBackDefault) return "#84cc16";
+                    if (v <= OpenSeasonFightBackDefault) return "#eab308";
+                    if (v <= 60) return "#f59e0b";
+                    if (v <= 75) return "#f97316";
+                    if (v <= 90) return "#ef4444";
+                    return "#b91c1c";
+            }
+        }
+
+        private bool IsRouletteGift(int giftId, string giftName, string? giftHash = null) =>
+            GiftMatchesConfig(RouletteGiftId, RouletteGiftName, giftId, giftName, giftHash);
+
+        // Fires a spin. Skips if roulette is on cooldown. The spin runs as soon as no other
+        // roulette spin is in flight; extra triggers queue (bounded by RouletteQueueDepth) and
+        // each plays in turn.
+        private void TriggerRoulette(string username, int count = 1, bool dryRun = false)
+        {
+            // Hard stop: PiShock triggers are globally disabled, so a live gift must not roll a round.
+            if (DisablePiShockTriggers && !dryRun)
+            {
+                _dispatcher.Invoke(() =>
+                    StatusMessage = "Roulette blocked — PiShock triggers are disabled.");
+                return;
+            }
+
+            if (!dryRun)
+            {
+                if (IsCooldownActive("__roulette__", RouletteCooldownSeconds))
+                {
+                    DebugLog($"[Roulette] On cooldown ({RouletteCooldownSeconds}s) — skipping.");
+                    return;
+                }
+                RecordTrigger("__roulette__");
+            }
+
+            var cap = RouletteQueueDepth;
+            var burst = cap > 0 ? Math.Clamp(count, 1, cap) : Math.Max(1, count);
+            int queued = 0;
+            for (int i = 0; i < burst; i++)
+            {
+                if (_rouletteQueue.TryEnqueue(
+                        () => RunRouletteSpinAsync(username, dryRun, quietMisses: false),
+                        cap))
+                {
+                    queued++;
+                }
+            }
+
+            var dropped = burst - queued;
+            if (dropped > 0)
+            {
+                DebugLog($"[Roulette] Queue full ({cap}) — dropped {dropped} of {burst} spin(s) for {username}.");
+                _dispatcher.Invoke(() =>
+                    StatusMessage = $"🎲 ROULETTE — queue full, dropped {dropped} spin(s) from {username}. Raise the queue depth (or set 0 = unlimited) on the Russian Roulette page.");
+                return;
+            }
+            if (queued > 1)
+            {
+                _dispatcher.Invoke(() =>
+                    StatusMessage = $"🎲 ROULETTE — {queued} spins queued ({username})…");
+            }
+        }
+
+        // quietMisses = a miss doesn't announce itself.
+        // shot = a round that was already decided up front.
+        private async Task RunRouletteSpinAsync(string username, bool dryRun = false, bool quietMisses = false,
+            RevolverShot? shot = null, bool shared = true)
+        {
+            if (DisablePiShockTriggers && !dryRun)
+            {
+                return;
+            }
+
+            // Live trigger over the shared magazine — each trigger pull draws the next chamber.
+            if (!dryRun && shot is null && shared && TwistIs("sharedrevolver"))
+            {
+                await SharedRevolverPullAsync(username, quietMisses).ConfigureAwait(false);
+                return;
+            }
+
+            var chambers = shot?.Chambers ?? Math.Clamp(RouletteChambers, 2, 100);
+            var loaded = shot?.Loaded ?? RouletteLoadedChambers(chambers);
+            var loadedCount = loaded.Length;
+            var landed = shot?.Landed ?? Random.Shared.Next(chambers);
+            var hit = shot?.Bang ?? Array.IndexOf(loaded, landed) >= 0;
+
+            if (!dryRun)
+                _stats.RecordRouletteSpin(hit);
+
+            var action = RouletteActionType ?? "Shock";
+            var target = RouletteTargetDevice ?? "All";
+            var intensity = Math.Clamp(RouletteShockIntensity, 1, 100);
+            var duration = Math.Clamp(RouletteShockDurationSeconds, 0.1, ShockPassTensMaxSeconds);
+
+            PlayNotificationSound();
+
+            WriteRouletteState(username, hit, landed, chambers, loadedCount, loaded);
+
+            // Let the cylinder spin-up animation play before the result sound + device fires.
+            try { await Task.Delay(RouletteActionDelayMs).ConfigureAwait(false); } catch { }
+
+            PlaySoundFile(hit ? RouletteHitSoundPath : RouletteMissSoundPath, () => RouletteSoundVolume);
+
+            if (dryRun)
+            {
+                AddTriggerFeedItem(username, hit ? "🎲 ROULETTE (test) — BANG" : "🎲 ROULETTE (test) — CLICK", "no trigger", 0, 0, false);
+                _dispatcher.Invoke(() => StatusMessage = hit
+                    ? $"🎲 ROULETTE (test) — BANG on chamber {landed + 1}/{chambers}. Nothing was fired."
+                    : $"🎲 ROULETTE (test) — *click*, chamber {landed + 1}/{chambers}. Nothing was fired.");
+                try { await Task.Delay(RouletteResultHoldMs).ConfigureAwait(false); } catch { }
+                return;
+            }
+
+            if (hit)
+            {
+                Interlocked.Increment(ref _piShockQueuePending);
+                if (!_piShockQueue.Writer.TryWrite(() => ExecutePiShockActionAsync(action, intensity, duration, target)))
+                    Interlocked.Decrement(ref _piShockQueuePending);
+                RecordRecentShock(username, "🎲 ROULETTE — BANG", action, intensity, duration, true);
+                RecordActionStat(action, intensity, duration);
+                AnnounceToTikTok(TikTokAnnounceKind.Roulette, username, null, action, intensity, duration, "BANG");
+                _dispatcher.Invoke(() => StatusMessage =
+                    $"🎲 ROULETTE — BANG! {username} hit a live round ({action} {intensity}% / {duration:0.#}s).");
+            }
+            else
+            {
+                if (!quietMisses)
+                    AnnounceToTikTok(TikTokAnnounceKind.Roulette, username, null, null, 0, 0, "CLICK — empty chamber");
+                if (RouletteSafeBeep)
+                {
+                    // Beep happens on real hardware, so it's a real action.
+                    Interlocked.Increment(ref _piShockQueuePending);
+                    if (!_piShockQueue.Writer.TryWrite(() => ExecutePiShockActionAsync("Beep", 0, 0.3, target)))
+                        Interlocked.Decrement(ref _piShockQueuePending);
+                }
+                AddTriggerFeedItem(username, "🎲 ROULETTE — CLICK", "Survived", 0, 0, false);
+                _dispatcher.Invoke(() => StatusMessage =
+                    $"🎲 ROULETTE — *click*. {username} survived (chamber {landed + 1}/{chambers}).");
+            }
+
+            if (IsStatsPage)
+            {
+                _dispatcher.BeginInvoke(new Action(RefreshStatsView));
+            }
+
+            // Hold the Bang / Click display up before the next round.
+            try { await Task.Delay(RouletteResultHoldMs).ConfigureAwait(false); } catch { }
+        }
+
+        // ── Word Hunt ─────────────────────────────────────────────────────────
+        public bool WordGameEnabled
+        {
+            get => _wordGameEnabled;
+            set { if (SetField(ref _wordGameEnabled, value)) UpdateOverlayServer(); }
+        }
+
+        public int WordGameSeedLetters
+        {
+            get => _wordGameSeedLetters;
+            set => SetField(ref _wordGameSeedLetters, Math.Clamp(value, 0, 3));
+        }
+
+        public string WordGameCategories
+        {
+            get => _wordGameCategories;
+            set => SetField(ref _wordGameCategories, value ?? string.Empty);
+        }
+
+        public string WordGameActionType
+        {
+            get => _wordGameActionType;
+            set => SetField(ref _wordGameActionType, value ?? "Shock");
+        }
+
+        public string WordGameTargetDevice
+        {
+            get => _wordGameTargetDevice;
+            set => SetField(ref _wordGameTargetDevice, value ?? "All");
+        }
+
+        public double WordGameDurationSeconds
+        {
+            get => _wordGameDurationSeconds;
+            set => SetField(ref _wordGameDurationSeconds, Math.Clamp(value, 0.1, ShockPassTensMaxSeconds));
+        }
+
+        public string WordGameHintGiftName
+        {
+            get => _wordGameHintGiftName;
+            set
+            {
+                var t = value ?? string.Empty;
+                if (SetField(ref _wordGameHintGiftName, t))
+                {
+                    if (_selectedWordHintGift == null ||
+                        !string.Equals(_selectedWordHintGift.Name?.Trim(), t.Trim(), StringComparison.OrdinalIgnoreCase))
+                        WordGameHintGiftId = 0;
+                }
+            }
+        }
+
+        /// <summary>Exact catalog gift id for the hint trigger (0 = match by name/alias only).</summary>
+        public int WordGameHintGiftId
+        {
+            get => _wordGameHintGiftId;
+            set => SetField(ref _wordGameHintGiftId, value);
+        }
+
+        /// <summary>Last gift picked from the hint autocomplete list.</summary>
+        public GiftCatalogItem? SelectedWordHintGift
+        {
+            get => _selectedWordHintGift;
+            set
+            {
+                if (!SetField(ref _selectedWordHintGift, value) || value == null)
+                    return;
+                WordGameHintGiftName = value.Name;
+                WordGameHintGiftId = value.GiftId;
+            }
+        }
+
+        public string WordGameCompleteGiftName
+        {
+            get => _wordGameCompleteGiftName;
+            set
+            {
+                var t = value ?? string.Empty;
+                if (SetField(ref _wordGameCompleteGiftName, t))
+                {
+                    if (_selectedWordCompleteGift == null ||
+                        !string.Equals(_selectedWordCompleteGift.Name?.Trim(), t.Trim(), StringComparison.OrdinalIgnoreCase))
+                        WordGameCompleteGiftId = 0;
+                }
+            }
+        }
+
+        public int WordGameCompleteGiftId
+        {
+            get => _wordGameCompleteGiftId;
+            set => SetField(ref _wordGameCompleteGiftId, value);
+        }
+
+        public GiftCatalogItem? SelectedWordCompleteGift
+        {
+            get => _selectedWordCompleteGift;
+            set
+            {
+                if (!SetField(ref _selectedWordCompleteGift, value) || value == null)
+                    return;
+                WordGameCompleteGiftName = value.Name;
+                WordGameCompleteGiftId = value.GiftId;
+            }
+        }
+
+        private bool IsWordHuntHintGift(int giftId, string giftName, string? giftHash = null) =>
+            GiftMatchesConfig(WordGameHintGiftId, WordGameHintGiftName, giftId, giftName, giftHash);
+
+        private bool IsWordHuntCompleteGift(int giftId, string giftName, string? giftHash = null) =>
+            GiftMatchesConfig(WordGameCompleteGiftId, WordGameCompleteGiftName, giftId, giftName, giftHash);
+
+        // "flat" = one constant intensity; "escalating" = rising intensity.
+        public string WordGameIntensityMode
+        {
+            get => _wordGameIntensityMode;
+            set
+            {
+                if (SetField(ref _wordGameIntensityMode, string.IsNullOrWhiteSpace(value) ? "escalating" : value))
+                {
+                    OnPropertyChanged(nameof(WordGameModeFlat));
+                    OnPropertyChanged(nameof(WordGameModeEscalating));
+                }
+            }
+        }
+
+        public bool WordGameModeFlat
+        {
+            get => _wordGameIntensityMode == "flat";
+            set { if (value) WordGameIntensityMode = "flat"; }
+        }
+
+        public bool WordGameModeEscalating
+        {
+            get => _wordGameIntensityMode != "flat";
+            set { if (value) WordGameIntensityMode = "escalating"; }
+        }
+
+        public int WordGameFlatIntensity
+        {
+            get => _wordGameFlatIntensity;
+            set => SetField(ref _wordGameFlatIntensity, Math.Clamp(value, 1, 100));
+        }
+
+        public int WordGameStartIntensity
+        {
+            get => _wordGameStartIntensity;
+            set => SetField(ref _wordGameStartIntensity, Math.Clamp(value, 0, 100));
+        }
+
+        public int WordGameStepIntensity
+        {
+            get => _wordGameStepIntensity;
+            set => SetField(ref _wordGameStepIntensity, Math.Clamp(value, 0, 100));
+        }
+
+        public int WordGameMaxIntensity
+        {
+            get => _wordGameMaxIntensity;
+            set => SetField(ref _wordGameMaxIntensity, Math.Clamp(value, 1, 100));
+        }
+
+        public bool WordGameTieToDifficulty
+        {
+            get => _wordGameTieToDifficulty;
+            set => SetField(ref _wordGameTieToDifficulty, value);
+        }
+
+        public int WordGameGiveUpPenalty
+        {
+            get => _wordGameGiveUpPenalty;
+            set => SetField(ref _wordGameGiveUpPenalty, Math.Clamp(value, 0, 100));
+        }
+
+        public bool WordGameProgressiveDifficulty
+        {
+            get => _wordGameProgressiveDifficulty;
+            set => SetField(ref _wordGameProgressiveDifficulty, value);
+        }
+
+        public string WordGameStartDifficulty
+        {
+            get => _wordGameStartDifficulty;
+            set => SetField(ref _wordGameStartDifficulty, string.IsNullOrWhiteSpace(value) ? "easy" : value.ToLowerInvariant());
+        }
+
+        public int WordGameEasyCount
+        {
+            get => _wordGameEasyCount;
+            set => SetField(ref _wordGameEasyCount, Math.Clamp(value, 0, 1000));
+        }
+
+        public int WordGameMediumCount
+        {
+            get => _wordGameMediumCount;
+            set => SetField(ref _wordGameMediumCount, Math.Clamp(value, 0, 1000));
+        }
+
+        public int WordGameHardCount
+        {
+            get => _wordGameHardCount;
+            set => SetField(ref _wordGameHardCount, Math.Clamp(value, 0, 1000));
+        }
+
+        public int WordGameVeryHardCount
+        {
+            get => _wordGameVeryHardCount;
+            set => SetField(ref _wordGameVeryHardCount, Math.Clamp(value, 0, 1000));
+        }
+
+        public bool WordGameEndAfterRun
+        {
+            get => _wordGameEndAfterRun;
+            set => SetField(ref _wordGameEndAfterRun, value);
+        }
+
+        public int WordGameGuessesPerHint
+        {
+            get => _wordGameGuessesPerHint;
+            set => SetField(ref _wordGameGuessesPerHint, Math.Clamp(value, 0, 1000));
+        }
+
+        public int WordGameSecondsPerHint
+        {
+            get => _wordGameSecondsPerHint;
+            set => SetField(ref _wordGameSecondsPerHint, Math.Clamp(value, 0, 3600));
+        }
+
+        public int WordGameMaxHints
+        {
+            get => _wordGameMaxHints;
+            set => SetField(ref _wordGameMaxHints, Math.Clamp(value, 0, MaxWheels));
+        }
+
+        public int WordGameSkipVotes
+        {
+            get => _wordGameSkipVotes;
+            set => SetField(ref _wordGameSkipVotes, Math.Clamp(value, 1, 100));
+        }
+
+        public int WordGameRoundCooldownSeconds
+        {
+            get => _wordGameRoundCooldownSeconds;
+            set => SetField(ref _wordGameRoundCooldownSeconds, Math.Clamp(value, 0, 3600));
+        }
+
+        public int WordGameMaxShocksPerHour
+        {
+            get => _wordGameMaxShocksPerHour;
+            set => SetField(ref _wordGameMaxShocksPerHour, Math.Clamp(value, 0, 1000));
+        }
+
+        public bool WordGameShocksEnabled
+        {
+            get => _wordGameShocksEnabled;
+            set => SetField(ref _wordGameShocksEnabled, value);
+        }
+
+        public bool WordGameShowGuesserNames
+        {
+            get => _wordGameShowGuesserNames;
+            set => SetField(ref _wordGameShowGuesserNames, value);
+        }
+
+        public string WordBankStatus
+        {
+            get => _wordBankStatus;
+            private set => SetField(ref _wordBankStatus, value);
+        }
+
+        public string WordGameStatus
+        {
+            get => _wordGameStatus;
+            private set => SetField(ref _wordGameStatus, value);
+        }
+
+        // Whether a round is in progress.
+        public bool WordGameRunning => _wordGameRunning;
+
+        public string WordGameOverlayUrl =>
+            $"https://overlay-hub.example/overlays/wordhunt.html?port={OverlayServerPort}";
+
+        public string WordGameOverlayFilePath =>
+            Path.Combine(GetOverlayFolder(), "wordhunt.html");
+
+        // ── Leaderboard ──────────────────────────────────────────────────────────
+        public bool WordHuntShowLifetime
+        {
+            get => _wordHuntShowLifetime;
+            set
+            {
+                if (SetField(ref _wordHuntShowLifetime, value))
+                {
+                    OnPropertyChanged(nameof(WordHuntShowStream));
+                    OnPropertyChanged(nameof(WordHuntLeaderboardScope));
+                    RefreshWordHuntLeaderboard();
+                }
+            }
+        }
+
+        public bool WordHuntShowStream => !_wordHuntShowLifetime;
+
+        public string WordHuntLeaderboardScope => _wordHuntShowLifetime ? "Lifetime" : "This stream";
+
+        private void EnsureLeaderboardLoaded()
+        {
+            if (_wgLeaderboardLoaded) return;
+            _wgLeaderboardLoaded = true;
+            try
+            {
+                var path = Path.Combine(GetAppDataFolder(), "wordhunt-leaderboard.json");
+                if (File.Exists(path))
+                {
+                    var dict = JsonSerializer.Deserialize<Dictionary<string, int>>(File.ReadAllText(path));
+                    if (dict != null)
+                        foreach (var kv in dict) _wgLifetimeScores[kv.Key] = kv.Value;
+                }
+            }
+            catch (Exception ex) { DebugLog("[WordHunt] leaderboard load failed: " + ex.Message); }
+        }
+
+        // A viewer solved the word: count it for this stream and lifetime, and persist.
+        private void RecordWordHuntSolve(string username)
+        {
+            if (string.IsNullOrWhiteSpace(username)) return;
+            EnsureLeaderboardLoaded();
+            _wgSolveCounts[username] = _wgSolveCounts.GetValueOrDefault(username) + 1;
+            _wgStreamScores[username] = _wgStreamScores.GetValueOrDefault(username) + 1;
+            _wgLifetimeScores[username] = _wgLifetimeScores.GetValueOrDefault(username) + 1;
+            SaveWordHuntLeaderboard();
+
+            if (IsWordHuntPage)
+                RefreshWordHuntLeaderboard();
+        }
+    }
+}

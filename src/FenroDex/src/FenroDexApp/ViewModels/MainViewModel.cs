@@ -1,0 +1,776 @@
+using System.Collections;
+using System.ComponentModel;
+using System.IO;
+using System.IO.Compression;
+using System.IO.Ports;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Windows;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using Microsoft.Web.WebView2.Core;
+using FenroDex.Models;
+using FenroDex.Services;
+using FenroDex.Views;
+
+namespace FenroDex.ViewModels;
+
+public sealed partial class MainViewModel : INotifyPropertyChanged
+{
+    private async Task StartupBackgroundServicesAsync()
+    {
+        if (Interlocked.Exchange(ref _backgroundServicesStarted, 1) != 0)
+            return;
+
+        DebugLog($"PiShock configured: user={!string.IsNullOrWhiteSpace(PiShockUsername)}, shockers={PiShockShockers.Count}, key={!string.IsNullOrWhiteSpace(PiShockApiKey)}");
+        DebugLog($"PiShock triggers disabled: {DisablePiShockTriggers}");
+        DebugLog($"Likes trigger: enabled={LikesShockEnabled}, threshold={LikesPerShock}, action={LikesShockActionType}");
+        DebugLog($"Gift mappings loaded: {_settings.GiftMappings.Count}");
+        DebugLog($"OBS mappings loaded: {_settings.ObsSceneMappings.Count}");
+        await LoadGiftCatalogCacheAsync().ConfigureAwait(false);
+        await _dispatcher.InvokeAsync(EnsureDefaultMapping);
+
+        _ = Task.Run(RefreshDiscordLinkAsync);
+        StartLicenseRevalidateTimer();
+
+        _queueCts = new CancellationTokenSource();
+        _ = Task.Run(() => ProcessMessageQueueAsync(_queueCts.Token));
+        _ = Task.Run(() => ProcessGiftQueueAsync(_queueCts.Token));
+        _ = Task.Run(() => ProcessPiShockQueueAsync(_queueCts.Token));
+        _ = Task.Run(() => ProcessObsQueueAsync(_queueCts.Token));
+        _ = Task.Run(() => ProcessLikesShockQueueAsync(_queueCts.Token));
+        _ = Task.Run(() => ProcessChatFilterQueueAsync(_queueCts.Token));
+        StartExtraWheelQueues();
+        StartSoundAlertQueue();
+
+        try
+        {
+            _giftCatalogRefreshTimer = new System.Timers.Timer(AppConfig.GiftCatalogRefreshInterval.TotalMilliseconds);
+            _giftCatalogRefreshTimer.Elapsed += async (_, _) =>
+            {
+                if (!await _giftCatalogRefreshLock.WaitAsync(0).ConfigureAwait(false))
+                {
+                    DebugLog("[GiftCatalog] Refresh already running, skipping overlapping request.");
+                    return;
+                }
+                try
+                {
+                    _giftCatalogLastAttemptKey = null;
+                    await RequestGiftCatalogRefreshAsync().ConfigureAwait(false);
+                }
+                finally
+                {
+                    _giftCatalogRefreshLock.Release();
+                }
+            };
+            _giftCatalogRefreshTimer.AutoReset = true;
+            _giftCatalogRefreshTimer.Start();
+        }
+        catch (Exception tex)
+        {
+            DebugLog($"[Startup] Gift catalog timer creation failed: {tex.Message}");
+            _giftCatalogRefreshTimer?.Dispose();
+            _giftCatalogRefreshTimer = null;
+        }
+
+        _ = Task.Run(ConnectSidecarWithRetryAsync);
+
+        // Load autosaved username
+        var username = await _dispatcher.InvokeAsync(() => Username);
+        if (!string.IsNullOrWhiteSpace(username))
+        {
+            // Not awaited: the rest of startup must not stand behind the connect.
+            _ = Task.Run(AutoConnectTikTokAsync);
+        }
+
+        // Auto-connect PiShock when credentials are persisted
+        var (piUser, piKey) = await _dispatcher.InvokeAsync(() => (PiShockUsername, PiShockApiKey));
+        if (!string.IsNullOrWhiteSpace(piUser) && !string.IsNullOrWhiteSpace(piKey))
+        {
+            DebugLog("[AutoConnect] PiShock credentials found — validating and fetching shockers");
+            _ = ValidatePiShockKeyAsync();
+        }
+
+        // The second account auto-connects when its switch is on.
+        if (await _dispatcher.InvokeAsync(() => PiShock2Enabled))
+        {
+            DebugLog("[AutoConnect] Second PiShock account found — validating and fetching its shockers");
+            _ = ValidatePiShock2Async();
+        }
+
+        // Auto-connect OpenShock when the on/off switch was left on
+        if (await _dispatcher.InvokeAsync(() => OpenShockEnabled))
+        {
+            DebugLog("[AutoConnect] OpenShock is on — checking the token and fetching its shockers");
+            _ = ConnectOpenShockAsync();
+        }
+
+        // Auto-connect OBS when enabled
+        var (obsEnabled, obsHost, obsPort) = await _dispatcher.InvokeAsync(() =>
+            (IsObsEnabled, ObsHost, ObsPort));
+        if (obsEnabled && !string.IsNullOrWhiteSpace(obsHost) && obsPort > 0)
+        {
+            DebugLog($"[AutoConnect] OBS enabled and configured ({obsHost}:{obsPort}) — connecting");
+            _ = ConnectObsAsync();
+        }
+        else if (!obsEnabled)
+        {
+            DebugLog("[AutoConnect] OBS integration disabled — skipping auto-connect");
+        }
+
+        // Auto-connect TENS
+        await AutoConnectTensAsync();
+    }
+
+    /// <summary>
+    /// Called when the shutdown watchdog gives up waiting. Writes where things stand
+    /// to the debug log before the window closes.
+    /// </summary>
+    public void NoteShutdownTimedOut(TimeSpan budget)
+    {
+        DebugLog($"Shutdown did not finish within {budget.TotalSeconds:0}s — closing the window anyway. " +
+                 "The last 'Shutdown:' line below shows which step was still running.");
+    }
+
+    public void NoteShutdownFailed(Exception ex)
+    {
+        DebugLog($"Shutdown failed: {ex.GetType().Name}: {ex.Message}");
+    }
+
+    public async Task ShutdownAsync()
+    {
+        _isShuttingDown = true;
+
+        // Free the mic before anything else.
+        try { UnmuteMicTwist("the app is closing"); } catch { }
+
+        DebugLog("Application shutting down...");
+
+        // Leave nothing half-run behind.
+        if (_wordGameRunning || _hmRunning || _ehRunning)
+            ClearWordGameStateIfIdle(force: true);
+        try { ShutdownPlinko(); } catch (Exception ex) { DebugLog($"[Plinko] shutdown: {ex.Message}"); }
+
+        try { ShutdownFishing(); } catch (Exception ex) { DebugLog($"[Fishing] shutdown: {ex.Message}"); }
+        try { ShutdownShockBox(); } catch (Exception ex) { DebugLog($"[ShockBox] shutdown: {ex.Message}"); }
+        try { _battleTickTimer?.Stop(); _battleLink?.Dispose(); _battleLink = null; }
+        catch { /* shutting down anyway */ }
+
+        _giftCatalogRefreshTimer?.Stop();
+        _giftCatalogRefreshTimer?.Dispose();
+        _giftCatalogRefreshTimer = null;
+        _licenseRevalidateTimer?.Stop();
+        _licenseRevalidateTimer?.Dispose();
+        _licenseRevalidateTimer = null;
+        _queueCts?.Cancel();
+
+        // Each step runs under a time cap so one hanging step cannot hold up the rest.
+        var stepBudget = TimeSpan.FromSeconds(5);
+
+        await Step("shut down TENS", ShutdownTensAsync, TimeSpan.FromSeconds(8));
+        await Step("collect settings", () => { CollectPiShockShockersForSettings(); return Task.CompletedTask; });
+        await Step("save settings", SaveSettingsInternalAsync);
+        await Step("save PiShock key", () => { SavePiShockApiKey(); return Task.CompletedTask; });
+        await Step("save PiShock key 2", () => { SavePiShock2ApiKey(); return Task.CompletedTask; });
+        await Step("save OpenShock token", () => { SaveOpenShockApiToken(); return Task.CompletedTask; });
+        await Step("save gift catalog", SaveGiftCatalogCacheAsync);
+        await Step("disconnect TikTok", DisconnectAsync);
+        await Step("disconnect PiShock broker", () => _piShockWs.DisconnectAsync());
+        await StepSync("dispose PiShock broker", () => _piShockWs.Dispose());
+        await Step("disconnect PiShock broker 2", () => _piShockWs2.DisconnectAsync());
+        await StepSync("dispose PiShock broker 2", () => _piShockWs2.Dispose());
+        await StepSync("close PiShock USB port", () => _piShockUsb.Dispose());
+        await Step("disconnect OpenShock", () => _openShock.DisconnectAsync());
+        await StepSync("dispose OpenShock", () => _openShock.Dispose());
+        await StepSync("stop TikFinity server", () => _tikFinityServer.Dispose());
+        await StepSync("stop overlay server", () => _overlayServer.Dispose());
+        await StepSync("close jumpscare window", CloseJumpscareWindow);
+        await StepSync("clear jumpscare cache", () => ClearShockScareMemory(deleteTemp: true));
+        await Step("disconnect OBS", DisconnectObsAsync);
+        await Step("close sidecar socket", ShutdownSocketAsync);
+        _queueCts?.Dispose();
+        _queueCts = null;
+        await StepSync("close command audio", CloseCommandAudio);
+        await Step("close TikTok windows", CloseTikTokWindows);
+        await StepSync("flush Fanbase ledger", () => _fanbase.Dispose());
+        await StepSync("flush Shock Pass ledger", () => _shockPassStore.Dispose());
+        await StepSync("stop TTS", ShutdownTts);
+        await StepSync("flush lifetime stats", () => _stats.Dispose());
+
+        DebugLog("Shutdown complete");
+        _debugLog.Dispose();
+
+        async Task Step(string name, Func<Task> work, TimeSpan? budget = null)
+        {
+            DebugLog($"Shutdown: {name}");
+            try
+            {
+                var task = work();
+                if (await Task.WhenAny(task, Task.Delay(budget ?? stepBudget)) != task)
+                {
+                    DebugLog($"Shutdown: {name} did not finish in time, moving on");
+                    return;
+                }
+                await task;
+            }
+            catch (Exception ex)
+            {
+                DebugLog($"Shutdown: {name} failed: {ex.Message}");
+            }
+        }
+
+        Task StepSync(string name, Action work, TimeSpan? budget = null) =>
+            Step(name, () => { work(); return Task.CompletedTask; }, budget);
+    }
+
+
+    public void ToggleGiftSort(string propertyName)
+    {
+        if (string.IsNullOrWhiteSpace(propertyName))
+            return;
+
+        if (string.Equals(_giftSortProperty, propertyName, StringComparison.Ordinal))
+        {
+            _giftSortDirection = _giftSortDirection == ListSortDirection.Ascending
+                ? ListSortDirection.Descending
+                : ListSortDirection.Ascending;
+        }
+        else
+        {
+            _giftSortProperty = propertyName;
+            _giftSortDirection = ListSortDirection.Ascending;
+        }
+
+        ApplyGiftSort();
+    }
+
+    // ---------------------- queues ---------------------------------------
+
+    private async Task ProcessPiShockQueueAsync(CancellationToken ct)
+    {
+        try
+        {
+            await foreach (var action in _piShockQueue.Reader.ReadAllAsync(ct).ConfigureAwait(false))
+            {
+                try
+                {
+                    await action().ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    DebugLog($"[PiShock] Queued action failed: {ex.GetType().Name}: {ex.Message}");
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref _piShockQueuePending); // keep the pending count honest
+                }
+            }
+        }
+        catch (OperationCanceledException) { /* normal shutdown */ }
+    }
+
+    // Hand one PiShock call to the serial queue. The returned task completes once
+    // the pulse has run, or at once when the queue refused it.
+    private Task EnqueuePiShockActionAsync(string action, int intensity, double durationSeconds, string target)
+    {
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Interlocked.Increment(ref _piShockQueuePending);
+        // A caller that waits for the shock must wait for the pulse itself.
+        var accepted = _piShockQueue.Writer.TryWrite(async () =>
+        {
+            try { await ExecutePiShockActionAsync(action, intensity, durationSeconds, target, false).ConfigureAwait(false); }
+            finally { done.TrySetResult(); }
+        });
+        if (!accepted)
+        {
+            // The pulse goes no further, so it is no longer pending.
+            Interlocked.Decrement(ref _piShockQueuePending);
+            done.TrySetResult();
+            DebugLog($"[PiShock] Queue full ({ShockBoxPollMs}) — DROPPED {action} {intensity}% for {durationSeconds:0.#}s.");
+        }
+        return done.Task;
+    }
+
+    // ---------------------- helpers --------------------------------------
+
+    private bool HasActiveManualSources()
+    {
+        HashSet<string> wheelActive;
+        lock (_obsActivationLock) { wheelActive = _obsActiveSources.ToHashSet(StringComparer.OrdinalIgnoreCase); }
+        lock (_manualSourceLock)
+        {
+            foreach (var source in _obsPlayingMediaSources)
+                if (!_obsIgnoredSourceNames.Contains(source) && !wheelActive.Contains(source))
+                    return true;
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Blocks until all manual media sources have completed.
+    /// Used by the "serial" timing mode to hold wheel sources for manual ones.
+    /// Event-driven -- coordinates with <see cref="SignalManualSourceCleared"/> via
+    /// <see cref="_manualSourceClearedTcs"/> rather than polling.
+    /// </summary>
+    private async Task WaitForManualSourcesClearAsync(CancellationToken ct)
+    {
+        while (HasActiveManualSources())
+        {
+            Task task;
+            lock (_manualSourceLock)
+            {
+                if (!HasActiveManualSources()) break;
+                _manualSourceClearedTcs ??= new TaskCompletionSource<bool>(
+                    TaskCreationOptions.RunContinuationsAsynchronously);
+                task = _manualSourceClearedTcs.Task;
+            }
+            using var reg = ct.Register(() => _manualSourceClearedTcs?.TrySetCanceled());
+            try { await task.ConfigureAwait(false); }
+            catch (OperationCanceledException) { ct.ThrowIfCancellationRequested(); }
+        }
+    }
+
+    private void SignalManualSourceCleared()
+    {
+        lock (_manualSourceLock)
+        {
+            var tcs = _manualSourceClearedTcs;
+            _manualSourceClearedTcs = null;
+            tcs?.TrySetResult(true);
+        }
+    }
+
+    private async Task DisableManualSourcesAsync()
+    {
+        HashSet<string> activeSnapshot;
+        lock (_obsActivationLock) { activeSnapshot = _obsActiveSources.ToHashSet(StringComparer.OrdinalIgnoreCase); }
+        List<string> manualSources;
+        lock (_manualSourceLock)
+        {
+            // Don't disable sources that are currently managed by the wheel queue.
+            manualSources = _obsPlayingMediaSources.Where(s => !_obsIgnoredSourceNames.Contains(s) && !activeSnapshot.Contains(s)).ToList();
+        }
+
+        var sceneName = _obsCurrentSceneName;
+        var socket = _obsSocket;
+        if (socket == null || socket.State != WebSocketState.Open || string.IsNullOrEmpty(sceneName))
+            return;
+
+        foreach (var source in manualSources)
+        {
+            int itemId;
+            lock (_obsSourceIdsLock)
+                if (!_obsSourceItemIds.TryGetValue(source, out itemId)) continue;
+
+            try
+            {
+                await SendObsRequestAsync("SetSceneItemEnabled", new { sceneName, sceneItemId = itemId, sceneItemEnabled = false }).ConfigureAwait(false);
+                _dispatcher.BeginInvoke(() => StatusMessage = $"Stopped manual source: {source}");
+            }
+            catch { }
+        }
+
+        lock (_manualSourceLock)
+            foreach (var source in manualSources) _obsPlayingMediaSources.Remove(source);
+        SignalManualSourceCleared();
+    }
+
+    private async Task DisableAllActiveSourcesAsync()
+    {
+        List<string> wheelSources;
+        lock (_obsActivationLock)
+            wheelSources = _obsActiveSources.ToList();
+        foreach (var source in wheelSources)
+        {
+            try { await DeactivateObsSourceAsync(source).ConfigureAwait(false); }
+            catch { }
+        }
+        await DisableManualSourcesAsync().ConfigureAwait(false);
+    }
+
+    // Take the active sources off the scene: cancel the pending preempt hold,
+    // then deactivate the active sources.
+    private void TurnOffActiveSources()
+    {
+        lock (_obsPreemptLock) { _obsPreemptCts?.Cancel(); }
+        _ = DisableAllActiveSourcesAsync();
+    }
+
+    // ---------------------- sidecar connection ---------------------------
+
+    private async Task ConnectSidecarWithRetryAsync()
+    {
+        try
+        {
+            DebugLog("[Sidecar] Attempting to connect (up to 12 retries)...");
+            for (int attempt = 0; attempt < 12; attempt++)
+            {
+                DebugLog($"[Sidecar] Connection attempt {attempt + 1}/12");
+                if (await ConnectSidecarAsync().ConfigureAwait(false))
+                {
+                    DebugLog("[Sidecar] Connected successfully");
+                    return;
+                }
+                await Task.Delay(GetReconnectDelayMilliseconds()).ConfigureAwait(false);
+            }
+            DebugLog("[Sidecar] All retry attempts exhausted — sidecar unreachable");
+            _dispatcher.Invoke(() =>
+            {
+                StatusText = "Sidecar offline";
+                StatusMessage = "Connector not reachable. Check sidecar log.";
+                ConnectionSubStatus = "Disconnected";
+                ShowError("Connector not reachable.");
+            });
+        }
+        catch (Exception ex)
+        {
+            DebugLog($"[Sidecar] ConnectSidecarWithRetryAsync failed: {ex.Message}");
+        }
+    }
+
+    private async Task<bool> ConnectSidecarAsync()
+    {
+        if (_socket is { State: WebSocketState.Open })
+            return true;
+
+        await ShutdownSocketAsync().ConfigureAwait(false);
+        _socket = new ClientWebSocket();
+        _socketCts = new CancellationTokenSource();
+
+        try
+        {
+            // An attach url, when given, is used instead of the local port.
+            var wsUrl = App.SidecarAttachUrl ?? $"ws://127.0.0.1:{App.SidecarPort}";
+            await _socket.ConnectAsync(new Uri(wsUrl), _socketCts.Token).ConfigureAwait(false);
+            // With a token set, the sidecar expects this handshake first.
+            if (!string.IsNullOrEmpty(App.SidecarToken))
+            {
+                var hello = JsonSerializer.Serialize(new { type = "hello", token = App.SidecarToken });
+                var helloJson = Encoding.UTF8.GetBytes(hello);
+                await _sendLock.WaitAsync().ConfigureAwait(false);
+                try { await _socket.SendAsync(new ArraySegment<byte>(helloJson), WebSocketMessageType.Text, true, _socketCts.Token).ConfigureAwait(false); }
+                finally { _sendLock.Release(); }
+            }
+            _dispatcher.Invoke(() =>
+            {
+                IsSidecarConnected = true;
+                if (!IsConnected) StatusText = "Ready";
+                StatusMessage = "Connector online.";
+                ConnectionSubStatus = IsConnected ? "Connected" : "Disconnected";
+            });
+            _ = Task.Run(ListenLoopAsync);
+            return true;
+        }
+        catch
+        {
+            _socket?.Dispose();
+            _socket = null;
+            _socketCts?.Dispose();
+            _socketCts = null;
+            _dispatcher.Invoke(() =>
+            {
+                IsSidecarConnected = false;
+                StatusText = "Sidecar offline";
+                StatusMessage = "Waiting for connector...";
+                ConnectionSubStatus = "Disconnected";
+            });
+            return false;
+        }
+    }
+
+    private async Task ListenLoopAsync()
+    {
+        if (_socket is null) return;
+
+        var buffer = new byte[4096];
+
+        try
+        {
+            while (_socket.State == WebSocketState.Open)
+            {
+                var builder = new StringBuilder();
+                var decoder = Encoding.UTF8.GetDecoder();
+                var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+                WebSocketReceiveResult result;
+
+                do
+                {
+                    result = await _socket.ReceiveAsync(new ArraySegment<byte>(buffer), _socketCts?.Token ?? CancellationToken.None).ConfigureAwait(false);
+                    if (result.MessageType == WebSocketMessageType.Close)
+                        return;
+
+                    var charCount = decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage);
+                    builder.Append(chars, 0, charCount);
+                }
+                while (!result.EndOfMessage);
+
+                var message = builder.ToString();
+                if (!string.IsNullOrWhiteSpace(message))
+                    ProcessSidecarMessage(message);
+            }
+        }
+        catch (Exception ex)
+        {
+            if (!_isShuttingDown)
+                _dispatcher.Invoke(() => ShowError($"Connector receive error: {ex.Message}"));
+        }
+        finally
+        {
+            if (!_isShuttingDown)
+            {
+                _dispatcher.Invoke(() =>
+                {
+                    IsSidecarConnected = false;
+                    StatusText = "Sidecar offline";
+                    StatusMessage = "Connector disconnected.";
+                    if (!IsConnected) ConnectionSubStatus = "Disconnected";
+                });
+
+                if (AutoReconnectEnabled)
+                {
+                    // Show the reconnect while we are still trying.
+                    _dispatcher.Invoke(() =>
+                    {
+                        StatusText = "Reconnecting...";
+                        ConnectionSubStatus = "Reconnecting...";
+                    });
+                    _ = Task.Run(ConnectSidecarWithRetryAsync);
+                }
+            }
+        }
+    }
+
+    private void ProcessSidecarMessage(string message)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(message);
+            if (!doc.RootElement.TryGetProperty("type", out var typeElement))
+            {
+                DebugLog($"[WS] Received message with no 'type' property");
+                return;
+            }
+
+            var type = typeElement.GetString();
+
+            // log every event type we receive (except frequent viewer events)
+            if (type != "viewer" && type != "like" && type != "battle_score")
+                DebugLog($"[WS] Received event: {type}");
+
+            switch (type)
+            {
+                case "ready":
+                    SetStatus("Ready", GetString(doc.RootElement, "message") ?? "Connector online.");
+                    break;
+                case "status":
+                    HandleStatus(doc.RootElement);
+                    break;
+                case "chat":
+                    HandleChat(doc.RootElement);
+                    break;
+                case "gift":
+                    HandleGift(doc.RootElement);
+                    break;
+                case "viewer":
+                    HandleViewer(doc.RootElement);
+                    break;
+                case "like":
+                    HandleLike(doc.RootElement);
+                    break;
+                case "gift_catalog":
+                    HandleGiftCatalog(doc.RootElement);
+                    break;
+
+                // ---- TikTok battles --------------------------------------------
+                // Acted on only when battle twists are allowed and switched on.
+                case "battle":
+                case "battle_score":
+                case "battle_task":
+                    if (!CanBattleTwists || !BattleTwistsEnabled) break;
+                    _battleTracker.MyUsername = BattleMyUsername;
+                    _battleTracker.Handle(type, doc.RootElement);
+                    break;
+
+
+                case "warning":
+                    // informational — does NOT mean the connection is down
+                    DebugLog("[TikTok] Connector warning (connection still up): " + GetString(doc.RootElement, "message"));
+                    break;
+            }
+        }
+        catch (Exception ex)
+        {
+            _dispatcher.Invoke(() => ShowError($"Malformed payload: {ex.Message}"));
+        }
+    }
+
+    private static bool IsFailureStatus(string status) =>
+        status == "error" || status == "disconnected" || status == "not_live" || status == "auth_required";
+
+    private void HandleStatus(JsonElement root)
+    {
+        var status = GetString(root, "status") ?? string.Empty;
+        var message = GetString(root, "message") ?? string.Empty;
+        DebugLog($"[TikTok] Status changed: {status} — {message}");
+
+        // Remember the TikTok room id while connected.
+        var roomById = GetString(root, "roomId");
+        _connectedRoomId = status == "connected" && !string.IsNullOrWhiteSpace(roomById)
+            ? roomById.Trim()
+            : null;
+        if (_connectedRoomId is not null)
+        {
+            DebugLog("[TikTok] Connected room id: " + _connectedRoomId);
+            NoteTtsConnected();
+        }
+
+        // Deduplicate rapid status bursts from the sidecar. Failure statuses (like 'error'/'disconnected')
+        // can arrive in quick succession and would otherwise start multiple overlapping reconnect tasks.
+        var now = DateTime.UtcNow;
+        var msSinceLast = (now - _lastStatusUtc).TotalMilliseconds;
+        var isDuplicateBurst = msSinceLast < 400
+            && (string.Equals(status, _lastStatusValue, StringComparison.OrdinalIgnoreCase)
+                || (IsFailureStatus(status) && IsFailureStatus(_lastStatusValue)));
+        _lastStatusValue = status;
+        _lastStatusUtc = now;
+
+        // On error or disconnect, auto-reconnect to the same username
+        var shouldAutoReconnect = false;
+        var reconnectDelay = 30000;
+        _dispatcher.Invoke(() =>
+        {
+            ConnectionStatus = status switch
+            {
+                "connecting" => "CONNECTING",
+                "connected" => "ON AIR",
+                "auth_required" => "AUTH REQUIRED",
+                "not_live" => "OFFLINE",
+                "displaced" => "DISPLACED",
+                "error" or "disconnected" => "FAILED",
+                "reconnecting" => "RECONNECTING",
+                _ => string.IsNullOrWhiteSpace(message) ? "STANDING BY" : message
+            };
+            // One notice for as long as the displacement lasts.
+            if (status == "displaced")
+            {
+                _activeDisplacementMessage ??= message;
+                if (_activeDisplacementMessage == message)
+                    ShowDisconnectNotice("Stream connection lost", message, persistent: true);
+            }
+            else
+            {
+                DisplacementNoticeOpen = false;
+                _activeDisplacementMessage = null;
+                DisplacementDismissed = false;
+                ResetAlertResponse();
+            }
+            if (status is "error" or "disconnected" or "not_live")
+            {
+                StatusIsFailure = true;
+                StatusFailureMessage = message;
+                if (!isDuplicateBurst)
+                    ShowError(message);
+            }
+            else if (status == "connected" || status == "connecting")
+            {
+                StatusIsFailure = false;
+                ResetAlertResponse();
+            }
+            else
+            {
+                StatusIsFailure = false;
+            }
+
+            // Sync started-state only from successful connect/disconnect statuses.
+            if (status == "connected")
+            {
+                IsConnected = true;
+                PlaySignInNotice();
+            }
+            else if (status == "disconnected" || status == "not_live")
+            {
+                IsConnected = false;
+                ConnectedRoomId = null;
+                _consecutiveTikTokConnectionErrors = 0;  // a clean disconnect resets the backoff counter
+            }
+            else if (!isDuplicateBurst && status == "auth_required")
+            {
+                IsConnected = false;
+                _consecutiveTikTokConnectionErrors = 0;
+            }
+
+            if (!isDuplicateBurst && (status == "error" || status == "not_live" || status == "auth_required" || status == "disconnected"))
+            {
+                _consecutiveTikTokConnectionErrors++;
+                if (status == "not_live" || status == "disconnected")
+                    _consecutiveTikTokConnectionErrors = 0;
+            }
+
+            if (status == "error" || status == "disconnected" || status == "displaced" || status == "reconnecting")
+                shouldAutoReconnect = true;
+        });
+
+        // Exponential backoff with jitter; stop after too many consecutive failures.
+        if (shouldAutoReconnect)
+        {
+            var failures = Math.Max(0, _consecutiveTikTokConnectionErrors);
+            if (failures > 12)
+            {
+                shouldAutoReconnect = false;
+                DebugLog($"[TikTok] Auto-reconnect HALTED after {failures} consecutive failures (anti-ban).");
+                _dispatcher.Invoke(() =>
+                {
+                    StatusText = "Reconnect limit reached";
+                    ConnectionSubStatus = "Disconnected";
+                    StatusMessage = "Auto-reconnect stopped after repeated failures: " + message;
+                });
+            }
+            else
+            {
+                reconnectDelay = (int)(30000d * Math.Pow(2, Math.Min(failures, 8)));
+                reconnectDelay = Math.Min(reconnectDelay, 480000);
+                var jitter = (int)(reconnectDelay * 0.15);
+                reconnectDelay += Random.Shared.Next(-jitter, jitter + 1);
+                if (failures >= 5)
+                    DebugLog($"[TikTok] High consecutive error count ({failures}). Using extended backoff of {reconnectDelay / 1000}s to avoid rate limits.");
+            }
+        }
+
+        if (shouldAutoReconnect && AutoReconnectEnabled && !_tiktokIntentionalDisconnect)
+        {
+            var reconnectUser = Username?.Trim().TrimStart('@');
+            if (!string.IsNullOrWhiteSpace(reconnectUser))
+            {
+                DebugLog($"[TikTok] Auto-reconnecting to @{reconnectUser} in {reconnectDelay / 1000}s (consecutive errors: {_consecutiveTikTokConnectionErrors})...");
+                _ = Task.Run(() => ReconnectTikTokSafelyAsync(reconnectUser, reconnectDelay));
+            }
+            else
+            {
+                DebugLog("[TikTok] NOT auto-reconnecting — the username box is empty.");
+            }
+        }
+        else if (shouldAutoReconnect)
+        {
+            DebugLog(!AutoReconnectEnabled
+                ? "[TikTok] NOT auto-reconnecting — the Auto-reconnect box on the Dashboard is unticked. Press Connect, or tick it."
+                : "[TikTok] NOT auto-reconnecting — the last disconnect was asked for (Disconnect was pressed).");
+        }
+
+        // Finalize the session recap on any end state, unless we're
+        // about to auto-reconnect (the session will resume in that case).
+        if (!(shouldAutoReconnect && AutoReconnectEnabled && !_tiktokIntentionalDisconnect) &&
+            _sessionStartUtc.HasValue &&
+            status != "connected" &&
+            status != "connecting" &&
+            status != "reconnecting")
+        {
+            EndSessionAndShowRecap();
+        }
+    }
+
+}

@@ -1,0 +1,352 @@
+using System;
+using System.Linq;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using FenroDex.Models;
+using FenroDex.Services;
+using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
+
+namespace FenroDex.ViewModels;
+
+public sealed partial class MainViewModel
+{
+    void LoadSettings()
+    {
+        var settings = SettingsService.Load();
+        // Each block is independent and best-effort, so one corrupt or null section can't blank
+        // the rest.
+        Load("General", () =>
+        {
+        StartMinimized = settings.StartMinimized;
+        LaunchOnStartup = settings.LaunchOnStartup;
+        DefaultTikTokUsername = settings.DefaultTikTokUsername ?? string.Empty;
+        AutoReconnectEnabled = settings.AutoReconnectEnabled;
+        SelectedReconnectBackoff = settings.ReconnectBackoff;
+        EnableDebugLogging = settings.EnableDebugLogging;
+        EnableSoundNotifications = settings.EnableSoundNotifications;
+        SelectedTheme = settings.Theme;
+        DiscordBaseUrl = settings.DiscordBaseUrl ?? "";
+        DiscordUsername = settings.LicenseUsername ?? "";
+        DiscordAvatarUrl = settings.LicenseAvatarUrl ?? "";
+        SetLicenseFlags(settings.LicenseFlags?.ToArray());
+        _licenseLastPaidTier = settings.LicenseLastPaidTier ?? "";
+        _licenseGraceStartedUtc = settings.LicenseGraceStartedUtc;
+        _licenseLastConfirmedUtc = settings.LicenseLastConfirmedUtc;
+        _legacyPlaintextTier = settings.LicenseEffectiveTier ?? "none";
+        });
+        Load("Limits", () =>
+        {
+        MaxIntensityAllowed = settings.MaxIntensityAllowed;
+        MaxDurationAllowedSeconds = settings.MaxDurationAllowedSeconds;
+        CooldownSeconds = settings.CooldownSeconds;
+        DailyMaxTriggers = settings.DailyMaxTriggers;
+        DisablePiShockTriggers = settings.DisablePiShockTriggers;
+        DisableBoxGifts = settings.DisableBoxGifts;
+        Random1MinIntensity = settings.Random1MinIntensity;
+        Random1MaxIntensity = settings.Random1MaxIntensity;
+        Random2MinIntensity = settings.Random2MinIntensity;
+        Random2MaxIntensity = settings.Random2MaxIntensity;
+        GameModeTwoForOne = settings.GameModeTwoForOne;
+        });
+        Load("Overlays", () =>
+        {
+        OverlayServerPort = settings.OverlayServerPort <= 0 ? 8911 : settings.OverlayServerPort;
+        EnableRecentShocksOverlay = settings.EnableRecentShocksOverlay;
+        });
+        Load("Devices", () =>
+        {
+        PanicHotkey = settings.PanicHotkey;
+        UseGlobalGiftCatalog = settings.UseGlobalGiftCatalog;
+        PiShockMaxQueueSize = settings.PiShockMaxQueueSize;
+        PiShockUsername = settings.PiShockUsername ?? string.Empty;
+        PiShockUsername2 = settings.PiShockUsername2 ?? string.Empty;
+        PiShockUsbEnabled = settings.PiShockUsbEnabled;
+        PiShockUsbPort = settings.PiShockUsbPort;
+        OpenShockEnabled = settings.OpenShockEnabled;
+        OpenShockServer = settings.OpenShockServer;
+        });
+        Load("PiShock shockers", () =>
+        {
+        PiShockShockers.Clear();
+        // Prefer the structured list; fall back to the older single string joined with underscores.
+        if (settings.PiShockShareCodes.Count > 0)
+        {
+            foreach (var saved in settings.PiShockShareCodes) PiShockShockers.Add(saved);
+        }
+        else if (!string.IsNullOrWhiteSpace(settings.PiShockShareCode))
+        {
+            var parts = settings.PiShockShareCode.Split(['_'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            for (var i = 0; i < parts.Length; i++) PiShockShockers.Add(new PiShockDeviceEntry { Label = $"Shocker {i + 1}", ShareCode = parts[i] });
+        }
+        RefreshShockerTargetOptions();
+        });
+        Load("OBS", () =>
+        {
+        ObsEnabled = settings.ObsEnabled;
+        ObsHost = settings.ObsHost;
+        ObsPort = settings.ObsPort;
+        ObsPassword = settings.ObsPassword ?? string.Empty;
+        ObsStackSourceActivations = settings.ObsStackSourceActivations;
+        });
+        Load("Likes Shock", () =>
+        {
+        LikesShockEnabled = settings.LikesShockEnabled;
+        LikesPerShock = settings.LikesPerShock;
+        LikesShockIntensity = settings.LikesShockIntensity;
+        LikesShockDurationSeconds = settings.LikesShockDurationSeconds;
+        LikesShockActionType = settings.LikesShockActionType;
+        LikesShockTargetDevice = settings.LikesShockTargetDevice;
+        TestTargetDevice = settings.TestTargetDevice;
+        });
+        Load("Gift Mapping", () =>
+        {
+        GiftMappings.Clear();
+        foreach (var mapping in settings.GiftMappings)
+        {
+            try
+            {
+                mapping.Normalize();
+                GiftMappings.Add(mapping);
+            }
+            catch (Exception ex) { DebugLog($"[Settings] Skipped a gift mapping: {ex.Message}"); }
+        }
+        });
+        Load("OBS scene mapping", () =>
+        {
+        ObsSceneMappings.Clear();
+        foreach (var mapping in settings.ObsSceneMappings)
+        {
+            try
+            {
+                mapping.Normalize();
+                ObsSceneMappings.Add(mapping);
+            }
+            catch (Exception ex) { DebugLog($"[Settings] Skipped an OBS scene mapping: {ex.Message}"); }
+        }
+        });
+        Load("OBS ignore list", () =>
+        {
+        _obsIgnoredSourceNames.Clear();
+        foreach (var name in settings.ObsIgnoredSources)
+            if (!string.IsNullOrWhiteSpace(name)) _obsIgnoredSourceNames.Add(name);
+        });
+        Load("Chat Commands", () =>
+        {
+        ChatCommands.Clear();
+        foreach (var command in settings.ChatCommands)
+        {
+            try
+            {
+                command.Normalize();
+                ChatCommands.Add(command);
+            }
+            catch (Exception ex) { DebugLog($"[Settings] Skipped a chat command: {ex.Message}"); }
+        }
+        });
+        Load("VIPs", () =>
+        {
+        VipUsernames.Clear();
+        foreach (var username in settings.VipUsernames)
+        {
+            var normalized = NormalizeVip(username);
+            if (!string.IsNullOrEmpty(normalized) && !VipUsernames.Contains(normalized))
+                VipUsernames.Add(normalized);
+        }
+        RebuildVipSet();
+        });
+        Load("Rage Mode", () =>
+        {
+        RageModeEnabled = settings.RageModeEnabled;
+        RageModeGiftName = settings.RageModeGiftName;
+        RageModeGiftId = settings.RageModeGiftId;
+        RageModePeakIntensity = settings.RageModePeakIntensity;
+        RageModeDurationSeconds = settings.RageModeDurationSeconds;
+        RageModeCooldownSeconds = settings.RageModeCooldownSeconds;
+        RageQueueDepth = settings.RageQueueDepth;
+        RageModeActionType = settings.RageModeActionType;
+        RageModePattern = settings.RageModePattern;
+        RageModeTargetDevice = settings.RageModeTargetDevice;
+        _rageModeExcludedShockerIds = settings.RageModeExcludedShockerIds?.ToList() ?? [];
+        RageModeDisableAfterUse = settings.RageModeDisableAfterUse;
+        });
+        Load("Rage Modes 2/3", () =>
+        {
+        // Swap the autosave handler to the NEW objects so we don't mark the profile dirty and
+        // persist while we're loading it.
+        _rageMode2Config.PropertyChanged -= OnRageProfileConfigChanged;
+        _rageMode3Config.PropertyChanged -= OnRageProfileConfigChanged;
+        RageMode2Config = settings.RageMode2 ?? new RageModeConfig();
+        RageMode3Config = settings.RageMode3 ?? new RageModeConfig { Pattern = "Random Chaos" };
+        _rageMode2Config.PropertyChanged += OnRageProfileConfigChanged;
+        _rageMode3Config.PropertyChanged += OnRageProfileConfigChanged;
+        _rageMode2Config.ExcludedShockerIds ??= [];
+        _rageMode3Config.ExcludedShockerIds ??= [];
+        RefreshRageShockerChoices();
+        });
+        Load("Session Recap", () =>
+        {
+        EnableSessionRecap = settings.EnableSessionRecap;
+        });
+        Load("Optional Games", () =>
+        {
+        RouletteEnabled = settings.RouletteEnabled;
+        RouletteGiftName = settings.RouletteGiftName;
+        RouletteGiftId = settings.RouletteGiftId;
+        RouletteChambers = settings.RouletteChambers;
+        RouletteBullets = settings.RouletteBullets;
+        RouletteShockIntensity = settings.RouletteShockIntensity;
+        RouletteShockDurationSeconds = settings.RouletteShockDurationSeconds;
+        RouletteActionType = settings.RouletteActionType;
+        RouletteSafeBeep = settings.RouletteSafeBeep;
+        RouletteTargetDevice = settings.RouletteTargetDevice;
+        RouletteCooldownSeconds = settings.RouletteCooldownSeconds;
+        RouletteQueueDepth = settings.RouletteQueueDepth;
+        ShockPassEnabled = settings.ShockPassEnabled;
+        ShockPassPrefix = settings.ShockPassPrefix;
+        ShockPassCooldownSeconds = settings.ShockPassCooldownSeconds;
+        ShockPassBeepSeconds = settings.ShockPassBeepSeconds;
+        _shockPassTensPresetId = settings.ShockPassTensPresetId ?? string.Empty;
+        OnPropertyChanged(nameof(ShockPassTensPresetId));
+        ShockPassMaxIntensity = settings.ShockPassMaxIntensity;
+        ShockPassMaxDurationSeconds = settings.ShockPassMaxDurationSeconds;
+        ShockPassAnnounceDenials = settings.ShockPassAnnounceDenials;
+        ShockPassClampInsteadOfReject = settings.ShockPassClampInsteadOfReject;
+        DevCommandsEnabled = settings.DevCommandsEnabled;
+        _devShockPass.UserId = settings.DevShockPassUserId ?? string.Empty;
+        ApplyTikTokSettings(settings);
+        ApplyTtsSettings(settings);
+        RouletteHitSoundPath = settings.RouletteHitSoundPath;
+        RouletteMissSoundPath = settings.RouletteMissSoundPath;
+        RouletteSoundVolume = settings.RouletteSoundVolume;
+        DoubleTroubleEnabled = settings.DoubleTroubleEnabled;
+        DoubleTroubleGiftName = settings.DoubleTroubleGiftName ?? string.Empty;
+        DoubleTroubleGiftId = settings.DoubleTroubleGiftId;
+        DoubleTroubleMinutes = settings.DoubleTroubleMinutes;
+        });
+        Load("Wheel of Misfortune", () =>
+        {
+        WheelSpinEnabled = settings.WheelSpinEnabled;
+        WheelGiftName = settings.WheelGiftName;
+        WheelGiftId = settings.WheelGiftId;
+        WheelMode = settings.WheelMode;
+        WheelCooldownSeconds = settings.WheelCooldownSeconds;
+        WheelQueueDepth = settings.WheelQueueDepth;
+        WheelShockDurationSeconds = settings.WheelShockDurationSeconds;
+        WheelTargetDevice = settings.WheelTargetDevice;
+        WheelIncludeRage = settings.WheelIncludeRage;
+        WheelIncludeJumpscares = settings.WheelIncludeJumpscares;
+        WheelIncludeOpenSeason = settings.WheelIncludeOpenSeason;
+        WheelIncludeFuzzyBuzzy = settings.WheelIncludeFuzzyBuzzy;
+        WheelIncludeTriggerHappy = settings.WheelIncludeTriggerHappy;
+        WheelIncludeDoubleTrouble = settings.WheelIncludeDoubleTrouble;
+        WheelIncludeShockBox = settings.WheelIncludeShockBox;
+        WheelIncludeTens = settings.WheelIncludeTens;
+        WheelCustomSegments.Clear();
+        foreach (var seg in settings.WheelCustomSegments ?? []) WheelCustomSegments.Add(seg);
+        WheelName = settings.WheelName ?? string.Empty;
+        WheelIncludeMegaUltra = settings.WheelIncludeMegaUltra;
+        WheelStyle.CopyFrom(settings.WheelStyle);
+        ApplyExtraWheelSettings(settings);
+        ApplySoundSettings(settings);
+        ApplyTimedEventSettings(OpenSeason, settings.OpenSeason);
+        ApplyTimedEventSettings(FuzzyBuzzy, settings.FuzzyBuzzy);
+        ApplyTimedEventSettings(TriggerHappy, settings.TriggerHappy);
+        ApplyCarouselSettings(settings);
+        ApplyBattleTwistSettings(settings);
+        });
+        Load("Word Games", () =>
+        {
+        WordGameEnabled = settings.WordGameEnabled;
+        WordGameSeedLetters = settings.WordGameSeedLetters;
+        WordGameCategories = settings.WordGameCategories;
+        WordGameActionType = settings.WordGameActionType;
+        WordGameTargetDevice = settings.WordGameTargetDevice;
+        WordGameDurationSeconds = settings.WordGameDurationSeconds;
+        WordGameHintGiftName = settings.WordGameHintGiftName;
+        WordGameHintGiftId = settings.WordGameHintGiftId;
+        WordGameCompleteGiftName = settings.WordGameCompleteGiftName;
+        WordGameCompleteGiftId = settings.WordGameCompleteGiftId;
+        WordGameIntensityMode = settings.WordGameIntensityMode;
+        WordGameFlatIntensity = settings.WordGameFlatIntensity;
+        WordGameStartIntensity = settings.WordGameStartIntensity;
+        WordGameStepIntensity = settings.WordGameStepIntensity;
+        WordGameMaxIntensity = settings.WordGameMaxIntensity;
+        WordGameTieToDifficulty = settings.WordGameTieToDifficulty;
+        WordGameGiveUpPenalty = settings.WordGameGiveUpPenalty;
+        WordGameProgressiveDifficulty = settings.WordGameProgressiveDifficulty;
+        WordGameStartDifficulty = settings.WordGameStartDifficulty;
+        WordGameEasyCount = settings.WordGameEasyCount;
+        WordGameMediumCount = settings.WordGameMediumCount;
+        WordGameHardCount = settings.WordGameHardCount;
+        WordGameVeryHardCount = settings.WordGameVeryHardCount;
+        WordGameEndAfterRun = settings.WordGameEndAfterRun;
+        WordGameGuessesPerHint = settings.WordGameGuessesPerHint;
+        WordGameSecondsPerHint = settings.WordGameSecondsPerHint;
+        WordGameMaxHints = settings.WordGameMaxHints;
+        WordGameSkipVotes = settings.WordGameSkipVotes;
+        WordGameRoundCooldownSeconds = settings.WordGameRoundCooldownSeconds;
+        WordGameMaxShocksPerHour = settings.WordGameMaxShocksPerHour;
+        WordGameShocksEnabled = settings.WordGameShocksEnabled;
+        WordGameShowGuesserNames = settings.WordGameShowGuesserNames;
+        });
+        Load("Hangman", () => ApplyHangmanSettings(settings));
+        Load("Emoji Hunt", () => ApplyEmojiHuntSettings(settings));
+        Load("Tens", () => ApplyTensSettings(settings));
+        Load("Plinko", () => ApplyPlinkoSettings(settings));
+        Load("Fishing", () => ApplyFishingSettings(settings));
+        Load("Shock Box", () => ApplyShockBoxSettings(settings));
+        Load("Jumpscare", () =>
+        {
+        _jumpscareFolderPath = settings.JumpscareFolderPath ?? string.Empty;
+        OnPropertyChanged(nameof(JumpscareFolderPath));
+        OnPropertyChanged(nameof(JumpscareFolderEffectivePath));
+        JumpscareMaxSeconds = settings.JumpscareMaxSeconds <= 0 ? 15 : settings.JumpscareMaxSeconds;
+        JumpscareMappings.Clear();
+        foreach (var mapping in settings.JumpscareMappings)
+        {
+            try { mapping.Normalize(); JumpscareMappings.Add(mapping); }
+            catch (Exception ex) { DebugLog($"[Settings] Skipped a jumpscare mapping: {ex.Message}"); }
+        }
+        SelectedJumpscareMapping = JumpscareMappings.FirstOrDefault();
+        RefreshJumpscareClips();
+        _jumpscareEnabled = settings.JumpscareEnabled;
+        OnPropertyChanged(nameof(JumpscareEnabled));
+        EnableJumpscareBannerOverlay = settings.EnableJumpscareBannerOverlay;
+        EnableJumpscareClipOverlay = settings.EnableJumpscareClipOverlay;
+        _jumpscareLikesEnabled = settings.JumpscareLikesEnabled;
+        OnPropertyChanged(nameof(JumpscareLikesEnabled));
+        _jumpscareLikesPerTrigger = Math.Max(1, settings.JumpscareLikesPerTrigger);
+        OnPropertyChanged(nameof(JumpscareLikesPerTrigger));
+        _jumpscareLikesClipFileName = string.IsNullOrWhiteSpace(settings.JumpscareLikesClipFileName)
+            ? "__random__"
+            : settings.JumpscareLikesClipFileName;
+        OnPropertyChanged(nameof(JumpscareLikesClipFileName));
+        _jumpscareLikesVolume = Math.Clamp(settings.JumpscareLikesVolume, 0, 100);
+        OnPropertyChanged(nameof(JumpscareLikesVolume));
+        });
+        Load("TikFinity", () =>
+        {
+        TikFinityActions.Clear();
+        foreach (var action in settings.TikFinityActions)
+        {
+            try
+            {
+                action.Normalize();
+                TikFinityActions.Add(action);
+            }
+            catch (Exception ex) { DebugLog($"[Settings] Skipped a TikFinity action: {ex.Message}"); }
+        }
+        TikFinityPort = settings.TikFinityPort;
+        TikFinityAllowedOriginsText = settings.TikFinityAllowedOrigins.Count > 0
+            ? string.Join(Environment.NewLine, settings.TikFinityAllowedOrigins)
+            : "https://tikfinity.zerody.one";
+        TikFinityEnabled = settings.TikFinityEnabled;
+        });
+
+        void Load(string area, Action load)
+        {
+            try { load(); }
+            catch (Exception ex) { DebugLog($"[Settings] Failed to load '{area}': {ex.Message}"); }
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Windows.Input;
+
+namespace FenroDex.ViewModels
+{
+    public sealed class RelayCommand<T> : ICommand
+    {
+        private readonly Action<T> _execute;
+        private readonly Func<T, bool>? _canExecute;
+
+        public RelayCommand(Action<T> execute, Func<T, bool>? canExecute = null)
+        {
+            _execute = execute;
+            _canExecute = canExecute;
+        }
+
+        public event EventHandler? CanExecuteChanged;
+
+        public bool CanExecute(object? parameter)
+        {
+            if (parameter is not T value)
+            {
+                return true;
+            }
+
+            return _canExecute?.Invoke(value) ?? true;
+        }
+
+        public void Execute(object? parameter)
+        {
+            if (parameter is not T value)
+            {
+                return;
+            }
+
+            _execute.Invoke(value);
+        }
+
+        public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+    }
+}
