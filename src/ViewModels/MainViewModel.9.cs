@@ -22,7 +22,7 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
-    private void StartTimedEventTicker()
+    private void StartTimedEventTickerCore()
     {
         if (_timedEventTicker is not null)
         {
@@ -75,7 +75,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         });
     }
 
-    private void StopTtsPlayback()
+    private void StopTtsPlayerOnUi()
     {
         try { _ttsPlayer?.Stop(); } catch { }
         FinishTtsClip();

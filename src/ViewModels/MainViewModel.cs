@@ -187,34 +187,6 @@ public sealed partial class MainViewModel
     // ── OBS WebSocket ─────────────────────────────────────────────────
     private void ConnectObs() => _ = ConnectObsAsync();
 
-    private async Task ConnectObsAsync()
-    {
-        try
-        {
-            await DisconnectObsAsync();
-
-            _obsSocket = new ClientWebSocket();
-            _obsCts = new CancellationTokenSource();
-
-            await _obsSocket.ConnectAsync(new Uri(ObsHost), CancellationToken.None).ConfigureAwait(false);
-
-            StatusMessage = "Connected to OBS WebSocket.";
-            IsObsConnected = true;
-            DebugLog("[OBS] Connected — authenticating...");
-
-            _ = Task.Run(() => ObsListenLoopAsync(_obsCts.Token));
-        }
-        catch (Exception ex)
-        {
-            IsObsConnected = false;
-            _obsSocket?.Dispose();
-            _obsSocket = null;
-            _obsCts?.Dispose();
-            _obsCts = null;
-            ShowError("OBS connect failed: " + ex.Message);
-        }
-    }
-
     private async Task ObsListenLoopAsync(CancellationToken ct)
     {
         var socket = _obsSocket;

@@ -512,12 +512,6 @@ namespace FenroDex.ViewModels
         //  Battle Link
         // ------------------------------------------------------------------
 
-        public bool BattlePassPartyToPartner
-        {
-            get => _bt.PassPartyTarget == "partner";
-            set { _bt.PassPartyTarget = value ? "partner" : "me"; OnPropertyChanged(); SaveSettingsDebounced(); }
-        }
-
         public string BattlePartnerInput { get => _battlePartnerInput; set => SetField(ref _battlePartnerInput, value ?? string.Empty); }
 
         public string BattleMyUsername

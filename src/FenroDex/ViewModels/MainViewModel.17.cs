@@ -248,19 +248,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         return tcs.Task;
     }
 
-    private void OnJumpscareWebViewFailed(string reason)
-    {
-        _dispatcher.BeginInvoke(new Action(() =>
-        {
-            DebugLog("[Jumpscare] WebView2 init failed: " + reason);
-            var pending = _jumpscarePlayTcs;
-            _jumpscarePlayTcs = null;
-            pending?.TrySetResult();
-            JumpscareEnabled = false;
-            ShowError("Jumpscares were turned off: the WebView2 Runtime failed to start on this PC (it may be missing or its data is corrupt). Reinstall the WebView2 Runtime, then re-enable Jumpscares.");
-        }));
-    }
-
     private static string ReadJsonString(JsonElement data, string name)
     {
         if (!data.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.String)

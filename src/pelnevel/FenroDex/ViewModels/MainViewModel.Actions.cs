@@ -55,7 +55,7 @@ public sealed partial class MainViewModel
 
     // ================================================================= Jumpscare
 
-    private void CloseJumpscareWindow()
+    private void ClearJumpscareDisplay()
     {
         var play = _jumpscarePlayTcs;
         _jumpscarePlayTcs = null;
