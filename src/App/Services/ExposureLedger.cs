@@ -2,6 +2,9 @@ using FenroDex.Models;
 
 namespace FenroDex.Services;
 
+/// <summary>What a device did to the streamer: the kinds the ledger keeps apart.</summary>
+public enum ExposureKind { Shock, Vibrate, Beep, Tens }
+
 /// <summary>One shock and/or vibe exposure.</summary>
 public sealed class ExposureEntry
 {
