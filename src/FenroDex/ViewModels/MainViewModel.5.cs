@@ -601,11 +601,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     public bool IsOverlayServerRunning => _overlayServer.IsRunning;
 
-    public string RecentShocksOverlayUrl => $"{AppConstants.OverlayBaseUrl}/recent-shocks.html?port={OverlayServerPort}";
-    public string RouletteOverlayUrl => $"{AppConstants.OverlayBaseUrl}/roulette.html?port={OverlayServerPort}";
+    public string RecentShocksOverlayUrl => $"{AppConfig.OverlayBaseUrl}/recent-shocks.html?port={OverlayServerPort}";
+    public string RouletteOverlayUrl => $"{AppConfig.OverlayBaseUrl}/roulette.html?port={OverlayServerPort}";
     public string RecentShocksOverlayFilePath => Path.Combine(GetOverlayFolder(), "recent-shocks.html");
     public string RouletteOverlayFilePath => Path.Combine(GetOverlayFolder(), "roulette.html");
-    public string WheelOverlayUrl => $"{AppConstants.OverlayBaseUrl}/wheel.html?port={OverlayServerPort}";
+    public string WheelOverlayUrl => $"{AppConfig.OverlayBaseUrl}/wheel.html?port={OverlayServerPort}";
     public string WheelOverlayFilePath => Path.Combine(GetOverlayFolder(), "wheel.html");
 
     public string WheelName
@@ -622,7 +622,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     public string WheelDisplayName => string.IsNullOrWhiteSpace(_wheelName) ? "Wheel" : _wheelName;
 
-    public string TikFinityCarouselOverlayUrl => $"{AppConstants.OverlayBaseUrl}/tikfinity-carousel.html?port={OverlayServerPort}";
+    public string TikFinityCarouselOverlayUrl => $"{AppConfig.OverlayBaseUrl}/tikfinity-carousel.html?port={OverlayServerPort}";
     public string TikFinityCarouselOverlayFilePath => Path.Combine(GetOverlayFolder(), "tikfinity-carousel.html");
 
     public string TikFinityCarouselStatus
