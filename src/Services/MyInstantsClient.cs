@@ -26,11 +26,16 @@ public sealed class MyInstantsClient
     private const string Host = "www.myinstants.com";
     private const long MaxBytes = 15 * 1024 * 1024;
 
+    private readonly string _site;
+
+    /// <param name="site">The site's address for searches and lists; the real one unless pointed elsewhere.</param>
+    public MyInstantsClient(string site = "https://" + Host) => _site = site.TrimEnd('/');
+
     /// <summary>Searches the catalog. Returns matching sounds and whether another page exists.</summary>
     public async Task<(List<MyInstantsSound> Items, bool HasMore)> SearchAsync(
         string query, int page, CancellationToken ct = default)
     {
-        var url = $"https://{Host}/api/v1/instants/?format=json&page={Math.Max(1, page)}"
+        var url = $"{_site}/api/v1/instants/?format=json&page={Math.Max(1, page)}"
                   + (string.IsNullOrWhiteSpace(query) ? "" : "&name=" + Uri.EscapeDataString(query.Trim()));
 
         using var res = await Http.GetAsync(url, ct).ConfigureAwait(false);
@@ -119,7 +124,7 @@ public sealed class MyInstantsClient
         else
             throw new ArgumentException("Unknown list: " + key);
 
-        using var req = new HttpRequestMessage(HttpMethod.Get, $"https://{Host}{path}");
+        using var req = new HttpRequestMessage(HttpMethod.Get, $"{_site}{path}");
         req.Headers.Accept.Clear();
         req.Headers.Accept.ParseAdd("text/html");
         using var res = await Http.SendAsync(req, ct).ConfigureAwait(false);

@@ -17,7 +17,8 @@ public sealed class ElevenLabsClient : IDisposable
 
     private readonly HttpClient _http;
 
-    public ElevenLabsClient()
+    /// <param name="baseUrl">The API's address; the real one unless pointed elsewhere.</param>
+    public ElevenLabsClient(string baseUrl = BaseUrl)
     {
         var handler = new SocketsHttpHandler
         {
@@ -25,7 +26,7 @@ public sealed class ElevenLabsClient : IDisposable
             PooledConnectionIdleTimeout = TimeSpan.FromMinutes(10),
             PooledConnectionLifetime = TimeSpan.FromMinutes(30),
         };
-        _http = new HttpClient(handler) { BaseAddress = new Uri(BaseUrl), Timeout = TimeSpan.FromSeconds(30) };
+        _http = new HttpClient(handler) { BaseAddress = new Uri(baseUrl), Timeout = TimeSpan.FromSeconds(30) };
         _http.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 
         // Every call hits the same API host, so reuse one socket instead of closing it.
