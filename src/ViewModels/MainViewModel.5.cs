@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using FenroDex.Models;
 using FenroDex.Services;
 using FenroDex.Services.Fishing;
-using DeviceSettings = FenroDex.Services.DeviceSettings;
 
 namespace FenroDex.ViewModels;
 

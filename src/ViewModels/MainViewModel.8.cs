@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using FenroDex.Helpers;
 using FenroDex.Models;
 using FenroDex.Services;
 using System.IO.Compression;

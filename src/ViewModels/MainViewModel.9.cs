@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
-using FenroDex.Commands;
 using FenroDex.Models;
 using FenroDex.Services;
 using FenroDex.Services.Plinko;

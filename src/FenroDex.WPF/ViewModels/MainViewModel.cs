@@ -1,10 +1,6 @@
 using Microsoft.Web.WebView2.Core;
-using FenroDex.HotPath;
 using FenroDex.Models;
 using FenroDex.Services;
-using FenroDex.Services.GameShow;
-using FenroDex.Services.Integrations;
-using FenroDex.Services.OutboundWebhooks;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;

@@ -1,8 +1,6 @@
-using FenroDex.Infrastructure;
 using FenroDex.Models;
 using FenroDex.Services;
 using FenroDex.Services.Plinko;
-using FenroDex.Services.Wheel;
 using FenroDex.Views;
 using System;
 using System.Collections.Concurrent;

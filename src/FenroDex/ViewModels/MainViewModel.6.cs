@@ -20,23 +20,10 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using FenroDex.Models;
 using FenroDex.Services;
-using FenroDex.Services.EmojiHunt;
-using FenroDex.Services.FuzzyBuzzy;
 using FenroDex.Services.Fishing;
-using FenroDex.Services.HiTop;
-using FenroDex.Services.Hangman;
-using FenroDex.Services.BattleTwist;
-using FenroDex.Services.Persistence;
-using FenroDex.Services.RapidFire;
 using FenroDex.Services.Plinko;
-using FenroDex.Services.TikTok;
-using FenroDex.Services.TriggerHappy;
 using FenroDex.Services.ShockBox;
-using FenroDex.Services.OpenSeason;
-using FenroDex.Services.Partner;
-using FenroDex.Services.Wheel;
 using Drawing = System.Drawing;
-using FenroDex.Services.WordGame;
 
 namespace FenroDex.ViewModels;
 

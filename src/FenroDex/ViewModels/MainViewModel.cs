@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
-using FenroDex.Infrastructure;
 using FenroDex.Models;
 using FenroDex.Services;
 

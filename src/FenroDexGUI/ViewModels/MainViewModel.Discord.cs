@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using FenroDex.Helpers;
 using FenroDex.Services;
 
 namespace FenroDex.ViewModels;

@@ -8,11 +8,8 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using FenroDex.Helpers;
 using FenroDex.Models;
 using FenroDex.Services;
-using TikTokLiveSharp.Client;
-using TikTokLiveSharp.Events;
 
 namespace FenroDex.ViewModels;
 

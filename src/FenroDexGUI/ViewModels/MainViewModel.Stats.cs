@@ -4,11 +4,8 @@ using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
-using FenroDex.Helpers;
 using FenroDex.Models;
 using FenroDex.Services;
-using TikTokLiveSharp.Client;
-using TikTokLiveSharp.Events;
 
 namespace FenroDex.ViewModels;
 

@@ -18,7 +18,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Web.WebView2.Core;
-using FenroDex.Helpers;
 using FenroDex.Models;
 using FenroDex.Services;
 using MessageBox = System.Windows.MessageBox;
