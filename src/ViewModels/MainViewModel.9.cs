@@ -279,6 +279,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         public void Log(string message) => _vm.DebugLog(message);
     }
 
+    /// <summary>The timed-event overlay state being built: one entry per open or draining window.</summary>
+    private struct GameState
+    {
+        public List<object> windows;
+    }
+
     private sealed class WindowState
     {
         public DateTime EndsUtc;

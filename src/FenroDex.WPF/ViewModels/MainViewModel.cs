@@ -449,6 +449,16 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
+    /// <summary>What one SendToShockersAsync call did: whether any transport took it, whether every
+    /// device acknowledged, the routes used, and why nothing was sent.</summary>
+    private sealed class DeviceSendReport
+    {
+        public bool Attempted { get; set; }
+        public bool AllAcknowledged { get; set; }
+        public string Route { get; set; } = string.Empty;
+        public string Error { get; set; } = string.Empty;
+    }
+
     /// <summary>
     /// Send one command to the target shockers over USB, HTTP and OpenShock; returns the per-device success.
     /// </summary>
