@@ -18,7 +18,8 @@ namespace FenroDex.Services
         public event Action<bool>? OnConnectionChanged;
         public event Action<string>? OnMessage;
 
-        private const string BrokerUrl = "wss://broker.pishock.com/v2";
+        /// <summary>The broker endpoint; the PiShock cloud unless set otherwise.</summary>
+        public string BrokerUrl { get; init; } = "wss://broker.pishock.com/v2";
         private const int ReceiveBufferSize = 4096;
         private static readonly TimeSpan PingInterval = TimeSpan.FromSeconds(30);
         private static readonly TimeSpan[] ReconnectDelays =
