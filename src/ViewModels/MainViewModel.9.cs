@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
-using FenroDex.Commands;
 using FenroDex.Models;
 using FenroDex.Services;
 using FenroDex.Services.Plinko;
@@ -278,6 +277,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
 
         public void Log(string message) => _vm.DebugLog(message);
+    }
+
+    /// <summary>The timed-event overlay state being built: one entry per open or draining window.</summary>
+    private struct GameState
+    {
+        public List<object> windows;
     }
 
     private sealed class WindowState

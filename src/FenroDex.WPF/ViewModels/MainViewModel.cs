@@ -1,10 +1,6 @@
 using Microsoft.Web.WebView2.Core;
-using FenroDex.HotPath;
 using FenroDex.Models;
 using FenroDex.Services;
-using FenroDex.Services.GameShow;
-using FenroDex.Services.Integrations;
-using FenroDex.Services.OutboundWebhooks;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -451,6 +447,16 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 await Task.Delay(remaining).ConfigureAwait(false);
             }
         }
+    }
+
+    /// <summary>What one SendToShockersAsync call did: whether any transport took it, whether every
+    /// device acknowledged, the routes used, and why nothing was sent.</summary>
+    private sealed class DeviceSendReport
+    {
+        public bool Attempted { get; set; }
+        public bool AllAcknowledged { get; set; }
+        public string Route { get; set; } = string.Empty;
+        public string Error { get; set; } = string.Empty;
     }
 
     /// <summary>
