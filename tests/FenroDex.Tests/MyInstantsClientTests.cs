@@ -18,10 +18,10 @@ public class MyInstantsClientTests
     public async Task RegionListIsFetchedAndItsSoundsParsed()
     {
         string? asked = null;
-        using var server = new LoopbackHttp(ctx =>
+        using var server = new LoopbackServer(ctx =>
         {
             asked = ctx.Request.Url!.PathAndQuery;
-            return LoopbackHttp.Reply(ctx, 200, Page);
+            return LoopbackServer.Reply(ctx, 200, Page);
         });
 
         var (items, more) = await new MyInstantsClient(server.Url)

@@ -35,12 +35,12 @@ public class TtsTests
     {
         byte[] audio = { 0x49, 0x44, 0x33, 1, 2, 3 };
         string? path = null, key = null, body = null;
-        using var server = new LoopbackHttp(async ctx =>
+        using var server = new LoopbackServer(async ctx =>
         {
             path = ctx.Request.Url!.AbsolutePath;
             key = ctx.Request.Headers["xi-api-key"];
-            body = await LoopbackHttp.ReadBody(ctx);
-            await LoopbackHttp.Reply(ctx, 200, audio);
+            body = await LoopbackServer.ReadBody(ctx);
+            await ctx.Response.OutputStream.WriteAsync(audio);
         });
         using var api = new ElevenLabsClient(server.Url + "/v1/");
         var played = new TaskCompletionSource<byte[]>();
@@ -61,8 +61,8 @@ public class TtsTests
     [Fact]
     public async Task ApiRefusalIsReportedForTheJob()
     {
-        using var server = new LoopbackHttp(ctx =>
-            LoopbackHttp.Reply(ctx, 422, "{\"detail\":{\"message\":\"text is too long\"}}"));
+        using var server = new LoopbackServer(ctx =>
+            LoopbackServer.Reply(ctx, 422, "{\"detail\":{\"message\":\"text is too long\"}}"));
         using var api = new ElevenLabsClient(server.Url + "/v1/");
         var spoken = new TaskCompletionSource<ElevenLabsResult>();
         using var tts = new TtsService(api, _ => { }, (_, _, _) => Task.CompletedTask) { ApiKey = "key-1" };
