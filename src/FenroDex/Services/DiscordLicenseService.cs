@@ -85,7 +85,7 @@ public sealed class DiscordLicenseService
         while (DateTime.UtcNow < until)
         {
             await Task.Delay(PollInterval).ConfigureAwait(false);
-            var r = await SendAsync(HttpMethod.Get, "/link/poll?session=" + Uri.EscapeDataString(start.Session), null).ConfigureAwait(false);
+            var r = await SendRawAsync(HttpMethod.Get, "/link/poll?session=" + Uri.EscapeDataString(start.Session), null).ConfigureAwait(false);
             if (r.Error == "pending" || r.Tier == "unknown") continue;   // not authorized yet, or a blip
             if (!r.Ok || string.IsNullOrEmpty(r.Token))
                 return new LicenseResult(false, null, Error: r.Error ?? "Link failed.");
