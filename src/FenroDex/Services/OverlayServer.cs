@@ -1,10 +1,7 @@
 using System.IO;
-using System.Net;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.StaticFiles;
-using Microsoft.Extensions.Logging;
 
 namespace FenroDex.Services.OverlayServer;
 
@@ -54,13 +51,7 @@ public sealed class OverlayServer : IDisposable
             try
             {
                 Directory.CreateDirectory(_root);
-                var builder = WebApplication.CreateSlimBuilder();
-                builder.Logging.ClearProviders();
-                builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, port));
-                var app = builder.Build();
-                app.Run(HandleAsync);
-                app.StartAsync().GetAwaiter().GetResult();
-                _app = app;
+                _app = LoopbackWebHost.Start(port, HandleAsync);
                 _port = port;
                 LastError = null;
             }
@@ -78,18 +69,8 @@ public sealed class OverlayServer : IDisposable
 
     private void StopCore()
     {
-        var app = _app;
+        LoopbackWebHost.Stop(_app);
         _app = null;
-        if (app is null) return;
-        try
-        {
-            app.StopAsync().GetAwaiter().GetResult();
-            app.DisposeAsync().AsTask().GetAwaiter().GetResult();
-        }
-        catch
-        {
-            // best-effort
-        }
     }
 
     private async Task HandleAsync(HttpContext ctx)
