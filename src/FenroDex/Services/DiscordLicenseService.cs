@@ -13,6 +13,9 @@ namespace FenroDex.Services;
 /// read from the user's Discord roles. When the server can't be reached or answers with
 /// something unusable, the result's tier is <c>"unknown"</c> with an error code
 /// (network, timeout, bad_json, http_NNN): the tier only ever comes from the server.
+/// Routes: POST /link/start gives {session, url}; GET /link/poll?session= answers
+/// {error:"pending"} until done, then {ok, token, tier, flags, username, avatarUrl};
+/// POST /validate with the token as a Bearer header answers {ok, tier, flags, username, avatarUrl, error}.
 /// </summary>
 public sealed class DiscordLicenseService
 {
@@ -104,10 +107,7 @@ public sealed class DiscordLicenseService
         {
             using var req = new HttpRequestMessage(method, Url(path));
             if (token is not null)
-            {
                 req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                req.Content = JsonContent.Create(new { token }, options: Json);
-            }
             using var resp = await _http.SendAsync(req).ConfigureAwait(false);
             var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             ServerReply? reply = null;
