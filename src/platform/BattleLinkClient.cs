@@ -23,6 +23,7 @@ namespace FenroDex.Services.BattleTwists
 
         private readonly string _deviceId;
         private readonly string _secret;
+        private readonly string _relayUrl;
         private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(35) };
 
         private CancellationTokenSource _pollCts;
@@ -32,10 +33,11 @@ namespace FenroDex.Services.BattleTwists
         public BattleLinkState State { get; private set; } = BattleLinkState.Empty;
         public string LastError { get; private set; } = string.Empty;
 
-        public BattleLinkClient(string deviceId, string secret)
+        public BattleLinkClient(string deviceId, string secret, string relayUrl = RelayUrl)
         {
             _deviceId = deviceId;
             _secret = secret;
+            _relayUrl = relayUrl;
             _http.DefaultRequestHeaders.UserAgent.ParseAdd("FenroDex-BattleLink/1");
         }
 
@@ -131,7 +133,7 @@ namespace FenroDex.Services.BattleTwists
             {
                 using var content = new StringContent(System.Text.Json.JsonSerializer.Serialize(body),
                     Encoding.UTF8, "application/json");
-                using var resp = await _http.PostAsync(RelayUrl, content, ct).ConfigureAwait(false);
+                using var resp = await _http.PostAsync(_relayUrl, content, ct).ConfigureAwait(false);
                 using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
                 var root = doc.RootElement.Clone();
                 SetOnline(true);
