@@ -41,7 +41,7 @@ namespace FenroDex.ViewModels
                         UserId = g.UserId,
                         Name = g.Nickname,
                         ExpiresUtc = expiry,
-                        ToPartner = _bt.PassPartyTarget == "partner"
+                        ToPartner = _bt.PassPartyToPartner
                     });
                 }
             }
