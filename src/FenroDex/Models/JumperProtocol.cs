@@ -2,6 +2,9 @@ using System.Text.RegularExpressions;
 
 namespace FenroDex.Models;
 
+/// <summary>The unit's built-in programs; each value is the program number the protocol sends and reports.</summary>
+public enum JumperProgram { Combination = 0, Tapping = 1, Acupuncture = 2, Scraping = 3, Massage = 4 }
+
 /// <summary>
 /// Source of truth for the E-Stim Systems / JKA2 / Moggie Bluetooth protocol.
 /// Packaged from the cross-checked reverse-engineered spec so it can be

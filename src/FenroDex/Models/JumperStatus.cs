@@ -1,5 +1,8 @@
 namespace FenroDex.Models;
 
+/// <summary>Run state from the status frame's state letter (R / S / L); Unknown until a frame says.</summary>
+public enum JumperState { Unknown, Running, Stopped, ElectrodeDetached }
+
 /// <summary>
 /// Snapshot of the most recent status the Jumper has reported via its NUS TX
 /// characteristic. New instances are produced on each parsed frame; consumers
