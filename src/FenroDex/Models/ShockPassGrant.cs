@@ -155,6 +155,17 @@ public sealed class ShockPassGrant : INotifyPropertyChanged
         return norm.Length > 0 && Username == norm;
     }
 
+    /// <summary>Whether this pass lets its holder fire the action.</summary>
+    public bool Allows(ShockPassActionKind action) => action switch
+    {
+        ShockPassActionKind.Shock => AllowShock,
+        ShockPassActionKind.Vibrate => AllowVibrate,
+        ShockPassActionKind.Beep => AllowBeep,
+        ShockPassActionKind.Tens => AllowTens,
+        ShockPassActionKind.Spin => AllowSpin,
+        _ => false,
+    };
+
     /// <summary>Re-announces the pass's state after a re-grant.</summary>
     public void NotifyStatusChanged()
     {

@@ -6,6 +6,7 @@ using System.Media;
 using System.Threading;
 using System.Threading.Channels;
 using FenroDex.Models;
+using FenroDex.Services;
 
 namespace FenroDex.ViewModels
 {

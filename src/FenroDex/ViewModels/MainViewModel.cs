@@ -311,7 +311,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         lock (_battlePasses)
             pass = _battlePasses.FirstOrDefault(p => p.UserId == userId && p.ExpiresUtc > DateTime.UtcNow);
         if (pass == null || text.FirstOrDefault() != ShockPassPrefixChar) return;
-        if (ShockPassCommandParser.TryParse(text, ShockPassPrefixChar, out var parsed, out _) != ShockPassParseResult.Ok || parsed == null)
+        if (ShockPassCommandParser.TryParse(text, ShockPassPrefixChar, out var parsed, out _) != ShockPassParseOutcome.Ok || parsed == null)
             return;
         if (parsed.Action is not (ShockPassActionKind.Shock or ShockPassActionKind.Vibrate or ShockPassActionKind.Beep))
             return;
