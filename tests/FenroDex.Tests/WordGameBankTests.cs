@@ -1,3 +1,4 @@
+using FenroDex.Models;
 using FenroDex.Services;
 
 namespace FenroDex.Tests;
@@ -39,6 +40,36 @@ public class WordGameBankTests
         Assert.False(round.IsCorrect("boston"));
         Assert.Equal(new[] { "york" }, round.TryLockParts("is it york", out _));
         Assert.Equal("_ _ _   Y O R K", round.ShapeText());
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void ShippedWordBankServesEveryTierOfACategory()
+    {
+        var folder = Directory.CreateTempSubdirectory("fenrodex-words-").FullName;
+        var bank = new WordBankService(folder);
+
+        foreach (var tier in WordEntry.Tiers)
+        {
+            var word = bank.PickWord(tier, new[] { "animals" })!;
+            Assert.Equal(("Animals", tier), (word.Category, word.Difficulty));
+        }
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void ShippedEmojiBankServesEveryTierWithReadingsAndTip()
+    {
+        var folder = Directory.CreateTempSubdirectory("fenrodex-emoji-").FullName;
+        var bank = new EmojiBankService(folder);
+
+        foreach (var tier in EmojiPuzzle.Tiers)
+        {
+            var puzzle = bank.Pick(tier, new[] { "movies" })!;
+            Assert.Equal(("Movies", tier), (puzzle.Category, puzzle.Difficulty));
+            Assert.Equal(puzzle.Emojis.Count, puzzle.Readings.Count);
+            Assert.NotEmpty(puzzle.Tip);
+        }
         Directory.Delete(folder, true);
     }
 }
