@@ -3,6 +3,12 @@ using FenroDex.Models;
 
 namespace FenroDex.Services;
 
+/// <summary>The kinds of Plinko reward the gate admits.</summary>
+public enum GateEffectKind { Shock, Vibrate, Beep, Rage }
+
+/// <summary>The gate's verdict: send now, try again shortly, or not at all (and why not).</summary>
+public enum GateOutcome { Admit, Wait, Held, Late, Cancelled }
+
 /// <summary>The device's own limits for one action: peak intensity and the allowed duration range.</summary>
 public readonly record struct DeviceLimits(int MaxIntensity, int MaxDurationMs, int MinDurationMs)
 {

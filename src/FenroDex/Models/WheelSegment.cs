@@ -1,0 +1,103 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace FenroDex.Models
+{
+    /// <summary>
+    /// One wheel wedge (and one Plinko slot payout): what it does when it lands.
+    /// </summary>
+    public sealed class WheelSegment : INotifyPropertyChanged
+    {
+        private string _kind = "shock";
+        private string _label = "";
+        private string _actionType = "Shock";
+        private int _intensity;
+        private double _durationSeconds;
+        private string _targetDevice = "All";
+        private string _color = "";
+        private int _rageProfile = 1;
+        private int _jumpscareGiftId;
+        private string _jumpscareGiftName = "";
+        private int _spinWheelId;
+
+        /// <summary>shock, vibrate, beep, rage, jumpscare, spinwheel1/2, spinwheel, tens, nothing...</summary>
+        public string Kind
+        {
+            get => _kind;
+            set => Set(ref _kind, value);
+        }
+
+        public string Label
+        {
+            get => _label;
+            set => Set(ref _label, value);
+        }
+
+        public string ActionType
+        {
+            get => _actionType;
+            set => Set(ref _actionType, value);
+        }
+
+        public int Intensity
+        {
+            get => _intensity;
+            set => Set(ref _intensity, value);
+        }
+
+        public double DurationSeconds
+        {
+            get => _durationSeconds;
+            set => Set(ref _durationSeconds, value);
+        }
+
+        public string TargetDevice
+        {
+            get => _targetDevice;
+            set => Set(ref _targetDevice, value);
+        }
+
+        /// <summary>Wedge colour; empty = the theme's colour for the kind.</summary>
+        public string Color
+        {
+            get => _color;
+            set => Set(ref _color, value);
+        }
+
+        /// <summary>Which Rage Mode (1..3) a "rage" segment runs.</summary>
+        public int RageProfile
+        {
+            get => _rageProfile;
+            set => Set(ref _rageProfile, value);
+        }
+
+        /// <summary>The jumpscare mapping (by gift) a "jumpscare" segment plays.</summary>
+        public int JumpscareGiftId
+        {
+            get => _jumpscareGiftId;
+            set => Set(ref _jumpscareGiftId, value);
+        }
+
+        public string JumpscareGiftName
+        {
+            get => _jumpscareGiftName;
+            set => Set(ref _jumpscareGiftName, value);
+        }
+
+        /// <summary>The wheel a "spinwheel" segment spins.</summary>
+        public int SpinWheelId
+        {
+            get => _spinWheelId;
+            set => Set(ref _spinWheelId, value);
+        }
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        private void Set<T>(ref T field, T value, [CallerMemberName] string? name = null)
+        {
+            if (Equals(field, value)) return;
+            field = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
+    }
+}
