@@ -235,6 +235,40 @@ public sealed class PlinkoRunner
     private bool AcceptingLocked(long now) =>
         (_phase == PlinkoGamePhase.Betting || _phase == PlinkoGamePhase.Dropping) && now < _gameEndsAt;
 
+    /// <summary>Opens a timed game: the first bet window starts now; <paramref name="startedBy"/> names who started it.</summary>
+    public (bool Ok, string Message) StartGame(string startedBy)
+    {
+        var post = new List<Action>();
+        lock (_lock)
+        {
+            long now = _clock.NowMs;
+            var c = _config().Game;
+            if (!c.IsTimed) return (false, "Plinko is set to always on.");
+            if (_phase is PlinkoGamePhase.Betting or PlinkoGamePhase.Dropping) return (false, "A game is already running.");
+            if (_phase == PlinkoGamePhase.Results) return (false, "The last game's results are still on screen.");
+            if (!_host.IsAllowed) return (false, "Plinko is off.");
+            if (_host.IsPaused) return (false, "Triggers are disabled.");
+            _phase = PlinkoGamePhase.Betting;
+            _gameStartedAt = now;
+            _gameEndsAt = c.LengthMinutes > 0 ? now + c.LengthMinutes * 60_000L : long.MaxValue;
+            _betEndsAt = now + c.BetSeconds * 1000L;
+            _gameEndReason = string.Empty;
+            _lastCallSaid = _holding = false;
+            _gameDrops = _gameBalls = _gameJackpots = 0;
+            _gameDiamonds = 0;
+            _pool.Clear();
+            _gameViewers.Clear();
+            _gameJackpotWinners.Clear();
+            _lastMessage = c.LengthMinutes > 0 ? $"Game on for {c.LengthMinutes} min." : "Game on until you stop it.";
+            var ev = new PlinkoGameEvent { Kind = PlinkoGameEventKind.Started, Reason = startedBy ?? string.Empty,
+                                           Minutes = c.LengthMinutes };
+            post.Add(() => GameEvent?.Invoke(ev));
+        }
+        foreach (var a in post) Safe(a);
+        Safe(_host.OnChanged);
+        return (true, _lastMessage);
+    }
+
     /// <summary>Streamer's early stop: count the remaining window as zero.</summary>
     public (bool Ok, string Message) StopGame()
     {
