@@ -136,7 +136,9 @@ public class PlinkoRunnerTests
     {
         AllSlots(new WheelSegment { Kind = "shock", Intensity = 30, DurationSeconds = 1 });
         _runner.Request(new PlinkoRoundRequest { Viewer = "ann", UnitDiamonds = 1, Count = 10 });
-        Run(30_000, () => _host.Device.Count > 0);
+        // The round is down; its shocks still queue behind the gap and rest between shocks.
+        Run(30_000, () => _runner.Snapshot() is { Current: null, Queue.Count: > 0 });
+        Assert.NotEmpty(_host.Device);
         _runner.Request(new PlinkoRoundRequest { Viewer = "bob", UnitDiamonds = 1, Count = 2 });
 
         var sent = _host.Device.Count;
