@@ -9,7 +9,7 @@ public sealed class CarouselBoardSettings
     public string Name { get; set; } = string.Empty;
     public bool Enabled { get; set; }
     public string Title { get; set; } = string.Empty;
-    public string Source { get; set; } = "mappings";
+    public string Source { get; set; } = string.Empty;
     public int SecondsPerCard { get; set; } = 6;
     public string Theme { get; set; } = "dark";
     public bool ShowPiShock { get; set; } = true;
