@@ -25,7 +25,8 @@ public class BattleLinkClientTests
                     + "\"proposals\":{\"luckygift\":1},\"proposedBy\":\"bob\"}",
                 "poll" when Interlocked.Increment(ref polls) == 1 =>
                     "{\"ok\":true,\"time\":1000,\"seq\":3,\"msgs\":[{\"seq\":3,\"type\":\"partner_cmd\",\"t\":1000}]}",
-                "poll" => "{\"ok\":true,\"time\":1000,\"msgs\":[{\"seq\":4,\"type\":\"partner_cmd\",\"t\":990,\"data\":{\"kind\":\"shock\"}}]}",
+                "poll" when Volatile.Read(ref polls) == 2 => "{\"ok\":true,\"time\":1000,\"msgs\":[{\"seq\":4,\"type\":\"partner_cmd\",\"t\":990,\"data\":{\"kind\":\"shock\"}}]}",
+                "poll" => "{\"ok\":true,\"time\":1000,\"msgs\":[]}",
                 _ => "{\"ok\":false}",
             };
             await LoopbackServer.Reply(ctx, 200, reply);
