@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Text.Json.Serialization;
 
 namespace FenroDex.Models
 {
@@ -91,6 +92,39 @@ namespace FenroDex.Models
             set => Set(ref _spinWheelId, value);
         }
 
+        /// <summary>True for the kinds that spin another wheel.</summary>
+        public static bool IsSpinWheel(string? kind) => kind is "spinwheel" or "spinwheel1" or "spinwheel2";
+
+        /// <summary>The kind of a segment that spins wheel <paramref name="wheelId"/>.</summary>
+        public static string SpinWheelKindFor(int wheelId) => wheelId switch
+        {
+            1 => "spinwheel1",
+            2 => "spinwheel2",
+            _ => "spinwheel"
+        };
+
+        /// <summary>The wheel a spin-wheel segment spins: 1 / 2 for the fixed kinds, else <see cref="SpinWheelId"/>.</summary>
+        [JsonIgnore]
+        public int SpinWheelTarget => _kind switch
+        {
+            "spinwheel1" => 1,
+            "spinwheel2" => 2,
+            _ => _spinWheelId
+        };
+
+        /// <summary>Short text for a segment without a label, e.g. "⚡ Shock 30% / 1.0s".</summary>
+        [JsonIgnore]
+        public string DisplaySummary => _kind switch
+        {
+            "shock" or "vibrate" => $"{(_kind == "shock" ? "⚡" : "📳")} {_actionType} {_intensity}% / {_durationSeconds:0.0}s",
+            "beep" => $"🔔 Beep / {_durationSeconds:0.0}s",
+            "rage" => _rageProfile > 1 ? $"RAGE {_rageProfile}" : "RAGE",
+            "jumpscare" => string.IsNullOrWhiteSpace(_jumpscareGiftName) ? "💀 Jumpscare" : "💀 " + _jumpscareGiftName,
+            "spinwheel" or "spinwheel1" or "spinwheel2" => $"🎡 Spin wheel {SpinWheelTarget}",
+            "nothing" => "No shock",
+            _ => _kind
+        };
+
         public event PropertyChangedEventHandler? PropertyChanged;
 
         private void Set<T>(ref T field, T value, [CallerMemberName] string? name = null)
@@ -98,6 +132,7 @@ namespace FenroDex.Models
             if (Equals(field, value)) return;
             field = value;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(DisplaySummary)));
         }
     }
 }
