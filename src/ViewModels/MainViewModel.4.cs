@@ -347,6 +347,12 @@ namespace FenroDex.ViewModels
 
         // ---- Wheel list + settings ----
 
+        /// <summary>The extra wheels as last published (read off the UI thread).</summary>
+        ExtraWheel[] _extraWheelSnapshot = Array.Empty<ExtraWheel>();
+
+        /// <summary>Keeps wheels.json writes one at a time.</summary>
+        readonly object _wheelIndexGate = new();
+
         /// <summary>
         /// wheels.json: the ids of every live wheel (1 plus the extra wheels)
         /// and the wheel template version, for the overlay page to read.
@@ -477,6 +483,17 @@ namespace FenroDex.ViewModels
         public RelayCommand OpenFishingOverlayCommand { get; private set; } = null!;
         public RelayCommand CopyFishingOverlayCommand { get; private set; } = null!;
         public RelayCommand ResetFishingFishCommand { get; private set; } = null!;
+
+        string _fishingTitle = "";
+        string _fishingSub = "";
+        string _fishingClock = "";
+        double _fishingFraction;
+        bool _fishingRunning;
+        string _fishingStatusLine = "";
+        GiftCatalogItem? _selectedFishingGift;
+        string _selectedFishingBait = "worm";
+        GiftCatalogItem? _selectedFishingStartGift;
+        GiftCatalogItem? _selectedFishingFrenzyGift;
 
         string? _fishingOverlayReadText;
         public string? FishingOverlayReadText { get => _fishingOverlayReadText; private set => SetField(ref _fishingOverlayReadText, value); }

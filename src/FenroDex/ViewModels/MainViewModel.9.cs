@@ -371,7 +371,56 @@ namespace FenroDex.ViewModels
             try { await Task.Delay(RouletteResultHoldMs).ConfigureAwait(false); } catch { }
         }
 
+        // The cylinder spins for 2.1 s on the overlay; the result sound and the device fire after it.
+        private const int RouletteActionDelayMs = 2100;
+
+        // How long a Bang / Click stays up before the next round.
+        private const int RouletteResultHoldMs = 2500;
+
         // ── Word Hunt ─────────────────────────────────────────────────────────
+        private bool _wordGameEnabled;
+        private int _wordGameSeedLetters = 1;
+        private string _wordGameCategories = string.Empty;
+        private string _wordGameActionType = "Shock";
+        private string _wordGameTargetDevice = "All";
+        private double _wordGameDurationSeconds = 3;
+        private string _wordGameHintGiftName = string.Empty;
+        private int _wordGameHintGiftId;
+        private GiftCatalogItem? _selectedWordHintGift;
+        private string _wordGameCompleteGiftName = string.Empty;
+        private int _wordGameCompleteGiftId;
+        private GiftCatalogItem? _selectedWordCompleteGift;
+        private string _wordGameIntensityMode = "escalating";
+        private int _wordGameFlatIntensity = 50;
+        private int _wordGameStartIntensity = 2;
+        private int _wordGameStepIntensity = 2;
+        private int _wordGameMaxIntensity = 100;
+        private bool _wordGameTieToDifficulty;
+        private int _wordGameGiveUpPenalty = 10;
+        private bool _wordGameProgressiveDifficulty = true;
+        private string _wordGameStartDifficulty = "easy";
+        private int _wordGameEasyCount = 10;
+        private int _wordGameMediumCount = 15;
+        private int _wordGameHardCount = 15;
+        private int _wordGameVeryHardCount = 10;
+        private bool _wordGameEndAfterRun = true;
+        private int _wordGameGuessesPerHint = 6;
+        private int _wordGameSecondsPerHint = 60;
+        private int _wordGameMaxHints = 3;
+        private int _wordGameSkipVotes = 3;
+        private int _wordGameRoundCooldownSeconds = 5;
+        private int _wordGameMaxShocksPerHour;
+        private bool _wordGameShocksEnabled = true;
+        private bool _wordGameShowGuesserNames = true;
+        private string _wordBankStatus = string.Empty;
+        private string _wordGameStatus = string.Empty;
+
+        // Leaderboard: solves this stream (memory only) and lifetime (wordhunt-leaderboard.json, loaded once).
+        private bool _wordHuntShowLifetime;
+        private bool _wgLeaderboardLoaded;
+        private readonly Dictionary<string, int> _wgStreamScores = new();
+        private readonly Dictionary<string, int> _wgLifetimeScores = new();
+
         public bool WordGameEnabled
         {
             get => _wordGameEnabled;

@@ -16,6 +16,61 @@ namespace FenroDex.ViewModels;
 public sealed partial class MainViewModel
 {
     // ===== Russian Roulette =====
+    private bool _rouletteEnabled;
+    private string _rouletteGiftName = string.Empty;
+    private int _rouletteGiftId;
+    private GiftCatalogItem? _selectedRouletteGift;
+    private int _rouletteChambers = 6;
+    private int _rouletteBullets = 1;
+    private int _rouletteShockIntensity = 60;
+    private double _rouletteShockDurationSeconds = 2.0;
+    private string _rouletteActionType = "Shock";
+    private bool _rouletteSafeBeep = true;
+    private string _rouletteTargetDevice = "All";
+    private int _rouletteQueueDepth;
+    private int _rouletteCooldownSeconds = 5;
+    private string _rouletteHitSoundPath = string.Empty;
+    private string _rouletteMissSoundPath = string.Empty;
+    private int _rouletteSoundVolume = 80;
+
+    // ===== Wheel =====
+    private bool _wheelSpinEnabled;
+    private string _wheelGiftName = string.Empty;
+    private int _wheelGiftId;
+    private GiftCatalogItem? _selectedWheelGift;
+    private string _wheelMode = "alltriggers";
+    private int _wheelCooldownSeconds;
+    private int _wheelQueueDepth = 8;
+    private double _wheelShockDurationSeconds = 2.0;
+    private string _wheelTargetDevice = "All";
+    private bool _wheelIncludeRage = true;
+    private bool _wheelIncludeJumpscares = true;
+    private bool _wheelIncludeOpenSeason = true;
+    private bool _wheelIncludeFuzzyBuzzy = true;
+    private bool _wheelIncludeTriggerHappy = true;
+    private bool _wheelIncludeDoubleTrouble = true;
+    private bool _wheelIncludeShockBox;
+    private bool _wheelIncludeTens;
+    private bool _wheelIncludeMegaUltra;
+
+    // Wheel 1's spins wait here and run one at a time.
+    private readonly JobQueue _wheelQueue = new();
+
+    // Id of the last state written to wheel-state.json (incremented in place).
+    private long _wheelStateId;
+
+    // Classic spin: the action fires when the overlay's wheel stops (its spin is 4.2 s).
+    private const int WheelActionDelayMs = 4200;
+
+    // Extra beat after a classic spin's action before the next queued spin.
+    private const int WheelResultHoldMs = 1500;
+
+    // Game-show spin: the result stays up a little longer before the next spin.
+    private const int GameShowResultHoldMs = 2500;
+
+    /// <summary>Wheel 1's look; the saved style is copied into it when the settings load.</summary>
+    public WheelStyleConfig WheelStyle { get; } = new();
+
     public bool RouletteEnabled
     {
         get => _rouletteEnabled;
@@ -249,6 +304,16 @@ public sealed partial class MainViewModel
     public bool WheelIncludeShockBox { get => _wheelIncludeShockBox; set => SetField(ref _wheelIncludeShockBox, value); }
     public bool WheelIncludeTens { get => _wheelIncludeTens; set => SetField(ref _wheelIncludeTens, value); }
     public bool WheelIncludeMegaUltra { get => _wheelIncludeMegaUltra; set => SetField(ref _wheelIncludeMegaUltra, value); }
+
+    /// <summary>A short system chime for a trigger, when sound notifications are on; <paramref name="force"/> plays it anyway.</summary>
+    private void PlayNotificationSound() => PlayNotificationSound(false);
+
+    private void PlayNotificationSound(bool force)
+    {
+        if (!EnableSoundNotifications && !force) return;
+        try { System.Media.SystemSounds.Asterisk.Play(); }
+        catch (Exception ex) { DebugLog("[Sound] notification failed: " + ex.Message); }
+    }
 
     private bool IsWheelGift(int giftId, string giftName, string? giftHash = null)
         => GiftMatchesConfig(WheelGiftId, WheelGiftName, giftId, giftName, giftHash)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.IO.Compression;
@@ -315,6 +316,10 @@ namespace FenroDex.ViewModels
             : IsTriggerHappyInEffect ? TriggerHappy.DisplayName
             : IsShockBoxInEffect ? "Shock Box" : null;
 
+        // Whether the "slices removed" notes have been logged, so each is logged once per hold.
+        private bool _timedEventSlicesHeldLogged;
+        private bool _doubleTroubleSliceHeldLogged;
+
         private void NoteTimedEventSlicesHeld(string whileRunning)
         {
             if (_timedEventSlicesHeldLogged)
@@ -505,6 +510,9 @@ namespace FenroDex.ViewModels
             var enabled = JumpscareMappings.Where(j => j.IsEnabled).ToList();
             return enabled.Count == 0 ? null : enabled[Random.Shared.Next(enabled.Count)];
         }
+
+        /// <summary>Wheel 1's own slices in the "custom" mode.</summary>
+        public ObservableCollection<WheelSegment> WheelCustomSegments { get; } = new();
 
         private void AddWheelSegment(string kind)
         {

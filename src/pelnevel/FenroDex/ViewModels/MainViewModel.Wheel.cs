@@ -198,6 +198,9 @@ public sealed partial class MainViewModel
 
     // ======================= Wheel sales
 
+    // Ticks each second while a sale runs; made on the first sale.
+    private DispatcherTimer? _wheelSaleTick;
+
     private void StartWheelSale(WheelStyleConfig style, string wheelName, string username, string label)
     {
         _dispatcher.Invoke(() =>
