@@ -92,6 +92,14 @@ namespace FenroDex.Models
             set => Set(ref _spinWheelId, value);
         }
 
+        /// <summary>The MEGA ULTRA RAGE rule a "megaultra" segment fires (built at spin time, not saved).</summary>
+        [JsonIgnore]
+        public MegaUltraRageRule? MegaRule { get; set; }
+
+        /// <summary>The TENS combo a "tens" segment fires (built at spin time, not saved).</summary>
+        [JsonIgnore]
+        public TensMappingRule? TensRule { get; set; }
+
         /// <summary>True for the kinds that spin another wheel.</summary>
         public static bool IsSpinWheel(string? kind) => kind is "spinwheel" or "spinwheel1" or "spinwheel2";
 
