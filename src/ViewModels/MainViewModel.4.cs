@@ -169,7 +169,7 @@ namespace FenroDex.ViewModels
 
             if (dryRun)
             {
-                AddTriggerFeedItem(username, $"🎡 {cfg.Name} (test) — {label}", "no trigger");
+                AddTriggerFeedItem(username, $"🎡 {cfg.Name} (test) — {label}", "no trigger", 0, 0, false);
                 _dispatcher.Invoke(() => StatusMessage =
                     $"🎡 {cfg.Name} (test) — landed on {label}. Nothing was fired.");
                 if (seg.Kind == "sale") StartWheelSale(w.Style, cfg.Name, username, GameShowLabel(seg));

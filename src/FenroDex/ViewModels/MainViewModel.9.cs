@@ -146,6 +146,91 @@ namespace FenroDex.ViewModels
             return null;
         }
 
+        // Wheel overlay timings: how long the landed slice stays on screen after the wheel stops.
+        private const int WheelRevealMs = 4000;
+
+        // Bumped whenever the wheel page changes; state files carry it so a page can tell it is current.
+        private const int WheelTemplateVersion = 300;
+
+        // The wheel overlay page (wheel.html). ?wheel=N shows wheel N (default 1); it polls that wheel's
+        // state file and plays each new spin: the classic wheel, or the game-show ring with its split wedge.
+        private const string WheelHtmlTemplate = """
+<!DOCTYPE html>
+<html><head><meta charset="utf-8"><title>Wheel</title>
+<style>
+html,body{margin:0;background:transparent;overflow:hidden;font-family:Segoe UI,Arial,sans-serif;color:#fff}
+#stage{position:relative;width:100vmin;height:100vmin;margin:auto;opacity:0;transition:opacity .4s}
+#stage.on{opacity:1}
+canvas{width:100%;height:100%}
+#ptr{position:absolute;top:1%;left:50%;transform:translateX(-50%);width:0;height:0;border-left:4vmin solid transparent;border-right:4vmin solid transparent;border-top:7vmin solid #fff;filter:drop-shadow(0 0 .6vmin #000)}
+.box{position:absolute;left:50%;transform:translateX(-50%);background:rgba(0,0,0,.75);border-radius:2vmin;padding:1vmin 3vmin;text-align:center;white-space:nowrap}
+#title{top:3%;font-size:4vmin;display:none}
+#result{bottom:8%;font-size:6vmin;font-weight:700;display:none}
+#sale{bottom:1%;font-size:3.2vmin;display:none;background:rgba(180,20,60,.85)}
+</style></head><body>
+<div id="stage"><canvas id="c" width="1000" height="1000"></canvas><div id="ptr"></div>
+<div id="title" class="box"></div><div id="result" class="box"></div><div id="sale" class="box"></div></div>
+<script>
+const BASE="__STATE_BASE__", IDS=__WHEEL_IDS__, TPL=__TPL__, SPIN_S=__SPIN_S__, REVEAL_MS=__REVEAL_MS__, POLL_MS=__POLL_MS__;
+let want=parseInt(new URLSearchParams(location.search).get("wheel")||"1",10);
+if(IDS.indexOf(want)<0) want=IDS[0]||1;
+const FILE=want===1?"wheel-state.json":"wheel"+want+"-state.json";
+const cv=document.getElementById("c"), g=cv.getContext("2d"), stage=document.getElementById("stage");
+const el=id=>document.getElementById(id);
+let lastId=null, anim=null, hideT=null, audio=null;
+function tick(vol){try{audio=audio||new AudioContext();const o=audio.createOscillator(),v=audio.createGain();o.frequency.value=900;v.gain.value=Math.max(0,Math.min(1,vol/100))*0.2;o.connect(v);v.connect(audio.destination);o.start();o.stop(audio.currentTime+0.03);}catch(e){}}
+// wedges: [{label,color,w,parts?}], angles in turns; pointer at the top.
+function draw(wedges,rot){
+  const R=480,total=wedges.reduce((a,w)=>a+w.w,0);g.clearRect(0,0,1000,1000);g.save();g.translate(500,500);
+  let a=rot;
+  for(const w of wedges){
+    const parts=w.parts||[{label:w.label,color:w.color,f:1}];let pa=a;
+    for(const p of parts){const span=w.w/total*p.f*Math.PI*2;
+      g.beginPath();g.moveTo(0,0);g.arc(0,0,R,pa-Math.PI/2,pa+span-Math.PI/2);g.closePath();
+      g.fillStyle=p.color||"#334155";g.fill();g.strokeStyle="#111";g.lineWidth=3;g.stroke();
+      g.save();g.rotate(pa+span/2-Math.PI/2);g.fillStyle="#fff";g.font="bold "+Math.max(16,Math.min(40,span*220))+"px Segoe UI";
+      g.textAlign="right";g.textBaseline="middle";g.fillText(String(p.label||"").slice(0,22),R-20,0);g.restore();pa+=span;}
+    a+=w.w/total*Math.PI*2;}
+  g.beginPath();g.arc(0,0,50,0,Math.PI*2);g.fillStyle="#111";g.fill();g.restore();}
+// Turns the wheel so that `at` (0..1 of the full circle) ends under the pointer.
+function spin(wedges,at,ms,vol,done){
+  cancelAnimationFrame(anim);const end=Math.PI*2*(5-at),t0=performance.now();let lastSeg=-1;
+  const step=now=>{const k=Math.min(1,(now-t0)/ms),e=1-Math.pow(1-k,4),rot=end*e;draw(wedges,rot);
+    if(vol>0){const seg=Math.floor(((rot/(Math.PI*2))%1)*wedges.length*2);if(seg!==lastSeg){lastSeg=seg;tick(vol);}}
+    if(k<1)anim=requestAnimationFrame(step);else done();};
+  anim=requestAnimationFrame(step);}
+function show(s){
+  clearTimeout(hideT);stage.classList.add("on");el("result").style.display="none";
+  const who=s.user||s.player||"";
+  if(s.motion==="gameshow"){
+    const ring=s.ring||[],sw=Number(s.splitWidth)||1.5;
+    const PAL=["#2563eb","#db2777","#16a34a","#ea580c","#7c3aed","#0891b2"];
+    const wedges=ring.map((r,i)=>r.split?{w:sw,parts:[{label:r.split.sides.label,color:r.split.sides.color||"#2563eb",f:1/3},{label:r.split.center.label,color:r.split.center.color||"#eab308",f:1/3},{label:r.split.right.label,color:r.split.right.color||"#2563eb",f:1/3}]}:{w:1,label:r.label,color:r.color||PAL[i%PAL.length]});
+    const total=wedges.reduce((a,w)=>a+w.w,0);let start=0;for(let i=0;i<s.landed&&i<wedges.length;i++)start+=wedges[i].w;
+    const w=wedges[s.landed]||{w:1},inWedge=s.part>=0?(s.part+(s.pos||0.5))/3:(s.pos||0.5);
+    el("title").textContent=s.title||"";el("title").style.display=s.title?"block":"none";
+    el("sale").textContent=s.sale?s.sale.label+" — "+s.sale.note:"";el("sale").style.display=s.sale?"block":"none";
+    spin(wedges,(start+w.w*inWedge)/total,s.spinMs||4200,s.sound?(s.volume||0):0,()=>{
+      const r=ring[s.landed]||{},lab=r.split?(s.part===1?"JACKPOT — "+r.split.center.label:s.part===2?r.split.right.label:r.split.sides.label):r.label;
+      result(who,lab);});
+  }else{
+    const segs=s.segments||[];if(!segs.length){stage.classList.remove("on");return;}
+    const wedges=segs.map(x=>({w:1,label:x.label,color:x.color}));
+    el("title").textContent=s.wheelName||"";el("title").style.display=s.wheelName?"block":"none";el("sale").style.display="none";
+    spin(wedges,(s.landed+0.2+Math.random()*0.6)/segs.length,SPIN_S*1000,0,()=>result(who,(segs[s.landed]||{}).label));
+  }}
+function result(who,label){const r=el("result");r.textContent=(who?who+": ":"")+(label||"");r.style.display="block";
+  hideT=setTimeout(()=>stage.classList.remove("on"),REVEAL_MS);}
+async function poll(){
+  try{const res=await fetch(BASE+FILE+"?t="+Date.now(),{cache:"no-store"});
+    if(res.ok){const s=await res.json();
+      if(s.id!==undefined&&s.id!==lastId){const first=lastId===null;lastId=s.id;
+        const at=s.ts||s.wheelMs||s.startMs||0;if(!first||Date.now()-at<SPIN_S*1000)show(s);}}}catch(e){}
+  setTimeout(poll,POLL_MS);}
+poll();
+</script></body></html>
+""";
+
         private string BuildWheelHtml()
         {
             var inv = CultureInfo.InvariantCulture;

@@ -415,7 +415,7 @@ public sealed partial class MainViewModel
 
         if (dryRun)
         {
-            AddTriggerFeedItem(username, "🎡 WHEEL (test) — " + label, "no trigger");
+            AddTriggerFeedItem(username, "🎡 WHEEL (test) — " + label, "no trigger", 0, 0, false);
             _dispatcher.Invoke(() => StatusMessage = "🎡 WHEEL (test) — landed on " + label + ". Nothing was fired.");
             // Dry runs still start a sale, Double Trouble or a chained test spin, so the streamer sees what viewers will get.
             if (seg.Kind == "sale")

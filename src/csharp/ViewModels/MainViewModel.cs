@@ -65,7 +65,7 @@ namespace FenroDex.ViewModels
                     break;
                 case "tens":
                 {
-                    bool fired = seg.TensRule != null && FireTensRule(seg.TensRule, username, $"the {wheelName} wheel", chainPriority: 1);
+                    bool fired = seg.TensRule != null && FireTensRule(seg.TensRule, username, $"the {wheelName} wheel", 1);
                     if (!fired)
                     {
                         AddTriggerFeedItem(username, $"🎡 {wheelName} — {label}", "TENS not ready", 0, 0, false);
