@@ -19,6 +19,40 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    /// <summary>The running Shock Box game; built once the page is set up.</summary>
+    private ShockBoxGame? _shockBox;
+
+    /// <summary>Bumped by a cancel, so device prizes queued before it are dropped.</summary>
+    private int _shockBoxCancelGen;
+
+    /// <summary>Something changed: write the overlay state on the next loop pass.</summary>
+    private volatile bool _shockBoxDirty;
+
+    /// <summary>The last "waiting in line" reason said, so it is said once.</summary>
+    private string _shockBoxLineHold = string.Empty;
+
+    /// <summary>A spin won in a Shock Box case: who it is for, and until when it can't buy another game.</summary>
+    private string? _shockBoxWheelGuardFor;
+    private long _shockBoxWheelGuardUntil;
+
+    private string? _shockBoxTemplate;
+    private long _shockBoxWriteId;
+
+    /// <summary>How often the overlay page polls its state file, and the idle rewrite period.</summary>
+    private const int ShockBoxPollMs = 200;
+    private const int CarouselPollMs = 1000;
+
+    public System.Collections.ObjectModel.ObservableCollection<string> ShockBoxCaseRows { get; } = new();
+    public System.Collections.ObjectModel.ObservableCollection<string> ShockBoxLogRows { get; } = new();
+
+    /// <summary>A jackpot-group prize.</summary>
+    private static SbPrize Big(string kind, string label, int rage) =>
+        new() { Kind = kind, Group = "big", Label = label, RageProfile = rage, Points = SbPrize.PointsFor(kind, rage: rage) };
+
+    /// <summary>A medium-group prize.</summary>
+    private static SbPrize Mid(string kind, string label, int rage = 0, int wheelId = 0) =>
+        new() { Kind = kind, Group = "med", Label = label, RageProfile = rage, WheelId = wheelId, Points = SbPrize.PointsFor(kind, rage: rage) };
+
     private SbPool BuildShockBoxPool()
     {
         var c = ShockBox;
@@ -117,7 +151,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     }
 
     /// <summary>Start a game from the page, for the given player; a dry game sends nothing to any device.</summary>
-    private void StartShockBoxGame(string player, bool dry)
+    private void StartShockBoxGame(string player, bool dryRun)
     {
         if (_shockBox is null) return;
         if (!CanShockBox)
@@ -125,7 +159,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             StatusMessage = "📦 Shock Box is Owner only.";
             return;
         }
-        if (!dry && DisablePiShockTriggers)
+        if (!dryRun && DisablePiShockTriggers)
         {
             ShockBoxNote("Triggers are disabled, so no game can start. Use Start a test game to try it.");
             return;
@@ -139,8 +173,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         UpdateOverlayServer();
         WriteShockBoxHtml();
         _shockBox.MaxOfferPercent = MaxIntensityAllowed;
-        var (ok, msg) = _shockBox.Start(player, BuildShockBoxPool(), dry || ShockBox.DryRun);
-        ShockBoxNote(ok ? (dry ? "Test game (dry run): " : "") + msg : "Could not start: " + msg);
+        var (ok, msg) = _shockBox.Start(player, BuildShockBoxPool(), dryRun || ShockBox.DryRun);
+        ShockBoxNote(ok ? (dryRun ? "Test game (dry run): " : "") + msg : "Could not start: " + msg);
         _shockBoxDirty = true;
     }
 
@@ -249,10 +283,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             _dispatcher.BeginInvoke(() => ShockBoxNote(
                 $"@{username} landed on Shock Box: held, because this spin was won in a Shock Box case (no game chains into another)."));
-            AddTriggerFeedItem(username, $"🎡 {wheelName} — Shock Box", "Held (won in Shock Box)", 0, 0, audit: false);
+            AddTriggerFeedItem(username, $"🎡 {wheelName} — Shock Box", "Held (won in Shock Box)", 0, 0, false);
             return;
         }
-        AddTriggerFeedItem(username, $"🎡 {wheelName} — 📦 SHOCK BOX", "buys a game", 0, 0, audit: false);
+        AddTriggerFeedItem(username, $"🎡 {wheelName} — 📦 SHOCK BOX", "buys a game", 0, 0, false);
         BuyShockBoxGame(username, "on " + wheelName);
     }
 
@@ -263,7 +297,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (_shockBox is null || !ShockBox.Enabled || !CanShockBox || !_shockBox.IsPlaying) return false;
         var parsed = ShockBoxGame.Parse(message, ShockPassPrefixChar);
         if (parsed is null) return false;
-        if (_shockBox.Command(username, parsed.Value.Word, parsed.Value.No)) _shockBoxDirty = true;
+        if (_shockBox.Command(username, parsed.Value.cmd, parsed.Value.n)) _shockBoxDirty = true;
         return message.TrimStart().StartsWith(ShockPassPrefixChar);
     }
 
@@ -342,13 +376,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (ev.Dry || ShockBox.DryRun)
         {
             _dispatcher.BeginInvoke(() => ShockBoxLog("(dry run) " + prize.Label + " would fire on you now."));
-            AddTriggerFeedItem(ev.Player, $"📦 SHOCK BOX (test) — {prize.Label}", "dry run", 0, 0, audit: false);
+            AddTriggerFeedItem(ev.Player, $"📦 SHOCK BOX (test) — {prize.Label}", "dry run", 0, 0, false);
             return;
         }
         // The Safe case only gets a feed row.
         if (prize.Kind == "safe")
         {
-            AddTriggerFeedItem(ev.Player, "📦 SHOCK BOX — Safe", "nothing happens", 0, 0, audit: false);
+            AddTriggerFeedItem(ev.Player, "📦 SHOCK BOX — Safe", "nothing happens", 0, 0, false);
             return;
         }
 

@@ -9,6 +9,25 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : System.ComponentModel.INotifyPropertyChanged
 {
+    /// <summary>The Live Bait settings: the lake, the bait gifts, the timings and the overlay.</summary>
+    public FishingConfig Fishing { get; private set; } = new FishingConfig().Normalize();
+
+    /// <summary>The game; built by <see cref="InitializeFishing"/>.</summary>
+    private FishingEngine? _fishing;
+    private CancellationTokenSource? _fishingCts;
+
+    /// <summary>Something changed: write the overlay state on the next loop pass.</summary>
+    private volatile bool _fishingDirty;
+
+    /// <summary>Bumped by a cancel, so prizes queued before it are dropped.</summary>
+    private int _fishingCancelGen;
+
+    // The lists the fishing editor binds to.
+    public System.Collections.ObjectModel.ObservableCollection<FishRow> FishingFishRows { get; } = new();
+    public System.Collections.ObjectModel.ObservableCollection<FishingBaitGiftRow> FishingBaitRows { get; } = new();
+    public System.Collections.ObjectModel.ObservableCollection<WheelChoice> FishingWheelOptions { get; } = new();
+    public System.Collections.ObjectModel.ObservableCollection<FishingChoice> FishingTensOptions { get; } = new();
+
     private void InitializeFishing()
     {
         ShowFishingCommand = new RelayCommand(() => NavigateGated(AppPage.Fishing, CanFishing, "Live Bait"));
@@ -233,10 +252,10 @@ public sealed partial class MainViewModel : System.ComponentModel.INotifyPropert
     {
         FishingFishRows.Clear();
         FishingWheelOptions.Clear();
-        FishingWheelOptions.Add(new FishingWheelChoice(1, WheelNameById(1)));
+        FishingWheelOptions.Add(new WheelChoice(1, WheelNameById(1)));
         foreach (var extra in ExtraWheels)
         {
-            FishingWheelOptions.Add(new FishingWheelChoice(extra.Id, extra.Name));
+            FishingWheelOptions.Add(new WheelChoice(extra.Id, extra.Name));
         }
 
         FishingTensOptions.Clear();

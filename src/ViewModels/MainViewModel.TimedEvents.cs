@@ -31,6 +31,22 @@ namespace FenroDex.ViewModels;
 /// </summary>
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    /// <summary>The three timers. Their kind is fixed here; the saved block fills in the rest.</summary>
+    public TimedEventConfig OpenSeason { get; } = new() { Kind = TimedEventConfig.KindWheelUnlock, DisplayName = "Open Season" };
+
+    public TimedEventConfig FuzzyBuzzy { get; } = new() { Kind = TimedEventConfig.KindShockBurst, DisplayName = "Fuzzy Buzzy Special" };
+
+    public TimedEventConfig TriggerHappy { get; } = new() { Kind = TimedEventConfig.KindRouletteUnlock, DisplayName = "Trigger Happy" };
+
+    /// <summary>Each timer's window; read and changed under <see cref="_windowGate"/>.</summary>
+    private readonly WindowState _openSeasonWindow = new();
+    private readonly WindowState _fuzzyBuzzyWindow = new();
+    private readonly WindowState _triggerHappyWindow = new();
+    private readonly object _windowGate = new();
+
+    /// <summary>The most triggers one "add" request queues.</summary>
+    private const int MaxTimedAddCount = 1000;
+
     public RelayCommand<TimedEventConfig> SimulateReducerGiftCommand { get; private set; }
 
     public RelayCommand<TimedEventConfig> SimulateAddGiftCommand { get; private set; }
@@ -489,16 +505,16 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (_openSeasonWindow.EndsUtc != default || _fuzzyBuzzyWindow.EndsUtc != default ||
             _triggerHappyWindow.EndsUtc != default) return;
         if (OpenSeasonSpinsPending > 0 || FuzzyBuzzyShocksPending > 0 || TriggerHappySpinsPending > 0) return;
-        if (_dispatcher.CheckAccess()) StopTimedEventTickerCore();
-        else _dispatcher.BeginInvoke(StopTimedEventTickerCore);
+        if (_dispatcher.CheckAccess()) StopTimedEventTicker();
+        else _dispatcher.BeginInvoke(StopTimedEventTicker);
     }
 
     /// <summary>Refresh the countdowns on the UI thread.</summary>
     private void UpdateTimedEventStatus()
     {
-        var os = Lapse(OpenSeason, _openSeasonWindow);
-        var fb = Lapse(FuzzyBuzzy, _fuzzyBuzzyWindow);
-        var th = Lapse(TriggerHappy, _triggerHappyWindow);
+        var os = DescribeTimedWindow(OpenSeason, _openSeasonWindow);
+        var fb = DescribeTimedWindow(FuzzyBuzzy, _fuzzyBuzzyWindow);
+        var th = DescribeTimedWindow(TriggerHappy, _triggerHappyWindow);
         if (_dispatcher.CheckAccess())
         {
             OpenSeasonStatus = os;
@@ -530,20 +546,20 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         if (Run(new[]
         {
-            TryHandleReducerGift(OpenSeason, giftId, giftName, username, count, imageHash),
-            TryHandleReducerGift(FuzzyBuzzy, giftId, giftName, username, count, imageHash),
-            TryHandleReducerGift(TriggerHappy, giftId, giftName, username, count, imageHash),
+            TryReduceTimedEvent(OpenSeason, giftId, giftName, imageHash, count, username),
+            TryReduceTimedEvent(FuzzyBuzzy, giftId, giftName, imageHash, count, username),
+            TryReduceTimedEvent(TriggerHappy, giftId, giftName, imageHash, count, username),
         }))
             return true;
 
         return Run(new[]
         {
-            TryHandleGift(OpenSeason, giftId, giftName, username, count),
-            TryHandleGift(FuzzyBuzzy, giftId, giftName, username, count),
-            TryHandleGift(TriggerHappy, giftId, giftName, username, count),
-            TryHandleOpenGift(OpenSeason, giftId, giftName, username, count),
-            TryHandleOpenGift(FuzzyBuzzy, giftId, giftName, username, count),
-            TryHandleOpenGift(TriggerHappy, giftId, giftName, username, count),
+            TryFireTimedTriggerGift(OpenSeason, giftId, giftName, imageHash, count, username),
+            TryFireTimedTriggerGift(FuzzyBuzzy, giftId, giftName, imageHash, count, username),
+            TryFireTimedTriggerGift(TriggerHappy, giftId, giftName, imageHash, count, username),
+            TryOpenTimedWindowForGift(OpenSeason, giftId, giftName, imageHash, username),
+            TryOpenTimedWindowForGift(FuzzyBuzzy, giftId, giftName, imageHash, username),
+            TryOpenTimedWindowForGift(TriggerHappy, giftId, giftName, imageHash, username),
         });
     }
 

@@ -283,7 +283,7 @@ namespace FenroDex.ViewModels
                 if (_shockBox.IsRunning || _shockBox.LineCount > 0)
                 {
                     DebugLog("[License] Shock Box ended — the current tier no longer includes it.");
-                    CancelShockBox("Shock Box is not on this plan any more", announce: false);
+                    CancelShockBox("Shock Box is not on this plan any more", false);
                 }
             }
             if (!CanTriggerHappy)

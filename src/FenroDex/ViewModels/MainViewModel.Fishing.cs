@@ -16,6 +16,29 @@ namespace FenroDex.ViewModels;
 // ========================================================================
 public sealed partial class MainViewModel
 {
+    /// <summary>Landed prizes waiting their turn, oldest first.</summary>
+    private readonly ConcurrentQueue<FishingPayout> _fishingPayouts = new();
+
+    /// <summary>Why the head of the queue waits ("gap", "budget"), for the page.</summary>
+    private string _fishingPayStatus = "";
+
+    /// <summary>When the last device prize finished (TickCount64 ms).</summary>
+    private long _fishingLastDeviceEnd;
+
+    /// <summary>Shocks sent in the last minute, for Live Bait's shock budget.</summary>
+    private readonly List<(long At, double Seconds)> _fishingShockLog = new();
+
+    private string? _fishingTemplate;
+    private long _fishingWriteId;
+
+    /// <summary>When the PiShock web API was last called, to keep to its rate limit.</summary>
+    private DateTime _lastPiShockApiCall = DateTime.MinValue;
+
+    public System.Collections.ObjectModel.ObservableCollection<string> FishingLogRows { get; } = new();
+    public System.Collections.ObjectModel.ObservableCollection<string> FishingLineRows { get; } = new();
+    public System.Collections.ObjectModel.ObservableCollection<string> FishingCatchRows { get; } = new();
+    public System.Collections.ObjectModel.ObservableCollection<string> FishingPayoutRows { get; } = new();
+
     // --- Fishing prize queue -------------------------------------------------
     // Device prizes (shock/vibrate/beep) go one at a time through the device
     // queue, a gap apart and within Live Bait's own shock budget; other prizes
@@ -56,7 +79,7 @@ public sealed partial class MainViewModel
                     FishingLogAsync(c.SendTo.Length > 0
                         ? $"(dry run) @{c.Viewer}'s {c.Name} would go to @{c.SendTo}: {c.PrizeText}."
                         : $"(dry run) @{c.Viewer}'s {c.Name} would fire: {c.PrizeText}.");
-                    AddTriggerFeedItem(c.Viewer, $"🎣 LIVE BAIT (test) — {c.Name} {FishingEngine.FormatKg(c.Kg)} kg", "dry run");
+                    AddTriggerFeedItem(c.Viewer, $"🎣 LIVE BAIT (test) — {c.Name} {FishingEngine.FormatKg(c.Kg)} kg", "dry run", 0, 0, false);
                     _fishingDirty = true;
                     await Task.Delay(400, ct).ConfigureAwait(false);
                     continue;
@@ -199,7 +222,7 @@ public sealed partial class MainViewModel
             int wait = ms + 100 - (int)System.Diagnostics.Stopwatch.GetElapsedTime(t0).TotalMilliseconds;
             if (wait > 0) await Task.Delay(wait).ConfigureAwait(false);
             string what = $"🎣 LIVE BAIT · {cat.Name} {FishingEngine.FormatKg(cat.Kg)} kg";
-            RecordRecentShock(cat.Viewer, what, action, intensity, ms / 1000.0, triggered: true, skipLog: false);
+            RecordRecentShock(cat.Viewer, what, action, intensity, ms / 1000.0, true, false);
             RecordActionStat(action, intensity, ms / 1000.0);
             NoteShockForCrossfire(action, intensity, ms / 1000.0, false);
             return true;
@@ -213,15 +236,15 @@ public sealed partial class MainViewModel
     private void FireFishingPrize(FishCatch cat)
     {
         string who = cat.Viewer;
-        FishingPrize p = cat.Prize;
+        FishPrize p = cat.Prize;
         switch (p.Kind)
         {
             case "wheel":
                 _ = Task.Run(() => RunWheelSpinForInteractiveGame(who, 1, WheelReason.Fishing));
                 break;
             case "tens":
-                if (ResolveFishingTens(p) is TensRule tens)
-                    _ = Task.Run(() => WatchedTens.Set(tens, who, $"the {cat.Name}"));
+                if (ResolveFishingTens(p) is TensMappingRule tens)
+                    _ = Task.Run(() => FireTensRule(tens, who, $"the {cat.Name}"));
                 break;
             case "rage":
                 switch (p.RageProfile)
@@ -241,7 +264,7 @@ public sealed partial class MainViewModel
                 break;
         }
         AddTriggerFeedItem(who, $"🎣 LIVE BAIT — {cat.Name} {FishingEngine.FormatKg(cat.Kg)} kg",
-            cat.PrizeText, isRageMode: p.Kind == "rage");
+            cat.PrizeText, 0, 0, p.Kind == "rage");
     }
 
     // --- Game-window text, overlay HTML, state file --------------------------

@@ -24,6 +24,29 @@ namespace FenroDex.ViewModels
         // The surface's own state
         // --------------------------------------------------------------
 
+        private bool _shockPassEnabled;
+        private string _shockPassPrefix = "#";
+        private int _shockPassCooldownSeconds = 30;
+        private double _shockPassBeepSeconds = 1.0;
+        private int _shockPassMaxIntensity = 100;
+        private double _shockPassMaxDurationSeconds = 15.0;
+        private bool _shockPassAnnounceDenials = true;
+        private bool _shockPassClampInsteadOfReject = true;
+        private bool _devCommandsEnabled;
+        private string _newShockPassUsername = string.Empty;
+        private string _shockPassTensPresetId = string.Empty;
+
+        /// <summary>The saved grant list (shock-pass.json).</summary>
+        private readonly ShockPassService _shockPassStore = new();
+
+        /// <summary>When each pass (by grant id) last fired, for the cooldown.</summary>
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, DateTime> _shockPassLastUse = new();
+
+        /// <summary>The developer's own pass: no username, so it only ever matches the saved user id.</summary>
+        private readonly ShockPassGrant _devShockPass = new();
+
+        public System.Collections.ObjectModel.ObservableCollection<ShockPassGrant> ShockPassGrants { get; } = new();
+
         public bool ShockPassEnabled
         {
             get => _shockPassEnabled;

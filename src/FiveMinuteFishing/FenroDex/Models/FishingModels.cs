@@ -253,6 +253,9 @@ public sealed class FishPrize
     static string Secs(double a, double b) => Math.Abs(a - b) < 0.05 ? $"{a:0.#} s" : $"{a:0.#}–{b:0.#} s";
 }
 
+/// <summary>One entry of a fishing editor picker: the value stored and the text shown.</summary>
+public sealed record FishingChoice(string Id, string Name);
+
 public static class FishingDefaults
 {
     /// <summary>Kraken's share of the legend-rarity bite pool (0.35 = 35% of legend nibbles).</summary>
