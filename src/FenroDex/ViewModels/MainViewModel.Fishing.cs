@@ -240,7 +240,7 @@ public sealed partial class MainViewModel
         switch (p.Kind)
         {
             case "wheel":
-                _ = Task.Run(() => RunWheelSpinForInteractiveGame(who, 1, WheelReason.Fishing));
+                _ = Task.Run(() => TriggerWheelById(p.WheelId, who, cat.Spins, false, null, null, false, false, true, false));
                 break;
             case "tens":
                 if (ResolveFishingTens(p) is TensMappingRule tens)
@@ -265,6 +265,85 @@ public sealed partial class MainViewModel
         }
         AddTriggerFeedItem(who, $"🎣 LIVE BAIT — {cat.Name} {FishingEngine.FormatKg(cat.Kg)} kg",
             cat.PrizeText, 0, 0, p.Kind == "rage");
+    }
+
+    /// <summary>Triggers Rage Mode 2 or 3 with its own page's settings, queuing up to
+    /// <paramref name="count"/> barrages, the way <see cref="TriggerRageMode"/> does for Rage Mode.</summary>
+    private Task TriggerRageProfile(RageModeConfig cfg, int profile, string username, int count = 1, bool fromPartner = false)
+    {
+        if (!(profile == 3 ? CanRageMode3 : CanRageMode2))
+        {
+            DebugLog($"[Rage {profile}] Ignored for {username} — not on this plan.");
+            return Task.CompletedTask;
+        }
+        if (DisablePiShockTriggers)
+        {
+            _dispatcher.Invoke(() => StatusMessage = $"RAGE MODE {profile} blocked — PiShock triggers are disabled.");
+            return Task.CompletedTask;
+        }
+        if (!fromPartner && TrySwapRage(username, profile, count))
+            return Task.CompletedTask;
+        if (IsDailyLimitReached())
+        {
+            DebugLog($"[Rage {profile}] Daily trigger limit reached ({DailyMaxTriggers}) — skipping.");
+            _dispatcher.Invoke(() => StatusMessage = $"Daily trigger limit reached ({DailyMaxTriggers}).");
+            return Task.CompletedTask;
+        }
+        string key = $"__ragemode{profile}__";
+        if (IsCooldownActive(key, cfg.CooldownSeconds))
+        {
+            DebugLog($"[Rage {profile}] On cooldown ({cfg.CooldownSeconds}s) — skipping.");
+            _dispatcher.Invoke(() => StatusMessage = $"RAGE MODE {profile} on cooldown ({cfg.CooldownSeconds}s).");
+            return Task.CompletedTask;
+        }
+        RecordTrigger(key);
+
+        var barrages = cfg.DisableAfterUse ? 1 : Math.Clamp(count, 1, RageQueueDepth);
+        var tasks = new List<Task>(barrages);
+        for (var i = 0; i < barrages; i++)
+        {
+            if (!_rageQueue.TryEnqueue(() => RunRageProfileBarrageAsync(cfg, profile, username), out var accepted, RageQueueDepth))
+                DebugLog($"[Rage {profile}] Queue full ({RageQueueDepth}) — dropped a barrage for {username}.");
+            tasks.Add(accepted);
+        }
+        return Task.WhenAll(tasks);
+    }
+
+    /// <summary>One Rage Mode 2/3 barrage on the shared rage queue.</summary>
+    private async Task RunRageProfileBarrageAsync(RageModeConfig cfg, int profile, string username)
+    {
+        if (DisablePiShockTriggers) return;
+        var peak = Math.Clamp(cfg.PeakIntensity, 1, 100);
+        var duration = Math.Clamp(cfg.DurationSeconds, 1.0, 60.0);
+        var action = cfg.ActionType ?? "Shock";
+        var pattern = cfg.Pattern ?? "Sustained Max";
+        var target = cfg.TargetDevice ?? "All";
+
+        _overlayRageActive = true;
+        _overlayRageUser = username;
+        _dispatcher.Invoke(() =>
+        {
+            RageModeBannerText = $"{username} UNLEASHED RAGE MODE {profile}";
+            IsRageModeActive = true;
+            StatusMessage = $"🔥 RAGE MODE {profile} — {pattern} {peak}% for {duration:0}s ({username})";
+            if (cfg.DisableAfterUse)
+            {
+                cfg.Enabled = false;
+                CollectSettings();
+                _ = Task.Run(SaveSettingsInternalAsync);
+            }
+        });
+
+        PlayNotificationSound();
+        RecordRecentShock(username, $"🔥 RAGE MODE {profile} 🔥", action, Math.Min(peak, MaxIntensityAllowed), duration, true, true);
+        AnnounceToTikTok(TikTokAnnounceKind.RageMode, username, null, action, Math.Min(peak, MaxIntensityAllowed), duration, $"RAGE MODE {profile}");
+        _stats.RecordRage(duration, Math.Min(peak, MaxIntensityAllowed));
+        _sessionRage++;
+        _sessionActions++;
+        if (EnableRecentShocksOverlay) _ = Task.Run(WriteRecentShocksState);
+
+        await ExecuteRageModeAsync(pattern, action, peak, duration, target,
+            excludedShockerIds: cfg.ExcludedShockerIds.ToArray()).ConfigureAwait(false);
     }
 
     // --- Game-window text, overlay HTML, state file --------------------------
