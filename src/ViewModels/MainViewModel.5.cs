@@ -25,6 +25,46 @@ namespace FenroDex.ViewModels;
 //   (followed by the best fish's own prize fields when there is one)
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // Go Fishing race state: our lake's best fish and the partner's, the casts and totals on each side.
+    private bool _goFishing;
+    private bool _goFishingSim;
+    private bool _goFishingClosed;
+    private bool _goFishingTheirFinal;
+    private string _goFishingBattleId = string.Empty;
+    private string _goFishingPartner = string.Empty;
+    private string _goFishingResult = string.Empty;
+    private long _goFishingGameId = -1L;
+    private long _goFishingEndsWall;
+    private GoFishingBest? _goFishingMine;
+    private GoFishingBest? _goFishingTheirs;
+    private int _goFishingMyCount;
+    private int _goFishingTheirCount;
+    private double _goFishingMyTotal;
+    private double _goFishingTheirTotal;
+    private CancellationTokenSource? _goFishingSimCts;
+
+    // Hangman set-up (backed by SettingsModel's Hangman* values).
+    private string _hangmanStatus = string.Empty;
+    private bool _hangmanEnabled;
+    private string _hangmanCommand = "hangman";
+    private string _hangmanCategories = string.Empty;
+    private string _hangmanDifficulty = "mixed";
+    private int _hangmanMaxWrong = 6;
+    private string _hangmanActionType = "Shock";
+    private string _hangmanTargetDevice = "All";
+    private double _hangmanDurationSeconds = 1.5;
+    private string _hangmanIntensityMode = "escalate";
+    private int _hangmanFlatIntensity = 25;
+    private int _hangmanStartIntensity = 2;
+    private int _hangmanStepIntensity = 2;
+    private int _hangmanMaxIntensity = 100;
+    private int _hangmanGiveUpPenalty = 6;
+    private bool _hangmanTieToDifficulty;
+    private int _hangmanRoundCooldownSeconds = 5;
+    private int _hangmanMaxShocksPerHour;
+    private bool _hangmanShocksEnabled = true;
+    private bool _hangmanShowGuesserNames = true;
+
     // Build the transport prize from a fish's tuning, resolving a tens fish through its mapping rule.
     private GoFishingPrize GoFishingPrizeOf(FishPrize p, int intensity, double seconds, int spins)
         => new(p.Kind, intensity, seconds, spins, p.WheelId, p.RageProfile,

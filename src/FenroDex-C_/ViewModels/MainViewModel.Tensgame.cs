@@ -20,6 +20,33 @@ namespace FenroDex.ViewModels
 {
     public sealed partial class MainViewModel
     {
+        // ---- the twist overlay's cards, the shared revolver and the mic twists -----
+        private const string BattleTwistOverlayStateFile = "battle-twist-state.json";
+        private long _battleOverlaySeq;
+        private string _battleOverlayPhase = "idle";
+        private bool _battleRevealNormal;
+        private long _battleRevealAtMs;
+        private string _battleResultTitle = string.Empty;
+        private string _battleResultLine = string.Empty;
+        private long _battleResultAtMs;
+        private string _battleFlashText = string.Empty;
+        private long _battleFlashUntilMs;
+        private string _battleNowText = "No battle right now.";
+        private string _battlePartnerInput = string.Empty;
+
+        private string _revolverNext = string.Empty;
+        private int _revolverNextChamber = 1;
+        private int _revolverPulls;
+        private int _revolverBangs;
+        private bool _simGunAtMe;
+        private int _simGunBullet;
+        private int _simGunPos;
+
+        /// <summary>The microphones this app muted for Quiet Game / Cannot Rage.</summary>
+        private List<string> _micMutedIds = new();
+        private string _micTwistName = string.Empty;
+        private DateTime _micTwistNextZapUtc = DateTime.MinValue;
+
         // ---- duel roulette ---------------------------------------------------
         private void ResetBattleGames()
         {

@@ -17,6 +17,9 @@ namespace FenroDex.ViewModels
 {
     public sealed partial class MainViewModel : INotifyPropertyChanged
     {
+        private CarouselBoard? _editBoard;
+        private GiftCatalogItem? _carouselGiftToAdd;
+
         private void GrantBattlePasses(Services.BattleTwists.BattleSnapshot? snap)
         {
             var gifters = (snap?.MyTopGifters ?? Array.Empty<Services.BattleTwists.BattleGifter>())

@@ -7,11 +7,53 @@ using System.Windows;
 using System.Windows.Threading;
 using FenroDex.Models;
 using FenroDex.Services;
+using FenroDex.Services.BattleTwists;
 
 namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // === battle twist state ===
+
+    private BattleTwistSettings _bt = new();
+    private readonly Services.BattleTwists.BattleTracker _battleTracker = new();
+    private Services.BattleTwists.BattleSnapshot? _lastBattleSnap;
+    private Services.BattleTwists.BattleLinkState _linkState = Services.BattleTwists.BattleLinkState.Empty;
+    private Services.BattleTwists.BattleLinkClient? _battleLink;
+    private bool _battleIsWithPartner;
+
+    private Services.BattleTwists.BattleTwistInfo? _twist;
+    private Services.BattleTwists.BattleTwistGift? _twistGift;
+    private string _twistBattleId = string.Empty;
+    private bool _twistIsSim;
+    private bool _twistLive;
+    private bool _twistWaitingForResult;
+    private DateTime _twistStartUtc;
+    private DateTime _twistEndsUtc;
+    private readonly Random _twistRandom = new();
+    private readonly List<TimedEventConfig> _twistOpenedWindows = new();
+
+    private int _simLeader;
+    private bool _simBonus;
+    private bool _swapDone;
+    private DateTime _swapAtUtc;
+    private DateTime _leadTaxLastUtc;
+    private DateTime _behindSinceUtc;
+    private DateTime _crossfireLastSend;
+    private string _sniperUserId = string.Empty;
+    private string _sniperName = string.Empty;
+    private int _sniperShotsLeft;
+    private DateTime _sniperLastShot;
+
+    /// <summary>Shock Passes handed out by Shock Pass Party, until they expire.</summary>
+    private readonly List<BattlePass> _battlePasses = new();
+
+    /// <summary>When the partner's last commands arrived: more than a few in 10 seconds are dropped.</summary>
+    private readonly Queue<DateTime> _partnerIncoming = new();
+
+    /// <summary>The trigger label of a TENS run sent by the partner, so it is never mirrored back.</summary>
+    private const string PartnerTensLabel = "⚔ Partner TENS";
+
     private void ActivateTwist(Services.BattleTwists.BattleTwistRoll roll, bool sim)
     {
         if (roll.BattleId.Length > 0 && roll.BattleId == _twistBattleId) return; // already ours

@@ -11,6 +11,25 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel
 {
+    /// <summary>The name the battle link's secret is kept under in the secure store.</summary>
+    private const string BattleLinkSecretName = "battle_link_secret";
+
+    private bool _settingsApplied;
+    private bool _battleLinkStarting;
+    private bool _linkOnline;
+    private string _battleSyncedUser = string.Empty;
+    private DispatcherTimer? _battleHelloDebounce;
+    private DispatcherTimer? _battleTickTimer;
+
+    /// <summary>Every twist with its on/off switch, for the Battle Twists page.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<BattleTwistOption> BattleTwistOptions { get; } = new();
+
+    /// <summary>The wheels a wheel twist can spin: Wheel 1 and the extra wheels.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<BattleWheelChoice> BattleWheelChoices { get; } = new();
+
+    /// <summary>The battle twists' own log, newest first.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<string> BattleTwistLog { get; } = new();
+
     public bool BattlePassPartyToPartner
     {
         get => _bt.PassPartyToPartner;
@@ -134,6 +153,7 @@ public sealed partial class MainViewModel
 
         BattlePartnerInput = _bt.PartnerUsername;
         RefreshBattleWheelChoices();
+        _settingsApplied = true;
         foreach (var p in new[] { nameof(BattleTwistConfig), nameof(BattleTwistsEnabled), nameof(BattleTwistChance), nameof(BattleAllowIncoming), nameof(BattlePassPartyToPartner), nameof(BattleSimulateForReal) }) OnPropertyChanged(p);
     }
 
