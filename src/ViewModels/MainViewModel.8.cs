@@ -16,7 +16,41 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // ---- TTS runtime state ----
+    private ElevenLabsClient? _elevenLabs;
+    private readonly TtsStore _ttsStore = new();
+    private readonly ObservableCollection<string> _ttsLog = new();
+    /// <summary>When the TikTok connection last came up; MinValue until it has.</summary>
+    private DateTime _ttsConnectedUtc = DateTime.MinValue;
+    // Member level and roles seen per viewer this session.
+    private readonly ConcurrentDictionary<string, int> _ttsSeenMemberLevel = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, bool> _ttsSeenSubscriber = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, bool> _ttsSeenModerator = new(StringComparer.OrdinalIgnoreCase);
+    // The clip player (UI thread only) and the timings of the clip it is playing.
+    private MediaPlayer? _ttsPlayer;
+    private TaskCompletionSource? _ttsPlaybackDone;
+    private DateTime _ttsQueuedUtc = DateTime.MinValue;
+    private DateTime _ttsOpenStartUtc;
+    private double _ttsUiWaitMs;
+    private ObservableCollection<WheelChoice>? _wheelChoices;
 
+    /// <summary>The lines shown in the TTS page's log, oldest first.</summary>
+    public ObservableCollection<string> TtsLog => _ttsLog;
+    /// <summary>Viewers given a voice of their own.</summary>
+    public ObservableCollection<TtsUserVoice> TtsAssignments { get; } = new();
+    /// <summary>The voices the account can speak with.</summary>
+    public ObservableCollection<TtsVoice> TtsVoices { get; } = new();
+
+    /// <summary>Puts the voice a message is about to be read in at the front of the recent list.</summary>
+    private void NoteRecentVoice(string voiceId)
+    {
+        if (string.IsNullOrWhiteSpace(voiceId)) return;
+        _dispatcher.BeginInvoke(() =>
+        {
+            TtsVoice? voice = TtsVoices.FirstOrDefault(v => MatchesVoiceId(v, voiceId));
+            if (voice is not null) RememberRecentVoice(voice);
+        });
+    }
 
     private async Task PreviewTtsVoiceAsync(TtsUserVoice assignment)
     {
@@ -122,7 +156,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         TtsDecision decision = TtsAccessRules.Evaluate(request, rules, assignment);
         if (!decision.Allowed)
         {
-            if (decision.Reason != TtsDenial.NotPrefixed && TtsAnnounceDenials)
+            if (decision.Reason != TtsDenyReason.None && TtsAnnounceDenials)
                 LogTts($"Skipped @{name}: {decision.Explain('@' + name)}");
             return;
         }

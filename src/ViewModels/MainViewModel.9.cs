@@ -293,6 +293,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         public int Removed;
         public bool FightBack;
         public bool IsOpen => EndsUtc > DateTime.UtcNow;
+        /// <summary>Milliseconds until the window closes; 0 once it has.</summary>
+        public long EndsInMs => Math.Max(0L, (long)(EndsUtc - DateTime.UtcNow).TotalMilliseconds);
         public string OpenedBy = string.Empty;
         public DateTime LastTriggerUtc = DateTime.MinValue;
     }

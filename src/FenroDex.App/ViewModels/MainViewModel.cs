@@ -89,7 +89,7 @@ namespace FenroDex.ViewModels
                 : $"⏱ {cfg.DisplayName} — {username}'s {giftName} had nothing left to take off."));
             if (removed > 0)
             {
-                AddTriggerFeedItem(username, $"⏱ {cfg.DisplayName} — {removed} {unit}(s) off", "no trigger");
+                AddTriggerFeedItem(username, $"⏱ {cfg.DisplayName} — {removed} {unit}(s) off", "no trigger", 0, 0, false);
                 GiveFightBackTime(cfg, w, username);
             }
             UpdateTimedEventStatus();
@@ -164,6 +164,12 @@ namespace FenroDex.ViewModels
         }
 
         // ---- TTS voices ----
+        // Plays voice samples; separate from the clip player so a preview never cuts a message short.
+        private MediaPlayer? _ttsPreviewPlayer;
+
+        /// <summary>The voices most recently read out, newest first.</summary>
+        public System.Collections.ObjectModel.ObservableCollection<FenroDex.Models.TtsVoice> TtsRecentVoices { get; } = new();
+
         private static bool MatchesVoiceId(FenroDex.Models.TtsVoice v, string voiceId)
         {
             return v.VoiceId == voiceId;
@@ -238,6 +244,12 @@ namespace FenroDex.ViewModels
         }
 
         // ---- OBS WebSocket (v5) connection ----
+        private int _obsPort = 4455;
+        private string _obsPassword = string.Empty;
+
+        public int ObsPort { get => _obsPort; set => SetField(ref _obsPort, value); }
+        public string ObsPassword { get => _obsPassword; set => SetField(ref _obsPassword, value ?? string.Empty); }
+
         private async Task ConnectObsAsync()
         {
             DebugLog($"[OBS] Connecting to {ObsHost}:{ObsPort}...");
@@ -314,7 +326,7 @@ namespace FenroDex.ViewModels
                 }
                 DebugLog("[OBS] Successfully authenticated with OBS WebSocket");
                 _dispatcher.Invoke(() => SetObsStatusAuthenticated());
-                _ = Task.Run(() => RunObsReceiveLoopAsync());
+                _ = Task.Run(() => StartObsListenLoop());
                 await SendObsGetCurrentSceneAsync().ConfigureAwait(false);
             }
             catch (Exception ex)

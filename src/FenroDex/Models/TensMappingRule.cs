@@ -98,6 +98,24 @@ public sealed class TensMappingRule : INotifyPropertyChanged
         $"{JumperProtocol.ProgramName(_programId)} · v{_targetIntensity} · {_durationSeconds:0.#}s"
         + (_cooldownSeconds > 0 ? $" · {_cooldownSeconds}s cooldown" : string.Empty);
 
+    /// <summary>A copy for saving, so the settings file never shares a live row.</summary>
+    public TensMappingRule Clone()
+    {
+        return new TensMappingRule
+        {
+            Id = Id,
+            GiftName = GiftName,
+            GiftId = GiftId,
+            Label = Label,
+            IsEnabled = IsEnabled,
+            ProgramId = ProgramId,
+            TargetIntensity = TargetIntensity,
+            DurationSeconds = DurationSeconds,
+            CooldownSeconds = CooldownSeconds,
+            PresetId = PresetId,
+        };
+    }
+
     public void Normalize()
     {
         GiftName = GiftName?.Trim() ?? string.Empty;

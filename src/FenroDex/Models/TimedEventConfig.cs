@@ -22,6 +22,8 @@ namespace FenroDex.Models
         public const string KindWheelUnlock = "wheel";
         public const string KindShockBurst = "shock";
         public const string KindRouletteUnlock = "roulette";
+        /// <summary>The overlay look used when none is chosen.</summary>
+        public const string DefaultOverlayStyle = "classic";
 
         private bool _enabled;
         private string _kind = KindWheelUnlock;
@@ -59,6 +61,11 @@ namespace FenroDex.Models
         // Optional sound played alongside the shock.
         private string _soundPath = string.Empty;
         private int _soundVolume = 80;
+
+        // How the event's card looks on the timed-events overlay.
+        private string _overlayStyle = DefaultOverlayStyle;
+        private string _colour = "#f59e0b";
+        private bool _glow = true;
 
         public bool Enabled { get => _enabled; set => Set(ref _enabled, value); }
         public string Kind
@@ -177,6 +184,15 @@ namespace FenroDex.Models
         }
 
         public int SoundVolume { get => _soundVolume; set => Set(ref _soundVolume, Math.Clamp(value, 0, 100)); }
+
+        /// <summary>The overlay look for this event's card; empty = <see cref="DefaultOverlayStyle"/>.</summary>
+        public string OverlayStyle { get => _overlayStyle; set => Set(ref _overlayStyle, value ?? string.Empty); }
+
+        /// <summary>The card's accent colour on the overlay (CSS colour).</summary>
+        public string Colour { get => _colour; set => Set(ref _colour, value ?? string.Empty); }
+
+        /// <summary>Whether the card glows on the overlay.</summary>
+        public bool Glow { get => _glow; set => Set(ref _glow, value); }
 
         /// <summary>
         /// File name of <see cref="SoundPath"/> for display, or "(none)".

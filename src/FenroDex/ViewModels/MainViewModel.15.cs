@@ -22,6 +22,12 @@ namespace FenroDex.ViewModels
 {
     public sealed partial class MainViewModel : INotifyPropertyChanged
     {
+        /// <summary>Open Season's default: the fight-back seconds, and the level where the shock colours turn amber.</summary>
+        private const int OpenSeasonFightBackDefault = 45;
+
+        /// <summary>Plays the roulette spins one at a time, in the order they were asked for.</summary>
+        private readonly JobQueue _rouletteQueue = new();
+
         /// <summary>
         /// Roll the dice for a viewer's timed event. The window, its per-window cap and its cooldown
         /// are checked here, under one lock, so two gifts landing in the same moment cannot both pass.
@@ -169,6 +175,13 @@ namespace FenroDex.ViewModels
         public string TimedEventOverlayUrl => $"https://overlays.example/overlays/timed-events.html?port={OverlayServerPort}";
         public string TimedEventOverlayFilePath => Path.Combine(GetOverlayFolder(), "timed-events.html");
 
+        private string _triggerHappyStatus = string.Empty;
+        /// <summary>Who each banked spin is for, in the order the gifts came in.</summary>
+        private readonly ConcurrentQueue<string> _triggerHappyBacklog = new();
+        private int _triggerHappySpinsPending;
+        /// <summary>1 while the backlog pump runs, else 0.</summary>
+        private int _triggerHappyPumpRunning;
+
         public bool IsTriggerHappyRunning => _triggerHappyWindow.IsOpen;
         public bool CanTriggerHappy => CanWheelSpin;
         public bool IsTriggerHappyPage => CurrentPage == AppPage.TriggerHappy;
@@ -308,6 +321,69 @@ namespace FenroDex.ViewModels
             WriteTimedEventState();
         }
         // ============= TTS — Text-to-Speech, via ElevenLabs =============
+
+        private TtsService? _tts;
+        private bool _ttsEnabled;
+        private bool _ttsReadEveryMessage = true;
+        private bool _ttsReadHostMessages = true;
+        private string _ttsPrefix = "!tts";
+        private string _ttsDefaultVoiceId = string.Empty;
+        private string _ttsDefaultVoiceName = string.Empty;
+        private TtsVoice? _selectedDefaultVoice;
+        private int _ttsVolume = 100;
+        private double _ttsSpeed = 1.1;
+        private int _ttsMaxCharacters = 140;
+        private int _ttsCooldownSeconds = 60;
+        private int _ttsGlobalCooldownSeconds = 1;
+        private int _ttsMinMemberLevel;
+        private bool _ttsSubscribersOnly;
+        private bool _ttsModeratorsOnly;
+        private bool _ttsAssignedUsersOnly;
+        private bool _ttsRandomVoice;
+        private bool _ttsReadUsername;
+        private bool _ttsAnnounceDenials = true;
+        private bool _ttsSkipLinks = true;
+        private string _elevenLabsApiKey = string.Empty;
+        /// <summary>The ElevenLabs plan the key belongs to, as the key check reported it ("free", ...).</summary>
+        private string _elevenLabsTier = string.Empty;
+        private string _ttsKeyStatus = string.Empty;
+        private string _newTtsUsername = string.Empty;
+        private string _ttsLibrarySearch = string.Empty;
+        private DispatcherTimer? _ttsSearchTimer;
+        private TtsCategoryOption _ttsSelectedCategory = TtsCategories[0];
+        private TtsModelOption? _selectedTtsModel;
+        /// <summary>True once the operator has picked a voice model themselves.</summary>
+        private bool _ttsModelChosen;
+        private bool _ttsFavouritesOnly;
+        private bool _ttsBrowseFavouritesOnly;
+        private bool _ttsLibraryLoading;
+        private string _ttsLibraryStatus = string.Empty;
+        private string _ttsTestText = string.Empty;
+
+        /// <summary>What the voice browser lists: the loaded voices that match the search box.</summary>
+        public System.Collections.ObjectModel.ObservableCollection<TtsVoice> TtsLibraryResults { get; } = new();
+
+        /// <summary>The voices a viewer with no voice of their own can be handed at random.</summary>
+        private List<TtsVoice> RandomVoicePool() => TtsVoices
+            .Where(v => v.IsUsable
+                        && (!TtsFavouritesOnly || v.IsFavourite)
+                        && (!IsElevenLabsFreePlan || v.IsFreePlanSafe))
+            .ToList();
+
+        /// <summary>Refills the voice browser from the loaded voices, by the search text and the favourites switch.</summary>
+        private void ApplyTtsVoiceFilter()
+        {
+            string search = (TtsLibrarySearch ?? string.Empty).Trim();
+            var matches = TtsVoices.Where(v =>
+                (!TtsBrowseFavouritesOnly || v.IsFavourite)
+                && (search.Length == 0
+                    || v.Name.Contains(search, StringComparison.OrdinalIgnoreCase)
+                    || v.Labels.Contains(search, StringComparison.OrdinalIgnoreCase)
+                    || v.Description.Contains(search, StringComparison.OrdinalIgnoreCase))).ToList();
+            TtsLibraryResults.Clear();
+            foreach (var voice in matches) TtsLibraryResults.Add(voice);
+            OnPropertyChanged(nameof(HasTtsLibraryResults));
+        }
 
         public bool HasTtsRecentVoices => TtsRecentVoices.Count > 0;
 

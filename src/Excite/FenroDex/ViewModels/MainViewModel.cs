@@ -17,6 +17,12 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    /// <summary>The keep-awake ping that re-sends the running programme's own mode-select frame (the default).</summary>
+    private const string TensKeepAwakeModeSelect = "Mode select";
+
+    /// <summary>What started the preset that is running now, for the activity line.</summary>
+    private string _tensActiveTrigger = string.Empty;
+
     private void OnTensActiveChanged(TensPreset? preset, string trigger)
     {
         // Exposure ledger — every TENS pass is recorded with its intensity
@@ -241,6 +247,51 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
+    /// Loads the Mega Ultra Rage rules. Settings saved before there was a list
+    /// (no list at all) carry their one rule over from the single-gift fields.
+    /// </summary>
+    private void ApplyMegaUltraRageSettings(SettingsModel settings)
+    {
+        var rules = settings.MegaUltraRages;
+        if (rules is null)
+        {
+            rules = new List<MegaUltraRageRule>();
+            if (settings.MegaUltraRageGiftId > 0 || !string.IsNullOrWhiteSpace(settings.MegaUltraRageGiftName))
+            {
+                rules.Add(new MegaUltraRageRule
+                {
+                    GiftId = settings.MegaUltraRageGiftId,
+                    GiftName = settings.MegaUltraRageGiftName,
+                    IsEnabled = settings.MegaUltraRageEnabled,
+                    RageProfile = settings.MegaUltraRageProfile,
+                    CooldownSeconds = settings.MegaUltraRageCooldownSeconds,
+                    TensProgramId = settings.MegaUltraRageTensProgramId,
+                    TensIntensity = settings.MegaUltraRageTensIntensity,
+                    TensDurationSeconds = settings.MegaUltraRageTensDurationSeconds,
+                });
+            }
+        }
+        MegaUltraRages.Clear();
+        foreach (var rule in rules)
+        {
+            try
+            {
+                rule.Normalize();
+                MegaUltraRages.Add(rule);
+            }
+            catch (Exception ex)
+            {
+                DebugLog("[Settings] Skipped a Mega Ultra Rage rule: " + ex.Message);
+            }
+        }
+    }
+
+    private void CollectMegaUltraRageSettings()
+    {
+        _settings.MegaUltraRages = MegaUltraRages.Select(r => r.Clone()).ToList();
+    }
+
+    /// <summary>
     /// Keep-connected at launch whenever TENS and Auto-connect are on —
     /// goes straight through <see cref="ConnectTensAsync"/>.
     /// </summary>
@@ -290,6 +341,33 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     // =================================================================
 
     // --- Settings -------------------------------------------------------
+
+    /// <summary>The barrage lines used when a template is left empty.</summary>
+    private const string DefaultBurstOpenTemplate = "🔥 {user} and chat are going wild — {count} {detail} and counting!";
+    private const string DefaultBurstCloseTemplate = "That was {count} {detail} in one go, led by {user}.";
+
+    private bool _tikTokChatEnabled;
+    private int _tikTokPostMinIntervalSeconds = 15;
+    private int _tikTokPostMaxPerMinute = 4;
+    private int _tikTokDuplicateWindowSeconds = 30;
+    private bool _tikTokSummariseBursts = true;
+    private string _tikTokBurstOpenTemplate = DefaultBurstOpenTemplate;
+    private string _tikTokBurstCloseTemplate = DefaultBurstCloseTemplate;
+    private int _tikTokBurstQuietSeconds = 8;
+    private string _tikTokDeliveryWarning = string.Empty;
+    private string _tikTokTestMessage = "FenroDex is connected ✅";
+    private bool _isTikTokLoggedIn;
+    private string _tikTokLoginStatus = string.Empty;
+    private string _tikTokAccountLabel = "—";
+    private bool _tikTokBusy;
+    private string _tikTokLoggedInAs = string.Empty;
+
+    /// <summary>The WebView2 profile the login window and the poster share.</summary>
+    private readonly TikTokSessionService _tikTokSession = new();
+    private TikTokChatPoster? _tikTokPoster;
+
+    /// <summary>One rule per announceable kind: on/off and its message template.</summary>
+    public ObservableCollection<TikTokAnnounceRule> TikTokAnnounceRules { get; } = new();
 
     /// <summary>Do viewer actions get announced in chat at all.</summary>
     public bool TikTokChatEnabled

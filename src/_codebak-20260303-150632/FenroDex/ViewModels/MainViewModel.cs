@@ -18,6 +18,24 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    /// <summary>The longest a TENS activation runs — the same ceiling a Shock Pass grant is held to.</summary>
+    private const double ShockPassTensMaxSeconds = ShockPassCommandParser.TensMaxSeconds;
+
+    private TensPresetEngine? _tensEngine;
+    private bool _tensArmed;
+    private DateTime _tensArmGraceUntilUtc;
+    private CancellationTokenSource? _tensScanCts;
+    /// <summary>The last electrode reading: false detached, true attached, null none yet.</summary>
+    private bool? _tensLastElectrodeVerdict;
+    private FenroDex.Models.TensMappingRule? _selectedTensMapping;
+    private FenroDex.Models.GiftCatalogItem? _selectedAddTensGift;
+    private FenroDex.Models.TensPreset? _selectedTensPreset;
+
+    public System.Collections.ObjectModel.ObservableCollection<TensPreset> TensPresets { get; } = new();
+    public System.Collections.ObjectModel.ObservableCollection<TensMappingRule> TensMappings { get; } = new();
+    /// <summary>What the last Bluetooth scan found.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<TensDeviceInfo> TensDiscoveredDevices { get; } = new();
+
 public FenroDex.Models.TensMappingRule? SelectedTensMapping { get => _selectedTensMapping; set { if (SetField(ref _selectedTensMapping, value)) TensDeleteSelectedMappingCommand?.RaiseCanExecuteChanged(); } }
 public FenroDex.Models.GiftCatalogItem? SelectedAddTensGift { get => _selectedAddTensGift; set { if (SetField(ref _selectedAddTensGift, value)) TensAddMappingCommand?.RaiseCanExecuteChanged(); } }
 public FenroDex.Models.TensPreset? SelectedTensPreset { get => _selectedTensPreset; set => SetField(ref _selectedTensPreset, value); }
