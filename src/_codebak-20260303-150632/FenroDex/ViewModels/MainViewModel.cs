@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using FenroDex.Models;
 using FenroDex.Services;
 using FenroDex.Services.Tens;
-using FenroDex.Services.TikFinity;
 
 namespace FenroDex.ViewModels;
 
