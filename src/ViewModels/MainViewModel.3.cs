@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -15,6 +16,39 @@ namespace FenroDex.ViewModels
 {
     public sealed partial class MainViewModel : INotifyPropertyChanged
     {
+        private int _jumpscareLikesVolume = 100;
+
+        /// <summary>Every jumpscare clip (your folder, then the bundled pack) and where each one plays from.</summary>
+        private JumpscareService _jumpscareService = null!;
+
+        /// <summary>Plays jumpscares one at a time, a gift's and a test's alike.</summary>
+        private readonly JobQueue _jumpscareQueue = new();
+
+        /// <summary>The WebView2 host the clips play in; dropped when it fails and built again on the next use.</summary>
+        private JumpscarePack? _jumpscarePack;
+
+        /// <summary>Finishes when the clip on screen has played out.</summary>
+        private TaskCompletionSource? _jumpscarePlayTcs;
+
+        private long _jumpscareStateId;
+
+        /// <summary>The encrypted clip pack shipped with the app.</summary>
+        private EncryptedPackJumpscareSource _jumpscareBundled = null!;
+
+        /// <summary>Lists the clips of your folder and the bundled pack, builds the jumpscare pack, and pre-decrypts the bundled clips.</summary>
+        private void InitializeJumpscares()
+        {
+            _jumpscareBundled = new EncryptedPackJumpscareSource(GetBundledJumpscaresFolder, GetJumpscareCacheFolder());
+            _jumpscareService = new JumpscareService(new IJumpscareSource[] { new LooseFolderJumpscareSource(GetJumpscaresFolder), _jumpscareBundled });
+            EnsureJumpscarePack();
+            ApplyJumpscareClips(_jumpscareService.Refresh());
+            PreDecryptJumpscarePack(_jumpscareBundled);
+        }
+
+        /// <summary>The jumpscare pack on the jumpscare window; built again after a failure dropped it.</summary>
+        private JumpscarePack EnsureJumpscarePack() =>
+            _jumpscarePack ??= new JumpscarePack(JumpscareHost, _jumpscareBundled, _jumpscareService, () => JumpscareMaxSeconds);
+
         /// <summary>Loudness of the likes-milestone jumpscare, 0 to 100.</summary>
         public int JumpscareLikesVolume
         {
@@ -339,6 +373,7 @@ namespace FenroDex.ViewModels
 
             void Start()
             {
+                EnsureJumpscarePack();
                 _jumpscarePlayTcs = tcs;
                 _ = _jumpscarePack?.PlayAsync(path, volume).ContinueWith(task =>
                 {
@@ -449,6 +484,61 @@ namespace FenroDex.ViewModels
             });
         }
 
+        /// <summary>The banner overlay: who triggered which jumpscare, shown for a few seconds.</summary>
+        private const string JumpscareBannerHtmlTemplate = """
+            <!doctype html><html><head><meta charset="utf-8"><style>
+              html,body{margin:0;background:transparent;font-family:Segoe UI,Arial,sans-serif;color:#fff}
+              #b{display:none;margin:20px;padding:14px 22px;border-radius:14px;background:rgba(76,5,25,.9);font-size:28px;font-weight:700}
+            </style></head><body data-tpl="__TPL__"><div id="b"></div>
+            <script>
+              var last = -1, b = document.getElementById('b'), hide;
+              async function poll(){
+                try{
+                  var s = await (await fetch('__STATE_URL__?t=' + Date.now(), {cache:'no-store'})).json();
+                  if (s.id !== last){
+                    var first = last === -1; last = s.id;
+                    if (!first && s.user){
+                      b.textContent = '💀 ' + s.user + ' — ' + (s.clip || 'Jumpscare');
+                      b.style.display = 'block';
+                      clearTimeout(hide);
+                      hide = setTimeout(function(){ b.style.display = 'none'; }, 6000);
+                    } else if (!s.user) b.style.display = 'none';
+                  }
+                }catch(e){}
+                setTimeout(poll, 300);
+              }
+              poll();
+            </script></body></html>
+            """;
+
+        /// <summary>The full-screen clip overlay: plays the clip the overlay server serves, then hides.</summary>
+        private const string JumpscareFullscreenHtmlTemplate = """
+            <!doctype html><html><head><meta charset="utf-8"><style>
+              html,body{margin:0;width:100%;height:100%;background:transparent;overflow:hidden}
+              #v{position:fixed;inset:0;width:100%;height:100%;object-fit:cover;display:none}
+            </style></head><body><video id="v" playsinline></video>
+            <script>
+              var last = -1, v = document.getElementById('v'), stop;
+              function end(){ clearTimeout(stop); v.pause(); v.removeAttribute('src'); v.load(); v.style.display = 'none'; }
+              v.addEventListener('ended', end); v.addEventListener('error', end);
+              async function poll(){
+                try{
+                  var s = await (await fetch('__STATE_URL__?t=' + Date.now(), {cache:'no-store'})).json();
+                  if (s.id !== last){
+                    var first = last === -1; last = s.id;
+                    if (!first && s.src){
+                      v.src = s.src; v.volume = Math.max(0, Math.min(1, (s.volume || 0) / 100));
+                      v.style.display = 'block'; v.play().catch(end);
+                      clearTimeout(stop); stop = setTimeout(end, s.maxMs || 30000);
+                    } else if (!s.src) end();
+                  }
+                }catch(e){}
+                setTimeout(poll, 250);
+              }
+              poll();
+            </script></body></html>
+            """;
+
         /// <summary>Fills the banner template's state-url and template placeholders.</summary>
         private string BuildJumpscareBannerHtml() =>
             JumpscareBannerHtmlTemplate
@@ -476,6 +566,16 @@ namespace FenroDex.ViewModels
 
         private void OnPropertyChanged([CallerMemberName] string? propertyName = null)
             => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+        private bool _doubleTroubleEnabled;
+        private string _doubleTroubleGiftName = string.Empty;
+        private int _doubleTroubleGiftId;
+        private GiftCatalogItem? _selectedDoubleTroubleGift;
+        private double _doubleTroubleMinutes = 5;
+        private string _doubleTroubleStatus = "Not running.";
+        /// <summary>When Double Trouble ends; DateTime.MaxValue = until ended by hand, null = off.</summary>
+        private DateTime? _doubleTroubleEndsUtc;
+        private DispatcherTimer? _doubleTroubleTick;
 
         public bool DoubleTroubleEnabled
         {
@@ -646,6 +746,15 @@ namespace FenroDex.ViewModels
             DoubleTroubleStatus = $"🎲🎲 ON — {RouletteOddsText} · {(int)left.TotalMinutes}:{left.Seconds:00} left";
         }
 
+        private EmojiBankService? _emojiBankSvc;
+        private string _emojiBankStatus = string.Empty;
+        private string _emojiHuntStatus = "Idle — press Start.";
+        private string _emojiHuntAwardName = string.Empty;
+        private bool _emojiHuntShowLifetime;
+        private bool _ehLeaderboardLoaded;
+        private readonly Dictionary<string, int> _ehStreamScores = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, int> _ehLifetimeScores = new(StringComparer.OrdinalIgnoreCase);
+
         /// <summary>Emoji Hunt: the emoji puzzle bank, kept in the app data folder.</summary>
         private EmojiBankService EmojiBank => _emojiBankSvc ??= new EmojiBankService(GetAppDataFolder());
 
@@ -732,6 +841,104 @@ namespace FenroDex.ViewModels
         {
             get => _emojiBankStatus;
             private set => SetField(ref _emojiBankStatus, value);
+        }
+
+        /// <summary>The viewer the streamer types in to award the solve to.</summary>
+        public string EmojiHuntAwardName
+        {
+            get => _emojiHuntAwardName;
+            set => SetField(ref _emojiHuntAwardName, value ?? string.Empty);
+        }
+
+        private void RefreshEmojiBankStatus() =>
+            EmojiBankStatus = $"{EmojiBank.Count} puzzles · {EmojiBank.Categories.Count} categories · {EmojiBank.UnplayedCount} not played yet";
+
+        // ── Leaderboard ──────────────────────────────────────────────────────────
+        public ObservableCollection<WordHuntScore> EmojiHuntLeaderboard { get; } = new();
+
+        public bool EmojiHuntLeaderboardEmpty => EmojiHuntLeaderboard.Count == 0;
+
+        public bool EmojiHuntShowLifetime
+        {
+            get => _emojiHuntShowLifetime;
+            set
+            {
+                if (SetField(ref _emojiHuntShowLifetime, value))
+                {
+                    OnPropertyChanged(nameof(EmojiHuntShowStream));
+                    OnPropertyChanged(nameof(EmojiHuntLeaderboardScope));
+                    RefreshEmojiHuntLeaderboard();
+                }
+            }
+        }
+
+        public bool EmojiHuntShowStream => !_emojiHuntShowLifetime;
+
+        public string EmojiHuntLeaderboardScope => _emojiHuntShowLifetime ? "Lifetime" : "This stream";
+
+        private void EnsureEmojiHuntLeaderboardLoaded()
+        {
+            if (_ehLeaderboardLoaded) return;
+            _ehLeaderboardLoaded = true;
+            try
+            {
+                var path = Path.Combine(GetAppDataFolder(), "emojihunt-leaderboard.json");
+                if (File.Exists(path))
+                {
+                    var dict = JsonSerializer.Deserialize<Dictionary<string, int>>(File.ReadAllText(path));
+                    if (dict != null)
+                        foreach (var kv in dict) _ehLifetimeScores[kv.Key] = kv.Value;
+                }
+            }
+            catch (Exception ex) { DebugLog("[EmojiHunt] leaderboard load failed: " + ex.Message); }
+        }
+
+        /// <summary>A viewer solved a puzzle: count it for this run, this stream and lifetime, and persist.</summary>
+        private void RecordEmojiHuntSolve(string? username)
+        {
+            if (string.IsNullOrWhiteSpace(username)) return;
+            EnsureEmojiHuntLeaderboardLoaded();
+            _ehSolveCounts[username] = _ehSolveCounts.GetValueOrDefault(username) + 1;
+            _ehStreamScores[username] = _ehStreamScores.GetValueOrDefault(username) + 1;
+            _ehLifetimeScores[username] = _ehLifetimeScores.GetValueOrDefault(username) + 1;
+            SaveEmojiHuntLeaderboard();
+            if (IsEmojiHuntPage) RefreshEmojiHuntLeaderboard();
+        }
+
+        private void RefreshEmojiHuntLeaderboard()
+        {
+            EnsureEmojiHuntLeaderboardLoaded();
+            var source = _emojiHuntShowLifetime ? _ehLifetimeScores : _ehStreamScores;
+            var top = source.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
+                            .Take(15)
+                            .Select((kv, i) => new WordHuntScore { Rank = i + 1, User = kv.Key, Solves = kv.Value })
+                            .ToList();
+            EmojiHuntLeaderboard.Clear();
+            foreach (var row in top) EmojiHuntLeaderboard.Add(row);
+            OnPropertyChanged(nameof(EmojiHuntLeaderboardEmpty));
+        }
+
+        /// <summary>The lifetime board is saved (temp file, then moved over); the stream board lives in memory only.</summary>
+        private void SaveEmojiHuntLeaderboard()
+        {
+            try
+            {
+                var dir = GetAppDataFolder();
+                Directory.CreateDirectory(dir);
+                var file = Path.Combine(dir, "emojihunt-leaderboard.json");
+                var tmp = file + ".tmp";
+                File.WriteAllText(tmp, JsonSerializer.Serialize(_ehLifetimeScores));
+                File.Copy(tmp, file, true);
+                File.Delete(tmp);
+            }
+            catch (Exception ex) { DebugLog("[EmojiHunt] leaderboard save failed: " + ex.Message); }
+        }
+
+        private void ResetEmojiHuntLeaderboard()
+        {
+            if (_emojiHuntShowLifetime) { _ehLifetimeScores.Clear(); SaveEmojiHuntLeaderboard(); StatusMessage = "🧩 EMOJI HUNT — lifetime leaderboard reset."; }
+            else { _ehStreamScores.Clear(); StatusMessage = "🧩 EMOJI HUNT — this-stream leaderboard reset."; }
+            RefreshEmojiHuntLeaderboard();
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -33,6 +34,182 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // ---------------------------------------------------------------- state
+
+    private bool _ehRunning;
+    private DispatcherTimer? _ehTimer;
+    private EmojiHuntRound? _ehRound;
+    private int _ehGuesses;
+    private bool _ehSolvedFlash;
+    private bool _ehGaveUp;
+    private bool _ehGameWon;
+    private string _ehFlash = string.Empty;
+    private DateTime _ehFlashUntilUtc;
+    private int _ehHintBaseGuesses;
+    private DateTime _ehHintBaseUtc;
+    private int _ehSolvedTotal;
+    private double _ehEscalationPct;
+    private readonly HashSet<string> _ehSkipVoters = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<DateTime> _ehShockTimes = new();
+    private readonly Dictionary<string, int> _ehSolveCounts = new(StringComparer.OrdinalIgnoreCase);
+    private long _ehStateId;
+
+    /// <summary>The latest chat guesses, newest first.</summary>
+    public ObservableCollection<EmojiHuntGuess> EmojiHuntRecentGuesses { get; } = new();
+
+    /// <summary>The % the next solve is worth.</summary>
+    public int EmojiHuntCurrentPercent => string.Equals(EmojiHuntIntensityMode, "flat", StringComparison.OrdinalIgnoreCase)
+        ? EmojiHuntFlatIntensity
+        : (int)Math.Round(_ehEscalationPct);
+
+    /// <summary>The puzzle's emojis on the Emoji Hunt page.</summary>
+    public string EmojiHuntCardEmojis => _ehRound is null ? string.Empty : string.Join(" ", _ehRound.Puzzle.Emojis);
+
+    /// <summary>The answer's shape, found parts filled in.</summary>
+    public string EmojiHuntCardShape => _ehRound is null ? string.Empty : _ehRound.ShapeText();
+
+    /// <summary>Guesses and hints so far on this puzzle.</summary>
+    public string EmojiHuntCardProgress => _ehRound is null
+        ? string.Empty
+        : $"{_ehGuesses} guess(es) · {_ehRound.HintsUsed}/{Math.Max(0, EmojiHuntMaxHints)} hint(s)" + (EmojiHintAvailable() ? " · !hint is open" : string.Empty);
+
+    private void RefreshEmojiCard()
+    {
+        OnPropertyChanged(nameof(EmojiHuntCardEmojis));
+        OnPropertyChanged(nameof(EmojiHuntCardShape));
+        OnPropertyChanged(nameof(EmojiHuntCardProgress));
+        OnPropertyChanged(nameof(EmojiHuntCurrentPercent));
+    }
+
+    private static string Cap(string? text) =>
+        string.IsNullOrEmpty(text) ? string.Empty : char.ToUpperInvariant(text[0]) + text[1..];
+
+    // ---------------------------------------------------------------- settings
+
+    public enum EmojiHuntGameModeId { Puzzle }
+
+    private EmojiHuntGameModeId _emojiHuntGameMode = EmojiHuntGameModeId.Puzzle;
+    public EmojiHuntGameModeId EmojiHuntGameMode
+    {
+        get => _emojiHuntGameMode;
+        set => SetField(ref _emojiHuntGameMode, value);
+    }
+
+    private bool _emojiHuntAutoAdvance;
+    /// <summary>A finished word round moves on within the looping set instead of ending the game.</summary>
+    public bool EmojiHuntAutoAdvance
+    {
+        get => _emojiHuntAutoAdvance;
+        set => SetField(ref _emojiHuntAutoAdvance, value);
+    }
+
+    private string _emojiHuntCategories = string.Empty;
+    public string EmojiHuntCategories { get => _emojiHuntCategories; set => SetField(ref _emojiHuntCategories, value ?? string.Empty); }
+
+    private bool _emojiHuntProgressiveDifficulty = true;
+    public bool EmojiHuntProgressiveDifficulty { get => _emojiHuntProgressiveDifficulty; set => SetField(ref _emojiHuntProgressiveDifficulty, value); }
+
+    private string _emojiHuntStartDifficulty = "easy";
+    public string EmojiHuntStartDifficulty
+    {
+        get => _emojiHuntStartDifficulty;
+        set => SetField(ref _emojiHuntStartDifficulty, string.IsNullOrWhiteSpace(value) ? "easy" : value.ToLowerInvariant());
+    }
+
+    private int _emojiHuntEasyCount = 10;
+    public int EmojiHuntEasyCount { get => _emojiHuntEasyCount; set => SetField(ref _emojiHuntEasyCount, Math.Clamp(value, 0, 1000)); }
+
+    private int _emojiHuntMediumCount = 15;
+    public int EmojiHuntMediumCount { get => _emojiHuntMediumCount; set => SetField(ref _emojiHuntMediumCount, Math.Clamp(value, 0, 1000)); }
+
+    private int _emojiHuntHardCount = 15;
+    public int EmojiHuntHardCount { get => _emojiHuntHardCount; set => SetField(ref _emojiHuntHardCount, Math.Clamp(value, 0, 1000)); }
+
+    private int _emojiHuntExtremeCount = 10;
+    public int EmojiHuntExtremeCount { get => _emojiHuntExtremeCount; set => SetField(ref _emojiHuntExtremeCount, Math.Clamp(value, 0, 1000)); }
+
+    private bool _emojiHuntEndAfterRun = true;
+    public bool EmojiHuntEndAfterRun { get => _emojiHuntEndAfterRun; set => SetField(ref _emojiHuntEndAfterRun, value); }
+
+    private bool _emojiHuntShapeEasy = true;
+    public bool EmojiHuntShapeEasy { get => _emojiHuntShapeEasy; set => SetField(ref _emojiHuntShapeEasy, value); }
+
+    private bool _emojiHuntShapeHard;
+    public bool EmojiHuntShapeHard { get => _emojiHuntShapeHard; set => SetField(ref _emojiHuntShapeHard, value); }
+
+    private bool _emojiHuntPartLockIn = true;
+    public bool EmojiHuntPartLockIn { get => _emojiHuntPartLockIn; set => SetField(ref _emojiHuntPartLockIn, value); }
+
+    private bool _emojiHuntUseTwemoji = true;
+    public bool EmojiHuntUseTwemoji { get => _emojiHuntUseTwemoji; set => SetField(ref _emojiHuntUseTwemoji, value); }
+
+    private string _emojiHuntActionType = "Shock";
+    public string EmojiHuntActionType { get => _emojiHuntActionType; set => SetField(ref _emojiHuntActionType, value ?? "Shock"); }
+
+    private string _emojiHuntTargetDevice = "All";
+    public string EmojiHuntTargetDevice { get => _emojiHuntTargetDevice; set => SetField(ref _emojiHuntTargetDevice, value ?? "All"); }
+
+    private double _emojiHuntDurationSeconds = 3.0;
+    public double EmojiHuntDurationSeconds
+    {
+        get => _emojiHuntDurationSeconds;
+        set => SetField(ref _emojiHuntDurationSeconds, Math.Clamp(value, 0.1, ShockPassTensMaxSeconds));
+    }
+
+    // "flat" = one constant intensity; "escalating" = rising intensity.
+    private string _emojiHuntIntensityMode = "escalating";
+    public string EmojiHuntIntensityMode
+    {
+        get => _emojiHuntIntensityMode;
+        set
+        {
+            if (SetField(ref _emojiHuntIntensityMode, string.IsNullOrWhiteSpace(value) ? "escalating" : value))
+                OnPropertyChanged(nameof(EmojiHuntCurrentPercent));
+        }
+    }
+
+    private int _emojiHuntFlatIntensity = 50;
+    public int EmojiHuntFlatIntensity { get => _emojiHuntFlatIntensity; set => SetField(ref _emojiHuntFlatIntensity, Math.Clamp(value, 1, 100)); }
+
+    private int _emojiHuntStartIntensity = 2;
+    public int EmojiHuntStartIntensity { get => _emojiHuntStartIntensity; set => SetField(ref _emojiHuntStartIntensity, Math.Clamp(value, 0, 100)); }
+
+    private int _emojiHuntStepIntensity = 2;
+    public int EmojiHuntStepIntensity { get => _emojiHuntStepIntensity; set => SetField(ref _emojiHuntStepIntensity, Math.Clamp(value, 0, 100)); }
+
+    private int _emojiHuntMaxIntensity = 100;
+    public int EmojiHuntMaxIntensity { get => _emojiHuntMaxIntensity; set => SetField(ref _emojiHuntMaxIntensity, Math.Clamp(value, 1, 100)); }
+
+    private int _emojiHuntGiveUpPenalty = 10;
+    public int EmojiHuntGiveUpPenalty { get => _emojiHuntGiveUpPenalty; set => SetField(ref _emojiHuntGiveUpPenalty, Math.Clamp(value, 0, 100)); }
+
+    private bool _emojiHuntTieToDifficulty;
+    public bool EmojiHuntTieToDifficulty { get => _emojiHuntTieToDifficulty; set => SetField(ref _emojiHuntTieToDifficulty, value); }
+
+    private int _emojiHuntGuessesPerHint = 6;
+    public int EmojiHuntGuessesPerHint { get => _emojiHuntGuessesPerHint; set => SetField(ref _emojiHuntGuessesPerHint, Math.Clamp(value, 0, 1000)); }
+
+    private int _emojiHuntSecondsPerHint = 60;
+    public int EmojiHuntSecondsPerHint { get => _emojiHuntSecondsPerHint; set => SetField(ref _emojiHuntSecondsPerHint, Math.Clamp(value, 0, 3600)); }
+
+    private int _emojiHuntMaxHints = 3;
+    public int EmojiHuntMaxHints { get => _emojiHuntMaxHints; set => SetField(ref _emojiHuntMaxHints, Math.Clamp(value, 0, 100)); }
+
+    private int _emojiHuntSkipVotes = 3;
+    public int EmojiHuntSkipVotes { get => _emojiHuntSkipVotes; set => SetField(ref _emojiHuntSkipVotes, Math.Clamp(value, 1, 100)); }
+
+    private int _emojiHuntRoundCooldownSeconds = 5;
+    public int EmojiHuntRoundCooldownSeconds { get => _emojiHuntRoundCooldownSeconds; set => SetField(ref _emojiHuntRoundCooldownSeconds, Math.Clamp(value, 0, 3600)); }
+
+    private bool _emojiHuntShocksEnabled = true;
+    /// <summary>Games run shock-free when off.</summary>
+    public bool EmojiHuntShocksEnabled { get => _emojiHuntShocksEnabled; set => SetField(ref _emojiHuntShocksEnabled, value); }
+
+    private bool _emojiHuntShowGuesserNames = true;
+    public bool EmojiHuntShowGuesserNames { get => _emojiHuntShowGuesserNames; set => SetField(ref _emojiHuntShowGuesserNames, value); }
+
+    private int _emojiHuntMaxShocksPerHour;
+    public int EmojiHuntMaxShocksPerHour { get => _emojiHuntMaxShocksPerHour; set => SetField(ref _emojiHuntMaxShocksPerHour, Math.Clamp(value, 0, 1000)); }
 
     private DispatcherTimer CreateEmojiHuntTimer()
     {
@@ -47,6 +224,42 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     }
 
     // ---------------------------------------------------------------- game flow
+
+    /// <summary>Start Emoji Hunt. One puzzle at a time; clicking Start resets the run.</summary>
+    private void StartEmojiHunt()
+    {
+        if (!CanEmojiHunt) { StatusMessage = "Emoji Hunt is an Elite feature."; return; }
+        RefreshEmojiBankStatus();
+        if (EmojiBank.Count == 0) { StatusMessage = "Emoji Hunt: the emoji bank is empty."; return; }
+        // Emoji Hunt owns the playfield — stop any other running game first.
+        if (_wordGameRunning) StopWordGame();
+        if (_hmRunning) StopHangman();
+        if (!EmojiHuntEnabled) EmojiHuntEnabled = true;
+
+        _ehRunning = true;
+        OnPropertyChanged(nameof(EmojiHuntRunning));
+        _ehSolvedTotal = 0;
+        _ehGameWon = false;
+        _ehSolveCounts.Clear();
+        _ehEscalationPct = EmojiHuntStartIntensity;
+        RefreshEmojiHuntLeaderboard();
+        _ehTimer ??= CreateEmojiHuntTimer();
+        _ehTimer.Start();
+        StartNextEmojiPuzzle();
+        StatusMessage = "🧩 EMOJI HUNT started.";
+    }
+
+    /// <summary>Stop the run and leave the overlay on an idle state.</summary>
+    private void StopEmojiHunt()
+    {
+        _ehRunning = false;
+        OnPropertyChanged(nameof(EmojiHuntRunning));
+        _ehTimer?.Stop();
+        if (!_ehGameWon) EmojiHuntStatus = "Idle — press Start.";
+        WriteEmojiHuntState(false, string.Empty, 0);
+        RefreshEmojiCard();
+        StatusMessage = _ehGameWon ? "🏆 EMOJI HUNT — run complete." : "🧩 EMOJI HUNT stopped.";
+    }
 
     private void SkipEmojiPuzzle()
     {
@@ -378,7 +591,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             _ = Task.Run(async () =>
             {
                 await Task.Delay(EmojiHuntRoundCooldownSeconds * 1000 + 4000);
-                if (!_disposed) _dispatcher.Invoke(() => StopEmojiHunt());
+                if (!_isShuttingDown) _dispatcher.Invoke(() => StopEmojiHunt());
             });
             return;
         }
@@ -396,7 +609,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _ = Task.Run(async () =>
         {
             await Task.Delay(delayMs);
-            if (_disposed) return;
+            if (_isShuttingDown) return;
             _dispatcher.Invoke(() =>
             {
                 // User press, or another timer when an earlier cycle already ran —
@@ -508,6 +721,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     // ---------------------------------------------------------------- extra wheels
 
+    /// <summary>The wheels beyond the built-in one (ids 2 and up).</summary>
+    public ObservableCollection<ExtraWheel> ExtraWheels { get; } = new();
+
+    /// <summary>The wheel queues are running; a wheel added later starts its own at once.</summary>
+    private bool _wheelQueuesStarted;
+
     public RelayCommand AddExtraWheelCommand { get; private set; } = null!;
 
     public bool CanAddExtraWheel => ExtraWheels.Count + 1 < MaxWheels;
@@ -536,7 +755,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             // Only test the jackpot when this wheel's face can actually land on one.
             if (CanTestJackpot(w.Style, w.Config.GiftId))
-                TriggerExtraWheel(w, "You (test)", 1, true, forcePositive: true);
+                TriggerExtraWheel(w, "You (test)", 1, true, forceJackpot: true);
         });
         w.RemoveCommand = new RelayCommand(() => RemoveExtraWheel(w));
         w.AddSegmentCommand = new RelayCommand<string>(kind =>

@@ -221,6 +221,21 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         });
     }
 
+    private JumpscareWindow? _jumpscareWindow;
+
+    /// <summary>The jumpscare window the pack plays on, made on first use and again after it was closed.</summary>
+    private JumpscareWindow JumpscareHost()
+    {
+        if (_jumpscareWindow is null)
+        {
+            _jumpscareWindow = new JumpscareWindow(GetJumpscareWebViewFolder());
+            _jumpscareWindow.PlaybackFinished += OnJumpscareFinished;
+            _jumpscareWindow.WebViewFailed += OnJumpscareWebViewFailed;
+            _jumpscareWindow.Closed += (_, _) => _jumpscareWindow = null;
+        }
+        return _jumpscareWindow;
+    }
+
     private Task PlayJumpscareInWindowAsync(string path, int volume)
     {
         var tcs = new TaskCompletionSource();

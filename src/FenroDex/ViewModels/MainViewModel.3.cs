@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,42 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    /// <summary>Every carousel board; the first follows the gift mappings and can't be removed.</summary>
+    public ObservableCollection<CarouselBoard> CarouselBoards { get; } = new() { new CarouselBoard(1, "mappings") };
+
+    /// <summary>A card sync is writing cards — their edits aren't yours.</summary>
+    private bool _carouselSyncing;
+
+    /// <summary>The title older versions saved by default; it now loads as no title.</summary>
+    private const string LegacyCarouselTitle = "Gift Menu";
+
+    /// <summary>The same words, whatever the case, spacing or surrounding blanks.</summary>
+    private static bool Words(string? a, string? b) =>
+        string.Equals(string.Join(' ', (a ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)),
+                      string.Join(' ', (b ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)),
+                      StringComparison.OrdinalIgnoreCase);
+
+    private string _rageModeGiftName = string.Empty;
+    public string RageModeGiftName
+    {
+        get => _rageModeGiftName;
+        set => SetField(ref _rageModeGiftName, value ?? string.Empty);
+    }
+
+    /// <summary>Rage Mode 2's own settings; a new object is swapped in when settings load.</summary>
+    public RageModeConfig RageMode2Config
+    {
+        get => _rageMode2Config;
+        private set => SetField(ref _rageMode2Config, value);
+    }
+
+    /// <summary>Rage Mode 3's own settings; a new object is swapped in when settings load.</summary>
+    public RageModeConfig RageMode3Config
+    {
+        get => _rageMode3Config;
+        private set => SetField(ref _rageMode3Config, value);
+    }
+
     private void ApplyCarouselSettings(SettingsModel settings)
     {
         var editingId = EditBoard.Id;

@@ -31,6 +31,46 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
+    /// <summary>The carousel overlay: one gift card at a time from the board's state file, turning every few seconds.</summary>
+    private const string CarouselHtmlTemplate = """
+        <!doctype html><html><head><meta charset="utf-8"><style>
+          html,body{margin:0;background:transparent;font-family:Segoe UI,Arial,sans-serif;color:#fff}
+          #box{display:none;margin:16px;padding:14px 18px;border-radius:16px;width:360px;background:rgba(10,14,30,.85);border-left:6px solid #22d3ee}
+          body.light #box{background:rgba(255,255,255,.92);color:#111}
+          #title{font-size:16px;opacity:.8;margin-bottom:6px}
+          #row{display:flex;align-items:center;gap:14px}
+          #img{width:64px;height:64px;object-fit:contain}
+          #emo{font-size:48px;display:none}
+          #name{font-size:22px;font-weight:700}#action{font-size:20px}#detail{font-size:15px;opacity:.8}
+        </style></head><body data-tpl="__TPL__"><div id="box"><div id="title"></div><div id="row">
+          <img id="img"><span id="emo">🎁</span><div><div id="name"></div><div id="action"></div><div id="detail"></div></div></div></div>
+        <script>
+          var state = null, idx = 0, shownAt = 0, box = document.getElementById('box'), img = document.getElementById('img'), emo = document.getElementById('emo');
+          function t(id, v){ document.getElementById(id).textContent = v || ''; }
+          img.onerror = function(){ if (img.dataset.alt){ var a = img.dataset.alt; img.dataset.alt = ''; img.src = a; } else { img.style.display = 'none'; emo.style.display = 'inline'; } };
+          function show(){
+            if (!state || !state.enabled || !state.cards || state.cards.length === 0){ box.style.display = 'none'; return; }
+            var c = state.cards[idx % state.cards.length];
+            document.body.className = state.theme === 'light' ? 'light' : '';
+            t('title', state.title); t('name', c.name); t('action', c.action); t('detail', c.detail);
+            box.style.borderLeftColor = c.accent || '#22d3ee';
+            emo.style.display = 'none'; img.style.display = 'block';
+            img.dataset.alt = c.image2 || ''; img.src = c.image || c.image2 || '';
+            if (!img.src){ img.onerror(); }
+            box.style.display = 'block';
+          }
+          async function poll(){
+            try{
+              var s = await (await fetch('__STATE_URL__?t=' + Date.now(), {cache:'no-store'})).json();
+              if (!state || s.v !== state.v){ state = s; show(); }
+            }catch(e){}
+            if (state && Date.now() - shownAt >= Math.max(2, state.seconds || 6) * 1000){ shownAt = Date.now(); idx++; show(); }
+            setTimeout(poll, __POLL_MS__);
+          }
+          poll();
+        </script></body></html>
+        """;
+
     private string BuildCarouselHtml(string stateFile) =>
         CarouselHtmlTemplate.Replace("__STATE_URL__", $"http://127.0.0.1:{OverlayServerPort}/{stateFile}")
                             .Replace("__POLL_MS__", CarouselPollMs.ToString())
@@ -64,7 +104,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (board.IsCustom && !_isApplyingSettings)
             SyncCustomCarouselCards(board);
 
-        var cards = BuildCarouselCards(board, persist: true);
+        var cards = BuildCarouselCards(board, includeCustom: true);
         SetCarouselStatus(board, !board.Enabled
             ? "Switched off — nothing is being served."
             : cards.Count == 0
@@ -138,5 +178,5 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     }
 
     /// <summary>What the carousel will actually show, with each gift's icon resolved — the preview row.</summary>
-    public IReadOnlyList<CarouselCard> CarouselPreview => BuildCarouselCards(EditBoard, persist: true);
+    public IReadOnlyList<CarouselCard> CarouselPreview => BuildCarouselCards(EditBoard, includeCustom: true);
 }

@@ -1,6 +1,8 @@
 using FenroDex.Models;
+using FenroDex.Services;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -19,6 +21,31 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel
 {
+    // ===== WORD HUNT state =====
+    private readonly WordBankService _wordBank = new(GetAppDataFolder());
+    public ObservableCollection<WordHuntScore> WordHuntLeaderboard { get; } = new();
+    private volatile bool _wordGameRunning;
+    private DispatcherTimer? _wgTimer;
+    private WordEntry? _wgWord;
+    private string _wgAnswerNorm = string.Empty;
+    private string _wgCurrentDifficulty = string.Empty;
+    private bool[] _wgShown = Array.Empty<bool>();
+    private int _wgGuesses;
+    private int _wgHintsUsed;
+    private int _wgHintBaseGuesses;
+    private DateTime _wgHintBaseUtc;
+    private DateTime _wgRoundStartUtc;
+    private bool _wgSolvedFlash;
+    private bool _wgGaveUp;
+    private bool _wgGameWon;
+    private int _wgSolvedTotal;
+    private double _wgEscalationPct;
+    private readonly HashSet<string> _wgSkipVoters = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<DateTime> _wgShockTimes = new();
+    private readonly Dictionary<string, int> _wgSolveCounts = new(StringComparer.OrdinalIgnoreCase);
+    private long _wgStateId;
+    private long _rouletteStateId;
+
     /// <summary>Build + sort the leaderboard from the active mode's scores (stream or lifetime).</summary>
     private void RefreshWordHuntLeaderboard() {
         EnsureLeaderboardLoaded();
@@ -440,6 +467,48 @@ public sealed partial class MainViewModel
         Task.Run(() => EditOverlayState(state));
     }
 
+    /// <summary>Writes the Word Hunt state the overlay polls (wordhunt-state.json), atomically.</summary>
+    private void EditOverlayState(object state) {
+        try {
+            var folder = GetOverlayFolder();
+            Directory.CreateDirectory(folder);
+            WriteOverlayStateAtomic(Path.Combine(folder, "wordhunt-state.json"), System.Text.Json.JsonSerializer.Serialize(state));
+        }
+        catch (Exception ex) {
+            DebugLog("[WordHunt] overlay state write failed: " + ex.Message);
+        }
+    }
+
+    /// <summary>Word Hunt overlay page: polls the state file and shows the masked word, hints and the solve/give-up flash.</summary>
+    private const string WordGameHtmlTemplate = """
+        <!doctype html><html><head><meta charset="utf-8"><style>
+          html,body{margin:0;background:transparent;font-family:Segoe UI,Arial,sans-serif;color:#fff}
+          #box{display:none;margin:20px;padding:18px 24px;border-radius:16px;background:rgba(10,14,30,.85);text-align:center}
+          #word{font-size:48px;letter-spacing:8px;font-weight:800}
+          #meta,#foot{font-size:18px;opacity:.85;margin-top:6px}
+          #flash{font-size:26px;font-weight:700;color:#facc15;margin-top:8px}
+        </style></head><body><div id="box"><div id="meta"></div><div id="word"></div><div id="flash"></div><div id="foot"></div></div>
+        <script>
+          var last = -1, box = document.getElementById('box');
+          function t(id, v){ document.getElementById(id).textContent = v; }
+          async function poll(){
+            try{
+              var s = await (await fetch('__STATE_URL__?t=' + Date.now(), {cache:'no-store'})).json();
+              if (s.id !== last){
+                last = s.id;
+                box.style.display = s.active || s.solved || s.runComplete ? 'block' : 'none';
+                t('meta', (s.category || '') + (s.difficulty ? ' · ' + s.difficulty : '') + ' · ' + s.solvedCount + (s.runLength ? '/' + s.runLength : '') + ' solved');
+                t('word', s.masked || '');
+                t('flash', s.runComplete ? '🏁 Run complete — ' + s.intensity + '%' : s.solved ? '✅ ' + (s.solver || 'Chat') + ' solved it!' + (s.intensity ? ' ⚡ ' + s.intensity + '%' : '') : s.gaveUp ? '🏳 Given up' : s.hintAvailable ? 'Type !hint for a letter' : s.giveUpReady ? 'Stuck? !skipword (' + s.skipVotes + '/' + s.skipVotesNeeded + ')' : '');
+                t('foot', 'Next solve: ' + s.nextIntensity + '%' + (s.topPlayer ? ' · Top: ' + s.topPlayer + ' (' + s.topSolves + ')' : ''));
+              }
+            }catch(e){}
+            setTimeout(poll, __POLL_MS__);
+          }
+          poll();
+        </script></body></html>
+        """;
+
     /// <summary>Static roulette HTML → AppData/overlay/roulette.html before OBS loads it.</summary>
     private void WriteRouletteHtml() {
         try {
@@ -478,6 +547,54 @@ public sealed partial class MainViewModel
             }
         });
     }
+
+    /// <summary>How long the roulette overlay spins before it shows the outcome.</summary>
+    private const int RouletteRevealMs = 2100;
+
+    /// <summary>Roulette overlay page: a cylinder of chambers that spins, then lands on a BANG or a click.</summary>
+    private const string RouletteHtmlTemplate = """
+        <!doctype html><html><head><meta charset="utf-8"><style>
+          html,body{margin:0;background:transparent;font-family:Segoe UI,Arial,sans-serif;color:#fff}
+          #box{display:none;margin:20px;padding:18px;border-radius:16px;background:rgba(10,14,30,.85);text-align:center;width:340px}
+          #cyl{display:flex;flex-wrap:wrap;justify-content:center;gap:8px;margin:12px 0;transition:transform __SPIN_S__s ease-out}
+          .c{width:34px;height:34px;border-radius:50%;background:#334155;border:2px solid #64748b}
+          .c.l{background:#b45309}.c.on{border-color:#facc15;box-shadow:0 0 12px #facc15}
+          #out{font-size:34px;font-weight:800;min-height:42px}
+        </style></head><body data-tpl="__TPL__"><div id="box"><div id="user"></div><div id="cyl"></div><div id="out"></div></div>
+        <script>
+          var last = -1, box = document.getElementById('box'), hide;
+          async function poll(){
+            try{
+              var s = await (await fetch('__STATE_URL__?t=' + Date.now(), {cache:'no-store'})).json();
+              if (s.id !== last){
+                var first = last === -1; last = s.id;
+                if (!first) show(s);
+              }
+            }catch(e){}
+            setTimeout(poll, __POLL_MS__);
+          }
+          function show(s){
+            clearTimeout(hide);
+            var cyl = document.getElementById('cyl'), out = document.getElementById('out');
+            document.getElementById('user').textContent = '🎲 ' + s.user + ' pulls the trigger…';
+            cyl.innerHTML = ''; out.textContent = '';
+            for (var i = 0; i < s.chambers; i++){
+              var d = document.createElement('div');
+              d.className = 'c' + (s.loaded.indexOf(i) >= 0 ? ' l' : '');
+              cyl.appendChild(d);
+            }
+            box.style.display = 'block';
+            cyl.style.transform = 'rotate(0deg)';
+            requestAnimationFrame(function(){ cyl.style.transform = 'rotate(720deg)'; });
+            setTimeout(function(){
+              cyl.children[s.landed] && cyl.children[s.landed].classList.add('on');
+              out.textContent = s.hit ? '💥 BANG!' : '😮‍💨 click';
+              hide = setTimeout(function(){ box.style.display = 'none'; }, 5000);
+            }, __REVEAL_MS__);
+          }
+          poll();
+        </script></body></html>
+        """;
 
     /// <summary>Roulette overlay page from the template: state URL, template size, spin time, reveal delay (<see cref="RouletteRevealMs"/>) and poll interval.</summary>
     private string BuildRouletteHtml() {
@@ -552,11 +669,48 @@ public sealed partial class MainViewModel
         return true;
     }
 
+    private DispatcherTimer? _saveSettingsTimer;
+
+    /// <summary>Saves the settings once edits pause for a moment, so a burst of changes writes the file once.</summary>
+    private void SaveSettingsDebounced() {
+        if (!_dispatcher.CheckAccess()) {
+            _dispatcher.BeginInvoke(new Action(SaveSettingsDebounced));
+            return;
+        }
+        if (_saveSettingsTimer is null) {
+            _saveSettingsTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(800) };
+            _saveSettingsTimer.Tick += (_, _) => {
+                _saveSettingsTimer.Stop();
+                CollectSettings();
+                _ = Task.Run(SaveSettingsInternalAsync);
+            };
+        }
+        _saveSettingsTimer.Stop();
+        _saveSettingsTimer.Start();
+    }
+
+    /// <summary>Runs a game's PiShock action without waiting on it; a failure lands in the log.</summary>
+    private void LaunchPiShockAction(string username, string action, int intensity, double duration, string target) {
+        _ = ExecutePiShockActionAsync(action, intensity, duration, target).ContinueWith(
+            t => DebugLog($"[PiShock] {action} for {username} failed: {t.Exception?.GetBaseException().Message}"),
+            TaskContinuationOptions.OnlyOnFaulted);
+    }
+
     private void DebugLog(string message) {
         _debugLog.Log(message);
     }
 
     // ===== JUMPSCARES =====
+    private bool _jumpscareEnabled;
+    private string _jumpscareFolderPath = string.Empty;
+    private int _jumpscareMaxSeconds = 30;
+    private bool _enableJumpscareBannerOverlay;
+    private bool _enableJumpscareClipOverlay;
+    private JumpscareMappingRule? _selectedJumpscareMapping;
+    private string _jumpscareStatus = string.Empty;
+    private bool _jumpscareLikesEnabled;
+    private int _jumpscareLikesPerTrigger = 20000;
+    private string _jumpscareLikesClipFileName = string.Empty;
     public bool JumpscareEnabled { get => _jumpscareEnabled; set { if (SetField(ref _jumpscareEnabled, value)) { if (value) { WarmUpJumpscares(); } else { CloseJumpscareWindow(); } SaveSettingsDebounced(); } } }
     public string JumpscareFolderPath { get => _jumpscareFolderPath; set { if (SetField(ref _jumpscareFolderPath, value ?? string.Empty)) { OnPropertyChanged(nameof(JumpscareFolderEffectivePath)); RefreshJumpscareClips(); SaveSettingsDebounced(); } } }
     public string JumpscareFolderEffectivePath => GetJumpscaresFolder();
