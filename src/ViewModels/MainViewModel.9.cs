@@ -21,6 +21,9 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // Ticks once a second while a timed-event window is open or its backlog drains.
+    private DispatcherTimer? _timedEventTicker;
+
     private void StartTimedEventTickerCore()
     {
         if (_timedEventTicker is not null)
@@ -37,7 +40,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _timedEventTicker.Start();
     }
 
-    private void StopTimedEventTicker()
+    private void StopTimedEventTickerCore()
     {
         _timedEventTicker?.Stop();
     }

@@ -118,3 +118,32 @@ public sealed class PlinkoStatTile : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler? PropertyChanged;
 }
+
+/// <summary>One effect in the Plinko live view's table, newest first.</summary>
+public sealed class PlinkoEffectRow
+{
+    public string When { get; init; } = string.Empty;
+    public string From { get; init; } = string.Empty;
+    public string Effect { get; init; } = string.Empty;
+    public string Status { get; init; } = string.Empty;
+    public string Reason { get; init; } = string.Empty;
+    /// <summary>The overlay's status word (sent, held, late...), for the row's colour.</summary>
+    public string StatusKey { get; init; } = string.Empty;
+}
+
+/// <summary>One gift size in the jackpot table: balls it drops and its jackpot odds.</summary>
+public sealed class PlinkoJackpotBandRow
+{
+    public string Band { get; init; } = string.Empty;
+    public string Eligible { get; init; } = string.Empty;
+    public string Land { get; init; } = string.Empty;
+    public string RoundChance { get; init; } = string.Empty;
+    public string Award { get; init; } = string.Empty;
+}
+
+/// <summary>What a gift of a given size drops, for the ball rules' examples.</summary>
+public sealed class PlinkoBallExample
+{
+    public string Sent { get; init; } = string.Empty;
+    public string Gets { get; init; } = string.Empty;
+}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -22,6 +23,56 @@ namespace FenroDex.ViewModels
     {
         // ---- Plinko ----
 
+        public PlinkoConfig Plinko { get; private set; } = new PlinkoConfig().Normalize().ApplyFixedSettings();
+        public ExposureLimits ExposureLimits { get; private set; } = new();
+
+        // Plinko is one of the Elite show features (owner too).
+        public bool CanPlinko => _discordTier is "elite" or "owner";
+
+        private PlinkoRunner? _plinkoRunner;
+        private CancellationTokenSource? _plinkoLoopCts;
+        // Set from the runner's and the UI's threads, read by the loop that writes the overlay state.
+        private volatile bool _plinkoDirty;
+        private string _plinkoNotice = string.Empty;
+        private long _plinkoNoticeUntil;
+
+        // The one gate in front of the devices, over the exposure ledger every feature records to.
+        private DeviceSafetyGate? _safetyGate;
+        private DeviceSafetyGate SafetyGate => _safetyGate ??= new DeviceSafetyGate(_exposureLedger);
+
+        private GiftCatalogItem? _selectedPlinkoCatalogGift;
+        private GiftCatalogItem? _selectedPlinkoStartGift;
+        private string _plinkoStartHotkeyStatus = string.Empty;
+        private string _plinkoHotkeyStatus = string.Empty;
+        private string _plinkoGameTitle = string.Empty;
+        private string _plinkoGameSub = string.Empty;
+        private string _plinkoGameClock = string.Empty;
+        private double _plinkoGameFraction;
+        private bool _plinkoGameRunning;
+        private string _plinkoDashboardText = string.Empty;
+        private string _plinkoBoardOddsText = string.Empty;
+        private string _plinkoSummaryText = string.Empty;
+        private string _plinkoCapsText = string.Empty;
+        private string _plinkoWarningText = string.Empty;
+        private string _plinkoJackpotNote = string.Empty;
+        private string _plinkoJackpotSession = string.Empty;
+        private string _plinkoRoundTitle = string.Empty;
+        private string _plinkoRoundSub = string.Empty;
+        private double _plinkoRoundFraction;
+        private string _plinkoLaneText = string.Empty;
+        private string _plinkoStatusLine = string.Empty;
+        private string _plinkoOverlayReadText = string.Empty;
+        private string _plinkoJackpotPrizeNote = string.Empty;
+
+        public ObservableCollection<PlinkoSlotRow> PlinkoSlotRows { get; } = new();
+        public ObservableCollection<PlinkoGiftRef> PlinkoTriggerGifts { get; } = new();
+
+        public RelayCommand ShowPlinkoCommand { get; private set; }
+        public RelayCommand<string> TestPlinkoDropCommand { get; private set; }
+        public RelayCommand<string> TestPlinkoGiftCommand { get; private set; }
+        public RelayCommand PreviewPlinkoJackpotCommand { get; private set; }
+        public RelayCommand CancelAllPlinkoCommand { get; private set; }
+        public RelayCommand ResetPlinkoPresetCommand { get; private set; }
         public RelayCommand ResetPlinkoStatsCommand { get; private set; }
         public RelayCommand AddPlinkoGiftCommand { get; private set; }
         public RelayCommand ClearPlinkoStartGiftCommand { get; private set; }

@@ -5,6 +5,7 @@ using FenroDex.Views;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -25,6 +26,17 @@ namespace FenroDex.ViewModels
 {
     public sealed partial class MainViewModel : INotifyPropertyChanged
     {
+        // Diamond price per gift id, swapped whole when the gift catalog is rebuilt.
+        private Dictionary<int, int> _catalogCostById = new();
+
+        private string _plinkoGoldOddsNote = string.Empty;
+        // Wall-clock ms of the last Cancel all, so the overlay can mark what it cancelled.
+        private long _plinkoCancelledAtWall;
+        private long _plinkoWriteId;
+
+        public ObservableCollection<PlinkoBallExample> PlinkoBallExamples { get; } = new();
+        public ObservableCollection<PlinkoJackpotBandRow> PlinkoJackpotRows { get; } = new();
+
         /// Refreshes the Plinko page's odds, slot table, jackpot bands and notes from the active
         /// preset and the caps from Settings.
         private void RecomputePlinkoOdds()

@@ -14,6 +14,20 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // The live view's lists: effects, meters, tiles and the game and history tables.
+    public ObservableCollection<PlinkoEffectRow> PlinkoEffectRows { get; } = new();
+    public ObservableCollection<PlinkoMeter> PlinkoMeters { get; } = new();
+    public ObservableCollection<PlinkoStatTile> PlinkoStatTiles { get; } = new();
+    public ObservableCollection<string> PlinkoQueueCounts { get; } = new();
+    public ObservableCollection<string> PlinkoLeaderboardRows { get; } = new();
+    public ObservableCollection<string> PlinkoWinRows { get; } = new();
+    public ObservableCollection<string> PlinkoJackpotHistoryRows { get; } = new();
+    public ObservableCollection<string> PlinkoGamePoolRows { get; } = new();
+    public ObservableCollection<string> PlinkoGameTopRows { get; } = new();
+
+    // How many jackpots the history file held when last read or written.
+    private int _plinkoHistoryCount;
+
     private void RefreshPlinkoLive()
     {
         if (_plinkoRunner is not { } r) return;
@@ -172,7 +186,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 PlinkoDashboardText = g.Drops <= 0 ? "Ready to start a game" : $"Ready · last game {g.Balls:#,0} balls, {g.Jackpots} jackpot{(g.Jackpots == 1 ? "" : "s")}";
                 break;
         }
-        if (_plinkoNotice.Length > 0 && Environment.TickCount64 < _plinkoNoticeUntil && g.Phase == PlinkoGamePhase.Idle)
+        if (_plinkoNotice.Length > 0 && Environment.TickCount64 < _plinkoNoticeUntil && g.Phase == PlinkoGamePhase.Off)
             PlinkoGameSub = "Could not start: " + _plinkoNotice;
         else
             _plinkoNotice = string.Empty;
@@ -300,6 +314,24 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
+    // Cancel all: an "end" to every shocker on the USB hub, and a Stop to every OpenShock
+    // shocker. Both are fire-and-forget; what they could not stop runs out on its own.
+    private void PiShockUsbEndAll()
+    {
+        var usb = _piShockUsb;
+        if (usb is not { IsConnected: true }) return;
+        _ = usb.SendOperationsAsync(usb.ShockerIds, "end", 0, 0);
+    }
+
+    private void OpenShockStopAll()
+    {
+        var ids = GetTargetShockers("All").Where(s => s.IsOpenShock && s.OpenShockId.Length > 0).Select(s => s.OpenShockId).ToList();
+        if (ids.Count == 0) return;
+        _ = _openShock.IsConnected
+            ? _openShock.SendControlLiveAsync(ids, "Stop", 0, 0)
+            : _openShock.SendControlRestAsync(ids, "Stop", 0, 0);
+    }
+
     private async Task RunPlinkoJobAsync(PlinkoEffect e)
     {
         var runner = _plinkoRunner!;
@@ -320,7 +352,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // One last decision at send time, against the shockers the pulses will actually
         // hit (the rage mode's deny list is already out).
         var admit = runner.AdmitForSend(e, DeviceLimitsOf(targets));
-        if (admit.Outcome != PlinkoGateOutcome.Send) { runner.CompleteSend(e, admit, null); return; }
+        if (admit.Outcome != GateOutcome.Admit) { runner.CompleteSend(e, admit, null); return; }
         PlinkoSendReport report;
         try
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
@@ -27,6 +28,9 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // True while a Plinko jackpot's Rage runs, so that Rage does not hold Plinko's own effects back.
+    private volatile bool _plinkoRageRunning;
+
     private async Task<PlinkoSendReport> ExecutePlinkoActionAsync(PlinkoEffect e, PlinkoGateDecision d,
         List<PiShockDeviceEntry> targets)
     {
@@ -284,6 +288,20 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             .Replace("__TPL__", 6.ToString());
     }
   public bool CanShockBox => CanDev;
+
+    public ShockBoxConfig ShockBox { get; private set; } = new ShockBoxConfig().Normalize();
+    public ObservableCollection<ShockBoxWheelChoice> ShockBoxWheelChoices { get; } = new();
+
+    private CancellationTokenSource? _shockBoxCts;
+    private GiftCatalogItem? _selectedShockBoxBuyInGift;
+    private string _shockBoxTitle = string.Empty;
+    private string _shockBoxSub = string.Empty;
+    private string _shockBoxClock = string.Empty;
+    private bool _shockBoxRunning;
+    private string _shockBoxStatusLine = string.Empty;
+    private string _shockBoxPoolText = string.Empty;
+    private string _shockBoxPoolWarning = string.Empty;
+    private string _shockBoxOverlayReadText = string.Empty;
 
     public bool IsShockBoxInEffect
     {

@@ -1,6 +1,6 @@
 namespace FenroDex.Services.Plinko;
 
-public enum PlinkoGamePhase { Off, Idle, Betting, Dropping, Settling, Results }
+public enum PlinkoGamePhase { Off, Betting, Dropping, Settling, Results }
 
 public enum PlinkoGameEventKind { Started, LastCall, Ended }
 

@@ -54,6 +54,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     private static readonly Brush NeutralBrush = (Brush)new BrushConverter().ConvertFromString("#9CA3AF");
 
+    // Trigger Happy fight-back default: 30 (also a Doughnut's price in diamonds in the Plinko test gifts).
+    private const int TriggerHappyFightBackDefault = 30;
+
     private static readonly long PlinkoWallOffset = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - Environment.TickCount64;
 
     // ==================================================================== Plinko tests
@@ -132,7 +135,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     internal static bool HasRuleGift(MegaUltraRageRule r) => r.GiftId > 0 || !string.IsNullOrWhiteSpace(r.GiftName);
 
-    internal static PlinkoOutcome TestPrizeOutcome(string prize) => PlinkoOutcomes.FromSlot(
+    internal static PlinkoOutcome JackpotPrizeOutcome(string prize) => PlinkoOutcomes.FromSlot(
         new PlinkoSlot { Action = PlinkoJackpotPrizes.Segment(prize) },
         0, true, false, null);
 
