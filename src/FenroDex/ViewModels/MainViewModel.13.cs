@@ -327,9 +327,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     {
         var ids = GetTargetShockers("All").Where(s => s.IsOpenShock && s.OpenShockId.Length > 0).Select(s => s.OpenShockId).ToList();
         if (ids.Count == 0) return;
-        _ = _openShock.IsConnected
-            ? _openShock.SendControlLiveAsync(ids, "Stop", 0, 0)
-            : _openShock.SendControlRestAsync(ids, "Stop", 0, 0);
+        if (_openShock.IsConnected) _ = _openShock.SendControlLiveAsync(ids, "Stop", 0, 0);
+        else _ = _openShock.SendControlRestAsync(ids, "Stop", 0, 0);
     }
 
     private async Task RunPlinkoJobAsync(PlinkoEffect e)

@@ -94,7 +94,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             int pulses = await ExecuteRageModeAsync(spec.Pattern, spec.Action, spec.Peak,
                     spec.DurationSeconds, spec.Target, spec.Profile == 3,
-                    fromMod: true, targets: targets, pulseCts: e.Token)
+                    ct: e.Token, explicitTargets: targets)
                 .ConfigureAwait(false);
 
             bool cancelled = e.Token.IsCancellationRequested;
@@ -214,7 +214,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         RecordRecentShock(who, "🟡 PLINKO JACKPOT · " + e.Outcome.Label,
             d.Action, d.Intensity, seconds,
-            fromGift: false, loop: e.Outcome.Kind == PlinkoOutcomeKind.Rage);
+            logToFeed: false, isRage: e.Outcome.Kind == PlinkoOutcomeKind.Rage);
     }
 
     // One Recent shocks entry for the whole press, built from whatever actually
@@ -276,7 +276,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         string reaction = $"🟡 PLINKO{(stage.Length > 0 ? " " + stage : "")} · {round.BallCount} ball{(round.BallCount == 1 ? "" : "s")}: {string.Join(", ", parts)}";
 
         RecordRecentShock(who, reaction, aggregate.Action, aggregate.Intensity, seconds,
-            fromGift: false, loop: strongest.Outcome.Kind == PlinkoOutcomeKind.Rage);
+            logToFeed: false, isRage: strongest.Outcome.Kind == PlinkoOutcomeKind.Rage);
     }
 
     // The machine overlay page, pointed at the local state feed.
@@ -287,6 +287,91 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             .Replace("__POLL_MS__", 150.ToString())
             .Replace("__TPL__", 6.ToString());
     }
+
+    // The Plinko overlay page: polls the state file and draws the board, the balls along their
+    // planned paths, the round and the game banner. __TPL__ is the page's version; a state file
+    // written for another version makes the page reload itself.
+    private const string PlinkoHtmlTemplate = """
+<!DOCTYPE html>
+<html><head><meta charset="utf-8"><title>Plinko</title>
+<style>
+html,body{margin:0;background:transparent;overflow:hidden;font-family:'Segoe UI',Arial,sans-serif;color:#fff}
+#wrap{position:absolute;left:50%;top:0;transform:translateX(-50%);text-align:center}
+#banner,#round{font-weight:700;text-shadow:0 2px 6px #000;margin:6px 0}
+#banner{font-size:30px;color:#facc15}#round{font-size:20px}
+#lead{position:absolute;right:12px;top:12px;font-size:16px;text-align:right;text-shadow:0 2px 4px #000}
+canvas{display:block;margin:0 auto}
+</style></head><body>
+<div id="wrap"><div id="banner"></div><div id="round"></div><canvas id="c"></canvas></div>
+<div id="lead"></div>
+<script>
+const URL='__STATE_URL__', POLL=__POLL_MS__, TPL=__TPL__;
+let st=null, skew=0, lastId=-1, lastSession=null;
+const cv=document.getElementById('c'), g=cv.getContext('2d');
+const esc=s=>String(s??'').replace(/[&<>"']/g,c=>({'&':'&amp;','<':'&lt;','>':'&gt;','"':'&quot;',"'":'&#39;'}[c]));
+const clock=ms=>{ms=Math.max(0,ms);const s=Math.ceil(ms/1000);return Math.floor(s/60)+':'+String(s%60).padStart(2,'0');};
+async function poll(){
+  try{
+    const r=await fetch(URL+'?t='+Date.now(),{cache:'no-store'});
+    if(r.ok){const s=await r.json();
+      if(s.tpl!==TPL){location.reload();return;}
+      if(s.session!==lastSession||s.id>lastId){lastSession=s.session;lastId=s.id;skew=s.now-Date.now();st=s;}}
+  }catch(e){}
+  setTimeout(poll,POLL);
+}
+function text(now){
+  const b=document.getElementById('banner'), rd=document.getElementById('round'), ld=document.getElementById('lead');
+  let t='';const gm=st.game;
+  if(st.paused)t='Plinko paused';
+  else if(gm&&gm.phase==='betting')t='PLINKO · bets open · drop in '+clock(gm.betEndsAt-now)+(gm.lastCall?' · LAST CALL':'');
+  else if(gm&&gm.phase==='dropping')t='PLINKO · drop '+gm.drops;
+  else if(gm&&gm.phase==='results')t='PLINKO over · '+gm.balls+' balls'+(gm.top.length?' · top: '+gm.top[0].user:'')
+    +(gm.winners.length?' · jackpot: '+gm.winners.map(w=>w.user).join(', '):'');
+  b.innerHTML=esc(t);
+  const r=st.round;
+  rd.innerHTML=r&&!r.done?esc((r.drop>0?'Drop '+r.drop+' · '+r.players.length+' players':r.user+' · '+r.gift+(r.count>1?' x'+r.count:''))
+    +' · '+r.balls+' balls'+(r.dry?' (test)':'')+(r.bonus?' (bonus)':'')):'';
+  ld.innerHTML=(st.leaderboard||[]).map((l,i)=>esc((i+1)+'. '+l.user+' · '+l.balls)).join('<br>');
+}
+function draw(){
+  requestAnimationFrame(draw);
+  if(!st||!st.enabled){cv.width=0;document.getElementById('banner').textContent='';document.getElementById('round').textContent='';return;}
+  const now=Date.now()+skew, rows=st.preset.rows;
+  const W=Math.round(window.innerWidth*(st.preset.width||90)/100), gap=W/(rows+2), rowH=gap*0.9;
+  const H=Math.round(rowH*(rows+2)+70);
+  if(cv.width!==W||cv.height!==H){cv.width=W;cv.height=H;}
+  g.clearRect(0,0,W,H);text(now);
+  const cx=W/2, top=gap*0.6, X=(i,k)=>cx+(k-i/2)*gap, Y=i=>top+i*rowH;
+  g.fillStyle='rgba(255,255,255,.85)';
+  for(let i=0;i<rows;i++)for(let k=0;k<=i+2;k++){g.beginPath();g.arc(X(i+2,k),Y(i),gap*0.08,0,7);g.fill();}
+  const sy=Y(rows)+4, sh=60;
+  st.slots.forEach((s,k)=>{const x=X(rows,k)-gap/2+2;
+    g.fillStyle=s.color||'#e9e2cf';g.fillRect(x,sy,gap-4,sh);
+    g.fillStyle='#111';g.font='bold '+Math.max(10,gap*0.22)+'px Segoe UI';g.textAlign='center';
+    g.fillText(s.label,x+gap/2-2,sy+sh*0.45,gap-8);g.font=Math.max(9,gap*0.16)+'px Segoe UI';
+    g.fillText(st.preset.oddsStrip?s.odds:s.sub,x+gap/2-2,sy+sh*0.8,gap-8);});
+  for(const b of st.balls){
+    const el=now-b.releaseAt; if(el<0)continue;
+    const R=i=>{let n=0;for(let j=0;j<i&&j<b.path.length;j++)if(b.path[j]==='R')n++;return n;};
+    // A slow ball takes its last row and its fall slower: 1.5 rows and 0.8 falls more in all.
+    const last=b.row*(b.slow?2.5:1), fall=b.fall*(b.slow?1.8:1), mid=b.entry+(rows-2)*b.row, end=mid+last;
+    let x,y;
+    const hop=(i,f)=>{x=X(i,R(i))+(X(i+1,R(i+1))-X(i,R(i)))*f;y=Y(i)+rowH*f-Math.sin(f*Math.PI)*rowH*0.35;};
+    if(el<b.entry){x=X(0,0);y=Y(0)-gap+(gap*el/Math.max(1,b.entry));}
+    else if(el<mid){const i=Math.floor((el-b.entry)/b.row);hop(i,(el-b.entry)/b.row-i);}
+    else if(el<end)hop(rows-2,(el-mid)/last);
+    else if(el<end+fall){const f=(el-end)/Math.max(1,fall);x=X(rows-1,R(rows-1))+(X(rows,b.slot)-X(rows-1,R(rows-1)))*f;y=Y(rows-1)+(rowH+sh*0.5)*f;}
+    else{ if(el>end+fall+4000)continue; x=X(rows,b.slot);y=Y(rows)+sh*0.5;
+      const fx=st.effects[String(b.fx)]||'', cancelled=fx.startsWith('cancelled')||(st.cancelledAt&&b.releaseAt<st.cancelledAt);
+      g.fillStyle=b.jackpot?'#facc15':'#fff';g.font='bold '+Math.max(12,gap*0.24)+'px Segoe UI';g.textAlign='center';
+      g.fillText((b.user?b.user+': ':'')+(cancelled?'Cancelled':b.jackpot?'JACKPOT! '+b.label:b.label),x,Y(rows)-8);}
+    g.fillStyle=b.type==='gold'?'#fbbf24':b.type==='spark'?'#38bdf8':'#f8fafc';
+    g.beginPath();g.arc(x,y,gap*0.16,0,7);g.fill();
+  }
+}
+poll();draw();
+</script></body></html>
+""";
   public bool CanShockBox => CanDev;
 
     public ShockBoxConfig ShockBox { get; private set; } = new ShockBoxConfig().Normalize();
@@ -422,14 +507,14 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private void InitializeShockBox()
     {
         ShowShockBoxCommand = new RelayCommand(() => NavigateGated(AppPage.ShockBox, CanShockBox, "Shock Box"));
-        StartShockBoxDryCommand = new RelayCommand(() => StartShockBoxGame("You (test)", dryRun: true));
-        StartShockBoxCommand = new RelayCommand(() => StartShockBoxGame("You", dryRun: false));
+        StartShockBoxDryCommand = new RelayCommand(() => StartShockBoxGame("You (test)", dry: true));
+        StartShockBoxCommand = new RelayCommand(() => StartShockBoxGame("You", dry: false));
         EndShockBoxCommand = new RelayCommand(() => CancelShockBox("ended by the streamer", true));
         ShockBoxMoveCommand = new RelayCommand(() =>
         {
             var act = _shockBox?.RandomMove();
             if (act == null) { ShockBoxNote("No move to make: start a test game first."); return; }
-            ShockBoxSay(act.Value.Word, act.Value.Total);
+            ShockBoxSay(act.Value.cmd, act.Value.n);
         });
         ShockBoxSayCommand = new RelayCommand<string>(w => { if (!string.IsNullOrEmpty(w)) ShockBoxSay(w, 0); });
         ShockBoxTestBuyInCommand = new RelayCommand(() =>
@@ -439,7 +524,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             if (!_shockBox.IsRunning)
             {
                 // Nobody is in it yet, so this one buys it and is its first player.
-                StartShockBoxGame(name, dryRun: true);
+                StartShockBoxGame(name, dry: true);
                 return;
             }
             int n = _shockBox.JoinLine(name);

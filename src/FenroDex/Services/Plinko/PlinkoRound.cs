@@ -58,7 +58,7 @@ public sealed class PlinkoRound
 
 public sealed record PlinkoRequestResult(bool Accepted, string Message, int Balls, int Trimmed);
 
-public sealed record PlinkoCancelResult(int Effects, int Gifts, int Balls, bool StopSent, bool PendingEffects);
+public sealed record PlinkoCancelResult(int Effects, int Gifts, int Balls, bool StopSent, bool DryRound);
 
 /// <summary>What a device write actually did.</summary>
 public sealed class PlinkoSendReport
