@@ -154,4 +154,19 @@ public class PlinkoRunnerTests
         Assert.DoesNotContain(effects, e => e.State == PlinkoEffectState.Scheduled);
         Assert.True(_runner.IsIdle);
     }
+
+    [Fact]
+    public void CancelAllReportsTheTestDropOnTheBoardAndNeverTouchesADevice()
+    {
+        AllSlots(new WheelSegment { Kind = "shock", Intensity = 30, DurationSeconds = 1 });
+        Assert.True(_runner.Request(new PlinkoRoundRequest { Viewer = "You (test)", Dry = true, Mix = new() { ["standard"] = 3 } }).Accepted);
+        Run(5_000, () => _runner.Snapshot().Current != null);
+
+        var result = _runner.CancelAll("Cancelled by the streamer");
+        Run(30_000);
+
+        Assert.True(result.DryRound);
+        Assert.False(_runner.CancelAll("again").DryRound);
+        Assert.Empty(_host.Device);
+    }
 }
