@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Threading;
 using Microsoft.Win32;
@@ -10,6 +11,221 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel
 {
+    private string _panicHotkey = "Ctrl+Shift+P";
+    private bool _useGlobalGiftCatalog;
+    private string _piShockUsername2 = string.Empty;
+    private bool _piShock2Enabled;
+    private bool _piShockUsbEnabled = true;
+    private string _piShockUsbPort = PiShockSerialService.AutoPort;
+    private bool _openShockEnabled;
+    private string _openShockServer = "https://api.openshock.app";
+    private bool _isObsEnabled;
+    private string _obsHost = "localhost";
+    private bool _obsStackSourceActivations;
+    private int _cooldownSeconds = 10;
+    private bool _rageModeEnabled;
+    private int _rageModeGiftId;
+    private int _rageModePeakIntensity = 100;
+    private double _rageModeDurationSeconds = 45;
+    private string _rageModeActionType = "Shock";
+    private string _rageModePattern = "Sustained Max";
+    private string _rageModeTargetDevice = "All";
+    private List<int> _rageModeExcludedShockerIds = new();
+    private RageModeConfig _rageMode2Config = new();
+    private RageModeConfig _rageMode3Config = new() { Pattern = "Random Chaos" };
+    // The tier as older versions saved it in plain text; read once when the licence state is restored.
+    private string _legacyPlaintextTier = "none";
+
+    public string PanicHotkey
+    {
+        get => _panicHotkey;
+        set => SetField(ref _panicHotkey, value ?? string.Empty);
+    }
+
+    public bool UseGlobalGiftCatalog
+    {
+        get => _useGlobalGiftCatalog;
+        set => SetField(ref _useGlobalGiftCatalog, value);
+    }
+
+    public string PiShockUsername2
+    {
+        get => _piShockUsername2;
+        set => SetField(ref _piShockUsername2, NormalizePiShockUsername(value));
+    }
+
+    /// <summary>The second PiShock account's on/off switch.</summary>
+    public bool PiShock2Enabled
+    {
+        get => _piShock2Enabled;
+        set => SetField(ref _piShock2Enabled, value);
+    }
+
+    public bool PiShockUsbEnabled
+    {
+        get => _piShockUsbEnabled;
+        set { if (SetField(ref _piShockUsbEnabled, value) && !_isApplyingSettings) ApplyPiShockUsbSetting(); }
+    }
+
+    public string PiShockUsbPort
+    {
+        get => _piShockUsbPort;
+        set { if (SetField(ref _piShockUsbPort, string.IsNullOrWhiteSpace(value) ? PiShockSerialService.AutoPort : value.Trim()) && !_isApplyingSettings) ApplyPiShockUsbSetting(); }
+    }
+
+    public bool OpenShockEnabled
+    {
+        get => _openShockEnabled;
+        set => SetField(ref _openShockEnabled, value);
+    }
+
+    public string OpenShockServer
+    {
+        get => _openShockServer;
+        set => SetField(ref _openShockServer, OpenShockService.NormalizeServer(value));
+    }
+
+    /// <summary>The OBS integration's on/off switch; off skips the auto-connect at start-up.</summary>
+    public bool IsObsEnabled
+    {
+        get => _isObsEnabled;
+        set => SetField(ref _isObsEnabled, value);
+    }
+
+    public string ObsHost
+    {
+        get => _obsHost;
+        set => SetField(ref _obsHost, value?.Trim() ?? string.Empty);
+    }
+
+    /// <summary>When on, a gift combo shows its OBS source once per gift.</summary>
+    public bool ObsStackSourceActivations
+    {
+        get => _obsStackSourceActivations;
+        set => SetField(ref _obsStackSourceActivations, value);
+    }
+
+    /// <summary>Seconds between two triggers of a mapping.</summary>
+    public int CooldownSeconds
+    {
+        get => _cooldownSeconds;
+        set => SetField(ref _cooldownSeconds, Math.Max(0, value));
+    }
+
+    public bool RageModeEnabled
+    {
+        get => _rageModeEnabled;
+        set => SetField(ref _rageModeEnabled, value);
+    }
+
+    public int RageModeGiftId
+    {
+        get => _rageModeGiftId;
+        set => SetField(ref _rageModeGiftId, Math.Max(0, value));
+    }
+
+    public int RageModePeakIntensity
+    {
+        get => _rageModePeakIntensity;
+        set => SetField(ref _rageModePeakIntensity, Math.Clamp(value, 1, 100));
+    }
+
+    public double RageModeDurationSeconds
+    {
+        get => _rageModeDurationSeconds;
+        set => SetField(ref _rageModeDurationSeconds, value);
+    }
+
+    public string RageModeActionType
+    {
+        get => _rageModeActionType;
+        set => SetField(ref _rageModeActionType, value);
+    }
+
+    public string RageModePattern
+    {
+        get => _rageModePattern;
+        set => SetField(ref _rageModePattern, value);
+    }
+
+    public string RageModeTargetDevice
+    {
+        get => _rageModeTargetDevice;
+        set { if (SetField(ref _rageModeTargetDevice, value)) RefreshRageShockerChoices(); }
+    }
+
+    // Starts or stops the PiShock USB link after its settings changed.
+    private void ApplyPiShockUsbSetting()
+    {
+        if (PiShockUsbEnabled) _piShockUsb.Start(PiShockUsbPort);
+        else _piShockUsb.Stop();
+    }
+
+    private void ApplyTtsSettings(SettingsModel settings)
+    {
+        TtsEnabled = settings.TtsEnabled;
+        TtsMinMemberLevel = settings.TtsMinMemberLevel;
+        TtsSubscribersOnly = settings.TtsSubscribersOnly;
+        TtsModeratorsOnly = settings.TtsModeratorsOnly;
+        TtsAssignedUsersOnly = settings.TtsAssignedUsersOnly;
+        TtsRandomVoice = settings.TtsRandomVoice;
+        TtsFavouritesOnly = settings.TtsFavouritesOnly;
+        TtsReadEveryMessage = settings.TtsReadEveryMessage;
+        TtsReadHostMessages = settings.TtsReadHostMessages;
+        TtsPrefix = settings.TtsPrefix;
+        TtsAnnounceDenials = settings.TtsAnnounceDenials;
+        TtsSkipLinks = settings.TtsSkipLinks;
+        TtsDefaultVoiceId = settings.TtsDefaultVoiceId;
+        TtsDefaultVoiceName = settings.TtsDefaultVoiceName;
+        TtsVolume = settings.TtsVolume;
+        TtsSpeed = settings.TtsSpeed;
+        TtsMaxCharacters = settings.TtsMaxCharacters;
+        TtsCooldownSeconds = settings.TtsCooldownSeconds;
+        TtsGlobalCooldownSeconds = settings.TtsGlobalCooldownSeconds;
+        TtsReadUsername = settings.TtsReadUsername;
+        TtsSelectedCategory = TtsCategories.FirstOrDefault(c => c.UseCases == settings.TtsVoiceCategory) ?? TtsCategories[0];
+        _ttsModelChosen = settings.TtsModelChosen;
+    }
+
+    private void ApplyEmojiHuntSettings(SettingsModel settings)
+    {
+        EmojiHuntEnabled = settings.EmojiHuntEnabled;
+        EmojiHuntCategories = settings.EmojiHuntCategories;
+        EmojiHuntProgressiveDifficulty = settings.EmojiHuntProgressiveDifficulty;
+        EmojiHuntStartDifficulty = settings.EmojiHuntStartDifficulty;
+        EmojiHuntEasyCount = settings.EmojiHuntEasyCount;
+        EmojiHuntMediumCount = settings.EmojiHuntMediumCount;
+        EmojiHuntHardCount = settings.EmojiHuntHardCount;
+        EmojiHuntExtremeCount = settings.EmojiHuntExtremeCount;
+        EmojiHuntEndAfterRun = settings.EmojiHuntEndAfterRun;
+        EmojiHuntShapeEasy = settings.EmojiHuntShapeEasy;
+        EmojiHuntShapeHard = settings.EmojiHuntShapeHard;
+        EmojiHuntPartLockIn = settings.EmojiHuntPartLockIn;
+        EmojiHuntUseTwemoji = settings.EmojiHuntUseTwemoji;
+        EmojiHuntActionType = settings.EmojiHuntActionType;
+        EmojiHuntTargetDevice = settings.EmojiHuntTargetDevice;
+        EmojiHuntDurationSeconds = settings.EmojiHuntDurationSeconds;
+        EmojiHuntIntensityMode = settings.EmojiHuntIntensityMode;
+        EmojiHuntFlatIntensity = settings.EmojiHuntFlatIntensity;
+        EmojiHuntStartIntensity = settings.EmojiHuntStartIntensity;
+        EmojiHuntStepIntensity = settings.EmojiHuntStepIntensity;
+        EmojiHuntMaxIntensity = settings.EmojiHuntMaxIntensity;
+        EmojiHuntGiveUpPenalty = settings.EmojiHuntGiveUpPenalty;
+        EmojiHuntTieToDifficulty = settings.EmojiHuntTieToDifficulty;
+        EmojiHuntGuessesPerHint = settings.EmojiHuntGuessesPerHint;
+        EmojiHuntSecondsPerHint = settings.EmojiHuntSecondsPerHint;
+        EmojiHuntMaxHints = settings.EmojiHuntMaxHints;
+        EmojiHuntSkipVotes = settings.EmojiHuntSkipVotes;
+        EmojiHuntHintGiftName = settings.EmojiHuntHintGiftName;
+        EmojiHuntCompleteGiftName = settings.EmojiHuntCompleteGiftName;
+        EmojiHuntHintGiftId = settings.EmojiHuntHintGiftId;
+        EmojiHuntCompleteGiftId = settings.EmojiHuntCompleteGiftId;
+        EmojiHuntRoundCooldownSeconds = settings.EmojiHuntRoundCooldownSeconds;
+        EmojiHuntShocksEnabled = settings.EmojiHuntShocksEnabled;
+        EmojiHuntShowGuesserNames = settings.EmojiHuntShowGuesserNames;
+        EmojiHuntMaxShocksPerHour = settings.EmojiHuntMaxShocksPerHour;
+    }
+
     void LoadSettings()
     {
         var settings = SettingsService.Load();
@@ -63,6 +279,7 @@ public sealed partial class MainViewModel
         PiShockUsbEnabled = settings.PiShockUsbEnabled;
         PiShockUsbPort = settings.PiShockUsbPort;
         OpenShockEnabled = settings.OpenShockEnabled;
+        PiShock2Enabled = settings.PiShock2Enabled;
         OpenShockServer = settings.OpenShockServer;
         });
         Load("PiShock shockers", () =>
@@ -82,7 +299,7 @@ public sealed partial class MainViewModel
         });
         Load("OBS", () =>
         {
-        ObsEnabled = settings.ObsEnabled;
+        IsObsEnabled = settings.ObsEnabled;
         ObsHost = settings.ObsHost;
         ObsPort = settings.ObsPort;
         ObsPassword = settings.ObsPassword ?? string.Empty;

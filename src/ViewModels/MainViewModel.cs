@@ -10,11 +10,67 @@ using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
+using System.Collections.ObjectModel;
 
 namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel
 {
+    // ── OBS WebSocket state ───────────────────────────────────────────
+    private ClientWebSocket? _obsSocket;
+    private CancellationTokenSource? _obsCts;
+    private readonly SemaphoreSlim _obsSendLock = new(1, 1);
+    private DateTime _lastObsSendTime = DateTime.MinValue;
+    private int _obsRequestId;
+    private string? _obsCurrentSceneName;
+    private readonly object _obsSourceIdsLock = new();
+    private readonly Dictionary<string, int> _obsSourceItemIds = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, TaskCompletionSource<bool>> _obsActivationCompletions = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _obsTimerDurationSources = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The current scene's sources, each with its "leave alone" box.</summary>
+    public ObservableCollection<ObsSourceIgnoreItem> ObsSourceIgnoreList { get; } = new();
+
+    /// <summary>The shocker boxes of Rage Mode 1, 2 and 3.</summary>
+    public ObservableCollection<RageShockerChoice> RageShockerChoices { get; } = new();
+    public ObservableCollection<RageShockerChoice> RageMode2ShockerChoices { get; } = new();
+    public ObservableCollection<RageShockerChoice> RageMode3ShockerChoices { get; } = new();
+
+    // Shows an error in the banner (on the UI thread) and in the debug log.
+    private void ShowError(string message)
+    {
+        if (!_dispatcher.CheckAccess())
+        {
+            _dispatcher.BeginInvoke(() => ShowError(message));
+            return;
+        }
+        DebugLog("[Error] " + message);
+        ErrorBannerText = message;
+        HasErrorBanner = !string.IsNullOrWhiteSpace(message);
+    }
+
+    // Rebuilds the three rage shocker lists from the shocker list and each slot's target and exclusions.
+    private void RefreshRageShockerChoices()
+    {
+        FillRageShockerChoices(RageShockerChoices, 1, RageModeTargetDevice, _rageModeExcludedShockerIds);
+        FillRageShockerChoices(RageMode2ShockerChoices, 2, _rageMode2Config.TargetDevice, _rageMode2Config.ExcludedShockerIds ??= []);
+        FillRageShockerChoices(RageMode3ShockerChoices, 3, _rageMode3Config.TargetDevice, _rageMode3Config.ExcludedShockerIds ??= []);
+    }
+
+    // A shocker box of a rage slot changed: the unticked shockers become that slot's exclusions.
+    private void OnRageShockersTicked(int slot)
+    {
+        var list = slot switch { 2 => RageMode2ShockerChoices, 3 => RageMode3ShockerChoices, _ => RageShockerChoices };
+        var excluded = list.Where(c => !c.IsChecked).Select(c => c.ShockerId).ToList();
+        switch (slot)
+        {
+            case 2: _rageMode2Config.ExcludedShockerIds = excluded; break;
+            case 3: _rageMode3Config.ExcludedShockerIds = excluded; break;
+            default: _rageModeExcludedShockerIds = excluded; break;
+        }
+        SaveSettingsDebounced();
+    }
+
     private void ExportMappings()
     {
         try

@@ -67,6 +67,7 @@ public sealed class SettingsModel
     public bool PiShockUsbEnabled { get; set; } = true;
     public string PiShockUsbPort { get; set; } = "Auto";
     public bool OpenShockEnabled { get; set; }
+    public bool PiShock2Enabled { get; set; }
     public string OpenShockServer { get; set; } = "https://api.openshock.app";
     public string SelectedPiShockDevice { get; set; } = "Default Device";
     public string? PiShockShareCode { get; set; }

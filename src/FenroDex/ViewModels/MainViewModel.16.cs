@@ -90,6 +90,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             _dispatcher.BeginInvoke(new Action(AutoFetchGiftCatalogOnConnect));
         }
     }
+    // Fetches the gift catalog of the connected room (again, on the periodic refresh).
+    private void AutoFetchGiftCatalogOnConnect()
+    {
+        _giftCatalogLastAttemptKey = null;
+        GiftCatalogStatus = "Fetching gift catalog...";
+        _ = RequestGiftCatalogRefreshAsync();
+    }
     private void SetAutoConnectingStatus(string username)
     {
         StatusText = "Connecting...";

@@ -26,6 +26,59 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 {
     public event PropertyChangedEventHandler? PropertyChanged;
 
+    private AppPage _currentPage = AppPage.Dashboard;
+    private DispatcherTimer? _statsAutoRefresh;
+    private readonly DebugLogService _debugLog = new();
+    private string _username = string.Empty;
+    private string _statusText = "Sidecar offline";
+    private string _statusMessage = string.Empty;
+    private string _connectionSubStatus = "Disconnected";
+    private bool _isConnected;
+    private bool _isBusy;
+    private bool _isSidecarConnected;
+    private bool _isLoading;
+    private string _loadingMessage = string.Empty;
+    private bool _hasErrorBanner;
+    private string _errorBannerText = string.Empty;
+    private int _viewerCount;
+    private int _sessionGiftCount;
+    private int _sessionTriggerCount;
+    private int _sessionTotalDiamonds;
+    private string _lastEventTime = string.Empty;
+    private string _giftCatalogStatus = string.Empty;
+    private string _giftCatalogLastUpdated = string.Empty;
+    private string _chatSearchText = string.Empty;
+    private bool _onlyMods;
+    private string _giftSearchText = string.Empty;
+    private string _commandSearchText = string.Empty;
+    private string _mappingSearchText = string.Empty;
+    private GiftCatalogItem? _selectedAddGift;
+    private int _giftMinDiamonds;
+    private string _selectedGiftCategory = "All";
+    private GiftCatalogItem? _selectedGiftCatalogItem;
+    private GiftMappingRule? _selectedMapping;
+    private ObsSceneMappingRule? _selectedObsMapping;
+    private ChatCommand? _selectedChatCommand;
+    private bool _startMinimized;
+    private bool _launchOnStartup;
+    private string _defaultTikTokUsername = string.Empty;
+    private string _piShockApiKey = string.Empty;
+    private bool _isPiShockKeyVisible;
+    private bool _isPiShockApiValidated;
+    private string _piShockUsername = string.Empty;
+    private PiShockDeviceEntry? _selectedShocker;
+    private string _testTargetDevice = "All";
+    private string _likesShockTargetDevice = "All";
+    private bool _autoReconnectEnabled = true;
+    private string _selectedReconnectBackoff = "Auto";
+    private string _tikTokSigningApiKey = string.Empty;
+    private bool _enableDebugLogging;
+    private bool _enableSoundNotifications;
+    private string _selectedTheme = "Dark";
+    private string _diagnosticsStatus = string.Empty;
+    private string _piShockValidationMessage = string.Empty;
+    private bool _isObsConnected;
+
     public ObservableCollection<ChatItem> ChatItems { get; } = new();
     public ObservableCollection<GiftItem> GiftItems { get; } = new();
     public BulkObservableCollection<GiftCatalogItem> GiftCatalogItems { get; } = new();
@@ -305,6 +358,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     public bool IsCarouselPage => CurrentPage == AppPage.Carousel;
     public bool IsOpenSeasonPage => CurrentPage == AppPage.OpenSeason;
     public bool IsFuzzyBuzzyPage => CurrentPage == AppPage.FuzzyBuzzy;
+    public bool IsPlinkoPage => CurrentPage == AppPage.Plinko;
 
     public string Username
     {
@@ -780,4 +834,59 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         get => _piShockValidationMessage;
         private set => SetField(ref _piShockValidationMessage, value);
     }
+
+    public bool IsObsConnected
+    {
+        get => _isObsConnected;
+        private set
+        {
+            if (SetField(ref _isObsConnected, value))
+            {
+                DisconnectAllCommand.RaiseCanExecuteChanged();
+                OnPropertyChanged(nameof(CanDisconnectAll));
+            }
+        }
+    }
+
+    public string ListenerStatusLabel => IsConnected ? "Listening" : "Not listening";
+
+    public string SidecarStatusLabel => IsSidecarConnected ? "Connector online" : "Connector offline";
+
+    public System.Windows.Media.Brush ReadyIndicatorBrush =>
+        IsSidecarConnected ? System.Windows.Media.Brushes.LimeGreen : System.Windows.Media.Brushes.IndianRed;
+
+    public System.Windows.Media.Brush TikTokStatusBrush => StatusText switch
+    {
+        "Connected" or "Ready" => System.Windows.Media.Brushes.LimeGreen,
+        "Connecting..." or "Reconnecting..." => System.Windows.Media.Brushes.Orange,
+        _ => System.Windows.Media.Brushes.IndianRed
+    };
+
+    public string PiShockStatusLabel =>
+        string.IsNullOrWhiteSpace(PiShockApiKey) ? "No API key"
+        : IsPiShockApiValidated ? "Validated" : "Not validated";
+
+    public System.Windows.Media.Brush PiShockStatusBrush =>
+        IsPiShockApiValidated ? System.Windows.Media.Brushes.LimeGreen
+        : string.IsNullOrWhiteSpace(PiShockApiKey) ? System.Windows.Media.Brushes.Gray : System.Windows.Media.Brushes.Orange;
+
+    private static string NormalizePiShockApiKey(string? value) => value?.Trim() ?? string.Empty;
+
+    private static string NormalizePiShockUsername(string? value) => value?.Trim() ?? string.Empty;
+
+    private void RefreshCommandStates()
+    {
+        OnPropertyChanged(nameof(CanConnect));
+        OnPropertyChanged(nameof(CanDisconnect));
+        OnPropertyChanged(nameof(CanFetchGifts));
+        OnPropertyChanged(nameof(CanDisconnectAll));
+        ConnectCommand?.RaiseCanExecuteChanged();
+        DisconnectCommand?.RaiseCanExecuteChanged();
+        FetchGiftsCommand?.RaiseCanExecuteChanged();
+        DisconnectAllCommand?.RaiseCanExecuteChanged();
+    }
+
+    // The signing-service key goes to the connector for its next joins; an empty key clears it.
+    private Task SendSigningKeyToSidecarAsync() =>
+        SendSidecarAsync(new { type = "set_signing_key", apiKey = TikTokSigningApiKey ?? string.Empty });
 }

@@ -22,6 +22,195 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // Like counters: the last total seen, and the likes gathered toward the next shock / jumpscare.
+    private int _lastTotalLikes;
+    private int _likesAccumulated;
+    private int _jumpscareLikesAccumulated;
+    private int _totalLikes;
+    private bool _likesShockEnabled;
+    private int _likesPerShock = 5000;
+    private int _likesShockIntensity = 20;
+    private double _likesShockDurationSeconds = 1.5;
+    private string _likesShockActionType = "Shock";
+    private bool _disableBoxGifts;
+    private readonly TikFinityServerService _tikFinityServer;
+    private string _tikFinityServerStatus = "Stopped";
+    private bool _tikFinityEnabled;
+    private int _tikFinityPort = 8832;
+    private string _tikFinityAllowedOriginsText = "https://tikfinity.zerody.one";
+    private int _overlayServerPort = 8911;
+    private string _overlayServerStatus = "Stopped";
+    private string _wheelName = string.Empty;
+    private string _tikFinityCarouselStatus = string.Empty;
+
+    public int TotalLikes
+    {
+        get => _totalLikes;
+        private set => SetField(ref _totalLikes, value, nameof(TotalLikes));
+    }
+
+    public bool LikesShockEnabled
+    {
+        get => _likesShockEnabled;
+        set => SetField(ref _likesShockEnabled, value, nameof(LikesShockEnabled));
+    }
+
+    public int LikesPerShock
+    {
+        get => _likesPerShock;
+        set => SetField(ref _likesPerShock, Math.Max(1, value), nameof(LikesPerShock));
+    }
+
+    public int LikesShockIntensity
+    {
+        get => _likesShockIntensity;
+        set => SetField(ref _likesShockIntensity, value, nameof(LikesShockIntensity));
+    }
+
+    public double LikesShockDurationSeconds
+    {
+        get => _likesShockDurationSeconds;
+        set => SetField(ref _likesShockDurationSeconds, value, nameof(LikesShockDurationSeconds));
+    }
+
+    public string LikesShockActionType
+    {
+        get => _likesShockActionType;
+        set => SetField(ref _likesShockActionType, value, nameof(LikesShockActionType));
+    }
+
+    /// <summary>Box gifts (sent to a guest, not the host) trigger no mapped action while on.</summary>
+    public bool DisableBoxGifts
+    {
+        get => _disableBoxGifts;
+        set => SetField(ref _disableBoxGifts, value, nameof(DisableBoxGifts));
+    }
+
+    public bool TikFinityEnabled
+    {
+        get => _tikFinityEnabled;
+        set
+        {
+            if (!SetField(ref _tikFinityEnabled, value, nameof(TikFinityEnabled))) return;
+            if (value) StartTikFinityServer();
+            else StopTikFinityServer();
+        }
+    }
+
+    public int TikFinityPort
+    {
+        get => _tikFinityPort;
+        set => SetField(ref _tikFinityPort, Math.Clamp(value, 1, 65535), nameof(TikFinityPort));
+    }
+
+    /// <summary>The origins allowed to call the TikFinity API, one a line.</summary>
+    public string TikFinityAllowedOriginsText
+    {
+        get => _tikFinityAllowedOriginsText;
+        set
+        {
+            if (SetField(ref _tikFinityAllowedOriginsText, value ?? string.Empty, nameof(TikFinityAllowedOriginsText)))
+                _tikFinityServer.AllowedOrigins = ParseAllowedOrigins(_tikFinityAllowedOriginsText);
+        }
+    }
+
+    public string TikFinityServerStatus
+    {
+        get => _tikFinityServerStatus;
+        private set => SetField(ref _tikFinityServerStatus, value, nameof(TikFinityServerStatus));
+    }
+
+    public string EmojiHuntOverlayUrl => $"{AppConstants.OverlayBaseUrl}/emojihunt.html?port={OverlayServerPort}";
+    public string EmojiHuntOverlayFilePath => Path.Combine(GetOverlayFolder(), "emojihunt.html");
+
+    // ---- Connector message fields ----
+    private static string GetString(JsonElement root, string name) =>
+        root.TryGetProperty(name, out var value) && value.ValueKind != JsonValueKind.Null
+            ? (value.ValueKind == JsonValueKind.String ? value.GetString() : value.GetRawText())
+            : null;
+
+    private static int GetInt(JsonElement root, string name, int fallback)
+    {
+        if (!root.TryGetProperty(name, out var value)) return fallback;
+        if (value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var n))
+            return (int)Math.Clamp(n, int.MinValue, int.MaxValue);
+        return value.ValueKind == JsonValueKind.String && int.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed)
+            ? parsed
+            : fallback;
+    }
+
+    private static bool GetBool(JsonElement root, string name) => GetOptionalBool(root, name) ?? false;
+
+    private static bool? GetOptionalBool(JsonElement root, string name)
+    {
+        if (!root.TryGetProperty(name, out var value)) return null;
+        return value.ValueKind switch
+        {
+            JsonValueKind.True => true,
+            JsonValueKind.False => false,
+            JsonValueKind.String when bool.TryParse(value.GetString(), out var b) => b,
+            _ => null
+        };
+    }
+
+    // The connector's ISO 8601 UTC time shown as local HH:mm:ss; now when missing or unreadable.
+    private static string ParseTimestamp(string value)
+    {
+        var time = DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var parsed)
+            ? parsed.LocalDateTime
+            : DateTime.Now;
+        return time.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+    }
+
+    private static void TrimCollectionFromEnd<T>(IList<T> items, int maxCount)
+    {
+        while (items.Count > maxCount)
+            items.RemoveAt(items.Count - 1);
+    }
+
+    private void EndLoading()
+    {
+        IsLoading = false;
+        LoadingMessage = string.Empty;
+        IsBusy = false;
+    }
+
+    private bool IsEmojiHuntCompleteGift(int giftId, string giftName, string giftHash) =>
+        GiftMatchesConfig(EmojiHuntCompleteGiftId, EmojiHuntCompleteGiftName, giftId, giftName, giftHash);
+
+    private bool IsEmojiHuntHintGift(int giftId, string giftName, string giftHash) =>
+        GiftMatchesConfig(EmojiHuntHintGiftId, EmojiHuntHintGiftName, giftId, giftName, giftHash);
+
+    // Mappings saved by name only get the catalog's id for that name.
+    private void BackfillMappingGiftIdsFromCatalog()
+    {
+        foreach (var mapping in GiftMappings.Where(m => m.GiftId <= 0 && !string.IsNullOrWhiteSpace(m.GiftName)))
+        {
+            var match = GiftCatalogItems.FirstOrDefault(g => g.GiftId > 0 && string.Equals(g.Name, mapping.GiftName.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (match != null) mapping.GiftId = match.GiftId;
+        }
+    }
+
+    // Mappings without an image hash get the catalog's hash for their id.
+    private void BackfillMappingHashesFromCatalog()
+    {
+        foreach (var mapping in GiftMappings.Where(m => m.GiftId > 0 && string.IsNullOrWhiteSpace(m.ImageHash)))
+        {
+            if (_catalogHashById.TryGetValue(mapping.GiftId, out var hash))
+                mapping.ImageHash = hash;
+        }
+    }
+
+    // Mappings whose name was lost get it back from the catalog by id.
+    private void RestoreBlankGiftNamesFromCatalog()
+    {
+        var restored = new List<string>();
+        foreach (var mapping in GiftMappings)
+            RestoreNameFromId("mapping #" + mapping.GiftId, mapping.GiftId, mapping.GiftName, n => mapping.GiftName = n, _catalogNameById, restored);
+        if (restored.Count > 0)
+            DebugLog("[GiftCatalog] Restored gift names: " + string.Join(", ", restored));
+    }
+
     // -- Chat commands --
     private void HandleChat(JsonElement root)
     {

@@ -21,6 +21,18 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // Catalog lookups rebuilt by RebuildCatalogDedupe; ids of duplicate catalog entries are hidden.
+    private Dictionary<int, string> _catalogHashById = new();
+    private Dictionary<int, string> _catalogNameById = new();
+    private readonly HashSet<int> _duplicateGiftIds = new();
+
+    // One settings section; a failing section is logged and the others still apply.
+    private void ApplySection(string section, Action apply)
+    {
+        try { apply(); }
+        catch (Exception ex) { DebugLog($"[Settings] Failed to apply '{section}': {ex.Message}"); }
+    }
+
     private bool FilterChat(object obj)
     {
         if (obj is not ChatItem item)

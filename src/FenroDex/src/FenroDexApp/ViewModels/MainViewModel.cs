@@ -22,6 +22,88 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    private int _backgroundServicesStarted;
+    private volatile bool _isShuttingDown;
+    private CancellationTokenSource? _queueCts;
+    private System.Timers.Timer? _giftCatalogRefreshTimer;
+    private readonly SemaphoreSlim _giftCatalogRefreshLock = new(1, 1);
+    private string? _giftCatalogLastAttemptKey;
+    private string _giftSortProperty = nameof(GiftCatalogItem.DiamondCost);
+    private ListSortDirection _giftSortDirection = ListSortDirection.Ascending;
+
+    // Work handed to the background queues; each queue runs its items one at a time.
+    private readonly System.Threading.Channels.Channel<Func<Task>> _messageQueue = System.Threading.Channels.Channel.CreateBounded<Func<Task>>(500);
+    private readonly System.Threading.Channels.Channel<Func<Task>> _giftQueue = System.Threading.Channels.Channel.CreateBounded<Func<Task>>(500);
+    private readonly System.Threading.Channels.Channel<Func<Task>> _likesShockQueue = System.Threading.Channels.Channel.CreateBounded<Func<Task>>(100);
+    private readonly System.Threading.Channels.Channel<Func<Task>> _chatFilterQueue = System.Threading.Channels.Channel.CreateBounded<Func<Task>>(500);
+
+    private readonly PiShockWebSocketService _piShockWs = new();
+    private readonly PiShockWebSocketService _piShockWs2 = new();
+    private readonly PiShockSerialService _piShockUsb = new();
+    private readonly OpenShockService _openShock = new();
+
+    // OBS source bookkeeping shared by the OBS queue and the listen loop.
+    private readonly object _obsActivationLock = new();
+    private readonly HashSet<string> _obsActiveSources = new(StringComparer.OrdinalIgnoreCase);
+    private readonly object _manualSourceLock = new();
+    private readonly HashSet<string> _obsPlayingMediaSources = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _obsIgnoredSourceNames = new(StringComparer.OrdinalIgnoreCase);
+    private TaskCompletionSource<bool>? _manualSourceClearedTcs;
+    private readonly object _obsPreemptLock = new();
+    private CancellationTokenSource? _obsPreemptCts;
+
+    // The connector link.
+    private ClientWebSocket? _socket;
+    private CancellationTokenSource? _socketCts;
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
+    private string? _connectedRoomId;
+    private DateTime _lastStatusUtc = DateTime.MinValue;
+    private string _lastStatusValue = string.Empty;
+    private int _consecutiveTikTokConnectionErrors;
+    private volatile bool _tiktokIntentionalDisconnect;
+    private string? _activeDisplacementMessage;
+    private string _connectionStatus = "STANDING BY";
+    private bool _statusIsFailure;
+    private string _statusFailureMessage = string.Empty;
+    private bool _displacementNoticeOpen;
+    private bool _displacementDismissed;
+
+    public string ConnectionStatus
+    {
+        get => _connectionStatus;
+        private set => SetField(ref _connectionStatus, value);
+    }
+
+    public string? ConnectedRoomId
+    {
+        get => _connectedRoomId;
+        private set => SetField(ref _connectedRoomId, value);
+    }
+
+    public bool StatusIsFailure
+    {
+        get => _statusIsFailure;
+        private set => SetField(ref _statusIsFailure, value);
+    }
+
+    public string StatusFailureMessage
+    {
+        get => _statusFailureMessage;
+        private set => SetField(ref _statusFailureMessage, value);
+    }
+
+    public bool DisplacementNoticeOpen
+    {
+        get => _displacementNoticeOpen;
+        set => SetField(ref _displacementNoticeOpen, value);
+    }
+
+    public bool DisplacementDismissed
+    {
+        get => _displacementDismissed;
+        set => SetField(ref _displacementDismissed, value);
+    }
+
     private async Task StartupBackgroundServicesAsync()
     {
         if (Interlocked.Exchange(ref _backgroundServicesStarted, 1) != 0)
@@ -773,4 +855,225 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
+    // ---------------------- requests to the connector ---------------------
+
+    // One JSON text message over the connector socket; false when the socket is not open.
+    private async Task<bool> SendSidecarAsync(object payload)
+    {
+        var socket = _socket;
+        if (socket is not { State: WebSocketState.Open })
+        {
+            DebugLog("[Sidecar] Not connected — request not sent.");
+            return false;
+        }
+
+        var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(payload));
+        await _sendLock.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _socketCts?.Token ?? CancellationToken.None).ConfigureAwait(false);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            DebugLog($"[Sidecar] Send failed: {ex.Message}");
+            return false;
+        }
+        finally
+        {
+            _sendLock.Release();
+        }
+    }
+
+    // Asks the connector to join this user's LIVE; the answer comes back as a status message.
+    private async Task ConnectTikTokAsync(string username)
+    {
+        var user = username?.Trim().TrimStart('@') ?? string.Empty;
+        if (string.IsNullOrWhiteSpace(user)) return;
+
+        _tiktokIntentionalDisconnect = false;
+        DebugLog($"[TikTok] Connecting to @{user}");
+        if (!await SendSidecarAsync(new { type = "connect", username = user }).ConfigureAwait(false))
+        {
+            _dispatcher.Invoke(() =>
+            {
+                StatusText = "Sidecar offline";
+                StatusMessage = "Connector not reachable — cannot connect to @" + user + ".";
+            });
+        }
+    }
+
+    // Start-up join of the saved username, once the connector is up.
+    private async Task AutoConnectTikTokAsync()
+    {
+        var username = await _dispatcher.InvokeAsync(() => Username?.Trim().TrimStart('@'));
+        if (string.IsNullOrWhiteSpace(username)) return;
+
+        // The connector is started alongside; give it time to come up.
+        for (int i = 0; i < 60 && !_isShuttingDown && _socket is not { State: WebSocketState.Open }; i++)
+            await Task.Delay(500).ConfigureAwait(false);
+        if (_isShuttingDown || _socket is not { State: WebSocketState.Open })
+        {
+            DebugLog("[AutoConnect] Connector not up — skipping TikTok auto-connect.");
+            return;
+        }
+
+        DebugLog($"[AutoConnect] Auto-connecting to @{username}");
+        _dispatcher.Invoke(() => SetAutoConnectingStatus(username));
+        await ConnectTikTokAsync(username).ConfigureAwait(false);
+    }
+
+    private async Task ReconnectTikTokSafelyAsync(string username, int delayMilliseconds)
+    {
+        try
+        {
+            await Task.Delay(Math.Max(0, delayMilliseconds)).ConfigureAwait(false);
+            // Skip when the app closes, Disconnect was pressed, or the link came back meanwhile.
+            if (_isShuttingDown || _tiktokIntentionalDisconnect || IsConnected) return;
+            _dispatcher.Invoke(() =>
+            {
+                StatusText = "Reconnecting...";
+                ConnectionSubStatus = "Reconnecting...";
+            });
+            await ConnectTikTokAsync(username).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            DebugLog($"[TikTok] Reconnect failed: {ex.Message}");
+        }
+    }
+
+    // Leaves the LIVE; no auto-reconnect follows a disconnect asked for.
+    private async Task DisconnectAsync()
+    {
+        _tiktokIntentionalDisconnect = true;
+        await SendSidecarAsync(new { type = "disconnect" }).ConfigureAwait(false);
+    }
+
+    // Asks the connector for the gift catalog of the current username's room (answered by gift_catalog).
+    // The same username is asked once until the key is reset (the periodic refresh resets it).
+    private async Task RequestGiftCatalogRefreshAsync()
+    {
+        var username = (await _dispatcher.InvokeAsync(() => Username))?.Trim().TrimStart('@');
+        if (string.IsNullOrWhiteSpace(username)) return;
+        var key = username.ToLowerInvariant();
+        if (string.Equals(_giftCatalogLastAttemptKey, key, StringComparison.Ordinal)) return;
+        _giftCatalogLastAttemptKey = key;
+
+        DebugLog($"[GiftCatalog] Requesting the gift catalog for @{username}");
+        if (!await SendSidecarAsync(new { type = "get_gift_catalog", username }).ConfigureAwait(false))
+            _giftCatalogLastAttemptKey = null;
+    }
+
+    private async Task ShutdownSocketAsync()
+    {
+        var socket = _socket;
+        var cts = _socketCts;
+        _socket = null;
+        _socketCts = null;
+        if (socket != null)
+        {
+            try
+            {
+                if (socket.State == WebSocketState.Open)
+                    await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Client closing", CancellationToken.None).ConfigureAwait(false);
+            }
+            catch { /* closing anyway */ }
+            socket.Dispose();
+        }
+        try { cts?.Cancel(); } catch { }
+        cts?.Dispose();
+    }
+
+    // Retry delay from the Dashboard's backoff choice ("2s", "5s", ...); "Auto" waits 5 s.
+    private int GetReconnectDelayMilliseconds()
+    {
+        var text = (SelectedReconnectBackoff ?? string.Empty).Trim().TrimEnd('s', 'S');
+        return int.TryParse(text, out var seconds) && seconds > 0 ? seconds * 1000 : 5000;
+    }
+
+    private void SetStatus(string statusText, string message)
+    {
+        _dispatcher.Invoke(() =>
+        {
+            StatusText = IsConnected ? StatusText : statusText;
+            StatusMessage = message;
+        });
+    }
+
+    private void ShowDisconnectNotice(string title, string message, bool persistent)
+    {
+        DebugLog($"[TikTok] {title}: {message}");
+        StatusMessage = $"{title}: {message}";
+        if (persistent && !DisplacementDismissed)
+            DisplacementNoticeOpen = true;
+        if (EnableSoundNotifications)
+            System.Media.SystemSounds.Exclamation.Play();
+    }
+
+    // Clears the answer given to the last connection alert, so the next one is shown again.
+    private void ResetAlertResponse()
+    {
+        DisplacementDismissed = false;
+        DisplacementNoticeOpen = false;
+    }
+
+    private void PlaySignInNotice()
+    {
+        StatusText = "Connected";
+        ConnectionSubStatus = "Connected";
+        StatusMessage = $"Connected to @{Username?.Trim().TrimStart('@')}.";
+        if (EnableSoundNotifications)
+            System.Media.SystemSounds.Asterisk.Play();
+    }
+
+    // ---------------------- background queues ---------------------------
+
+    private Task ProcessMessageQueueAsync(CancellationToken ct) => RunQueueAsync(_messageQueue, "Message", ct);
+    private Task ProcessGiftQueueAsync(CancellationToken ct) => RunQueueAsync(_giftQueue, "Gift", ct);
+    private Task ProcessLikesShockQueueAsync(CancellationToken ct) => RunQueueAsync(_likesShockQueue, "Likes", ct);
+    private Task ProcessChatFilterQueueAsync(CancellationToken ct) => RunQueueAsync(_chatFilterQueue, "ChatFilter", ct);
+
+    private async Task RunQueueAsync(System.Threading.Channels.Channel<Func<Task>> queue, string name, CancellationToken ct)
+    {
+        try
+        {
+            await foreach (var work in queue.Reader.ReadAllAsync(ct).ConfigureAwait(false))
+            {
+                try { await work().ConfigureAwait(false); }
+                catch (Exception ex) { DebugLog($"[{name}] Queued work failed: {ex.GetType().Name}: {ex.Message}"); }
+            }
+        }
+        catch (OperationCanceledException) { /* normal shutdown */ }
+    }
+
+    // OBS activations run one after another. A rule that turns off the active sources clears
+    // them first; a priority rule does not wait for manual media sources to finish.
+    private async Task ProcessObsQueueAsync(CancellationToken ct)
+    {
+        try
+        {
+            await foreach (var (work, isPriority, turnOffActive) in _obsQueue.Reader.ReadAllAsync(ct).ConfigureAwait(false))
+            {
+                try
+                {
+                    if (turnOffActive)
+                        await DisableAllActiveSourcesAsync().ConfigureAwait(false);
+                    else if (!isPriority)
+                        await WaitForManualSourcesClearAsync(ct).ConfigureAwait(false);
+
+                    CancellationTokenSource preempt;
+                    lock (_obsPreemptLock)
+                    {
+                        _obsPreemptCts?.Dispose();
+                        _obsPreemptCts = preempt = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                    }
+                    await work(preempt.Token).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+                catch (Exception ex) { DebugLog($"[OBS] Queued activation failed: {ex.Message}"); }
+            }
+        }
+        catch (OperationCanceledException) { /* normal shutdown */ }
+    }
 }
