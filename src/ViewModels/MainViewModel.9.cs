@@ -117,6 +117,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         public bool CanPause { get; set; }
         public int MaxDuration { get; set; }
         public int MaxIntensity { get; set; }
+        public bool Paused { get; set; }
     }
 
     private sealed class LegacyPiShockDevice

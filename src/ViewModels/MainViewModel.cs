@@ -199,7 +199,7 @@ public sealed partial class MainViewModel
             {
                 if (err.Length > 0)
                     StatusMessage = entry.Label + " — couldn't verify ownership: " + err.Split('\n')[0];
-                else if (list.FirstOrDefault(s => s.Id == entry.ShockerId) is { } shocker)
+                else if (list.FirstOrDefault(s => s.ShockerId == entry.ShockerId) is { } shocker)
                     StatusMessage = (string.IsNullOrEmpty(shocker.Name) ? entry.Label : shocker.Name) + " owned by this account " + (shocker.Paused ? "OK (paused)" : "OK");
                 else
                     StatusMessage = $"{entry.Label} #{entry.ShockerId} was NOT found among this account's shockers — wrong ID, or it belongs to a different account (got {list.Count})";

@@ -175,6 +175,36 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         IsBusy = false;
     }
 
+    // The gifts that solve the Emoji Hunt puzzle / buy a bonus hint (by id, or by name when the id is 0).
+    private string _emojiHuntCompleteGiftName = string.Empty;
+    private int _emojiHuntCompleteGiftId;
+    private string _emojiHuntHintGiftName = string.Empty;
+    private int _emojiHuntHintGiftId;
+
+    public string EmojiHuntCompleteGiftName
+    {
+        get => _emojiHuntCompleteGiftName;
+        set => SetField(ref _emojiHuntCompleteGiftName, value?.Trim() ?? string.Empty, nameof(EmojiHuntCompleteGiftName));
+    }
+
+    public int EmojiHuntCompleteGiftId
+    {
+        get => _emojiHuntCompleteGiftId;
+        set => SetField(ref _emojiHuntCompleteGiftId, Math.Max(0, value), nameof(EmojiHuntCompleteGiftId));
+    }
+
+    public string EmojiHuntHintGiftName
+    {
+        get => _emojiHuntHintGiftName;
+        set => SetField(ref _emojiHuntHintGiftName, value?.Trim() ?? string.Empty, nameof(EmojiHuntHintGiftName));
+    }
+
+    public int EmojiHuntHintGiftId
+    {
+        get => _emojiHuntHintGiftId;
+        set => SetField(ref _emojiHuntHintGiftId, Math.Max(0, value), nameof(EmojiHuntHintGiftId));
+    }
+
     private bool IsEmojiHuntCompleteGift(int giftId, string giftName, string giftHash) =>
         GiftMatchesConfig(EmojiHuntCompleteGiftId, EmojiHuntCompleteGiftName, giftId, giftName, giftHash);
 
@@ -566,6 +596,51 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         TryTriggerJumpscare(giftId, giftName, username, effectiveCount, imageHash);
         if (!boxGiftSkipped && !isVip && !isMegaRage)
             TryTriggerTens(giftId, giftName, username, effectiveCount, imageHash);
+    }
+
+    /// <summary>MEGA ULTRA RAGE: one gift starts the rule's Rage Mode profile, enforces its
+    /// TENS program for its run length, and plays its sound. A test fire skips the cooldown.</summary>
+    private void TriggerMegaUltraRage(MegaUltraRageRule rule, string username, int repeatCount = 1,
+        bool chainStart = false, bool fromWheel = false, bool isTestFire = false)
+    {
+        if (rule == null) return;
+        var now = DateTime.UtcNow;
+        if (!isTestFire && rule.CooldownSeconds > 0 && now - rule.LastFiredUtc < TimeSpan.FromSeconds(rule.CooldownSeconds))
+        {
+            DebugLog($"[MegaRage] '{rule.GiftName}' from {username} on cooldown ({rule.CooldownSeconds}s) — skipped.");
+            return;
+        }
+        rule.LastFiredUtc = now;
+        int count = Math.Max(1, repeatCount);
+        DebugLog($"[MegaRage] {username} fired '{rule.GiftName}' x{count} (profile {rule.RageProfile}" +
+            (fromWheel ? ", from the wheel" : "") + (chainStart ? ", chain start" : "") + (isTestFire ? ", test" : "") + ")");
+
+        // 1. The rage half, with the rule's profile when that profile is on.
+        switch (rule.RageProfile)
+        {
+            case 2 when RageMode2Config.Enabled && CanRageMode2: _ = TriggerRageProfile(RageMode2Config, 2, username, count); break;
+            case 3 when RageMode3Config.Enabled && CanRageMode3: _ = TriggerRageProfile(RageMode3Config, 3, username, count); break;
+            case 1 when RageModeEnabled && CanRageMode: _ = TriggerRageMode(username, count); break;
+            default: DebugLog($"[MegaRage] Rage Mode {rule.RageProfile} is off — only the TENS half fires."); break;
+        }
+
+        // 2. The TENS half.
+        var preset = BuildMegaUltraRageTensPreset(rule);
+        if (!CanTens || !TensEnabled || DisablePiShockTriggers || !TensArmed || !TensIsConnected)
+            DebugLog("[MegaRage] TENS half skipped — the TENS is off, disarmed, not connected, or device triggers are disabled.");
+        else if (!TrySwapTens(preset, "MEGA ULTRA RAGE from " + username, count))
+        {
+            for (int i = 0; i < count; i++)
+                if (!_tensEngine.TryEnqueue(preset, "☢ MEGA ULTRA RAGE from " + username, TensGiftStillAllowed)) break;
+            NoteTensForCrossfire(preset, "☢ MEGA ULTRA RAGE from " + username);
+            RefreshTensActivityText();
+        }
+
+        // 3. The sound.
+        if (!string.IsNullOrWhiteSpace(rule.SoundPath))
+            PlaySoundFile(rule.SoundPath, () => rule.SoundVolume);
+
+        _dispatcher.BeginInvoke(new Action(() => StatusMessage = $"☢ MEGA ULTRA RAGE — {username} fired '{rule.GiftName}'!"));
     }
 
     private void HandleViewer(JsonElement root)

@@ -855,6 +855,138 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
+    // ---------------------- shutdown helpers ---------------------------
+
+    private const string PiShockApiKeySecret = "pishock_api_key";
+    private const string PiShock2ApiKeySecret = "pishock2_api_key";
+    private const string OpenShockApiTokenSecret = "openshock_api_token";
+
+    // Stores the PiShock API key encrypted for this Windows user (an empty key removes it).
+    private void SavePiShockApiKey() =>
+        _secureSecretsService.SaveSecretAsync(PiShockApiKeySecret, PiShockApiKey ?? string.Empty).GetAwaiter().GetResult();
+
+    private void SavePiShock2ApiKey()
+    {
+        var apiKey = TryGetPiShock2Credentials(out _, out var key) ? key : string.Empty;
+        _secureSecretsService.SaveSecretAsync(PiShock2ApiKeySecret, apiKey).GetAwaiter().GetResult();
+    }
+
+    private void SaveOpenShockApiToken()
+    {
+        var token = TryGetOpenShockCredentials(out _, out var t) ? t : string.Empty;
+        _secureSecretsService.SaveSecretAsync(OpenShockApiTokenSecret, token).GetAwaiter().GetResult();
+    }
+
+    // The shocker list goes into the settings that are saved next.
+    private void CollectPiShockShockersForSettings()
+    {
+        _settings.PiShockShareCodes = _dispatcher.Invoke(() => PiShockShockers.ToList());
+    }
+
+    private void CloseCommandAudio()
+    {
+        _dispatcher.Invoke(() =>
+        {
+            _commandAudioPlayer?.Close();
+            _commandAudioPlayer = null;
+        });
+    }
+
+    // Closes the TikTok chat window and lets go of the TikTok browser session.
+    private async Task CloseTikTokWindows()
+    {
+        await _dispatcher.InvokeAsync(() =>
+        {
+            _tikTokPoster?.CloseWindow();
+            _tikTokPoster?.Dispose();
+            _tikTokPoster = null;
+        });
+        _tikTokSession.Dispose();
+    }
+
+    // Deletes the decrypted jumpscare clips; with deleteTemp, the jumpscare window's browser data too.
+    private void ClearShockScareMemory(bool deleteTemp)
+    {
+        var folders = deleteTemp
+            ? new[] { GetJumpscareCacheFolder(), GetJumpscareWebViewFolder() }
+            : new[] { GetJumpscareCacheFolder() };
+        foreach (var folder in folders)
+        {
+            try { if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true); }
+            catch (Exception ex) { DebugLog($"[Jumpscare] Could not delete {folder}: {ex.Message}"); }
+        }
+    }
+
+    // ---------------------- second PiShock account / OpenShock ------------
+
+    // Checks the second account's key and loads its shockers.
+    private async Task ValidatePiShock2Async()
+    {
+        if (!TryGetPiShock2Credentials(out var username, out var apiKey))
+        {
+            DebugLog("[PiShock 2] No username or API key — not validating.");
+            return;
+        }
+
+        try
+        {
+            var (shockers, source, error) = await FetchShockersForCredentialsAsync(apiKey, username).ConfigureAwait(false);
+            if (shockers == null)
+            {
+                DebugLog("[PiShock 2] Validation failed: " + error);
+                _dispatcher.Invoke(() => StatusMessage = "Second PiShock account: " + error);
+                return;
+            }
+
+            var count = SyncShockersFromApi(shockers, account: 1);
+            DebugLog($"[PiShock 2] Validated ({source}) — {count} shocker(s) loaded.");
+            _dispatcher.Invoke(() => StatusMessage = $"Second PiShock account connected ({source}) — {count} shocker(s).");
+        }
+        catch (Exception ex)
+        {
+            DebugLog("[PiShock 2] Validation error: " + ex.Message);
+        }
+    }
+
+    // Checks the OpenShock token, adds the account's shockers to the list, then opens the live link.
+    private async Task ConnectOpenShockAsync()
+    {
+        if (!TryGetOpenShockCredentials(out var server, out var token))
+        {
+            DebugLog("[OpenShock] No API token — not connecting.");
+            return;
+        }
+
+        var (hubs, error) = await OpenShockService.FetchShockersAsync(server, token).ConfigureAwait(false);
+        if (hubs == null)
+        {
+            DebugLog("[OpenShock] " + error);
+            _dispatcher.Invoke(() => ShowError("OpenShock: " + error));
+            return;
+        }
+
+        _dispatcher.Invoke(() =>
+        {
+            foreach (var hub in hubs)
+            foreach (var shocker in hub.Shockers)
+            {
+                var entry = PiShockShockers.FirstOrDefault(e => e.IsOpenShock && e.OpenShockId == shocker.Id);
+                if (entry == null)
+                {
+                    entry = new PiShockDeviceEntry { Account = PiShockDeviceEntry.OpenShockAccount, OpenShockId = shocker.Id, Label = shocker.Name };
+                    PiShockShockers.Add(entry);
+                }
+                entry.OpenShockHubId = hub.Id;
+                entry.IsValidated = true;
+            }
+            RefreshShockerTargetOptions();
+        });
+        DebugLog($"[OpenShock] Token OK — {hubs.Sum(h => h.Shockers.Count)} shocker(s) on {hubs.Count} hub(s).");
+
+        try { await _openShock.ConnectAsync(server, token).ConfigureAwait(false); }
+        catch (Exception ex) { DebugLog("[OpenShock] Live link failed: " + ex.Message); }
+    }
+
     // ---------------------- requests to the connector ---------------------
 
     // One JSON text message over the connector socket; false when the socket is not open.
