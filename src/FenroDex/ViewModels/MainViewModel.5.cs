@@ -120,7 +120,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         private set => SetField(ref _tikFinityServerStatus, value, nameof(TikFinityServerStatus));
     }
 
-    public string EmojiHuntOverlayUrl => $"{AppConstants.OverlayBaseUrl}/emojihunt.html?port={OverlayServerPort}";
+    public string EmojiHuntOverlayUrl => $"{AppConfig.OverlayBaseUrl}/emojihunt.html?port={OverlayServerPort}";
     public string EmojiHuntOverlayFilePath => Path.Combine(GetOverlayFolder(), "emojihunt.html");
 
     // ---- Connector message fields ----
@@ -865,11 +865,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     public bool IsOverlayServerRunning => _overlayServer.IsRunning;
 
-    public string RecentShocksOverlayUrl => $"{AppConstants.OverlayBaseUrl}/recent-shocks.html?port={OverlayServerPort}";
-    public string RouletteOverlayUrl => $"{AppConstants.OverlayBaseUrl}/roulette.html?port={OverlayServerPort}";
+    public string RecentShocksOverlayUrl => $"{AppConfig.OverlayBaseUrl}/recent-shocks.html?port={OverlayServerPort}";
+    public string RouletteOverlayUrl => $"{AppConfig.OverlayBaseUrl}/roulette.html?port={OverlayServerPort}";
     public string RecentShocksOverlayFilePath => Path.Combine(GetOverlayFolder(), "recent-shocks.html");
     public string RouletteOverlayFilePath => Path.Combine(GetOverlayFolder(), "roulette.html");
-    public string WheelOverlayUrl => $"{AppConstants.OverlayBaseUrl}/wheel.html?port={OverlayServerPort}";
+    public string WheelOverlayUrl => $"{AppConfig.OverlayBaseUrl}/wheel.html?port={OverlayServerPort}";
     public string WheelOverlayFilePath => Path.Combine(GetOverlayFolder(), "wheel.html");
 
     public string WheelName
@@ -886,7 +886,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     public string WheelDisplayName => string.IsNullOrWhiteSpace(_wheelName) ? "Wheel" : _wheelName;
 
-    public string TikFinityCarouselOverlayUrl => $"{AppConstants.OverlayBaseUrl}/tikfinity-carousel.html?port={OverlayServerPort}";
+    public string TikFinityCarouselOverlayUrl => $"{AppConfig.OverlayBaseUrl}/tikfinity-carousel.html?port={OverlayServerPort}";
     public string TikFinityCarouselOverlayFilePath => Path.Combine(GetOverlayFolder(), "tikfinity-carousel.html");
 
     public string TikFinityCarouselStatus
