@@ -22,6 +22,225 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // Like counters: the last total seen, and the likes gathered toward the next shock / jumpscare.
+    private int _lastTotalLikes;
+    private int _likesAccumulated;
+    private int _jumpscareLikesAccumulated;
+    private int _totalLikes;
+    private bool _likesShockEnabled;
+    private int _likesPerShock = 5000;
+    private int _likesShockIntensity = 20;
+    private double _likesShockDurationSeconds = 1.5;
+    private string _likesShockActionType = "Shock";
+    private bool _disableBoxGifts;
+    private readonly TikFinityServerService _tikFinityServer;
+    private string _tikFinityServerStatus = "Stopped";
+    private bool _tikFinityEnabled;
+    private int _tikFinityPort = 8832;
+    private string _tikFinityAllowedOriginsText = "https://tikfinity.zerody.one";
+    private int _overlayServerPort = 8911;
+    private string _overlayServerStatus = "Stopped";
+    private string _wheelName = string.Empty;
+    private string _tikFinityCarouselStatus = string.Empty;
+
+    public int TotalLikes
+    {
+        get => _totalLikes;
+        private set => SetField(ref _totalLikes, value, nameof(TotalLikes));
+    }
+
+    public bool LikesShockEnabled
+    {
+        get => _likesShockEnabled;
+        set => SetField(ref _likesShockEnabled, value, nameof(LikesShockEnabled));
+    }
+
+    public int LikesPerShock
+    {
+        get => _likesPerShock;
+        set => SetField(ref _likesPerShock, Math.Max(1, value), nameof(LikesPerShock));
+    }
+
+    public int LikesShockIntensity
+    {
+        get => _likesShockIntensity;
+        set => SetField(ref _likesShockIntensity, value, nameof(LikesShockIntensity));
+    }
+
+    public double LikesShockDurationSeconds
+    {
+        get => _likesShockDurationSeconds;
+        set => SetField(ref _likesShockDurationSeconds, value, nameof(LikesShockDurationSeconds));
+    }
+
+    public string LikesShockActionType
+    {
+        get => _likesShockActionType;
+        set => SetField(ref _likesShockActionType, value, nameof(LikesShockActionType));
+    }
+
+    /// <summary>Box gifts (sent to a guest, not the host) trigger no mapped action while on.</summary>
+    public bool DisableBoxGifts
+    {
+        get => _disableBoxGifts;
+        set => SetField(ref _disableBoxGifts, value, nameof(DisableBoxGifts));
+    }
+
+    public bool TikFinityEnabled
+    {
+        get => _tikFinityEnabled;
+        set
+        {
+            if (!SetField(ref _tikFinityEnabled, value, nameof(TikFinityEnabled))) return;
+            if (value) StartTikFinityServer();
+            else StopTikFinityServer();
+        }
+    }
+
+    public int TikFinityPort
+    {
+        get => _tikFinityPort;
+        set => SetField(ref _tikFinityPort, Math.Clamp(value, 1, 65535), nameof(TikFinityPort));
+    }
+
+    /// <summary>The origins allowed to call the TikFinity API, one a line.</summary>
+    public string TikFinityAllowedOriginsText
+    {
+        get => _tikFinityAllowedOriginsText;
+        set
+        {
+            if (SetField(ref _tikFinityAllowedOriginsText, value ?? string.Empty, nameof(TikFinityAllowedOriginsText)))
+                _tikFinityServer.AllowedOrigins = ParseAllowedOrigins(_tikFinityAllowedOriginsText);
+        }
+    }
+
+    public string TikFinityServerStatus
+    {
+        get => _tikFinityServerStatus;
+        private set => SetField(ref _tikFinityServerStatus, value, nameof(TikFinityServerStatus));
+    }
+
+    public string EmojiHuntOverlayUrl => $"{AppConfig.OverlayBaseUrl}/emojihunt.html?port={OverlayServerPort}";
+    public string EmojiHuntOverlayFilePath => Path.Combine(GetOverlayFolder(), "emojihunt.html");
+
+    // ---- Connector message fields ----
+    private static string GetString(JsonElement root, string name) =>
+        root.TryGetProperty(name, out var value) && value.ValueKind != JsonValueKind.Null
+            ? (value.ValueKind == JsonValueKind.String ? value.GetString() : value.GetRawText())
+            : null;
+
+    private static int GetInt(JsonElement root, string name, int fallback)
+    {
+        if (!root.TryGetProperty(name, out var value)) return fallback;
+        if (value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var n))
+            return (int)Math.Clamp(n, int.MinValue, int.MaxValue);
+        return value.ValueKind == JsonValueKind.String && int.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed)
+            ? parsed
+            : fallback;
+    }
+
+    private static bool GetBool(JsonElement root, string name) => GetOptionalBool(root, name) ?? false;
+
+    private static bool? GetOptionalBool(JsonElement root, string name)
+    {
+        if (!root.TryGetProperty(name, out var value)) return null;
+        return value.ValueKind switch
+        {
+            JsonValueKind.True => true,
+            JsonValueKind.False => false,
+            JsonValueKind.String when bool.TryParse(value.GetString(), out var b) => b,
+            _ => null
+        };
+    }
+
+    // The connector's ISO 8601 UTC time shown as local HH:mm:ss; now when missing or unreadable.
+    private static string ParseTimestamp(string value)
+    {
+        var time = DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var parsed)
+            ? parsed.LocalDateTime
+            : DateTime.Now;
+        return time.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+    }
+
+    private static void TrimCollectionFromEnd<T>(IList<T> items, int maxCount)
+    {
+        while (items.Count > maxCount)
+            items.RemoveAt(items.Count - 1);
+    }
+
+    private void EndLoading()
+    {
+        IsLoading = false;
+        LoadingMessage = string.Empty;
+        IsBusy = false;
+    }
+
+    // The gifts that solve the Emoji Hunt puzzle / buy a bonus hint (by id, or by name when the id is 0).
+    private string _emojiHuntCompleteGiftName = string.Empty;
+    private int _emojiHuntCompleteGiftId;
+    private string _emojiHuntHintGiftName = string.Empty;
+    private int _emojiHuntHintGiftId;
+
+    public string EmojiHuntCompleteGiftName
+    {
+        get => _emojiHuntCompleteGiftName;
+        set => SetField(ref _emojiHuntCompleteGiftName, value?.Trim() ?? string.Empty, nameof(EmojiHuntCompleteGiftName));
+    }
+
+    public int EmojiHuntCompleteGiftId
+    {
+        get => _emojiHuntCompleteGiftId;
+        set => SetField(ref _emojiHuntCompleteGiftId, Math.Max(0, value), nameof(EmojiHuntCompleteGiftId));
+    }
+
+    public string EmojiHuntHintGiftName
+    {
+        get => _emojiHuntHintGiftName;
+        set => SetField(ref _emojiHuntHintGiftName, value?.Trim() ?? string.Empty, nameof(EmojiHuntHintGiftName));
+    }
+
+    public int EmojiHuntHintGiftId
+    {
+        get => _emojiHuntHintGiftId;
+        set => SetField(ref _emojiHuntHintGiftId, Math.Max(0, value), nameof(EmojiHuntHintGiftId));
+    }
+
+    private bool IsEmojiHuntCompleteGift(int giftId, string giftName, string giftHash) =>
+        GiftMatchesConfig(EmojiHuntCompleteGiftId, EmojiHuntCompleteGiftName, giftId, giftName, giftHash);
+
+    private bool IsEmojiHuntHintGift(int giftId, string giftName, string giftHash) =>
+        GiftMatchesConfig(EmojiHuntHintGiftId, EmojiHuntHintGiftName, giftId, giftName, giftHash);
+
+    // Mappings saved by name only get the catalog's id for that name.
+    private void BackfillMappingGiftIdsFromCatalog()
+    {
+        foreach (var mapping in GiftMappings.Where(m => m.GiftId <= 0 && !string.IsNullOrWhiteSpace(m.GiftName)))
+        {
+            var match = GiftCatalogItems.FirstOrDefault(g => g.GiftId > 0 && string.Equals(g.Name, mapping.GiftName.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (match != null) mapping.GiftId = match.GiftId;
+        }
+    }
+
+    // Mappings without an image hash get the catalog's hash for their id.
+    private void BackfillMappingHashesFromCatalog()
+    {
+        foreach (var mapping in GiftMappings.Where(m => m.GiftId > 0 && string.IsNullOrWhiteSpace(m.ImageHash)))
+        {
+            if (_catalogHashById.TryGetValue(mapping.GiftId, out var hash))
+                mapping.ImageHash = hash;
+        }
+    }
+
+    // Mappings whose name was lost get it back from the catalog by id.
+    private void RestoreBlankGiftNamesFromCatalog()
+    {
+        var restored = new List<string>();
+        foreach (var mapping in GiftMappings)
+            RestoreNameFromId("mapping #" + mapping.GiftId, mapping.GiftId, mapping.GiftName, n => mapping.GiftName = n, _catalogNameById, restored);
+        if (restored.Count > 0)
+            DebugLog("[GiftCatalog] Restored gift names: " + string.Join(", ", restored));
+    }
+
     // -- Chat commands --
     private void HandleChat(JsonElement root)
     {
@@ -377,6 +596,51 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         TryTriggerJumpscare(giftId, giftName, username, effectiveCount, imageHash);
         if (!boxGiftSkipped && !isVip && !isMegaRage)
             TryTriggerTens(giftId, giftName, username, effectiveCount, imageHash);
+    }
+
+    /// <summary>MEGA ULTRA RAGE: one gift starts the rule's Rage Mode profile, enforces its
+    /// TENS program for its run length, and plays its sound. A test fire skips the cooldown.</summary>
+    private void TriggerMegaUltraRage(MegaUltraRageRule rule, string username, int repeatCount = 1,
+        bool chainStart = false, bool fromWheel = false, bool isTestFire = false)
+    {
+        if (rule == null) return;
+        var now = DateTime.UtcNow;
+        if (!isTestFire && rule.CooldownSeconds > 0 && now - rule.LastFiredUtc < TimeSpan.FromSeconds(rule.CooldownSeconds))
+        {
+            DebugLog($"[MegaRage] '{rule.GiftName}' from {username} on cooldown ({rule.CooldownSeconds}s) — skipped.");
+            return;
+        }
+        rule.LastFiredUtc = now;
+        int count = Math.Max(1, repeatCount);
+        DebugLog($"[MegaRage] {username} fired '{rule.GiftName}' x{count} (profile {rule.RageProfile}" +
+            (fromWheel ? ", from the wheel" : "") + (chainStart ? ", chain start" : "") + (isTestFire ? ", test" : "") + ")");
+
+        // 1. The rage half, with the rule's profile when that profile is on.
+        switch (rule.RageProfile)
+        {
+            case 2 when RageMode2Config.Enabled && CanRageMode2: _ = TriggerRageProfile(RageMode2Config, 2, username, count); break;
+            case 3 when RageMode3Config.Enabled && CanRageMode3: _ = TriggerRageProfile(RageMode3Config, 3, username, count); break;
+            case 1 when RageModeEnabled && CanRageMode: _ = TriggerRageMode(username, count); break;
+            default: DebugLog($"[MegaRage] Rage Mode {rule.RageProfile} is off — only the TENS half fires."); break;
+        }
+
+        // 2. The TENS half.
+        var preset = BuildMegaUltraRageTensPreset(rule);
+        if (!CanTens || !TensEnabled || DisablePiShockTriggers || !TensArmed || !TensIsConnected)
+            DebugLog("[MegaRage] TENS half skipped — the TENS is off, disarmed, not connected, or device triggers are disabled.");
+        else if (!TrySwapTens(preset, "MEGA ULTRA RAGE from " + username, count))
+        {
+            for (int i = 0; i < count; i++)
+                if (!_tensEngine.TryEnqueue(preset, "☢ MEGA ULTRA RAGE from " + username, TensGiftStillAllowed)) break;
+            NoteTensForCrossfire(preset, "☢ MEGA ULTRA RAGE from " + username);
+            RefreshTensActivityText();
+        }
+
+        // 3. The sound.
+        if (!string.IsNullOrWhiteSpace(rule.SoundPath))
+            PlaySoundFile(rule.SoundPath, () => rule.SoundVolume);
+
+        _dispatcher.BeginInvoke(new Action(() => StatusMessage = $"☢ MEGA ULTRA RAGE — {username} fired '{rule.GiftName}'!"));
     }
 
     private void HandleViewer(JsonElement root)
