@@ -64,7 +64,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         var byBroker = Enumerable.Range(0, targets.Count)
             .Where(pending)
-            .GroupBy(i => targets[i].Brand == PiShockDeviceEntry.PiShock2 ? 1 : 0);
+            .GroupBy(i => targets[i].IsSecondAccount ? 1 : 0);
 
         await Task.WhenAll(byBroker.Select(run)).ConfigureAwait(false);
 

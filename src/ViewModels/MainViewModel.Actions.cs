@@ -231,6 +231,7 @@ public sealed partial class MainViewModel
     void LoadSettings()
     {
         var settings = SettingsService.Load();
+        _settings = settings;
         // Each block is independent and best-effort, so one corrupt or null section can't blank
         // the rest.
         Load("General", () =>

@@ -16,6 +16,117 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // The UI thread's dispatcher: the view model is created on it.
+    private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
+
+    // Every command that reached a device, for the exposure limits.
+    private readonly ExposureLedger _exposureLedger = new();
+
+    private const int GameShowRevealPadMs = 300;
+
+    private int _maxIntensityAllowed = 40;
+    private double _maxDurationAllowedSeconds = 1.5;
+    private bool _disablePiShockTriggers;
+    private int _random1MinIntensity;
+    private int _random1MaxIntensity;
+    private int _random2MinIntensity;
+    private int _random2MaxIntensity;
+    private string _piShockApiKey2 = string.Empty;
+    private string _openShockApiToken = string.Empty;
+
+    /// <summary>The global intensity cap (percent) every device command is held to.</summary>
+    public int MaxIntensityAllowed
+    {
+        get => _maxIntensityAllowed;
+        set => SetField(ref _maxIntensityAllowed, value);
+    }
+
+    /// <summary>The global duration cap (seconds) every device command is held to.</summary>
+    public double MaxDurationAllowedSeconds
+    {
+        get => _maxDurationAllowedSeconds;
+        set => SetField(ref _maxDurationAllowedSeconds, value);
+    }
+
+    /// <summary>The kill switch: while on, nothing reaches a device.</summary>
+    public bool DisablePiShockTriggers
+    {
+        get => _disablePiShockTriggers;
+        set => SetField(ref _disablePiShockTriggers, value);
+    }
+
+    public int Random1MinIntensity
+    {
+        get => _random1MinIntensity;
+        set => SetField(ref _random1MinIntensity, value);
+    }
+
+    public int Random1MaxIntensity
+    {
+        get => _random1MaxIntensity;
+        set => SetField(ref _random1MaxIntensity, value);
+    }
+
+    public int Random2MinIntensity
+    {
+        get => _random2MinIntensity;
+        set => SetField(ref _random2MinIntensity, value);
+    }
+
+    public int Random2MaxIntensity
+    {
+        get => _random2MaxIntensity;
+        set => SetField(ref _random2MaxIntensity, value);
+    }
+
+    /// <summary>The second PiShock account's API key (kept in the secrets store, not in settings).</summary>
+    public string PiShockApiKey2
+    {
+        get => _piShockApiKey2;
+        set => SetField(ref _piShockApiKey2, NormalizePiShockApiKey(value));
+    }
+
+    /// <summary>The OpenShock API token (kept in the secrets store, not in settings).</summary>
+    public string OpenShockApiToken
+    {
+        get => _openShockApiToken;
+        set => SetField(ref _openShockApiToken, value?.Trim() ?? string.Empty);
+    }
+
+    /// <summary>Whether the second PiShock account may be used.</summary>
+    public bool CanPiShock2 => CanProFeatures;
+
+    /// <summary>Whether a realtime (broker) link is open, which paces itself.</summary>
+    public bool PiShockRealtimeConnected => _piShockWs.IsConnected || _piShockWs2.IsConnected;
+
+    /// <summary>The second PiShock account's credentials, when it is switched on and complete.</summary>
+    private bool TryGetPiShock2Credentials(out string username, out string apiKey)
+    {
+        username = NormalizePiShockUsername(PiShockUsername2);
+        apiKey = NormalizePiShockApiKey(PiShockApiKey2);
+        return PiShock2Enabled && !string.IsNullOrWhiteSpace(username) && !string.IsNullOrWhiteSpace(apiKey);
+    }
+
+    /// <summary>The OpenShock server and token, when OpenShock is switched on and has a token.</summary>
+    private bool TryGetOpenShockCredentials(out string server, out string token)
+    {
+        server = OpenShockService.NormalizeServer(OpenShockServer);
+        token = OpenShockApiToken;
+        return OpenShockEnabled && !string.IsNullOrWhiteSpace(token);
+    }
+
+    /// <summary>The (API key, username) pair of a PiShock account: 1 is the second account.</summary>
+    private (string ApiKey, string Username) CredentialsFor(int account)
+    {
+        if (account == 1)
+        {
+            TryGetPiShock2Credentials(out var username2, out var apiKey2);
+            return (apiKey2, username2);
+        }
+        TryGetPiShockCredentials(out var apiKey, out var username);
+        return (apiKey, username);
+    }
+
     private void TryTriggerObsSource(string giftName, int count)
     {
         var sourceEvent = (_dispatcher.CheckAccess()
@@ -595,6 +706,116 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
 
         return results;
+
+        // One realtime (broker) batch per PiShock account. The devices it took are done; the rest
+        // go over HTTP below, except with noRetry when the broker was there and refused.
+        async Task SendViaHttpGroupAsync(IGrouping<int, int> group)
+        {
+            var list = group.ToList();
+            var broker = BrokerFor(group.Key);
+            string tag = group.Key == 1 ? "[PiShock 2]" : "[PiShock]";
+            bool ok = false;
+            try
+            {
+                var batch = list.Select(i => (targets[i].HubId, targets[i].ShockerId)).ToArray();
+                ok = await broker.SendOperationsAsync(batch, actionType, intensity, durationMs).ConfigureAwait(false);
+                if (ok)
+                {
+                    DebugLog($"{tag} via WS OK for {list.Count} shocker(s): Op={op}, Intensity={intensity}, Duration={durationMs}ms");
+                }
+            }
+            catch (Exception ex)
+            {
+                DebugLog($"{tag} WS error: {ex.Message}");
+            }
+
+            bool settled = ok || (noRetry && broker.IsConnected);
+            foreach (int index in list)
+            {
+                if (ok) { results[index] = true; }
+                if (settled) { tried[index] = true; }
+            }
+        }
+
+        // One device over the PiShock HTTP API.
+        Task<bool> SendViaHttpAsync(int index) =>
+            ExecutePiShockSingleHttpAsync(actionType, op, intensity, durationMs, targets[index], noRetry);
+    }
+
+    /// <summary>The realtime broker session of a PiShock account: 1 is the second account.</summary>
+    private PiShockWebSocketService BrokerFor(int account) => account == 1 ? _piShockWs2 : _piShockWs;
+
+    /// <summary>Sends to the target shockers that sit on the plugged-in USB hub, in one go;
+    /// marks in <paramref name="usbTried"/> the ones the hub took.</summary>
+    private async Task SendViaUsbAsync(string actionType, int op, int intensity, int durationMs,
+        IReadOnlyList<PiShockDeviceEntry> targets, bool[] results, bool[] usbTried)
+    {
+        if (!_piShockUsb.IsConnected)
+        {
+            return;
+        }
+
+        var hubIds = _piShockUsb.ShockerIds;
+        int[] onHub = Enumerable.Range(0, targets.Count)
+            .Where(i => !targets[i].IsOpenShock && targets[i].ShockerId > 0 && hubIds.Contains(targets[i].ShockerId))
+            .ToArray();
+        if (onHub.Length == 0)
+        {
+            return;
+        }
+
+        bool ok = await _piShockUsb.SendOperationsAsync(onHub.Select(i => targets[i].ShockerId).ToArray(),
+            actionType, intensity, durationMs).ConfigureAwait(false);
+        DebugLog($"[PiShock] via USB to {onHub.Length} shocker(s): Op={op}, Intensity={intensity}, Duration={durationMs}ms — {(ok ? "OK" : "failed")}");
+        if (!ok)
+        {
+            return;
+        }
+
+        foreach (int i in onHub)
+        {
+            results[i] = true;
+            usbTried[i] = true;
+        }
+    }
+
+    /// <summary>Sends to the OpenShock shockers among the targets: over the live link when it is
+    /// open, else over REST. Fills <paramref name="results"/> at the targets' indices.</summary>
+    private async Task SendViaOpenShockAsync(string actionType, int intensity, int durationMs,
+        IReadOnlyList<PiShockDeviceEntry> targets, bool[] results)
+    {
+        int[] indices = Enumerable.Range(0, targets.Count)
+            .Where(i => targets[i].IsOpenShock && !string.IsNullOrWhiteSpace(targets[i].OpenShockId))
+            .ToArray();
+        if (indices.Length == 0)
+        {
+            return;
+        }
+
+        string[] ids = indices.Select(i => targets[i].OpenShockId).ToArray();
+        try
+        {
+            bool[] sent;
+            if (_openShock.IsConnected
+                && await _openShock.SendControlLiveAsync(ids, actionType, intensity, durationMs).ConfigureAwait(false))
+            {
+                sent = Enumerable.Repeat(true, ids.Length).ToArray();
+            }
+            else
+            {
+                sent = await _openShock.SendControlRestAsync(ids, actionType, intensity, durationMs).ConfigureAwait(false);
+            }
+
+            for (int k = 0; k < indices.Length; k++)
+            {
+                results[indices[k]] = sent[k];
+            }
+            DebugLog($"[OpenShock] {actionType} {intensity}% {durationMs}ms — {sent.Count(x => x)}/{ids.Length} OK");
+        }
+        catch (Exception ex)
+        {
+            DebugLog("[OpenShock] Send failed: " + ex.Message);
+        }
     }
 
 }

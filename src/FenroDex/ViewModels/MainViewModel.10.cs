@@ -729,6 +729,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     public RelayCommand AddExtraWheelCommand { get; private set; } = null!;
 
+    /// <summary>The most wheels there can be, the main wheel included.</summary>
+    private const int MaxWheels = 10;
+
     public bool CanAddExtraWheel => ExtraWheels.Count + 1 < MaxWheels;
 
     public bool AnyExtraWheelOn => ExtraWheels.Any(w => w.Config.Enabled);

@@ -29,6 +29,69 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // The local server that hands the overlay pages and their state files to OBS / TikTok Studio.
+    private readonly Services.OverlayServer.OverlayServer _overlayServer = new(GetOverlayFolder(), GetGiftImageFolder());
+
+    // Rage Mode barrages run one after another.
+    private readonly JobQueue _rageQueue = new();
+
+    // Lookup behind IsVip, rebuilt from VipUsernames.
+    private HashSet<string> _vipSet = new(StringComparer.OrdinalIgnoreCase);
+
+    private string _newVipUsername = string.Empty;
+    private bool _isRageModeActive;
+    private string _rageModeBannerText = string.Empty;
+    private int _rageModeCooldownSeconds = 180;
+    private int _rageQueueDepth = 3;
+    private bool _rageModeDisableAfterUse;
+    private bool _emojiHuntEnabled;
+
+    /// <summary>The name typed into the VIP box.</summary>
+    public string NewVipUsername
+    {
+        get => _newVipUsername;
+        set => SetField(ref _newVipUsername, value ?? string.Empty);
+    }
+
+    /// <summary>True while a Rage Mode barrage runs (shows the RAGE banner).</summary>
+    public bool IsRageModeActive
+    {
+        get => _isRageModeActive;
+        set => SetField(ref _isRageModeActive, value);
+    }
+
+    public string RageModeBannerText
+    {
+        get => _rageModeBannerText;
+        set => SetField(ref _rageModeBannerText, value ?? string.Empty);
+    }
+
+    public int RageModeCooldownSeconds
+    {
+        get => _rageModeCooldownSeconds;
+        set => SetField(ref _rageModeCooldownSeconds, Math.Max(0, value));
+    }
+
+    /// <summary>How many Rage Mode barrages may wait in the queue.</summary>
+    public int RageQueueDepth
+    {
+        get => _rageQueueDepth;
+        set => SetField(ref _rageQueueDepth, Math.Max(1, value));
+    }
+
+    /// <summary>One-shot: Rage Mode switches itself off once it has fired.</summary>
+    public bool RageModeDisableAfterUse
+    {
+        get => _rageModeDisableAfterUse;
+        set => SetField(ref _rageModeDisableAfterUse, value);
+    }
+
+    public bool EmojiHuntEnabled
+    {
+        get => _emojiHuntEnabled;
+        set { if (SetField(ref _emojiHuntEnabled, value)) UpdateOverlayServer(); }
+    }
+
     /// <summary>Starts or stops the local overlay server and writes a page per enabled
     /// overlay.</summary>
     private void UpdateOverlayServer()
@@ -601,7 +664,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             {
                 try
                 {
-                    await SendToShockersAsync(actionType, op, 0, WheelTemplateVersion, targets, null, "app", null, false).ConfigureAwait(false);
+                    await SendToShockersAsync(actionType, op, 0, GameShowRevealPadMs, targets, null, "app", null, false).ConfigureAwait(false);
                     await Task.Delay(150).ConfigureAwait(false);
                 }
                 catch (Exception ex) { DebugLog("[Rage] Warm-up primer failed (continuing): " + ex.Message); }

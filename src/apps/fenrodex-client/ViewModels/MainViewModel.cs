@@ -13,6 +13,9 @@ namespace FenroDex.ViewModels
 {
     public sealed partial class MainViewModel : INotifyPropertyChanged
     {
+        // Hands chat, gift and status events on to whoever listens.
+        private readonly AppEventBus _eventBus = new();
+
         // --- Helpers ---
         private bool TryGetPiShockCredentials(out string apiKey, out string username)
         {

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
@@ -26,6 +27,73 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // The settings as last loaded or collected; SaveSettingsInternalAsync writes them.
+    private SettingsModel _settings = new();
+
+    // Cooldowns and the daily trigger limit.
+    private readonly ConcurrentDictionary<string, DateTime> _lastTriggerTimes = new(StringComparer.OrdinalIgnoreCase);
+    private readonly object _triggerLock = new();
+    private int _dailyTriggerCount;
+    private DateTime _dailyTriggerResetDate = DateTime.Today;
+
+    // The per-wheeler PiShock queue: device actions run one after another; _piShockQueuePending
+    // counts the ones queued and not yet finished.
+    private readonly Channel<Func<Task>> _piShockQueue = Channel.CreateUnbounded<Func<Task>>(
+        new UnboundedChannelOptions { SingleReader = true });
+    private int _piShockQueuePending;
+
+    // Rage state: _rageActive while a barrage runs; the overlay pair drives the RAGE banner.
+    private volatile bool _rageActive;
+    private volatile bool _overlayRageActive;
+    private string? _overlayRageUser;
+
+    // The recent-shocks overlay: the newest entries first.
+    private readonly List<(long Seq, string Timestamp, string User, string Gift, string Action, int Intensity, double Duration, bool IsRage)> _recentShocks = new();
+    private readonly object _recentShocksLock = new();
+    private readonly object _recentShocksWriteLock = new();
+    private long _recentShockSeq;
+
+    private int _dailyMaxTriggers = 50;
+    private bool _gameModeTwoForOne;
+    private int _piShockMaxQueueSize;
+    private bool _enableRecentShocksOverlay;
+
+    /// <summary>Triggers allowed per day; 0 = no limit.</summary>
+    public int DailyMaxTriggers
+    {
+        get => _dailyMaxTriggers;
+        set => SetField(ref _dailyMaxTriggers, value);
+    }
+
+    /// <summary>Game Mode 2-for-1: every gift trigger fires twice.</summary>
+    public bool GameModeTwoForOne
+    {
+        get => _gameModeTwoForOne;
+        set => SetField(ref _gameModeTwoForOne, value);
+    }
+
+    /// <summary>How many PiShock actions may wait in the queue; 0 = no cap.</summary>
+    public int PiShockMaxQueueSize
+    {
+        get => _piShockMaxQueueSize;
+        set => SetField(ref _piShockMaxQueueSize, value);
+    }
+
+    public bool EnableRecentShocksOverlay
+    {
+        get => _enableRecentShocksOverlay;
+        set
+        {
+            if (SetField(ref _enableRecentShocksOverlay, value))
+            {
+                UpdateOverlayServer();
+            }
+        }
+    }
+
+    /// <summary>Writes the current settings to disk.</summary>
+    private Task SaveSettingsInternalAsync() => SettingsService.SaveAsync(_settings);
+
     private async Task<bool> ExecutePiShockSingleHttpAsync(
         string actionType, int op, int intensity, int durationMs, PiShockDeviceEntry shocker, bool noRetry = false)
     {
