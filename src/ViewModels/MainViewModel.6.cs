@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.ComponentModel.DataAnnotations;
@@ -29,6 +30,51 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
+    // ---- Hangman round state (dispatcher thread) ----
+    private bool _hmRunning;
+    private WordEntry? _hmWord;
+    private string _hmAnswerNorm = string.Empty;
+    private bool[] _hmRevealed = Array.Empty<bool>();
+    private HashSet<char> _hmGuessed = new();
+    private readonly List<char> _hmWrongLetters = new();
+    private int _hmWrong;
+    private bool _hmSolvedFlash;
+    private int _hmWinsTotal;
+    private int _hmEscalationPct;
+    private DispatcherTimer? _hmTimer;
+    private long _hmStateId;
+    private readonly List<DateTime> _hmShockTimes = new();
+    // Letters each viewer revealed in the current word; stream and lifetime solve scores.
+    private readonly Dictionary<string, int> _hmWordLetters = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, int> _hmStreamScores = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, int> _hmLifetimeScores = new(StringComparer.OrdinalIgnoreCase);
+    private bool _hmLeaderboardLoaded;
+    private bool _hangmanShowLifetime;
+
+    public ObservableCollection<WordHuntScore> HangmanLeaderboard { get; } = new();
+
+    // ---- Mega Ultra Rage ----
+    public ObservableCollection<MegaUltraRageRule> MegaUltraRages { get; } = new();
+    // What FindMegaUltraRage reads off the dispatcher thread.
+    private MegaUltraRageRule[] _megaUltraRageSnapshot = Array.Empty<MegaUltraRageRule>();
+    private MegaUltraRageRule _selectedMegaUltraRage;
+    private GiftCatalogItem _selectedAddMegaUltraRageGift;
+
+    /// <summary>Writes a JSON state file through a temp file, keeping the previous copy as
+    /// <c>.bak</c>, so a reader never sees a half-written file.</summary>
+    private async Task WriteJsonWithBackupAsync(string path, string json)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            var tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            await File.WriteAllTextAsync(tmp, json).ConfigureAwait(false);
+            if (File.Exists(path)) File.Replace(tmp, path, path + ".bak", true);
+            else File.Move(tmp, path);
+        }
+        catch (Exception ex) { DebugLog($"[State] write of {Path.GetFileName(path)} failed: {ex.Message}"); }
+    }
+
     // ===============================
     // Hangman 🎯
     // ===============================
