@@ -97,6 +97,16 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _overlayWriteGates.GetOrAdd(path, _ => new object());
 
     // --- CHAT COMMAND PROPERTIES ---
+    private MediaPlayer? _commandAudioPlayer;
+
+    // Sounds started by PlaySoundFile, by full path, and the timer that keeps their volume in step.
+    private readonly Dictionary<string, PlayingSound> _playingSounds = new(StringComparer.OrdinalIgnoreCase);
+    private DispatcherTimer? _soundVolumeTimer;
+
+    /// <summary>How often the timed-event overlay polls its state, in ms; also the cap on
+    /// list sizes (fanbase members, TTS people, sound alert queue).</summary>
+    private const int TimedEventPollMs = 500;
+
     private void AddChatCommand()
     {
         if (ChatCommands.Count >= 50)
@@ -379,6 +389,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     }
 
     // --- FANBASE PROPERTIES ---
+    private readonly FanbaseService _fanbase = new();
+    public System.Collections.ObjectModel.ObservableCollection<FanbaseGroup> FanbaseGroups { get; } = new();
+    private Models.FanbaseGroup? _selectedFanbaseGroup;
+    private string _newFanbaseMemberUsername = string.Empty;
+    private DateTime? _newFanbaseMemberBirthDate;
+
     public Models.FanbaseGroup? SelectedFanbaseGroup
     {
         get => _selectedFanbaseGroup;
@@ -714,6 +730,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         return true;
     }
+
+    private string _discordBaseUrl = string.Empty;
+    private bool _isDiscordLinked;
+    private string _discordUsername = string.Empty;
 
     public string DiscordBaseUrl
     {

@@ -40,6 +40,56 @@ public partial class MainViewModel
         return null;
     }
 
+    /// <summary>Runs the Shock Pass TENS preset for the viewer who used the pass, at the level and length the
+    /// command named when it named them (the engine still holds it to the TENS caps).</summary>
+    /// <param name="did">What was actually done — 'TENS …'.</param>
+    /// <returns>The reason it failed, or null when it worked.</returns>
+    private string? FireShockPassTens(ShockPassGrant grant, string username, ShockPassCommand command, out string did)
+    {
+        did = string.Empty;
+
+        if (!TensEnabled || !CanTens)
+        {
+            return "the TENS is switched off";
+        }
+        if (DisablePiShockTriggers)
+        {
+            return "device triggers are disabled";
+        }
+        if (!TensArmed || !TensIsConnected)
+        {
+            return "the TENS isn't armed and connected";
+        }
+        if (TensElectrodeDetached)
+        {
+            return "the TENS electrode is detached";
+        }
+        TensPreset? preset = ShockPassTensPreset();
+        if (preset == null)
+        {
+            return "no TENS preset is set up";
+        }
+        if (command.Intensity.HasValue || command.DurationSeconds.HasValue)
+        {
+            preset = preset.Clone();
+            if (command.Intensity is int level)
+            {
+                preset.TargetIntensity = level;
+            }
+            if (command.DurationSeconds is double seconds)
+            {
+                preset.DurationSeconds = seconds;
+            }
+        }
+        if (_tensEngine is null || !_tensEngine.TryEnqueue(preset, "Shock Pass from " + username, TensGiftStillAllowed))
+        {
+            return "the TENS is shutting down";
+        }
+        RefreshTensActivityText();
+        did = $"TENS {preset.Name} (v{Math.Min(preset.TargetIntensity, TensCapFor(preset.Program))} · {preset.DurationSeconds:0.#}s)";
+        return null;
+    }
+
     private void DenyShockPass(ShockPassGrant grant, string username, string reason)
     {
         DebugLog("[ShockPass] Denied @" + username + ": " + reason);
@@ -50,6 +100,8 @@ public partial class MainViewModel
         StatusMessage = "🎟️ @" + username + " blocked — " + reason + ".";
         LogShockPass("@" + username + " blocked — " + reason);
     }
+
+    public System.Collections.ObjectModel.ObservableCollection<string> ShockPassLog { get; } = new();
 
     /// <summary>The log at the bottom of the Gift Shock Pass page — newest first, at most 200 lines.</summary>
     private void LogShockPass(string line)
@@ -76,6 +128,103 @@ public partial class MainViewModel
     }
 
     // ==================== Sound alerts ====================
+
+    private readonly MyInstantsClient _myInstants = new();
+
+    public System.Collections.ObjectModel.ObservableCollection<SoundAlertRule> SoundAlerts { get; } = new();
+    public System.Collections.ObjectModel.ObservableCollection<MyInstantsSound> SoundSearchResults { get; } = new();
+
+    /// <summary>The alert rules as the gift path reads them — replaced whenever the list changes.</summary>
+    private SoundAlertRule[] _soundAlertSnapshot = Array.Empty<SoundAlertRule>();
+
+    private bool _soundAlertsEnabled = true;
+    private bool _soundAlertsSimultaneous;
+    private int _soundAlertsMaxQueue = 10;
+    private int _soundAlertsMasterVolume = 100;
+    private GiftCatalogItem? _selectedAddSoundGift;
+    private SoundAlertRule? _selectedSoundAlert;
+    private string _addSoundGiftText = string.Empty;
+
+    // The sound library: which list is showing, the page it is on, and the request in flight.
+    private string _soundSearchText = string.Empty;
+    private string _soundSearchStatus = string.Empty;
+    private bool _soundSearchHasMore;
+    private bool _soundBusy;
+    private SoundBrowseSource? _selectedSoundBrowseSource;
+    private SoundRegion? _selectedSoundRegion;
+    private string _soundListKey = string.Empty;
+    private string _soundSearchQuery = string.Empty;
+    private int _soundSearchPage;
+    private CancellationTokenSource? _soundSearchCts;
+    private MyInstantsSound? _previewing;
+    private MediaPlayer? _previewPlayer;
+
+    // Alerts played one after another (overlap off) go through this queue.
+    private readonly JobQueue _soundAlertQueue = new();
+    private bool _soundQueueStarted;
+
+    /// <summary>Bumped by "Stop all sounds": queued alerts from before the bump are skipped.</summary>
+    private int _soundAlertGeneration;
+
+    /// <summary>Queued alerts that are playing now, with the task that ends with their sound.</summary>
+    private readonly Dictionary<SoundAlertRule, Task> _activeSoundPlayers = new();
+
+    /// <summary>What a try to start a queued alert came to.</summary>
+    private static class SoundAlertQueue
+    {
+        public enum PlayResult
+        {
+            Playing,
+            FileMissing,
+            NoPlayer,
+        }
+    }
+
+    /// <summary>
+    /// Starts a queued alert on the UI thread. The same alert still playing holds it back
+    /// (<see cref="SoundAlertQueue.PlayResult.NoPlayer"/>); a missing file, or a sound that could not
+    /// start at all, is nothing to wait for.
+    /// </summary>
+    private SoundAlertQueue.PlayResult TryPlaySoundAlertNow(SoundAlertRule rule)
+    {
+        if (string.IsNullOrEmpty(rule.SoundPath) || !File.Exists(rule.SoundPath))
+        {
+            return SoundAlertQueue.PlayResult.FileMissing;
+        }
+        if (_activeSoundPlayers.ContainsKey(rule))
+        {
+            return SoundAlertQueue.PlayResult.NoPlayer;
+        }
+        Task done = PlayAlertAsync(rule.SoundPath, () => VolumeFor(rule), rule.SoundName);
+        if (done.IsCompleted)
+        {
+            return SoundAlertQueue.PlayResult.FileMissing;
+        }
+        _activeSoundPlayers[rule] = done;
+        done.ContinueWith(_ => _dispatcher.BeginInvoke(new Action(() =>
+        {
+            if (_activeSoundPlayers.TryGetValue(rule, out Task? current) && ReferenceEquals(current, done))
+            {
+                _activeSoundPlayers.Remove(rule);
+            }
+        })), TaskScheduler.Default);
+        return SoundAlertQueue.PlayResult.Playing;
+    }
+
+    /// <summary>Plays an alert at once, over whatever is playing (overlap mode and the Test button).
+    /// Called once its file has been fetched; a file still missing is skipped.</summary>
+    private void PlaySoundAlertNow(SoundAlertRule rule)
+    {
+        _dispatcher.BeginInvoke(new Action(() =>
+        {
+            if (string.IsNullOrEmpty(rule.SoundPath) || !File.Exists(rule.SoundPath))
+            {
+                DebugLog("[Sounds] no file for " + rule.SoundName + " — not played.");
+                return;
+            }
+            _ = PlayAlertAsync(rule.SoundPath, () => VolumeFor(rule), rule.SoundName);
+        }));
+    }
 
     /// <summary>Whether the Sounds page is usable and gift sounds may play — pro only.</summary>
     public bool CanSounds => CanProFeatures;
@@ -759,7 +908,7 @@ public partial class MainViewModel
         int cap = _soundAlertsMaxQueue;
         if (_soundAlertsSimultaneous)
         {
-            int running = _dispatcher.Invoke(() => _playingAlerts.Count);
+            int running = _dispatcher.Invoke(() => _alertPlayers.Count);
             if (cap > 0 && running >= cap)
             {
                 DebugLog($"[Sounds] {cap} sounds already playing — skipped {rule.SoundName} ({why}).");
@@ -804,14 +953,14 @@ public partial class MainViewModel
                     await Task.Delay(120);
                     continue;
                 }
-                if (_started)
+                if (_isShuttingDown)
                 {
                     break;
                 }
                 bool startedPlaying = false;
                 for (int waited = 0; waited < 300 && result == SoundAlertQueue.PlayResult.Playing; waited++)
                 {
-                    if (Volatile.Read(ref _soundAlertGeneration) != gen || _started)
+                    if (Volatile.Read(ref _soundAlertGeneration) != gen || _isShuttingDown)
                     {
                         break;
                     }

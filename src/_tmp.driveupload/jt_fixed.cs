@@ -26,6 +26,24 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     // locally through a WPF MediaPlayer; a missing file that came from
     // MyInstants is downloaded again.
 
+    /// <summary>Alert sounds playing now, each with its live volume and the task that ends with it.</summary>
+    private readonly List<(MediaPlayer Player, Func<int> Volume, TaskCompletionSource Done)> _alertPlayers = new();
+    private DispatcherTimer? _alertVolumeTimer;
+
+    /// <summary>Stops one alert player and forgets it.</summary>
+    private void StopAlertPlayer((MediaPlayer Player, Func<int> Volume, TaskCompletionSource Done) entry)
+    {
+        _alertPlayers.Remove(entry);
+        try { entry.Player.Stop(); entry.Player.Close(); } catch { }
+    }
+
+    /// <summary>Forgets every alert whose sound has finished.</summary>
+    private void PruneAlertPlayers()
+    {
+        foreach (var entry in _alertPlayers.Where(e => e.Done.Task.IsCompleted).ToList())
+            StopAlertPlayer(entry);
+    }
+
     /// <summary>
     /// The sound file to play for this rule, or null. A file that was
     /// downloaded from MyInstants is fetched again if it has gone missing.
@@ -222,6 +240,66 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     }
 
     // --- TENS ENGINE ----------------------------------------------------
+
+    /// <summary>True while the saved settings are being put into the properties — no save is started then.</summary>
+    private bool _isApplyingSettings;
+
+    private readonly JumperController _tens = new();
+    private bool _tensInitialised;
+    private bool _tensBusy;
+    private DispatcherTimer? _tensUiTick;
+    private bool _tensEnabled;
+    private bool _tensUseSimulator;
+    private string _tensDeviceAddress = string.Empty;
+    private string _tensDeviceNameFilter = string.Empty;
+    private bool _tensAutoConnect;
+    private int _tensMaxCombination;
+    private int _tensMaxTapping;
+    private int _tensMaxAcupuncture;
+    private int _tensMaxScraping;
+    private int _tensMaxMassage;
+    private double _tensMaxActivationSeconds = 20;
+    private int _tensGlobalCooldownSeconds;
+    private bool _tensKeepAwakeEnabled;
+    private int _tensKeepAwakeSeconds = 60;
+    private string _tensKeepAwakeMode = TensKeepAwakeModeSelect;
+    private bool _tensLogEveryFrame;
+    private bool _tensSweepConfirmed;
+    private string _tensRawCommand = string.Empty;
+    private bool _tensStoppedByEmergency;
+    private DateTime _tensLastElectrodeVerdictAt;
+    private string _tensActivityText = "Idle";
+    private TensDeviceInfo? _selectedTensDevice;
+
+    /// <summary>The keep-awake pings that ask the unit for its version or its status instead.</summary>
+    private const string TensKeepAwakeVersion = "Version query";
+    private const string TensKeepAwakeStatus = "Status query";
+
+    /// <summary>The TENS page's log, newest first.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<string> TensLogItems { get; } = new();
+
+    /// <summary>Saves the settings when the list changes or any item in it is edited.</summary>
+    private void WireMappingAutoSave<T>(System.Collections.ObjectModel.ObservableCollection<T> items) where T : INotifyPropertyChanged
+    {
+        void OnItemChanged(object? sender, PropertyChangedEventArgs e)
+        {
+            if (!_isApplyingSettings) SaveSettingsDebounced();
+        }
+
+        foreach (var item in items) item.PropertyChanged += OnItemChanged;
+        items.CollectionChanged += (_, e) =>
+        {
+            if (e.OldItems != null)
+                foreach (T item in e.OldItems) item.PropertyChanged -= OnItemChanged;
+            if (e.NewItems != null)
+                foreach (T item in e.NewItems)
+                {
+                    item.PropertyChanged -= OnItemChanged;
+                    item.PropertyChanged += OnItemChanged;
+                }
+            if (!_isApplyingSettings) SaveSettingsDebounced();
+        };
+    }
 
     public RelayCommand TensScanCommand { get; private set; } = null!;
     public RelayCommand TensUseSelectedDeviceCommand { get; private set; } = null!;
@@ -530,7 +608,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             else
             {
                 _tensEngine?.CancelAll();
-                _ = _tens.StopAsync();
+                _ = _tens.StopAsync(CancellationToken.None);
                 DebugLog("[TENS] DISARMED — queue cleared and the device stopped.");
             }
             RefreshTensCommandStates();

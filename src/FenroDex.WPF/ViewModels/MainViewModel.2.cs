@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Globalization;
+using System.IO;
 using System.Text.Json;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -304,6 +305,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     }
 
     // ═══════════════════════════════ TIKTOK LOG ═══════════════════════════════
+
+    /// <summary>The TikTok page's log, newest first.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<string> TikTokLog { get; } = new();
 
     /// <summary>Add a timestamped line to the top of the TikTok log, keeping it bounded.</summary>
     private void QueueTikTokLog(string line)

@@ -22,6 +22,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using FenroDex.Services.Tens;
+using FenroDex.Services.Fishing;
 
 namespace FenroDex.ViewModels
 {
@@ -30,6 +31,27 @@ namespace FenroDex.ViewModels
         // ==========================================================
         // Discord / license
         // ==========================================================
+
+        private readonly SecureSecretsService _secureSecretsService = new();
+        private DiscordLicenseService? _licenseService;
+
+        /// <summary>The licence server client; it reads <see cref="DiscordBaseUrl"/> on every call.</summary>
+        private DiscordLicenseService _license => _licenseService ??= new DiscordLicenseService(
+            () => DiscordBaseUrl, _secureSecretsService.LoadSecretAsync, _secureSecretsService.SaveSecretAsync);
+
+        private string _discordTier = "none";
+        private string _discordAvatarUrl = string.Empty;
+        private ImageSource? _discordAvatarImage;
+        private bool _discordLinkBusy;
+        private string _discordStatusText = string.Empty;
+        private bool _isInGracePeriod;
+        private int _graceDaysRemaining;
+        private string _licenseLastVerifiedText = string.Empty;
+        private string _licenseLastPaidTier = string.Empty;
+        private DateTime? _licenseGraceStartedUtc;
+        private DateTime? _licenseLastConfirmedUtc;
+        private System.Timers.Timer? _licenseRevalidateTimer;
+        private bool _piShock2Entitled;
 
         /// <summary>Friendly label for the tier the user holds (read-only badge in Settings).</summary>
         public string DiscordTierLabel => _discordTier switch
@@ -295,6 +317,21 @@ namespace FenroDex.ViewModels
                     ClearTriggerHappyBacklog("tier no longer includes it");
                 }
             }
+        }
+
+        /// <summary>
+        /// The second PiShock account comes with the tier: when it is gained or lost, the shocker
+        /// pickers are refreshed (its shockers are hidden without it) and, if the account is
+        /// switched on, its key is checked and its shockers are loaded.
+        /// </summary>
+        private void OnPiShock2EntitlementChanged()
+        {
+            bool entitled = CanPiShock2;
+            if (entitled == _piShock2Entitled) return;
+            _piShock2Entitled = entitled;
+            OnPropertyChanged(nameof(CanPiShock2));
+            RefreshShockerTargetOptions();
+            if (entitled && PiShock2Enabled) _ = ValidatePiShock2Async();
         }
 
         private void SetLicenseFlags(string[]? flags)

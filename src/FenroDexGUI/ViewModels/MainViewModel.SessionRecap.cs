@@ -14,6 +14,24 @@ namespace FenroDex.ViewModels;
 public sealed partial class MainViewModel
 {
     // ===== Session recap =====
+    // This stream's tallies: set on go-live, read when the stream ends.
+    private DateTime? _sessionStartUtc;
+    private int _sessionActions;
+    private int _sessionRage;
+    private long _sessionLikes;
+    private int _recapGiftCount;
+    private readonly object _sessionGiftersLock = new();
+    private readonly Dictionary<string, (int Count, long Diamonds)> _sessionGifters = new(StringComparer.OrdinalIgnoreCase);
+
+    private bool _enableSessionRecap = true;
+    private bool _isRecapVisible;
+    private string _recapDurationText = string.Empty;
+    private string _recapGiftsText = string.Empty;
+    private string _recapActionsText = string.Empty;
+    private string _recapRageText = string.Empty;
+    private string _recapLikesText = string.Empty;
+    private string _recapTopGifterText = string.Empty;
+
     public bool EnableSessionRecap
     {
         get => _enableSessionRecap;

@@ -12,7 +12,33 @@ namespace FenroDex.ViewModels;
 public sealed partial class MainViewModel
 {
     // ===== Stats =====
+    private readonly StatsService _stats = new();
+    private bool _statsShowLifetime = true;
+
     // Backing fields for each tile.
+    private int _statTotalShocks;
+    private int _statTotalVibrates;
+    private int _statTotalBeeps;
+    private string _statShockTimeDisplay = "0s";
+    private string _statActionTimeDisplay = "0s";
+    private int _statHighestIntensity;
+    private int _statRageActivations;
+    private string _statRageTimeDisplay = "0s";
+    private int _statRouletteSpins;
+    private int _statRouletteHits;
+    private int _statRouletteSurvives;
+    private long _statTotalGifts;
+    private long _statTotalLikes;
+    private string _statBookkeepingValue = string.Empty;
+    private string _statBookkeepingLabel = string.Empty;
+    private string _statTrackingLine = string.Empty;
+    private bool _statHasGifts;
+    private string _statsScopeTitle = string.Empty;
+    private string _statsScopeSubtitle = string.Empty;
+
+    /// <summary>The most-received gifts for the current scope, ranked.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<GiftStatRow> TopGifts { get; } = new();
+
     public int StatTotalShocks { get => _statTotalShocks; private set => SetField(ref _statTotalShocks, value); }
     public int StatTotalVibrates { get => _statTotalVibrates; private set => SetField(ref _statTotalVibrates, value); }
     public int StatTotalBeeps { get => _statTotalBeeps; private set => SetField(ref _statTotalBeeps, value); }
