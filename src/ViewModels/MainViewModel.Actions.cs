@@ -12,7 +12,7 @@ namespace FenroDex.ViewModels;
 public sealed partial class MainViewModel
 {
     // Reads and writes settings.json.
-    private LocalSettingsService SettingsService { get; } = new();
+    private LocalSettingsService SettingsService { get; }
     private string _panicHotkey = "Ctrl+Shift+P";
     private bool _useGlobalGiftCatalog;
     private string _piShockUsername2 = string.Empty;

@@ -17,7 +17,7 @@ namespace FenroDex.ViewModels;
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
     // The UI thread's dispatcher: the view model is created on it.
-    private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
+    private readonly Dispatcher _dispatcher;
 
     // Every command that reached a device, for the exposure limits.
     private readonly ExposureLedger _exposureLedger = new();

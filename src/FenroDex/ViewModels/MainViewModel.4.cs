@@ -28,7 +28,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     private AppPage _currentPage = AppPage.Dashboard;
     private DispatcherTimer? _statsAutoRefresh;
-    private readonly DebugLogService _debugLog = new();
+    private readonly DebugLogService _debugLog;
     private string _username = string.Empty;
     private string _statusText = "Sidecar offline";
     private string _statusMessage = string.Empty;

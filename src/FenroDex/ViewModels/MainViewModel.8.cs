@@ -32,7 +32,7 @@ namespace FenroDex.ViewModels
         // Discord / license
         // ==========================================================
 
-        private readonly SecureSecretsService _secureSecretsService = new();
+        private readonly SecureSecretsService _secureSecretsService;
         private DiscordLicenseService? _licenseService;
 
         /// <summary>The licence server client; it reads <see cref="DiscordBaseUrl"/> on every call.</summary>

@@ -14,7 +14,7 @@ namespace FenroDex.ViewModels
     public sealed partial class MainViewModel : INotifyPropertyChanged
     {
         // Hands chat, gift and status events on to whoever listens.
-        private readonly AppEventBus _eventBus = new();
+        private readonly AppEventBus _eventBus;
 
         // --- Helpers ---
         private bool TryGetPiShockCredentials(out string apiKey, out string username)

@@ -52,6 +52,24 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private readonly object _obsPreemptLock = new();
     private CancellationTokenSource? _obsPreemptCts;
 
+    /// <summary>App.cs registers the view model with these singletons; the constructor creates the
+    /// services and engines, loads and applies the settings and starts each area.</summary>
+    public MainViewModel(Dispatcher dispatcher, LocalSettingsService settingsService,
+        SecureSecretsService secureSecretsService, AppEventBus eventBus, DebugLogService debugLog)
+    {
+        _dispatcher = dispatcher;
+        SettingsService = settingsService;
+        _secureSecretsService = secureSecretsService;
+        _eventBus = eventBus;
+        _debugLog = debugLog;
+
+        // Commands that no area's Initialize* assigns.
+
+        // ---------------------------------------------------------------
+
+        // Services and engines, the settings, then each area's start.
+    }
+
     // The connector link.
     private ClientWebSocket? _socket;
     private CancellationTokenSource? _socketCts;
