@@ -40,7 +40,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private int _hmWrong;
     private bool _hmSolvedFlash;
     private int _hmWinsTotal;
-    private int _hmEscalationPct;
+    private double _hmEscalationPct;
     private DispatcherTimer? _hmTimer;
     private long _hmStateId;
     private readonly List<DateTime> _hmShockTimes = new();
@@ -361,8 +361,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
 
         AnnounceToTikTok(TikTokAnnounceKind.Hangman, username, action: action,
-            intensity: didShock ? intensity : 0, durationSeconds: didShock ? duration : 0,
-            giftName: answer);
+            intensity: didShock ? intensity : 0, duration: didShock ? duration : 0,
+            detail: answer);
 
         _hmWinsTotal++;
         if (!string.Equals(HangmanIntensityMode, "flat", StringComparison.OrdinalIgnoreCase))

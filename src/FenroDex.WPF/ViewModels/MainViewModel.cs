@@ -34,6 +34,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private string _piShockApiKey2 = string.Empty;
     private string _openShockApiToken = string.Empty;
 
+    // OBS source activations waiting their turn: the work, whether it is a priority rule, and whether
+    // it turns the active sources off first. Bounded, so a stalled OBS drops rather than piles up.
+    private readonly Channel<(Func<CancellationToken, Task> Work, bool IsPriority, bool TurnOffActive)> _obsQueue =
+        Channel.CreateBounded<(Func<CancellationToken, Task>, bool, bool)>(100);
+
     /// <summary>The global intensity cap (percent) every device command is held to.</summary>
     public int MaxIntensityAllowed
     {
@@ -326,6 +331,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             ScheduleMappingIdPersist();
         }
     }
+
+    /// <summary>The learned ids and images live in the gift mappings, which are saved with the settings.</summary>
+    private void ScheduleMappingIdPersist() => SaveSettingsDebounced();
 
     /// <summary>Learn the incoming image only when it is strictly higher quality (local file &gt; tiktokcdn &gt; other).</summary>
     private static bool ShouldUpgradeImage(string? current, string? incoming)

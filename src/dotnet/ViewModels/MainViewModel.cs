@@ -32,6 +32,29 @@ namespace FenroDex.ViewModels
         // TikTok shouts — burst handling
         // =====================================================================
 
+        // The barrage being gathered: how many events, since when, who sent them, their one kind
+        // (null once kinds mix) and the strongest hit, for the open and close lines.
+        private int _tikTokBurstEvents;
+        private int _tikTokBurstHeld;
+        private bool _tikTokBurstOpened;
+        private DateTime _tikTokBurstStartedUtc;
+        private DateTime _tikTokBurstLastUtc;
+        private readonly Dictionary<string, int> _tikTokBurstUsers = new(StringComparer.OrdinalIgnoreCase);
+        private TikTokAnnounceKind? _tikTokBurstKind;
+        private string _tikTokBurstPeakAction = string.Empty;
+        private int _tikTokBurstPeakIntensity;
+        private double _tikTokBurstPeakDuration;
+        // A lone event's rendered line, posted as it is when no barrage follows.
+        private string _tikTokPendingSingle;
+        private DispatcherTimer _tikTokBurstTimer;
+        private bool _tikTokBurstTickInFlight;
+
+        // Posted lines waiting to show up in the LIVE chat, and how many in a row never did.
+        private readonly List<(string text, DateTime sent)> _tikTokAwaitingEcho = new();
+        private DispatcherTimer _tikTokEchoTimer;
+        private int _tikTokEchoMisses;
+        private DispatcherTimer _tikTokStatusTimer;
+
         private void NoteTikTokBurstActivity(TikTokAnnounceKind kind, string user, string action, int intensity, double duration)
         {
             if (!TikTokSummariseBursts) return;
@@ -355,6 +378,13 @@ namespace FenroDex.ViewModels
             _dispatcher.BeginInvoke(new Action(() => AppendTikTokLogLine(line)));
         }
 
+        // On the UI thread: the line goes on top of the TikTok page's log, which stays bounded.
+        private void AppendTikTokLogLine(string line)
+        {
+            TikTokLog.Insert(0, $"{DateTime.Now:HH:mm:ss}  {line}");
+            while (TikTokLog.Count > ShockBoxPollMs) TikTokLog.RemoveAt(TikTokLog.Count - 1);
+        }
+
         private void ApplyTikTokSettings(SettingsModel settings)
         {
             TikTokChatEnabled = settings.TikTokChatEnabled;
@@ -447,6 +477,25 @@ namespace FenroDex.ViewModels
         // Timed events — Open Season + Fuzzy Buzzy
         // =====================================================================
 
+        // Open Season's catch-up spins: pending until each has played or been struck; the gate guards
+        // the spins still waiting on the wheel, those struck by reducer gifts, and the struck ones the
+        // wheel has not yet reported.
+        private int _openSeasonSpinsPending;
+        private readonly object _openSeasonLedgerGate = new();
+        private int _openSeasonSpinsWaiting;
+        private int _openSeasonSpinsStruck;
+        private int _openSeasonSkipsUnreported;
+
+        // The timed shocks still to play, one at a time; 1 while the pump runs, else 0.
+        private readonly ConcurrentQueue<PendingTimedShock> _timedShockBacklog = new();
+        private int _timedShockPumpRunning;
+
+        private string _openSeasonStatus = string.Empty;
+        private string _fuzzyBuzzyStatus = string.Empty;
+        private int _openSeasonAddCount = 1;
+        private int _fuzzyBuzzyAddCount = 1;
+        private int _triggerHappyAddCount = 1;
+
         private void WriteTimedEventHtml()
         {
             try
@@ -460,6 +509,46 @@ namespace FenroDex.ViewModels
                 DebugLog("[TimedEvent] overlay html write failed: " + ex.Message);
             }
         }
+
+        /// <summary>
+        /// Timed-event overlay page: polls timed-events-state.json and shows one panel per open window,
+        /// with its name, the time left and what is still owed.
+        /// </summary>
+        private const string TimedEventHtmlTemplate = """
+            <!doctype html><html><head><meta charset="utf-8"><style>
+              html,body{margin:0;background:transparent;font-family:Segoe UI,Arial,sans-serif;color:#fff}
+              .w{margin:16px;padding:14px 22px;border-radius:16px;background:rgba(10,14,30,.85);border:3px solid #a78bfa;width:360px}
+              .t{font-size:26px;font-weight:800}
+              .c{font-size:40px;font-weight:800;margin:4px 0}
+              .m{font-size:18px;opacity:.85}
+            </style></head><body data-tpl="__TPL__"><div id="list"></div>
+            <script>
+              var list = document.getElementById('list');
+              function line(cls, text){ var d = document.createElement('div'); d.className = cls; d.textContent = text; return d; }
+              function clock(ms){ var s = Math.max(0, Math.ceil(ms / 1000)); return Math.floor(s / 60) + ':' + ('0' + (s % 60)).slice(-2); }
+              async function poll(){
+                try{
+                  var s = await (await fetch('__STATE_URL__?t=' + Date.now(), {cache:'no-store'})).json();
+                  var age = Date.now() - (s.updatedMs || Date.now());
+                  list.textContent = '';
+                  (s.windows || []).forEach(function(w){
+                    var box = document.createElement('div');
+                    box.className = 'w';
+                    if (w.colour) box.style.borderColor = w.colour;
+                    if (w.glow) box.style.boxShadow = '0 0 24px ' + (w.colour || '#a78bfa');
+                    box.appendChild(line('t', w.sceneTitle || w.label || ''));
+                    box.appendChild(line('m', w.countdownLabel || 'Ends in'));
+                    box.appendChild(line('c', clock((w.endsInMs || 0) - age)));
+                    var owed = w.shocksLeft > 0 ? ' · ' + w.shocksLeft + ' still to play' : '';
+                    box.appendChild(line('m', (w.gifts || 0) + ' gift(s)' + owed + (w.guaranteed ? ' · ' + w.guaranteed : '')));
+                    list.appendChild(box);
+                  });
+                }catch(e){}
+                setTimeout(poll, __POLL_MS__);
+              }
+              poll();
+            </script></body></html>
+            """;
 
         private string BuildTimedEventHtml()
         {
@@ -523,8 +612,8 @@ namespace FenroDex.ViewModels
             }
 
             int fired = TriggerWheelById(cfg.WheelSlot, who, n,
-                countPresenceMs: false,
-                onComplete: OnOpenSeasonSpinDone,
+                dryRun: false,
+                onSpinFinished: OnOpenSeasonSpinDone,
                 mayStart: OpenSeasonSpinMayStart,
                 true, false, false, false);
 
@@ -713,7 +802,7 @@ namespace FenroDex.ViewModels
 
                         var duration = Math.Min(MaxDurationAllowedSeconds, job.Duration);
                         RecordTrigger("⏱ " + job.DisplayName);
-                        RecordRecentShock(job.Username, "⏱ " + job.DisplayName, job.Action, job.Intensity, duration, success: true);
+                        RecordRecentShock(job.Username, "⏱ " + job.DisplayName, job.Action, job.Intensity, duration, logToFeed: true);
                         RecordActionStat(job.Action, job.Intensity, duration);
                         await EnqueuePiShockActionAsync(job.Action, job.Intensity, duration, job.Target).ConfigureAwait(false);
                     }

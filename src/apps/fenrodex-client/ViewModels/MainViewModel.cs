@@ -404,6 +404,19 @@ namespace FenroDex.ViewModels
             entry.ValidationStatus = "Validated";
         }
 
+        // A new shocker goes in after the last one of its own account, so each account's shockers stay together.
+        private void InsertShockerInAccountGroup(PiShockDeviceEntry entry)
+        {
+            int last = -1;
+            for (int i = 0; i < PiShockShockers.Count; i++)
+            {
+                if (PiShockShockers[i].Account == entry.Account) last = i;
+            }
+
+            if (last < 0) PiShockShockers.Add(entry);
+            else PiShockShockers.Insert(last + 1, entry);
+        }
+
         private int SyncShockersFromApi(List<PiShockApiShocker> shockerList, int account = 0)
             => _dispatcher.Invoke(() =>
             {
@@ -565,6 +578,31 @@ namespace FenroDex.ViewModels
             {
                 ShowError("Export failed: " + ex.Message);
             }
+        }
+
+        private int _testIntensity = 10;
+        private double _testDurationSeconds = 1.0;
+        private string? _testOscillateActionType;
+
+        /// <summary>The manual test buttons' intensity (percent), held to the global cap when sent.</summary>
+        public int TestIntensity
+        {
+            get => _testIntensity;
+            set => SetField(ref _testIntensity, value);
+        }
+
+        /// <summary>The manual test buttons' duration in seconds, held to the global cap when sent.</summary>
+        public double TestDurationSeconds
+        {
+            get => _testDurationSeconds;
+            set => SetField(ref _testDurationSeconds, value);
+        }
+
+        /// <summary>The action the oscillate test sweeps; none chosen means vibrate.</summary>
+        public string? TestOscillateActionType
+        {
+            get => _testOscillateActionType;
+            set => SetField(ref _testOscillateActionType, value);
         }
 
         // Manual test button only — directly picks which PiShock action to fire.

@@ -479,7 +479,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _dispatcher.BeginInvoke(new Func<int>(() => SessionTriggerCount++));
     }
 
-    private void AddTriggerFeedItem(string source, string label, string actionType, int intensity, double duration, bool isRage)
+    private void AddTriggerFeedItem(string source, string label, string actionType, int intensity = 0, double duration = 0, bool isRage = false)
     {
         var timestamp = DateTime.Now.ToString("HH:mm:ss");
         var actionText = intensity > 0 || duration > 0 ? $"{actionType} {intensity}% · {duration:0.0}s" : actionType;
