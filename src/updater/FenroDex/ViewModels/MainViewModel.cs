@@ -94,6 +94,275 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// <summary>Writes the current settings to disk.</summary>
     private Task SaveSettingsInternalAsync() => SettingsService.SaveAsync(_settings);
 
+    /// <summary>
+    /// The live values back into <see cref="_settings"/> before a save: the mirror of LoadSettings, area by
+    /// area, through each area's own Collect*Settings where it has one. Call on the UI thread. The licence
+    /// fields are not written here: the licence state is kept in its encrypted cache.
+    /// </summary>
+    private void CollectSettings()
+    {
+        var s = _settings;
+
+        s.StartMinimized = StartMinimized;
+        s.LaunchOnStartup = LaunchOnStartup;
+        s.DefaultTikTokUsername = DefaultTikTokUsername;
+        s.AutoReconnectEnabled = AutoReconnectEnabled;
+        s.ReconnectBackoff = SelectedReconnectBackoff;
+        s.EnableDebugLogging = EnableDebugLogging;
+        s.EnableSoundNotifications = EnableSoundNotifications;
+        s.Theme = SelectedTheme;
+        s.DiscordBaseUrl = DiscordBaseUrl;
+
+        // Limits
+        s.MaxIntensityAllowed = MaxIntensityAllowed;
+        s.MaxDurationAllowedSeconds = MaxDurationAllowedSeconds;
+        s.CooldownSeconds = CooldownSeconds;
+        s.DailyMaxTriggers = DailyMaxTriggers;
+        s.DisablePiShockTriggers = DisablePiShockTriggers;
+        s.DisableBoxGifts = DisableBoxGifts;
+        s.Random1MinIntensity = Random1MinIntensity;
+        s.Random1MaxIntensity = Random1MaxIntensity;
+        s.Random2MinIntensity = Random2MinIntensity;
+        s.Random2MaxIntensity = Random2MaxIntensity;
+        s.GameModeTwoForOne = GameModeTwoForOne;
+
+        // Overlays and devices
+        s.OverlayServerPort = OverlayServerPort;
+        s.EnableRecentShocksOverlay = EnableRecentShocksOverlay;
+        s.PanicHotkey = PanicHotkey;
+        s.UseGlobalGiftCatalog = UseGlobalGiftCatalog;
+        s.PiShockMaxQueueSize = PiShockMaxQueueSize;
+        s.PiShockUsername = PiShockUsername;
+        s.PiShockUsername2 = PiShockUsername2;
+        s.PiShockUsbEnabled = PiShockUsbEnabled;
+        s.PiShockUsbPort = PiShockUsbPort;
+        s.OpenShockEnabled = OpenShockEnabled;
+        s.PiShock2Enabled = PiShock2Enabled;
+        s.OpenShockServer = OpenShockServer;
+        CollectPiShockShockersForSettings();
+
+        // OBS
+        s.ObsEnabled = IsObsEnabled;
+        s.ObsHost = ObsHost;
+        s.ObsPort = ObsPort;
+        s.ObsPassword = ObsPassword;
+        s.ObsStackSourceActivations = ObsStackSourceActivations;
+        s.ObsSceneMappings = ObsSceneMappings.ToList();
+        s.ObsIgnoredSources = _obsIgnoredSourceNames.ToList();
+
+        // Likes Shock, gift mappings, chat commands, VIPs
+        s.LikesShockEnabled = LikesShockEnabled;
+        s.LikesPerShock = LikesPerShock;
+        s.LikesShockIntensity = LikesShockIntensity;
+        s.LikesShockDurationSeconds = LikesShockDurationSeconds;
+        s.LikesShockActionType = LikesShockActionType;
+        s.LikesShockTargetDevice = LikesShockTargetDevice;
+        s.TestTargetDevice = TestTargetDevice;
+        s.GiftMappings = GiftMappings.ToList();
+        s.ChatCommands = ChatCommands.ToList();
+        s.VipUsernames = VipUsernames.ToList();
+
+        // Rage Mode 1-3
+        s.RageModeEnabled = RageModeEnabled;
+        s.RageModeGiftName = RageModeGiftName;
+        s.RageModeGiftId = RageModeGiftId;
+        s.RageModePeakIntensity = RageModePeakIntensity;
+        s.RageModeDurationSeconds = RageModeDurationSeconds;
+        s.RageModeCooldownSeconds = RageModeCooldownSeconds;
+        s.RageQueueDepth = RageQueueDepth;
+        s.RageModeActionType = RageModeActionType;
+        s.RageModePattern = RageModePattern;
+        s.RageModeTargetDevice = RageModeTargetDevice;
+        s.RageModeExcludedShockerIds = _rageModeExcludedShockerIds.ToList();
+        s.RageModeDisableAfterUse = RageModeDisableAfterUse;
+        s.RageMode2 = RageMode2Config;
+        s.RageMode3 = RageMode3Config;
+        s.EnableSessionRecap = EnableSessionRecap;
+
+        // Optional games: roulette, Shock Pass, TikTok, TTS, Double Trouble
+        s.RouletteEnabled = RouletteEnabled;
+        s.RouletteGiftName = RouletteGiftName;
+        s.RouletteGiftId = RouletteGiftId;
+        s.RouletteChambers = RouletteChambers;
+        s.RouletteBullets = RouletteBullets;
+        s.RouletteShockIntensity = RouletteShockIntensity;
+        s.RouletteShockDurationSeconds = RouletteShockDurationSeconds;
+        s.RouletteActionType = RouletteActionType;
+        s.RouletteSafeBeep = RouletteSafeBeep;
+        s.RouletteTargetDevice = RouletteTargetDevice;
+        s.RouletteCooldownSeconds = RouletteCooldownSeconds;
+        s.RouletteQueueDepth = RouletteQueueDepth;
+        s.ShockPassEnabled = ShockPassEnabled;
+        s.ShockPassPrefix = ShockPassPrefix;
+        s.ShockPassCooldownSeconds = ShockPassCooldownSeconds;
+        s.ShockPassBeepSeconds = ShockPassBeepSeconds;
+        s.ShockPassTensPresetId = _shockPassTensPresetId;
+        s.ShockPassMaxIntensity = ShockPassMaxIntensity;
+        s.ShockPassMaxDurationSeconds = ShockPassMaxDurationSeconds;
+        s.ShockPassAnnounceDenials = ShockPassAnnounceDenials;
+        s.ShockPassClampInsteadOfReject = ShockPassClampInsteadOfReject;
+        s.DevCommandsEnabled = DevCommandsEnabled;
+        s.DevShockPassUserId = _devShockPass.UserId;
+        CollectTikTokSettings();
+        s.TtsEnabled = TtsEnabled;
+        s.TtsMinMemberLevel = TtsMinMemberLevel;
+        s.TtsSubscribersOnly = TtsSubscribersOnly;
+        s.TtsModeratorsOnly = TtsModeratorsOnly;
+        s.TtsAssignedUsersOnly = TtsAssignedUsersOnly;
+        s.TtsRandomVoice = TtsRandomVoice;
+        s.TtsFavouritesOnly = TtsFavouritesOnly;
+        s.TtsReadEveryMessage = TtsReadEveryMessage;
+        s.TtsReadHostMessages = TtsReadHostMessages;
+        s.TtsPrefix = TtsPrefix;
+        s.TtsAnnounceDenials = TtsAnnounceDenials;
+        s.TtsSkipLinks = TtsSkipLinks;
+        s.TtsDefaultVoiceId = TtsDefaultVoiceId;
+        s.TtsDefaultVoiceName = TtsDefaultVoiceName;
+        s.TtsVolume = TtsVolume;
+        s.TtsSpeed = TtsSpeed;
+        s.TtsMaxCharacters = TtsMaxCharacters;
+        s.TtsCooldownSeconds = TtsCooldownSeconds;
+        s.TtsGlobalCooldownSeconds = TtsGlobalCooldownSeconds;
+        s.TtsReadUsername = TtsReadUsername;
+        s.TtsVoiceCategory = TtsSelectedCategory.UseCases;
+        s.TtsModelChosen = _ttsModelChosen;
+        s.RouletteHitSoundPath = RouletteHitSoundPath;
+        s.RouletteMissSoundPath = RouletteMissSoundPath;
+        s.RouletteSoundVolume = RouletteSoundVolume;
+        s.DoubleTroubleEnabled = DoubleTroubleEnabled;
+        s.DoubleTroubleGiftName = DoubleTroubleGiftName;
+        s.DoubleTroubleGiftId = DoubleTroubleGiftId;
+        s.DoubleTroubleMinutes = DoubleTroubleMinutes;
+
+        // Wheel of Misfortune, the extra wheels, sounds, timed events, carousel, battle twists
+        s.WheelSpinEnabled = WheelSpinEnabled;
+        s.WheelGiftName = WheelGiftName;
+        s.WheelGiftId = WheelGiftId;
+        s.WheelMode = WheelMode;
+        s.WheelCooldownSeconds = WheelCooldownSeconds;
+        s.WheelQueueDepth = WheelQueueDepth;
+        s.WheelShockDurationSeconds = WheelShockDurationSeconds;
+        s.WheelTargetDevice = WheelTargetDevice;
+        s.WheelIncludeRage = WheelIncludeRage;
+        s.WheelIncludeJumpscares = WheelIncludeJumpscares;
+        s.WheelIncludeOpenSeason = WheelIncludeOpenSeason;
+        s.WheelIncludeFuzzyBuzzy = WheelIncludeFuzzyBuzzy;
+        s.WheelIncludeTriggerHappy = WheelIncludeTriggerHappy;
+        s.WheelIncludeDoubleTrouble = WheelIncludeDoubleTrouble;
+        s.WheelIncludeShockBox = WheelIncludeShockBox;
+        s.WheelIncludeTens = WheelIncludeTens;
+        s.WheelCustomSegments = WheelCustomSegments.ToList();
+        s.WheelName = WheelName;
+        s.WheelIncludeMegaUltra = WheelIncludeMegaUltra;
+        s.WheelStyle = WheelStyle;
+        SaveExtraWheelSettings();
+        CollectSoundSettings();
+        s.OpenSeason = OpenSeason;
+        s.FuzzyBuzzy = FuzzyBuzzy;
+        s.TriggerHappy = TriggerHappy;
+        CollectCarouselSettings(s);
+        CollectBattleTwistSettings(s);
+
+        // Word Hunt
+        s.WordGameEnabled = WordGameEnabled;
+        s.WordGameSeedLetters = WordGameSeedLetters;
+        s.WordGameCategories = WordGameCategories;
+        s.WordGameActionType = WordGameActionType;
+        s.WordGameTargetDevice = WordGameTargetDevice;
+        s.WordGameDurationSeconds = WordGameDurationSeconds;
+        s.WordGameHintGiftName = WordGameHintGiftName;
+        s.WordGameHintGiftId = WordGameHintGiftId;
+        s.WordGameCompleteGiftName = WordGameCompleteGiftName;
+        s.WordGameCompleteGiftId = WordGameCompleteGiftId;
+        s.WordGameIntensityMode = WordGameIntensityMode;
+        s.WordGameFlatIntensity = WordGameFlatIntensity;
+        s.WordGameStartIntensity = WordGameStartIntensity;
+        s.WordGameStepIntensity = WordGameStepIntensity;
+        s.WordGameMaxIntensity = WordGameMaxIntensity;
+        s.WordGameTieToDifficulty = WordGameTieToDifficulty;
+        s.WordGameGiveUpPenalty = WordGameGiveUpPenalty;
+        s.WordGameProgressiveDifficulty = WordGameProgressiveDifficulty;
+        s.WordGameStartDifficulty = WordGameStartDifficulty;
+        s.WordGameEasyCount = WordGameEasyCount;
+        s.WordGameMediumCount = WordGameMediumCount;
+        s.WordGameHardCount = WordGameHardCount;
+        s.WordGameVeryHardCount = WordGameVeryHardCount;
+        s.WordGameEndAfterRun = WordGameEndAfterRun;
+        s.WordGameGuessesPerHint = WordGameGuessesPerHint;
+        s.WordGameSecondsPerHint = WordGameSecondsPerHint;
+        s.WordGameMaxHints = WordGameMaxHints;
+        s.WordGameSkipVotes = WordGameSkipVotes;
+        s.WordGameRoundCooldownSeconds = WordGameRoundCooldownSeconds;
+        s.WordGameMaxShocksPerHour = WordGameMaxShocksPerHour;
+        s.WordGameShocksEnabled = WordGameShocksEnabled;
+        s.WordGameShowGuesserNames = WordGameShowGuesserNames;
+
+        CollectHangmanSettings();
+
+        // Emoji Hunt
+        s.EmojiHuntEnabled = EmojiHuntEnabled;
+        s.EmojiHuntCategories = EmojiHuntCategories;
+        s.EmojiHuntProgressiveDifficulty = EmojiHuntProgressiveDifficulty;
+        s.EmojiHuntStartDifficulty = EmojiHuntStartDifficulty;
+        s.EmojiHuntEasyCount = EmojiHuntEasyCount;
+        s.EmojiHuntMediumCount = EmojiHuntMediumCount;
+        s.EmojiHuntHardCount = EmojiHuntHardCount;
+        s.EmojiHuntExtremeCount = EmojiHuntExtremeCount;
+        s.EmojiHuntEndAfterRun = EmojiHuntEndAfterRun;
+        s.EmojiHuntShapeEasy = EmojiHuntShapeEasy;
+        s.EmojiHuntShapeHard = EmojiHuntShapeHard;
+        s.EmojiHuntPartLockIn = EmojiHuntPartLockIn;
+        s.EmojiHuntUseTwemoji = EmojiHuntUseTwemoji;
+        s.EmojiHuntActionType = EmojiHuntActionType;
+        s.EmojiHuntTargetDevice = EmojiHuntTargetDevice;
+        s.EmojiHuntDurationSeconds = EmojiHuntDurationSeconds;
+        s.EmojiHuntIntensityMode = EmojiHuntIntensityMode;
+        s.EmojiHuntFlatIntensity = EmojiHuntFlatIntensity;
+        s.EmojiHuntStartIntensity = EmojiHuntStartIntensity;
+        s.EmojiHuntStepIntensity = EmojiHuntStepIntensity;
+        s.EmojiHuntMaxIntensity = EmojiHuntMaxIntensity;
+        s.EmojiHuntGiveUpPenalty = EmojiHuntGiveUpPenalty;
+        s.EmojiHuntTieToDifficulty = EmojiHuntTieToDifficulty;
+        s.EmojiHuntGuessesPerHint = EmojiHuntGuessesPerHint;
+        s.EmojiHuntSecondsPerHint = EmojiHuntSecondsPerHint;
+        s.EmojiHuntMaxHints = EmojiHuntMaxHints;
+        s.EmojiHuntSkipVotes = EmojiHuntSkipVotes;
+        s.EmojiHuntHintGiftName = EmojiHuntHintGiftName;
+        s.EmojiHuntCompleteGiftName = EmojiHuntCompleteGiftName;
+        s.EmojiHuntHintGiftId = EmojiHuntHintGiftId;
+        s.EmojiHuntCompleteGiftId = EmojiHuntCompleteGiftId;
+        s.EmojiHuntRoundCooldownSeconds = EmojiHuntRoundCooldownSeconds;
+        s.EmojiHuntShocksEnabled = EmojiHuntShocksEnabled;
+        s.EmojiHuntShowGuesserNames = EmojiHuntShowGuesserNames;
+        s.EmojiHuntMaxShocksPerHour = EmojiHuntMaxShocksPerHour;
+
+        // TENS (with the Mega Ultra Rage rules), Plinko, fishing, Shock Box
+        CollectTensSettings();
+        CollectPlinkoSettings();
+        CollectFishingSettings();
+        CollectShockBoxSettings();
+
+        // Jumpscares
+        s.JumpscareFolderPath = _jumpscareFolderPath;
+        s.JumpscareMaxSeconds = JumpscareMaxSeconds;
+        s.JumpscareMappings = JumpscareMappings.ToList();
+        s.JumpscareEnabled = _jumpscareEnabled;
+        s.EnableJumpscareBannerOverlay = EnableJumpscareBannerOverlay;
+        s.EnableJumpscareClipOverlay = EnableJumpscareClipOverlay;
+        s.JumpscareLikesEnabled = _jumpscareLikesEnabled;
+        s.JumpscareLikesPerTrigger = _jumpscareLikesPerTrigger;
+        s.JumpscareLikesClipFileName = _jumpscareLikesClipFileName;
+        s.JumpscareLikesVolume = _jumpscareLikesVolume;
+
+        // TikFinity: one allowed origin per line
+        s.TikFinityActions = TikFinityActions.ToList();
+        s.TikFinityPort = TikFinityPort;
+        s.TikFinityAllowedOrigins = (TikFinityAllowedOriginsText ?? string.Empty)
+            .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .ToList();
+        s.TikFinityEnabled = TikFinityEnabled;
+    }
+
     private async Task<bool> ExecutePiShockSingleHttpAsync(
         string actionType, int op, int intensity, int durationMs, PiShockDeviceEntry shocker, bool noRetry = false)
     {
