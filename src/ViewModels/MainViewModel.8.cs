@@ -114,6 +114,90 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         LogTts($"Removed @{assignment.Username}.");
     }
 
+    /// <summary>Checks the ElevenLabs key and notes the plan it belongs to.</summary>
+    private async Task ValidateElevenLabsKeyAsync()
+    {
+        if (_elevenLabs is null) return;
+        TtsKeyStatus = "Checking the key…";
+        var (result, tier) = await _elevenLabs.ValidateKeyAsync(ElevenLabsApiKey).ConfigureAwait(true);
+        _elevenLabsTier = result.Ok ? tier : string.Empty;
+        OnPropertyChanged(nameof(IsElevenLabsFreePlan));
+        TtsKeyStatus = result.Message;
+        LogTts("Key check: " + result.Message);
+    }
+
+    /// <summary>Reloads the account's own voices; Library voices, stars and exclusions stay.</summary>
+    private async Task RefreshTtsVoicesAsync()
+    {
+        if (_elevenLabs is null) return;
+        var (result, voices) = await _elevenLabs.GetVoicesAsync(ElevenLabsApiKey).ConfigureAwait(true);
+        LogTts(result.Message);
+        if (result.Ok) MergeTtsVoices(voices, replaceAccountVoices: true);
+    }
+
+    /// <summary>Adds a page of the shared Voice Library for the search text and category.</summary>
+    private async Task LoadTtsLibraryAsync()
+    {
+        if (_elevenLabs is null || TtsLibraryLoading) return;
+        TtsLibraryLoading = true;
+        TtsLibraryStatus = "Searching the Voice Library…";
+        try
+        {
+            var (result, voices, _) = await _elevenLabs
+                .SearchLibraryAsync(ElevenLabsApiKey, TtsLibrarySearch, useCases: TtsSelectedCategory.UseCases)
+                .ConfigureAwait(true);
+            TtsLibraryStatus = result.Message;
+            if (result.Ok) MergeTtsVoices(voices, replaceAccountVoices: false);
+        }
+        finally
+        {
+            TtsLibraryLoading = false;
+        }
+    }
+
+    // Puts fetched voices into the list, carrying over the star and exclusion of a voice already there.
+    private void MergeTtsVoices(List<TtsVoice> incoming, bool replaceAccountVoices)
+    {
+        var fresh = incoming.GroupBy(v => v.VoiceId).ToDictionary(g => g.Key, g => g.First());
+        foreach (var old in TtsVoices)
+        {
+            if (!fresh.TryGetValue(old.VoiceId, out var voice)) continue;
+            voice.IsFavourite = old.IsFavourite;
+            voice.IsExcluded = old.IsExcluded;
+        }
+        var kept = TtsVoices.Where(v => !fresh.ContainsKey(v.VoiceId) && (v.IsLibrary || !replaceAccountVoices)).ToList();
+        TtsVoices.Clear();
+        foreach (var voice in kept.Concat(fresh.Values).OrderBy(v => v.Name, StringComparer.OrdinalIgnoreCase))
+            TtsVoices.Add(voice);
+        OnPropertyChanged(nameof(HasTtsVoices));
+        OnTtsVoiceMarked();
+    }
+
+    /// <summary>A star or exclusion changed, or the voice list did: refresh what shows it and keep it.</summary>
+    private void OnTtsVoiceMarked()
+    {
+        ApplyTtsVoiceFilter();
+        OnPropertyChanged(nameof(TtsFavouriteCount));
+        OnPropertyChanged(nameof(TtsRandomPoolSummary));
+        _ttsStore.SaveVoiceCache(TtsVoices);
+    }
+
+    /// <summary>Reads the test line aloud in the default voice.</summary>
+    private async Task TestTtsAsync()
+    {
+        if (_tts is null) return;
+        if (string.IsNullOrWhiteSpace(TtsDefaultVoiceId)) { LogTts("Pick a default voice first."); return; }
+        ElevenLabsResult result = await _tts.SpeakNowAsync(TtsTestText, TtsDefaultVoiceId).ConfigureAwait(true);
+        if (!result.Ok) LogTts($"Test failed: {result.Message}");
+    }
+
+    /// <summary>Plays a Library voice's own sample clip.</summary>
+    private void PreviewLibraryVoice(TtsVoice voice)
+    {
+        if (Uri.TryCreate(voice.PreviewUrl, UriKind.Absolute, out Uri? sample)) PlayTtsPreview(sample);
+        else LogTts($"{voice.Name} has no sample to play.");
+    }
+
     private void ProcessTtsMessage(string username, string userId, string message,
         int memberLevel, bool isSubscriber, bool isModerator, bool badgesPresent = false)
     {

@@ -889,4 +889,51 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     // The signing-service key goes to the connector for its next joins; an empty key clears it.
     private Task SendSigningKeyToSidecarAsync() =>
         SendSidecarAsync(new { type = "set_signing_key", apiKey = TikTokSigningApiKey ?? string.Empty });
+
+    // Connects whatever is set up and not yet connected: TikTok, OBS and PiShock.
+    private void ConnectAll()
+    {
+        if (CanConnect) _ = ConnectTikTokAsync(Username);
+        if (IsObsEnabled && !IsObsConnected) ConnectObs();
+        if (!IsPiShockApiValidated && TryGetPiShockCredentials(out _, out _)) ValidatePiShockKey();
+    }
+
+    // Leaves the LIVE, closes the OBS link and the PiShock broker link.
+    private void DisconnectAll()
+    {
+        if (IsConnected) _ = DisconnectAsync();
+        if (IsObsConnected) DisconnectObs();
+        if (IsPiShockApiValidated)
+        {
+            _ = _piShockWs.DisconnectAsync();
+            IsPiShockApiValidated = false;
+        }
+    }
+
+    private void ClearChat()
+    {
+        ChatItems.Clear();
+        OnPropertyChanged(nameof(ChatCount));
+    }
+
+    // The newest 50 chat lines, oldest first, as "[time] user: message".
+    private void CopyLast50Chat()
+    {
+        var lines = ChatItems.Take(50).Reverse().Select(c => $"[{c.Timestamp}] {c.Username}: {c.Message}");
+        CopyToClipboard(string.Join(Environment.NewLine, lines), "Last 50 chat lines copied.");
+    }
+
+    private void CopyToClipboard(string text, string doneMessage)
+    {
+        if (string.IsNullOrEmpty(text)) return;
+        try
+        {
+            Clipboard.SetText(text);
+            StatusMessage = doneMessage;
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = "Couldn't copy: " + ex.Message;
+        }
+    }
 }

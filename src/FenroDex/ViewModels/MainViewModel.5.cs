@@ -653,6 +653,15 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }));
     }
 
+    // Starts the like count and the likes gathered toward the next shock / jumpscare again from zero.
+    private void ResetLikes()
+    {
+        TotalLikes = 0;
+        Interlocked.Exchange(ref _likesAccumulated, 0);
+        Interlocked.Exchange(ref _jumpscareLikesAccumulated, 0);
+        StatusMessage = "Like counters reset.";
+    }
+
     private void HandleLike(JsonElement root)
     {
         int likeCount = Math.Max(0, GetInt(root, "likeCount", 0));

@@ -64,6 +64,182 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _debugLog = debugLog;
 
         // Commands that no area's Initialize* assigns.
+        // Connection and dashboard.
+        ConnectCommand = new RelayCommand(() => _ = ConnectTikTokAsync(Username), () => CanConnect);
+        DisconnectCommand = new RelayCommand(() => _ = DisconnectAsync(), () => CanDisconnect);
+        FetchGiftsCommand = new RelayCommand(AutoFetchGiftCatalogOnConnect, () => CanFetchGifts);
+        ConnectAllCommand = new RelayCommand(ConnectAll);
+        DisconnectAllCommand = new RelayCommand(DisconnectAll, () => CanDisconnectAll);
+        ResetLikesCommand = new RelayCommand(ResetLikes);
+        ClearChatCommand = new RelayCommand(ClearChat);
+        CopyLast50ChatCommand = new RelayCommand(CopyLast50Chat);
+        CopyErrorCommand = new RelayCommand(() => CopyToClipboard(ErrorBannerText, "Error copied."), () => HasErrorBanner);
+        DismissErrorCommand = new RelayCommand(() => { HasErrorBanner = false; ErrorBannerText = string.Empty; }, () => HasErrorBanner);
+        DismissRecapCommand = new RelayCommand(() => IsRecapVisible = false);
+        SaveSettingsCommand = new RelayCommand(() =>
+        {
+            CollectSettings();
+            _ = SaveSettingsInternalAsync();
+            StatusMessage = "Settings saved.";
+        });
+
+        // Pages: the free ones open directly, the others through their licence gate.
+        ShowDashboardCommand = new RelayCommand(() => CurrentPage = AppPage.Dashboard);
+        ShowSettingsCommand = new RelayCommand(() => CurrentPage = AppPage.Settings);
+        ShowPiShockCommand = new RelayCommand(() => CurrentPage = AppPage.PiShock);
+        ShowGiftsCommand = new RelayCommand(() => CurrentPage = AppPage.Gifts);
+        ShowHelpCommand = new RelayCommand(() => CurrentPage = AppPage.Help);
+        ShowStatsCommand = new RelayCommand(() => CurrentPage = AppPage.Stats);
+        ShowSubscriptionCommand = new RelayCommand(() => CurrentPage = AppPage.Subscription);
+        ShowObsSceneTriggerCommand = new RelayCommand(() => NavigateGated(AppPage.ObsSceneTrigger, CanProFeatures, "OBS scene triggers"));
+        ShowCommandsCommand = new RelayCommand(() => NavigateGated(AppPage.Commands, CanProFeatures, "Chat commands"));
+        ShowTikFinityCommand = new RelayCommand(() => NavigateGated(AppPage.TikFinity, CanProFeatures, "TikFinity"));
+        ShowRussianRouletteCommand = new RelayCommand(() => NavigateGated(AppPage.RussianRoulette, CanProFeatures, "Russian Roulette"));
+        ShowRecentShocksOverlayCommand = new RelayCommand(() => NavigateGated(AppPage.RecentShocksOverlay, CanProFeatures, "Recent Shocks overlay"));
+        ShowCarouselCommand = new RelayCommand(() => NavigateGated(AppPage.Carousel, CanCarousel, "Carousel"));
+        ShowJumpscaresCommand = new RelayCommand(() => NavigateGated(AppPage.Jumpscares, CanJumpscares, "Jumpscares"));
+        ShowWheelSpinCommand = new RelayCommand(() => NavigateGated(AppPage.WheelSpin, CanWheelSpin, "Wheel Spin"));
+        ShowFanbaseCommand = new RelayCommand(() => NavigateGated(AppPage.Fanbase, CanFanbase, "Fanbase rewards"));
+        ShowOpenSeasonCommand = new RelayCommand(() => NavigateGated(AppPage.OpenSeason, CanOpenSeason, "Open Season"));
+        ShowFuzzyBuzzyCommand = new RelayCommand(() => NavigateGated(AppPage.FuzzyBuzzy, CanFuzzyBuzzy, "Fuzzy Buzzy"));
+        ShowTriggerHappyCommand = new RelayCommand(() => NavigateGated(AppPage.TriggerHappy, CanTriggerHappy, "Trigger Happy"));
+        ShowTensCommand = new RelayCommand(() => NavigateGated(AppPage.Tens, CanTens, "TENS"));
+        ShowRageModeCommand = new RelayCommand(() => NavigateGated(AppPage.RageMode, CanSeeRageNav, "Rage Mode"));
+        ShowRageMode2Command = new RelayCommand(() => NavigateGated(AppPage.RageMode2, CanRageMode2, "Rage Mode 2"));
+        ShowRageMode3Command = new RelayCommand(() => NavigateGated(AppPage.RageMode3, CanRageMode3, "Rage Mode 3"));
+        ShowTtsCommand = new RelayCommand(() => NavigateGated(AppPage.Tts, CanTts, "Text to Speech"));
+        ShowDevCommand = new RelayCommand(() => NavigateGated(AppPage.Dev, CanDev, "Developer tools"));
+        ShowWordHuntCommand = new RelayCommand(() =>
+        {
+            if (CanWordGame)
+            {
+                RefreshWordBankStatus();
+                RefreshWordHuntLeaderboard();
+            }
+            NavigateGated(AppPage.WordHunt, CanWordGame, "Word Hunt");
+        });
+        ShowStreamStatsCommand = new RelayCommand(() => StatsShowLifetime = false);
+        ShowLifetimeStatsCommand = new RelayCommand(() => StatsShowLifetime = true);
+        ResetLifetimeStatsCommand = new RelayCommand(ResetLifetimeStats);
+
+        // Licence and Discord.
+        UpgradeCommand = new RelayCommand(OpenUpgrade);
+        LinkDiscordCommand = new RelayCommand(() => _ = LinkDiscordAsync(), () => !DiscordLinkBusy);
+        UnlinkDiscordCommand = new RelayCommand(() => _ = UnlinkDiscordAsync(), () => IsDiscordLinked && !DiscordLinkBusy);
+
+        // Russian Roulette and Wheel Spin.
+        TestRouletteCommand = new RelayCommand(() => TriggerRoulette("You (test)"));
+        TestRouletteDryCommand = new RelayCommand(() => TriggerRoulette("You (test)", 1, dryRun: true));
+        BrowseRouletteHitSoundCommand = new RelayCommand(() => { if (BrowseAudioFile() is { } path) RouletteHitSoundPath = path; });
+        BrowseRouletteMissSoundCommand = new RelayCommand(() => { if (BrowseAudioFile() is { } path) RouletteMissSoundPath = path; });
+        ClearRouletteHitSoundCommand = new RelayCommand(() => RouletteHitSoundPath = string.Empty);
+        ClearRouletteMissSoundCommand = new RelayCommand(() => RouletteMissSoundPath = string.Empty);
+        TestRouletteHitSoundCommand = new RelayCommand(() => PlaySoundFile(RouletteHitSoundPath, () => RouletteSoundVolume));
+        TestRouletteMissSoundCommand = new RelayCommand(() => PlaySoundFile(RouletteMissSoundPath, () => RouletteSoundVolume));
+        TestWheelCommand = new RelayCommand(() => TriggerWheel("You (test)"));
+        TestWheelDryCommand = new RelayCommand(() => TriggerWheel("You (test)", 1, dryRun: true));
+        AddWheelSegmentCommand = new RelayCommand<string?>(kind => AddWheelSegment(kind ?? string.Empty));
+        RemoveWheelSegmentCommand = new RelayCommand<WheelSegment>(RemoveWheelSegment);
+
+        // Word Hunt.
+        StartWordGameCommand = new RelayCommand(StartWordGame);
+        StopWordGameCommand = new RelayCommand(StopWordGame);
+        SkipWordCommand = new RelayCommand(SkipWord);
+        GiveUpWordCommand = new RelayCommand(() => GiveUpWord("streamer"));
+        RevealHintCommand = new RelayCommand(() => TryRevealHint("streamer", force: true));
+        ReloadWordBankCommand = new RelayCommand(ReloadWordBank);
+        ShowWordHuntLifetimeCommand = new RelayCommand(() => WordHuntShowLifetime = true);
+        ShowWordHuntStreamCommand = new RelayCommand(() => WordHuntShowLifetime = false);
+        ResetWordHuntLeaderboardCommand = new RelayCommand(ResetWordHuntLeaderboard);
+
+        // Jumpscares.
+        RefreshJumpscaresCommand = new RelayCommand(RefreshJumpscareClips);
+        OpenJumpscaresFolderCommand = new RelayCommand(OpenJumpscaresFolder);
+        AddCustomJumpscareCommand = new RelayCommand(AddCustomJumpscare);
+        AddJumpscareMappingCommand = new RelayCommand(AddJumpscareMapping);
+        DeleteJumpscareMappingCommand = new RelayCommand<JumpscareMappingRule?>(DeleteJumpscareMapping,
+            rule => (rule ?? SelectedJumpscareMapping) is not null);
+        TestJumpscareCommand = new RelayCommand<JumpscareMappingRule?>(RunJumpscareTest);
+
+        // Rage Mode and VIPs.
+        AddVipUsernameCommand = new RelayCommand(AddVipUsername);
+        RemoveVipUsernameCommand = new RelayCommand<string?>(RemoveVipUsername);
+        TestRageModeCommand = new RelayCommand(() => _ = TriggerRageMode("You (test)"));
+        TestRageMode2Command = new RelayCommand(() => _ = TriggerRageProfile(RageMode2Config, 2, "You (test)"));
+        TestRageMode3Command = new RelayCommand(() => _ = TriggerRageProfile(RageMode3Config, 3, "You (test)"));
+
+        // TikFinity and overlays.
+        RefreshTikFinityCarouselCommand = new RelayCommand(() => _ = RefreshTikFinityCarouselAsync());
+        AddTikFinityActionCommand = new RelayCommand(AddTikFinityAction);
+        RemoveTikFinityActionCommand = new RelayCommand<TikFinityActionRule?>(RemoveTikFinityAction);
+        AllowDetectedOriginCommand = new RelayCommand(AllowDetectedOrigin);
+        CopyOverlayUrlCommand = new RelayCommand<string?>(url => CopyOverlayUrl(url ?? string.Empty));
+
+        // PiShock.
+        ValidatePiShockKeyCommand = new RelayCommand(ValidatePiShockKey);
+        TogglePiShockRevealCommand = new RelayCommand(() => IsPiShockKeyVisible = !IsPiShockKeyVisible);
+        CopyApiKeyCommand = new RelayCommand(CopyApiKey, () => !string.IsNullOrWhiteSpace(PiShockApiKey));
+        TestVibrateCommand = new RelayCommand(() => RunPiShockTest("Vibrate"));
+        TestShockCommand = new RelayCommand(() => RunPiShockTest("Shock"));
+        TestBeepCommand = new RelayCommand(() => RunPiShockTest("Beep"));
+        TestOscillateCommand = new RelayCommand(RunPiShockOscillateTest);
+        AddShockerCommand = new RelayCommand(AddShocker);
+        RemoveShockerCommand = new RelayCommand(RemoveShocker, () => SelectedShocker is not null);
+        ToggleShockerDisabledCommand = new RelayCommand<PiShockDeviceEntry?>(ToggleShockerDisabled);
+        ValidateShockerCommand = new RelayCommand(ValidateSingleShocker, () => SelectedShocker is not null);
+        FetchShockersCommand = new RelayCommand(FetchShockers);
+
+        // Gift mappings.
+        AddMappingCommand = new RelayCommand(AddMapping);
+        DeleteSelectedMappingCommand = new RelayCommand(DeleteSelectedMapping, () => SelectedMapping is not null);
+        ImportMappingsCommand = new RelayCommand(ImportMappings);
+        ExportMappingsCommand = new RelayCommand(ExportMappings, () => GiftMappings.Count > 0);
+        TestMappingCommand = new RelayCommand<GiftMappingRule?>(mapping => { if (mapping is not null) RunMappingTest(mapping); });
+        CreateMappingFromSelectedGiftCommand = new RelayCommand(CreateMappingFromSelectedGift, () => SelectedGiftCatalogItem is not null);
+
+        // OBS.
+        ConnectObsCommand = new RelayCommand(ConnectObs);
+        DisconnectObsCommand = new RelayCommand(DisconnectObs);
+        AddObsMappingCommand = new RelayCommand(AddObsMapping);
+        DeleteObsMappingCommand = new RelayCommand(DeleteObsMapping, () => SelectedObsMapping is not null);
+        RefreshObsSourcesCommand = new RelayCommand(RefreshObsSources, () => IsObsConnected);
+        TurnOffActiveSourceCommand = new RelayCommand(TurnOffActiveSources, () => IsObsConnected);
+
+        // Chat commands.
+        AddChatCommandCommand = new RelayCommand(AddChatCommand);
+        DeleteChatCommandCommand = new RelayCommand(DeleteChatCommand, () => SelectedChatCommand is not null);
+        BrowseCommandAudioCommand = new RelayCommand(BrowseCommandAudio, () => SelectedChatCommand is not null);
+        TestCommandAudioCommand = new RelayCommand(TestCommandAudio, () => SelectedChatCommand is not null);
+
+        // Diagnostics.
+        OpenLogsFolderCommand = new RelayCommand(OpenLogsFolder);
+        CopySystemInfoCommand = new RelayCommand(CopySystemInfo);
+        ExportLogsCommand = new RelayCommand(ExportLogs);
+
+        // First-run setup: only its PiShock and OBS checks and its skip have something to act on.
+        SetupValidatePiShockCommand = new RelayCommand(ValidatePiShockKey);
+        SetupTestObsCommand = new RelayCommand(ConnectObs);
+        SetupSkipCommand = new RelayCommand(() =>
+        {
+            _settings.HasCompletedFirstRun = true;
+            SaveSettingsDebounced();
+        });
+
+        // Text to speech.
+        ValidateElevenLabsKeyCommand = new RelayCommand(() => _ = ValidateElevenLabsKeyAsync(), () => HasElevenLabsKey);
+        RefreshTtsVoicesCommand = new RelayCommand(() => _ = RefreshTtsVoicesAsync(), () => HasElevenLabsKey);
+        LoadTtsLibraryCommand = new RelayCommand(() => _ = LoadTtsLibraryAsync(), () => HasElevenLabsKey && !TtsLibraryLoading);
+        TestTtsCommand = new RelayCommand(() => _ = TestTtsAsync(), () => HasElevenLabsKey && !string.IsNullOrWhiteSpace(TtsTestText));
+        AddTtsAssignmentCommand = new RelayCommand(AddTtsAssignment, () => !string.IsNullOrWhiteSpace(NewTtsUsername));
+        RemoveTtsAssignmentCommand = new RelayCommand<TtsUserVoice>(RemoveTtsAssignment);
+        PreviewTtsVoiceCommand = new RelayCommand<TtsUserVoice>(assignment => _ = PreviewTtsVoiceAsync(assignment));
+        PreviewLibraryVoiceCommand = new RelayCommand<TtsVoice>(PreviewLibraryVoice);
+        ToggleTtsFavouriteCommand = new RelayCommand<TtsVoice>(voice => { voice.IsFavourite = !voice.IsFavourite; OnTtsVoiceMarked(); });
+        ToggleTtsExcludedCommand = new RelayCommand<TtsVoice>(voice => { voice.IsExcluded = !voice.IsExcluded; OnTtsVoiceMarked(); });
+        ClearTtsRecentCommand = new RelayCommand(() => { TtsRecentVoices.Clear(); OnPropertyChanged(nameof(HasTtsRecentVoices)); });
+        ClearTtsLogCommand = new RelayCommand(() => TtsLog.Clear());
+        ClearTtsQueueCommand = new RelayCommand(() => { _tts?.ClearQueue(); LogTts("Queue cleared."); });
+        ResetTtsCooldownsCommand = new RelayCommand(() => { _tts?.ResetCooldowns(); LogTts("Cooldowns reset."); });
 
         // ---------------------------------------------------------------
 
