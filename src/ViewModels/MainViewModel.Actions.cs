@@ -12,7 +12,7 @@ namespace FenroDex.ViewModels;
 public sealed partial class MainViewModel
 {
     // Reads and writes settings.json.
-    private LocalSettingsService SettingsService { get; } = new();
+    private LocalSettingsService SettingsService { get; }
     private string _panicHotkey = "Ctrl+Shift+P";
     private bool _useGlobalGiftCatalog;
     private string _piShockUsername2 = string.Empty;
@@ -231,6 +231,7 @@ public sealed partial class MainViewModel
     void LoadSettings()
     {
         var settings = SettingsService.Load();
+        _settings = settings;
         // Each block is independent and best-effort, so one corrupt or null section can't blank
         // the rest.
         Load("General", () =>
