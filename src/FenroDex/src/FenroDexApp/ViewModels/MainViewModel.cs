@@ -122,7 +122,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         set => SetField(ref _displacementDismissed, value);
     }
 
-    private async Task StartupBackgroundServicesAsync()
+    internal async Task StartupBackgroundServicesAsync()
     {
         if (Interlocked.Exchange(ref _backgroundServicesStarted, 1) != 0)
             return;
