@@ -13,6 +13,7 @@ using System.Windows;
 using System.Windows.Threading;
 using FenroDex.Models;
 using FenroDex.Services;
+using FenroDex.Services.BattleTwists;
 using FenroDex.Services.Fishing;
 
 namespace FenroDex.ViewModels;
@@ -261,6 +262,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (p[1].Length > 0 && kg > 0)
             _goFishingTheirs = new(p[1].Trim(), p[4].Trim().Length > 0 ? p[4].Trim() : p[1].Trim(), kg, p[3].Trim(), GoFishingWire.Parse(p));
         if (p[0] == "final") _goFishingTheirFinal = true;
+        if (p[0] == "request" && _goFishingClosed) SendGoFishing("final");   // they're waiting on our final record
         BattleLogLine(_goFishingTheirs is null
             ? $"Go Fishing: @{from} hasn't landed anything yet."
             : $"Go Fishing: @{from}'s biggest is @{_goFishingTheirs.Viewer}'s {_goFishingTheirs.Name}, {FishingEngine.FormatKg(_goFishingTheirs.Kg)} kg.");
@@ -471,6 +473,90 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             ? _goFishingResult
             : $"Both lakes are open — biggest single fish wins, and the loser takes it. You: {mine} · them: {theirs}.";
     }
+
+    // Ask the partner's app for its final record: it answers once its own lake has closed.
+    private Task SendFriendRequestAsync()
+    {
+        SendGoFishing("request");
+        return Task.CompletedTask;
+    }
+
+    // Wait for the partner's final record on this battle; when it hasn't come in time, decide with what we hold.
+    private async Task AwaitBattleReply(string battleId, int timeoutMs)
+    {
+        await Task.Delay(timeoutMs).ConfigureAwait(false);
+        await _dispatcher.InvokeAsync(() =>
+        {
+            if (!_goFishing || !_goFishingClosed || _goFishingBattleId != battleId || _goFishingResult.Length > 0) return;
+            BattleLogLine("Go Fishing: the partner's final record didn't arrive — deciding with what we have.");
+            DecideGoFishing();
+        });
+    }
+
+    // A catch from our battle lake goes to the partner: a device, TENS or rage prize as a partner command (their
+    // limits apply), a wheel or timed-game prize as a Go Fishing prize their app plays. True when the relay took it.
+    private async Task<bool> SendFishToPartnerAsync(FishCatch c)
+    {
+        var link = _battleLink;
+        if (link is null || !BattleIsLinked || !string.Equals(c.SendTo, _linkState.Partner, StringComparison.OrdinalIgnoreCase))
+        {
+            FishingLogAsync($"@{c.Viewer}'s {c.Name} couldn't go to @{c.SendTo}: you're not linked with them any more.");
+            return false;
+        }
+        var p = c.Prize;
+        var reason = $"Go Fishing: @{c.Viewer}'s {c.Name}";
+        var bid = _goFishingBattleId;
+        bool sent;
+        switch (p.Kind)
+        {
+            case FishPrize.KindNothing:
+                sent = true;
+                break;
+            case FishPrize.KindBeep or FishPrize.KindVibrate or FishPrize.KindShock:
+                sent = await link.SendAsync(p.Kind, c.Intensity, c.Seconds, reason, "gofishing", battleId: bid).ConfigureAwait(false);
+                break;
+            case FishPrize.KindTens:
+                var tens = ResolveFishingTens(p);
+                var level = tens?.TargetIntensity ?? p.TensAutoLevel ?? 0;
+                sent = level > 0 && await link.SendAsync("tens", level, tens?.DurationSeconds ?? c.Seconds, reason, "gofishing",
+                    battleId: bid, program: tens?.ProgramId ?? 0).ConfigureAwait(false);
+                break;
+            case FishPrize.KindRage:
+                sent = await link.SendAsync("rage", 0, 0, reason, "gofishing", battleId: bid, profile: p.RageProfile).ConfigureAwait(false);
+                break;
+            default:   // wheel | triggerhappy | openseason
+                var text = string.Join("|", p.Kind, p.WheelId.ToString(CultureInfo.InvariantCulture), c.Spins.ToString(CultureInfo.InvariantCulture),
+                    WireText(c.Viewer), WireText(c.Name), c.Kg.ToString("0.##", CultureInfo.InvariantCulture));
+                sent = await link.SendAsync("event", 0, 0, "Go Fishing", "gofishing-prize", text, bid).ConfigureAwait(false);
+                break;
+        }
+        FishingLogAsync(sent ? $"@{c.Viewer}'s {c.Name} went to @{c.SendTo}: {c.PrizeText}."
+                             : $"@{c.Viewer}'s {c.Name} couldn't go to @{c.SendTo}: {link.LastError}");
+        return sent;
+    }
+
+    // Spin a wheel by id for a partner's prize, the way a fish prize spins it.
+    private int PlayWheel(int wheelId, int spins, string who, bool dryRun, string source)
+    {
+        var queued = TriggerWheelById(wheelId, who, spins, dryRun, bypassCooldown: true);
+        if (queued == 0) BattleLogLine($"{WheelNameById(wheelId)} didn't spin for {who} ({source}).");
+        return queued;
+    }
+
+    // A string field of a partner message ("" when it's missing).
+    private static string JStr(JsonElement data, string name) => data.S(name);
+
+    // Field i of a wire record as a whole number in lo..hi (lo when missing or unreadable).
+    private static int JInt(string[] p, int i, int lo, int hi) =>
+        i < p.Length && int.TryParse(p[i].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? Math.Clamp(v, lo, hi) : lo;
+
+    // Free text for a '|'-separated wire record: no separators or line breaks.
+    private static string WireText(string? text) =>
+        (text ?? string.Empty).Replace('|', '/').Replace('\r', ' ').Replace('\n', ' ').Trim();
+
+    // A best fish as the overlay shows it (null when there is none).
+    private static object? OverlayFish(GoFishingBest? f) =>
+        f is null ? null : new { viewer = f.Viewer, key = f.Key, name = f.Name, kg = f.Kg, kgText = FishingEngine.FormatKg(f.Kg) };
 
     // Hangman: chat guesses a hidden word or phrase.
     public RelayCommand StartHangmanCommand { get; private set; } = null!;

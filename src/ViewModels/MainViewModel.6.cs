@@ -40,7 +40,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private int _hmWrong;
     private bool _hmSolvedFlash;
     private int _hmWinsTotal;
-    private int _hmEscalationPct;
+    private double _hmEscalationPct;
     private DispatcherTimer? _hmTimer;
     private long _hmStateId;
     private readonly List<DateTime> _hmShockTimes = new();

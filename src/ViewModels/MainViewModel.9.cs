@@ -83,7 +83,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         FinishTtsClip();
     }
 
-    private sealed record BattleTwistGift(int Id, string Name, int Coins, string Image);
     private sealed class BattlePass
     {
         public required string UserId { get; init; }

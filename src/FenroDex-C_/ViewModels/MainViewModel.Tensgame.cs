@@ -98,17 +98,17 @@ namespace FenroDex.ViewModels
         /// decides both whose turn is next and whose wheel gets fired.</summary>
         private async Task ApplyRevolverAsync(JsonElement m, bool fromMyPull, bool quietMisses = false)
         {
-            string by         = S(m, "by");
-            string viewer     = S(m, "viewer");
-            string target     = S(m, "target");             // whose seat the gun was at
+            string by         = m.S("by");
+            string viewer     = m.S("viewer");
+            string target     = m.S("target");             // whose seat the gun was at
             bool   bang       = m.TryGetProperty("bang", out var b) && b.ValueKind == JsonValueKind.True;
-            int    chamber    = Math.Max(1, I(m, "chamber"));
-            int    chambers   = Math.Max(2, I(m, "chambers"));
+            int    chamber    = Math.Max(1, m.I("chamber"));
+            int    chambers   = Math.Max(2, m.I("chambers"));
 
-            _revolverNext        = S(m, "next");
-            _revolverNextChamber = Math.Max(1, I(m, "nextChamber"));
-            _revolverPulls       = I(m, "pulls");
-            _revolverBangs       = I(m, "bangs");
+            _revolverNext        = m.S("next");
+            _revolverNextChamber = Math.Max(1, m.I("nextChamber"));
+            _revolverPulls       = m.I("pulls");
+            _revolverBangs       = m.I("bangs");
 
             bool onMe = string.Equals(target, BattleMyUsername, StringComparison.OrdinalIgnoreCase);
             string who = fromMyPull ? viewer : $"{viewer} (@{by}'s viewer)";
@@ -131,13 +131,13 @@ namespace FenroDex.ViewModels
                     : new[] { (chosen + 1 + Random.Shared.Next(chambers - 1)) % chambers };
                 var shot = new RevolverShot(chambers, chosen, bang, skip);
                 string label = who + " 🔫";
-                if (fromMyPull) await RunRouletteSpinAsync(label, false, quietMisses, shot, roundOnly: true).ConfigureAwait(false);
-                else if (!_rouletteQueue.TryEnqueue(() => RunRouletteSpinAsync(label, false, quietMisses, shot, roundOnly: true), 0))
+                if (fromMyPull) await RunRouletteSpinAsync(label, false, quietMisses, shot, true).ConfigureAwait(false);
+                else if (!_rouletteQueue.TryEnqueue(() => RunRouletteSpinAsync(label, false, quietMisses, shot, true), 0))
                     BattleLogLine("Shared Revolver: the roulette queue refused that spin.");
             }
             else if (fromMyPull)
             {
-                AddTriggerFeedItem(viewer, bang ? "🔫 BANG → @" + target : "🔫 click → @" + target, "Shared Revolver");
+                AddTriggerFeedItem(viewer, bang ? "🔫 BANG → @" + target : "🔫 click → @" + target, "Shared Revolver", 0, 0, false);
                 try { await Task.Delay(3700).ConfigureAwait(false); } catch { /* shutting down */ }
             }
             // other player pulled at someone else: nobody's wheel spins
@@ -386,6 +386,47 @@ namespace FenroDex.ViewModels
             catch (Exception ex) { DebugLog("[BattleTwists] overlay html write failed: " + ex.Message); }
         }
 
+        /// <summary>The overlay page: polls the state file and shows the reveal, the rule, the result and the detail card.</summary>
+        private const string BattleTwistHtmlTemplate = """
+            <!doctype html><html><head><meta charset="utf-8"><style>
+              html,body{margin:0;background:transparent;font-family:Segoe UI,Arial,sans-serif;color:#fff}
+              .card{display:none;margin:16px;padding:14px 18px;border-radius:16px;width:420px;background:rgba(10,14,30,.88);border-left:6px solid #f97316}
+              #head{font-size:14px;letter-spacing:2px;opacity:.75}#name{font-size:26px;font-weight:700;margin:4px 0}
+              #rule,#line{font-size:17px}#gift{display:flex;align-items:center;gap:10px;margin-top:8px}#gift img{width:44px;height:44px;object-fit:contain}
+              #bonus{margin-top:6px;color:#facc15;font-weight:700}#flash{border-left-color:#22d3ee;font-size:22px;font-weight:700}
+            </style></head><body data-tpl="__TPL__">
+            <div id="live" class="card"><div id="head"></div><div id="name"></div><div id="rule"></div>
+              <div id="gift"><img id="gimg"><span id="gname"></span></div><div id="bonus"></div></div>
+            <div id="result" class="card"><div id="title" style="font-size:24px;font-weight:700"></div><div id="line"></div></div>
+            <div id="flash" class="card"></div>
+            <script>
+              var s = null, skew = 0;
+              function el(id){ return document.getElementById(id); }
+              function show(id, on){ el(id).style.display = on ? 'block' : 'none'; }
+              function render(){
+                var on = s && s.enabled && s.phase !== 'idle', now = Date.now() + skew;
+                show('live', on && s.phase === 'live');
+                show('result', on && s.phase === 'result');
+                show('flash', on && !!s.flashText && now < s.flashUntil);
+                if (!on) return;
+                el('head').textContent = (s.sim ? '(SIM) ' : '') + '⚔ BATTLE TWIST' + (s.partner ? ' · @' + s.me + ' vs @' + s.partner : '');
+                el('name').textContent = s.reveal || !s.twist ? 'Normal battle' : s.twist.icon + ' ' + s.twist.name;
+                el('rule').textContent = s.reveal || !s.twist ? 'No twist this time.' : s.twist.rule;
+                el('gift').style.display = s.gift && !s.reveal ? 'flex' : 'none';
+                if (s.gift){ el('gimg').src = s.gift.image || ''; el('gname').textContent = s.gift.name + ' (' + s.gift.coins + ')'; }
+                el('bonus').textContent = s.bonus ? 'TikTok bonus x' + s.bonusMult + (s.confettiLive ? ' · every gift counts x' + s.confettiN : '') : '';
+                el('title').textContent = s.resultTitle; el('line').textContent = s.resultLine;
+                el('flash').textContent = s.flashText;
+              }
+              async function poll(){
+                try{ s = await (await fetch('__STATE_URL__?t=' + Date.now(), {cache:'no-store'})).json(); skew = s.now - Date.now(); }catch(e){}
+                render();
+                setTimeout(poll, __POLL_MS__);
+              }
+              poll();
+            </script></body></html>
+            """;
+
         // ---- the cards the overlay shows -----------------------------------------
 
         /// <summary>Milliseconds since 1970, the scale the overlay's clock works in.</summary>
@@ -457,7 +498,15 @@ namespace FenroDex.ViewModels
                 resultLine   = _battleResultLine,
                 resultAt     = _battleResultAtMs,
             };
-            _ = Task.Run(() => OverlayServer.WriteStateFile(BattleTwistOverlayStateFile, JsonSerializer.Serialize(state)));
+            _ = Task.Run(() => WriteOverlayStateAtomic(Path.Combine(GetOverlayFolder(), BattleTwistOverlayStateFile), JsonSerializer.Serialize(state)));
+        }
+
+        /// <summary>After a revolver pull: the page's link lines, the battle line and the overlay's rule (whose pull is next) catch up.</summary>
+        private void UpdateBattleLinkView()
+        {
+            RaiseBattleLinkProps();
+            UpdateBattleNowText();
+            WriteBattleTwistState();
         }
 
         /// <summary>Whether to offer the twists at all.</summary>

@@ -12,6 +12,7 @@ using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using FenroDex.Models;
+using FenroDex.Services.BattleTwists;
 
 namespace FenroDex.ViewModels
 {
@@ -62,7 +63,7 @@ namespace FenroDex.ViewModels
             _twistOpenedWindows.Clear();
         }
 
-        private void EndTwist(string? why)
+        private void EndTwist(string? why = null)
         {
             if (_twist != null && why != null) BattleLogLine(_twist.Name + " switched off: " + why);
             CloseTwistWindows();
@@ -82,14 +83,14 @@ namespace FenroDex.ViewModels
         // --- sending / receiving twist actions between linked streamers ---
 
         private async Task SendToPartnerAsync(string kind, int intensity, double duration,
-            string reason, string twist = "", int count = 1, int program = 0, int profile = 1)
+            string reason, string twist = "", int repeat = 1, int program = 0, int profile = 1)
         {
             if (_bt.Enabled && BattleIsLinked)
             {
                 var mgmt = await Services.ManagementClient.TryGetAsync();
                 if (mgmt != null)
                 {
-                    await Task.Run(() => mgmt.SendToPartner(kind, intensity, duration, reason, twist, count, program, profile));
+                    await Task.Run(() => mgmt.SendToPartner(kind, intensity, duration, reason, twist, repeat, program, profile));
                     return;
                 }
             }

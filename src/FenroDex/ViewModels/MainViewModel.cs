@@ -54,7 +54,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// <summary>The trigger label of a TENS run sent by the partner, so it is never mirrored back.</summary>
     private const string PartnerTensLabel = "⚔ Partner TENS";
 
-    private void ActivateTwist(Services.BattleTwists.BattleTwistRoll roll, bool sim)
+    private void ActivateTwist(Services.BattleTwists.BattleTwistRoll roll, bool sim = false)
     {
         if (roll.BattleId.Length > 0 && roll.BattleId == _twistBattleId) return; // already ours
         EndTwist();
@@ -322,7 +322,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             case "wildcardrage":
                 BattleLogLine($"Wildcard Rage: @{username} sent {giftName} — RAGE MODE on both streamers!");
                 if (_twistSimDry) BattleLogLine("(sim) RAGE MODE would fire here now.");
-                else TriggerRageMode(username, count, manual: false);
+                else TriggerRageMode(username, count, fromPartner: false);
                 SendToPartnerAsync("rage", 0, 0, "Wildcard Rage @" + username, "wildcardrage",
                     repeat: Math.Min(count, 3), program: 0, profile: 1);
                 break;

@@ -70,7 +70,7 @@ public sealed partial class MainViewModel
         {
             if (!_twistIsSim) { BattleLogLine("Start a simulated battle first."); return; }
             _simLeader = -1;
-            OnBattleLeadChanged(_lastBattleSnap, lost: true);
+            OnBattleLeadChanged(_lastBattleSnap, weLost: true);
             OnBattleFellBehind(_lastBattleSnap);
         });
         BattleSimulateLeadTakenCommand = new RelayCommand(() =>
@@ -180,6 +180,7 @@ public sealed partial class MainViewModel
                 _battleLink.StopPolling();
                 _battleLink.Dispose();
                 _battleLink = null;
+                ManagementClient.Attach(null);
                 _linkOnline = false;
                 RaiseBattleLinkProps();
                 EndTwist("Battle Twists switched off.");
@@ -209,6 +210,7 @@ public sealed partial class MainViewModel
             link.OnlineChanged += on => _dispatcher.BeginInvoke(new Action(() => { _linkOnline = on; RaiseBattleLinkProps(); }));
             link.Message += (type, data) => _dispatcher.BeginInvoke(new Action(() => OnBattleLinkMessage(type, data)));
             _battleLink = link;
+            ManagementClient.Attach(link);
             await BattleHelloAsync();
             link.StartPolling();
         }
@@ -463,6 +465,28 @@ public sealed partial class MainViewModel
         put("randombargain", _bt.BargainMaxCoins, 1);
         put("wildcardrage", _bt.WildcardMaxCoins, _bt.WildcardMinCoins);
         return r;
+    }
+
+    /// <summary>The twist needs nothing more here (no note on its option).</summary>
+    private bool CanUseTwist(string id) =>
+        BattleTwistOptions.FirstOrDefault(o => o.Id == id) is { HasNote: false };
+
+    /// <summary>A gift twist's proposal: one random catalog gift costing <paramref name="min"/> to
+    /// <paramref name="max"/> coins that isn't already a trigger here; null when none fits.</summary>
+    private Dictionary<string, object?>? BagPacket(string id, double max, double min)
+    {
+        var bag = GiftCatalogItems
+            .Where(g => g.GiftId > 0 && g.DiamondCost >= min && g.DiamondCost <= max && !IsGiftAlreadyATrigger(g))
+            .ToList();
+        if (bag.Count == 0) return null;
+        var g = bag[_twistRandom.Next(bag.Count)];
+        return new Dictionary<string, object?>
+        {
+            ["id"] = g.GiftId,
+            ["name"] = g.Name,
+            ["coins"] = g.DiamondCost,
+            ["image"] = g.ImageUrl ?? string.Empty,
+        };
     }
 
     private bool IsGiftAlreadyATrigger(GiftCatalogItem g)
