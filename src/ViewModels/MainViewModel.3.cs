@@ -357,8 +357,8 @@ namespace FenroDex.ViewModels
                     return;
                 }
 
-                AddTriggerFeedItem(username, feedLabel, clip.DisplayName);
-                AnnounceToTikTok(TikTokAnnounceKind.Jumpscare, username, giftName: clip.DisplayName);
+                AddTriggerFeedItem(username, feedLabel, clip.DisplayName, 0, 0, false);
+                AnnounceToTikTok(TikTokAnnounceKind.Jumpscare, username, detail: clip.DisplayName);
 
                 WriteJumpscareBannerState(username, clip.DisplayName, playablePath, rule.Volume);
                 await PlayJumpscareQueuedAsync(playablePath, rule.Volume).ConfigureAwait(false);
@@ -632,6 +632,10 @@ namespace FenroDex.ViewModels
 
         public bool IsDoubleTroubleOn => _doubleTroubleEndsUtc is { } end && end > DateTime.UtcNow;
 
+        /// <summary>Time left on Double Trouble; zero when it is off or runs until ended by hand.</summary>
+        private TimeSpan _doubleTroubleRemaining =>
+            _doubleTroubleEndsUtc is { } end && end != DateTime.MaxValue && end > DateTime.UtcNow ? end - DateTime.UtcNow : TimeSpan.Zero;
+
         public string DoubleTroubleStatus
         {
             get => _doubleTroubleStatus;
@@ -708,7 +712,7 @@ namespace FenroDex.ViewModels
                 started = true;
             });
             if (started)
-                AddTriggerFeedItem(username, "🎲🎲 DOUBLE TROUBLE", DoubleTroubleLength);
+                AddTriggerFeedItem(username, "🎲🎲 DOUBLE TROUBLE", DoubleTroubleLength, 0, 0, false);
             return started;
         }
 

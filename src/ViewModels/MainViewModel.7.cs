@@ -367,7 +367,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private void OnShockBoxEvent(SbEvent ev)
     {
         _shockBoxDirty = true;
-        if (ev.Kind == SbEventKind.Ended) _dispatcher.BeginInvoke(PlayNotificationSound);
+        if (ev.Kind == SbEventKind.Ended) _dispatcher.BeginInvoke(() => PlayNotificationSound());
         _dispatcher.BeginInvoke(() => ShockBoxLog(ev.Text));
         if (ev.Kind != SbEventKind.Ended || ev.Prize is null) return;
         var prize = ev.Prize;

@@ -189,6 +189,32 @@ public sealed partial class MainViewModel
         _ttsModelChosen = settings.TtsModelChosen;
     }
 
+    private void CollectTtsSettings()
+    {
+        _settings.TtsEnabled = TtsEnabled;
+        _settings.TtsMinMemberLevel = TtsMinMemberLevel;
+        _settings.TtsSubscribersOnly = TtsSubscribersOnly;
+        _settings.TtsModeratorsOnly = TtsModeratorsOnly;
+        _settings.TtsAssignedUsersOnly = TtsAssignedUsersOnly;
+        _settings.TtsRandomVoice = TtsRandomVoice;
+        _settings.TtsFavouritesOnly = TtsFavouritesOnly;
+        _settings.TtsReadEveryMessage = TtsReadEveryMessage;
+        _settings.TtsReadHostMessages = TtsReadHostMessages;
+        _settings.TtsPrefix = TtsPrefix;
+        _settings.TtsAnnounceDenials = TtsAnnounceDenials;
+        _settings.TtsSkipLinks = TtsSkipLinks;
+        _settings.TtsDefaultVoiceId = TtsDefaultVoiceId;
+        _settings.TtsDefaultVoiceName = TtsDefaultVoiceName;
+        _settings.TtsVolume = TtsVolume;
+        _settings.TtsSpeed = TtsSpeed;
+        _settings.TtsMaxCharacters = TtsMaxCharacters;
+        _settings.TtsCooldownSeconds = TtsCooldownSeconds;
+        _settings.TtsGlobalCooldownSeconds = TtsGlobalCooldownSeconds;
+        _settings.TtsReadUsername = TtsReadUsername;
+        _settings.TtsVoiceCategory = TtsSelectedCategory?.UseCases ?? _settings.TtsVoiceCategory;
+        _settings.TtsModelChosen = _ttsModelChosen;
+    }
+
     private void ApplyEmojiHuntSettings(SettingsModel settings)
     {
         EmojiHuntEnabled = settings.EmojiHuntEnabled;
@@ -228,10 +254,51 @@ public sealed partial class MainViewModel
         EmojiHuntMaxShocksPerHour = settings.EmojiHuntMaxShocksPerHour;
     }
 
+    private void CollectEmojiHuntSettings()
+    {
+        _settings.EmojiHuntEnabled = EmojiHuntEnabled;
+        _settings.EmojiHuntCategories = EmojiHuntCategories;
+        _settings.EmojiHuntProgressiveDifficulty = EmojiHuntProgressiveDifficulty;
+        _settings.EmojiHuntStartDifficulty = EmojiHuntStartDifficulty;
+        _settings.EmojiHuntEasyCount = EmojiHuntEasyCount;
+        _settings.EmojiHuntMediumCount = EmojiHuntMediumCount;
+        _settings.EmojiHuntHardCount = EmojiHuntHardCount;
+        _settings.EmojiHuntExtremeCount = EmojiHuntExtremeCount;
+        _settings.EmojiHuntEndAfterRun = EmojiHuntEndAfterRun;
+        _settings.EmojiHuntShapeEasy = EmojiHuntShapeEasy;
+        _settings.EmojiHuntShapeHard = EmojiHuntShapeHard;
+        _settings.EmojiHuntPartLockIn = EmojiHuntPartLockIn;
+        _settings.EmojiHuntUseTwemoji = EmojiHuntUseTwemoji;
+        _settings.EmojiHuntActionType = EmojiHuntActionType;
+        _settings.EmojiHuntTargetDevice = EmojiHuntTargetDevice;
+        _settings.EmojiHuntDurationSeconds = EmojiHuntDurationSeconds;
+        _settings.EmojiHuntIntensityMode = EmojiHuntIntensityMode;
+        _settings.EmojiHuntFlatIntensity = EmojiHuntFlatIntensity;
+        _settings.EmojiHuntStartIntensity = EmojiHuntStartIntensity;
+        _settings.EmojiHuntStepIntensity = EmojiHuntStepIntensity;
+        _settings.EmojiHuntMaxIntensity = EmojiHuntMaxIntensity;
+        _settings.EmojiHuntGiveUpPenalty = EmojiHuntGiveUpPenalty;
+        _settings.EmojiHuntTieToDifficulty = EmojiHuntTieToDifficulty;
+        _settings.EmojiHuntGuessesPerHint = EmojiHuntGuessesPerHint;
+        _settings.EmojiHuntSecondsPerHint = EmojiHuntSecondsPerHint;
+        _settings.EmojiHuntMaxHints = EmojiHuntMaxHints;
+        _settings.EmojiHuntSkipVotes = EmojiHuntSkipVotes;
+        _settings.EmojiHuntHintGiftName = EmojiHuntHintGiftName;
+        _settings.EmojiHuntCompleteGiftName = EmojiHuntCompleteGiftName;
+        _settings.EmojiHuntHintGiftId = EmojiHuntHintGiftId;
+        _settings.EmojiHuntCompleteGiftId = EmojiHuntCompleteGiftId;
+        _settings.EmojiHuntRoundCooldownSeconds = EmojiHuntRoundCooldownSeconds;
+        _settings.EmojiHuntShocksEnabled = EmojiHuntShocksEnabled;
+        _settings.EmojiHuntShowGuesserNames = EmojiHuntShowGuesserNames;
+        _settings.EmojiHuntMaxShocksPerHour = EmojiHuntMaxShocksPerHour;
+    }
+
     void LoadSettings()
     {
         var settings = SettingsService.Load();
         _settings = settings;
+        // Setters that save or restart something on change stay quiet while the file is applied.
+        _isApplyingSettings = true;
         // Each block is independent and best-effort, so one corrupt or null section can't blank
         // the rest.
         Load("General", () =>
@@ -562,11 +629,226 @@ public sealed partial class MainViewModel
             : "https://tikfinity.zerody.one";
         TikFinityEnabled = settings.TikFinityEnabled;
         });
+        _isApplyingSettings = false;
 
         void Load(string area, Action load)
         {
             try { load(); }
             catch (Exception ex) { DebugLog($"[Settings] Failed to load '{area}': {ex.Message}"); }
         }
+    }
+
+    /// <summary>Writes the page values back into the settings object, the other way round from
+    /// <see cref="LoadSettings"/>, ready for the next save. The licence state stays out: it is kept
+    /// in its own encrypted cache.</summary>
+    private void CollectSettings()
+    {
+        // General
+        _settings.StartMinimized = StartMinimized;
+        _settings.LaunchOnStartup = LaunchOnStartup;
+        _settings.DefaultTikTokUsername = DefaultTikTokUsername;
+        _settings.AutoReconnectEnabled = AutoReconnectEnabled;
+        _settings.ReconnectBackoff = SelectedReconnectBackoff;
+        _settings.EnableDebugLogging = EnableDebugLogging;
+        _settings.EnableSoundNotifications = EnableSoundNotifications;
+        _settings.Theme = SelectedTheme;
+        _settings.DiscordBaseUrl = DiscordBaseUrl;
+        _settings.LicenseUsername = DiscordUsername;
+        _settings.LicenseAvatarUrl = DiscordAvatarUrl;
+        // Limits
+        _settings.MaxIntensityAllowed = MaxIntensityAllowed;
+        _settings.MaxDurationAllowedSeconds = MaxDurationAllowedSeconds;
+        _settings.CooldownSeconds = CooldownSeconds;
+        _settings.DailyMaxTriggers = DailyMaxTriggers;
+        _settings.DisablePiShockTriggers = DisablePiShockTriggers;
+        _settings.DisableBoxGifts = DisableBoxGifts;
+        _settings.Random1MinIntensity = Random1MinIntensity;
+        _settings.Random1MaxIntensity = Random1MaxIntensity;
+        _settings.Random2MinIntensity = Random2MinIntensity;
+        _settings.Random2MaxIntensity = Random2MaxIntensity;
+        _settings.GameModeTwoForOne = GameModeTwoForOne;
+        // Overlays
+        _settings.OverlayServerPort = OverlayServerPort;
+        _settings.EnableRecentShocksOverlay = EnableRecentShocksOverlay;
+        // Devices
+        _settings.PanicHotkey = PanicHotkey;
+        _settings.UseGlobalGiftCatalog = UseGlobalGiftCatalog;
+        _settings.PiShockMaxQueueSize = PiShockMaxQueueSize;
+        _settings.PiShockUsername = PiShockUsername;
+        _settings.PiShockUsername2 = PiShockUsername2;
+        _settings.PiShockUsbEnabled = PiShockUsbEnabled;
+        _settings.PiShockUsbPort = PiShockUsbPort;
+        _settings.OpenShockEnabled = OpenShockEnabled;
+        _settings.PiShock2Enabled = PiShock2Enabled;
+        _settings.OpenShockServer = OpenShockServer;
+        // PiShock shockers
+        CollectPiShockShockersForSettings();
+        // OBS
+        _settings.ObsEnabled = IsObsEnabled;
+        _settings.ObsHost = ObsHost;
+        _settings.ObsPort = ObsPort;
+        _settings.ObsPassword = ObsPassword;
+        _settings.ObsStackSourceActivations = ObsStackSourceActivations;
+        // Likes Shock
+        _settings.LikesShockEnabled = LikesShockEnabled;
+        _settings.LikesPerShock = LikesPerShock;
+        _settings.LikesShockIntensity = LikesShockIntensity;
+        _settings.LikesShockDurationSeconds = LikesShockDurationSeconds;
+        _settings.LikesShockActionType = LikesShockActionType;
+        _settings.LikesShockTargetDevice = LikesShockTargetDevice;
+        _settings.TestTargetDevice = TestTargetDevice;
+        // Gift Mapping
+        _settings.GiftMappings = GiftMappings.ToList();
+        // OBS scene mapping
+        _settings.ObsSceneMappings = ObsSceneMappings.ToList();
+        // OBS ignore list
+        _settings.ObsIgnoredSources = _obsIgnoredSourceNames.ToList();
+        // Chat Commands
+        _settings.ChatCommands = ChatCommands.ToList();
+        // VIPs
+        _settings.VipUsernames = VipUsernames.ToList();
+        // Rage Mode
+        _settings.RageModeEnabled = RageModeEnabled;
+        _settings.RageModeGiftName = RageModeGiftName;
+        _settings.RageModeGiftId = RageModeGiftId;
+        _settings.RageModePeakIntensity = RageModePeakIntensity;
+        _settings.RageModeDurationSeconds = RageModeDurationSeconds;
+        _settings.RageModeCooldownSeconds = RageModeCooldownSeconds;
+        _settings.RageQueueDepth = RageQueueDepth;
+        _settings.RageModeActionType = RageModeActionType;
+        _settings.RageModePattern = RageModePattern;
+        _settings.RageModeTargetDevice = RageModeTargetDevice;
+        _settings.RageModeExcludedShockerIds = _rageModeExcludedShockerIds.ToList();
+        _settings.RageModeDisableAfterUse = RageModeDisableAfterUse;
+        // Rage Modes 2/3
+        _settings.RageMode2 = RageMode2Config;
+        _settings.RageMode3 = RageMode3Config;
+        // Session Recap
+        _settings.EnableSessionRecap = EnableSessionRecap;
+        // Optional Games
+        _settings.RouletteEnabled = RouletteEnabled;
+        _settings.RouletteGiftName = RouletteGiftName;
+        _settings.RouletteGiftId = RouletteGiftId;
+        _settings.RouletteChambers = RouletteChambers;
+        _settings.RouletteBullets = RouletteBullets;
+        _settings.RouletteShockIntensity = RouletteShockIntensity;
+        _settings.RouletteShockDurationSeconds = RouletteShockDurationSeconds;
+        _settings.RouletteActionType = RouletteActionType;
+        _settings.RouletteSafeBeep = RouletteSafeBeep;
+        _settings.RouletteTargetDevice = RouletteTargetDevice;
+        _settings.RouletteCooldownSeconds = RouletteCooldownSeconds;
+        _settings.RouletteQueueDepth = RouletteQueueDepth;
+        _settings.ShockPassEnabled = ShockPassEnabled;
+        _settings.ShockPassPrefix = ShockPassPrefix;
+        _settings.ShockPassCooldownSeconds = ShockPassCooldownSeconds;
+        _settings.ShockPassBeepSeconds = ShockPassBeepSeconds;
+        _settings.ShockPassTensPresetId = _shockPassTensPresetId;
+        _settings.ShockPassMaxIntensity = ShockPassMaxIntensity;
+        _settings.ShockPassMaxDurationSeconds = ShockPassMaxDurationSeconds;
+        _settings.ShockPassAnnounceDenials = ShockPassAnnounceDenials;
+        _settings.ShockPassClampInsteadOfReject = ShockPassClampInsteadOfReject;
+        _settings.DevCommandsEnabled = DevCommandsEnabled;
+        _settings.DevShockPassUserId = _devShockPass.UserId;
+        CollectTikTokSettings();
+        CollectTtsSettings();
+        _settings.RouletteHitSoundPath = RouletteHitSoundPath;
+        _settings.RouletteMissSoundPath = RouletteMissSoundPath;
+        _settings.RouletteSoundVolume = RouletteSoundVolume;
+        _settings.DoubleTroubleEnabled = DoubleTroubleEnabled;
+        _settings.DoubleTroubleGiftName = DoubleTroubleGiftName;
+        _settings.DoubleTroubleGiftId = DoubleTroubleGiftId;
+        _settings.DoubleTroubleMinutes = DoubleTroubleMinutes;
+        // Wheel of Misfortune
+        _settings.WheelSpinEnabled = WheelSpinEnabled;
+        _settings.WheelGiftName = WheelGiftName;
+        _settings.WheelGiftId = WheelGiftId;
+        _settings.WheelMode = WheelMode;
+        _settings.WheelCooldownSeconds = WheelCooldownSeconds;
+        _settings.WheelQueueDepth = WheelQueueDepth;
+        _settings.WheelShockDurationSeconds = WheelShockDurationSeconds;
+        _settings.WheelTargetDevice = WheelTargetDevice;
+        _settings.WheelIncludeRage = WheelIncludeRage;
+        _settings.WheelIncludeJumpscares = WheelIncludeJumpscares;
+        _settings.WheelIncludeOpenSeason = WheelIncludeOpenSeason;
+        _settings.WheelIncludeFuzzyBuzzy = WheelIncludeFuzzyBuzzy;
+        _settings.WheelIncludeTriggerHappy = WheelIncludeTriggerHappy;
+        _settings.WheelIncludeDoubleTrouble = WheelIncludeDoubleTrouble;
+        _settings.WheelIncludeShockBox = WheelIncludeShockBox;
+        _settings.WheelIncludeTens = WheelIncludeTens;
+        _settings.WheelCustomSegments = WheelCustomSegments.ToList();
+        _settings.WheelName = WheelName;
+        _settings.WheelIncludeMegaUltra = WheelIncludeMegaUltra;
+        _settings.WheelStyle ??= new WheelStyleConfig();
+        _settings.WheelStyle.CopyFrom(WheelStyle);
+        SaveExtraWheelSettings();
+        CollectSoundSettings();
+        _settings.OpenSeason = OpenSeason;
+        _settings.FuzzyBuzzy = FuzzyBuzzy;
+        _settings.TriggerHappy = TriggerHappy;
+        CollectCarouselSettings(_settings);
+        CollectBattleTwistSettings(_settings);
+        // Word Games
+        _settings.WordGameEnabled = WordGameEnabled;
+        _settings.WordGameSeedLetters = WordGameSeedLetters;
+        _settings.WordGameCategories = WordGameCategories;
+        _settings.WordGameActionType = WordGameActionType;
+        _settings.WordGameTargetDevice = WordGameTargetDevice;
+        _settings.WordGameDurationSeconds = WordGameDurationSeconds;
+        _settings.WordGameHintGiftName = WordGameHintGiftName;
+        _settings.WordGameHintGiftId = WordGameHintGiftId;
+        _settings.WordGameCompleteGiftName = WordGameCompleteGiftName;
+        _settings.WordGameCompleteGiftId = WordGameCompleteGiftId;
+        _settings.WordGameIntensityMode = WordGameIntensityMode;
+        _settings.WordGameFlatIntensity = WordGameFlatIntensity;
+        _settings.WordGameStartIntensity = WordGameStartIntensity;
+        _settings.WordGameStepIntensity = WordGameStepIntensity;
+        _settings.WordGameMaxIntensity = WordGameMaxIntensity;
+        _settings.WordGameTieToDifficulty = WordGameTieToDifficulty;
+        _settings.WordGameGiveUpPenalty = WordGameGiveUpPenalty;
+        _settings.WordGameProgressiveDifficulty = WordGameProgressiveDifficulty;
+        _settings.WordGameStartDifficulty = WordGameStartDifficulty;
+        _settings.WordGameEasyCount = WordGameEasyCount;
+        _settings.WordGameMediumCount = WordGameMediumCount;
+        _settings.WordGameHardCount = WordGameHardCount;
+        _settings.WordGameVeryHardCount = WordGameVeryHardCount;
+        _settings.WordGameEndAfterRun = WordGameEndAfterRun;
+        _settings.WordGameGuessesPerHint = WordGameGuessesPerHint;
+        _settings.WordGameSecondsPerHint = WordGameSecondsPerHint;
+        _settings.WordGameMaxHints = WordGameMaxHints;
+        _settings.WordGameSkipVotes = WordGameSkipVotes;
+        _settings.WordGameRoundCooldownSeconds = WordGameRoundCooldownSeconds;
+        _settings.WordGameMaxShocksPerHour = WordGameMaxShocksPerHour;
+        _settings.WordGameShocksEnabled = WordGameShocksEnabled;
+        _settings.WordGameShowGuesserNames = WordGameShowGuesserNames;
+        // Hangman
+        CollectHangmanSettings();
+        // Emoji Hunt
+        CollectEmojiHuntSettings();
+        // Tens
+        CollectTensSettings();
+        // Plinko
+        CollectPlinkoSettings();
+        // Fishing
+        CollectFishingSettings();
+        // Shock Box
+        CollectShockBoxSettings();
+        // Jumpscare
+        _settings.JumpscareFolderPath = _jumpscareFolderPath;
+        _settings.JumpscareMaxSeconds = JumpscareMaxSeconds;
+        _settings.JumpscareMappings = JumpscareMappings.ToList();
+        _settings.JumpscareEnabled = _jumpscareEnabled;
+        _settings.JumpscareEnabled = _jumpscareEnabled;
+        _settings.EnableJumpscareBannerOverlay = EnableJumpscareBannerOverlay;
+        _settings.EnableJumpscareClipOverlay = EnableJumpscareClipOverlay;
+        _settings.JumpscareLikesEnabled = _jumpscareLikesEnabled;
+        _settings.JumpscareLikesEnabled = _jumpscareLikesEnabled;
+        _settings.JumpscareLikesPerTrigger = _jumpscareLikesPerTrigger;
+        _settings.JumpscareLikesClipFileName = _jumpscareLikesClipFileName;
+        _settings.JumpscareLikesVolume = _jumpscareLikesVolume;
+        // TikFinity
+        _settings.TikFinityActions = TikFinityActions.ToList();
+        _settings.TikFinityPort = TikFinityPort;
+        _settings.TikFinityAllowedOrigins = ParseAllowedOrigins(TikFinityAllowedOriginsText).ToList();
+        _settings.TikFinityEnabled = TikFinityEnabled;
     }
 }

@@ -160,6 +160,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         live.TargetDevice = saved.TargetDevice;
         live.SoundPath = saved.SoundPath;
         live.SoundVolume = saved.SoundVolume;
+        live.OverlayStyle = saved.OverlayStyle;
+        live.Colour = saved.Colour;
+        live.Glow = saved.Glow;
     }
 
     public string OpenSeasonRuleText => OpenSeason.DescribeRule();
@@ -505,8 +508,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (_openSeasonWindow.EndsUtc != default || _fuzzyBuzzyWindow.EndsUtc != default ||
             _triggerHappyWindow.EndsUtc != default) return;
         if (OpenSeasonSpinsPending > 0 || FuzzyBuzzyShocksPending > 0 || TriggerHappySpinsPending > 0) return;
-        if (_dispatcher.CheckAccess()) StopTimedEventTicker();
-        else _dispatcher.BeginInvoke(StopTimedEventTicker);
+        if (_dispatcher.CheckAccess()) StopTimedEventTickerCore();
+        else _dispatcher.BeginInvoke(StopTimedEventTickerCore);
     }
 
     /// <summary>Refresh the countdowns on the UI thread.</summary>

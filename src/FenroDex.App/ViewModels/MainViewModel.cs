@@ -257,7 +257,7 @@ namespace FenroDex.ViewModels
             if (obsSocket != null && obsSocket.State == WebSocketState.Open)
             {
                 DebugLog("[OBS] Already connected");
-                _dispatcher.Invoke(() => SetObsStatusAlreadyConnected());
+                _dispatcher.Invoke(() => ReportObsAlreadyConnected());
                 return;
             }
             await DisconnectObsAsync().ConfigureAwait(false);
@@ -266,9 +266,9 @@ namespace FenroDex.ViewModels
             try
             {
                 var uri = new Uri($"ws://{ObsHost}:{ObsPort}");
-                _dispatcher.Invoke(() => SetObsStatusConnecting(uri));
+                _dispatcher.Invoke(() => ReportObsConnecting(uri));
                 await _obsSocket.ConnectAsync(uri, _obsCts.Token).ConfigureAwait(false);
-                _dispatcher.Invoke(() => SetObsStatusSocketOpen());
+                _dispatcher.Invoke(() => ReportObsWaitingForHello());
 
                 var helloText = await ReceiveObsMessageAsync().ConfigureAwait(false)
                     ?? throw new Exception("No Hello from OBS.");
@@ -312,9 +312,9 @@ namespace FenroDex.ViewModels
                     });
                 }
                 byte[] bytes = Encoding.UTF8.GetBytes(s);
-                _dispatcher.Invoke(() => SetObsStatusIdentifying());
+                _dispatcher.Invoke(() => ReportObsSendingIdentify());
                 await _obsSocket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _obsCts.Token).ConfigureAwait(false);
-                _dispatcher.Invoke(() => SetObsStatusAwaitingIdentified());
+                _dispatcher.Invoke(() => ReportObsWaitingForIdentified());
 
                 var identifiedText = await ReceiveObsMessageAsync().ConfigureAwait(false)
                     ?? throw new Exception("OBS closed the connection. Check your password in Settings > OBS.");
@@ -325,13 +325,13 @@ namespace FenroDex.ViewModels
                     throw new Exception($"OBS rejected the connection (op {replyOp}).");
                 }
                 DebugLog("[OBS] Successfully authenticated with OBS WebSocket");
-                _dispatcher.Invoke(() => SetObsStatusAuthenticated());
+                _dispatcher.Invoke(() => OnObsConnected());
                 _ = Task.Run(() => StartObsListenLoop());
                 await SendObsGetCurrentSceneAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                _dispatcher.Invoke(() => SetObsStatusFailed(ex));
+                _dispatcher.Invoke(() => ReportObsConnectFailed(ex));
                 try
                 {
                     _obsSocket?.Dispose();

@@ -546,8 +546,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             Interlocked.Increment(ref _piShockQueuePending);
             if (!_piShockQueue.Writer.TryWrite(() =>
-                    SendShockForWheelAsync(username, action, intensity, duration, target, null,
-                        true, false, false, false, false, null, null, null, null, null, null, null, false)))
+                    ExecutePiShockActionAsync(action, intensity, duration, target, false)))
                 Interlocked.Decrement(ref _piShockQueuePending);
             else
             {

@@ -507,8 +507,8 @@ poll();draw();
     private void InitializeShockBox()
     {
         ShowShockBoxCommand = new RelayCommand(() => NavigateGated(AppPage.ShockBox, CanShockBox, "Shock Box"));
-        StartShockBoxDryCommand = new RelayCommand(() => StartShockBoxGame("You (test)", dry: true));
-        StartShockBoxCommand = new RelayCommand(() => StartShockBoxGame("You", dry: false));
+        StartShockBoxDryCommand = new RelayCommand(() => StartShockBoxGame("You (test)", dryRun: true));
+        StartShockBoxCommand = new RelayCommand(() => StartShockBoxGame("You", dryRun: false));
         EndShockBoxCommand = new RelayCommand(() => CancelShockBox("ended by the streamer", true));
         ShockBoxMoveCommand = new RelayCommand(() =>
         {
@@ -524,7 +524,7 @@ poll();draw();
             if (!_shockBox.IsRunning)
             {
                 // Nobody is in it yet, so this one buys it and is its first player.
-                StartShockBoxGame(name, dry: true);
+                StartShockBoxGame(name, dryRun: true);
                 return;
             }
             int n = _shockBox.JoinLine(name);

@@ -255,10 +255,10 @@ public sealed partial class MainViewModel
                 }
                 break;
             case "triggerhappy":
-                _dispatcher.BeginInvoke(() => TakeTriggerHappyPrize(who, 1, p.TriggerHappySeconds));
+                _dispatcher.BeginInvoke(() => OpenTimedWindow(TriggerHappy, who));
                 break;
             case "openseason":
-                _dispatcher.BeginInvoke(() => TakePendingOpenSeasonPrize(who, 1, null));
+                _dispatcher.BeginInvoke(() => OpenTimedWindow(OpenSeason, who));
                 break;
             case "nothing":
                 break;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Media;
 using System.Threading;
 using System.Threading.Channels;
+using System.Threading.Tasks;
 using FenroDex.Models;
 using FenroDex.Services;
 
@@ -44,6 +45,15 @@ namespace FenroDex.ViewModels
 
         /// <summary>The developer's own pass: no username, so it only ever matches the saved user id.</summary>
         private readonly ShockPassGrant _devShockPass = new();
+
+        /// <summary>The TikTok user id the dev pass answers to.</summary>
+        private string DevShockPassUserId => _devShockPass.UserId;
+
+        /// <summary>Why the last spin command was refused; null when the first wheel could take it.</summary>
+        private string? _shockPassSpinAvailable;
+
+        /// <summary>The chat word for the TENS preset command, as the denials name it.</summary>
+        private string ShockPassTensPresetLabel => ShockPassTensPreset()?.Name ?? "tens";
 
         public System.Collections.ObjectModel.ObservableCollection<ShockPassGrant> ShockPassGrants { get; } = new();
 
@@ -365,7 +375,7 @@ namespace FenroDex.ViewModels
                 // trip on its own.
                 if (command.Action == ShockPassActionKind.Spin)
                 {
-                    string? spinDeny = SpinFirstWheelIsEnabled
+                    string? spinDeny = WheelIsOn(1)
                         ? (_shockPassSpinAvailable = null)
                         : (_shockPassSpinAvailable = "that wheel's not part of the game right now — fully switched off, or already reserved for a character room");
                     if (spinDeny != null)
@@ -389,7 +399,7 @@ namespace FenroDex.ViewModels
                 // Checked HERE — before the cooldown is spent and before
                 // anything enters the queue — so a grant command against an
                 // unmapped wheel says so instead of paying a stale preset.
-                if (command.Action == ShockPassActionKind.Tens && ShockTens.ResolvePreset(ShockPassTensPresetId) == null)
+                if (command.Action == ShockPassActionKind.Tens && ShockPassTensPreset() == null)
                 {
                     StatusMessage = $"🎟️ @{grant.Username}'s !{ShockPassTensPresetLabel} preset isn't mapped to any TENS level on this tab.";
                     if (ShockPassAnnounceDenials)
@@ -471,6 +481,20 @@ namespace FenroDex.ViewModels
                 return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// Tells a pass holder in the LIVE chat why a command did nothing (only sent when
+        /// denials are announced); the line also goes into the Shock Pass log.
+        /// </summary>
+        private async Task SendShockPassNoticeAsync(string username, string notice)
+        {
+            var text = $"@{username.TrimStart('@')} {notice}";
+            LogShockPass("told " + text);
+            if (!TikTokChatEnabled || !CanTikTokChat || !IsTikTokLoggedIn)
+                return;
+            var result = await GetTikTokPoster().EnqueueAsync(Username ?? string.Empty, text);
+            LogTikTok(result.Success ? "posted: " + text : "skipped (" + result.Detail + "): " + text);
         }
 
         private void SpendShockPassUse(ShockPassGrant grant)

@@ -511,6 +511,15 @@ namespace FenroDex.ViewModels
             return enabled.Count == 0 ? null : enabled[Random.Shared.Next(enabled.Count)];
         }
 
+        private string _wheelStatus = string.Empty;
+
+        /// <summary>What the last wheel outcome did, for the wheel page.</summary>
+        public string WheelStatus
+        {
+            get => _wheelStatus;
+            private set => SetField(ref _wheelStatus, value);
+        }
+
         /// <summary>Wheel 1's own slices in the "custom" mode.</summary>
         public ObservableCollection<WheelSegment> WheelCustomSegments { get; } = new();
 

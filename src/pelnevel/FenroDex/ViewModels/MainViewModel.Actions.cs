@@ -8,11 +8,19 @@ public sealed partial class MainViewModel
 
     private string ReportObsAlreadyConnected() => StatusMessage = "Already connected to OBS.";
 
+    private string ReportObsConnecting(System.Uri uri) => StatusMessage = $"OBS: Connecting to {uri}...";
+
     private string ReportObsWaitingForHello() => StatusMessage = "OBS: Waiting for Hello...";
 
     private string ReportObsSendingIdentify() => StatusMessage = "OBS: Sending Identify...";
 
     private string ReportObsWaitingForIdentified() => StatusMessage = "OBS: Waiting for Identified...";
+
+    private void ReportObsConnectFailed(System.Exception ex)
+    {
+        DebugLog($"[OBS] Connection failed: {ex.Message}");
+        StatusMessage = $"OBS connection failed: {ex.Message}";
+    }
 
     private void OnObsConnected()
     {

@@ -317,7 +317,7 @@ public sealed partial class MainViewModel
         for (var i = 0; i < _wgShown.Length; i++) { _wgShown[i] = true; }   // the solved flash reveals it
         WordGameStatus = $"Gave up ({reason}) — the word was '{revealed}'. Escalation now {(int)Math.Round(_wgEscalationPct)}%.";
         StatusMessage = "🔤 " + WordGameStatus;
-        AddTriggerFeedItem("chat", "🔤 WORD HUNT — gave up '" + revealed + "'", "no shock");
+        AddTriggerFeedItem("chat", "🔤 WORD HUNT — gave up '" + revealed + "'", "no shock", 0, 0, false);
         WriteWordGameState(false, string.Empty, 0);
 
         var delayMs = Math.Max(0, WordGameRoundCooldownSeconds) * 1000 + 1500;
@@ -349,13 +349,13 @@ public sealed partial class MainViewModel
                 Interlocked.Decrement(ref _piShockQueuePending);
             }
 
-            RecordRecentShock(username, "🔤 WORD HUNT", action, intensity, duration, success: true, logAction: false);
+            RecordRecentShock(username, "🔤 WORD HUNT", action, intensity, duration, true, false);
             RecordActionStat(action, intensity, duration);
         }
 
         // Public chat announcement (fires even with shocks disabled — the word was still solved).
-        AnnounceToTikTok(FenroDex.Models.TikTokAnnounceKind.WordHunt, username, giftAmount: null,
-            action: action, intensity: fired ? intensity : 0, duration: fired ? duration : 0, wordAnswer: answer);
+        AnnounceToTikTok(FenroDex.Models.TikTokAnnounceKind.WordHunt, username, gift: null,
+            action: action, intensity: fired ? intensity : 0, duration: fired ? duration : 0, detail: answer);
 
         _wgSolvedTotal++;
         RecordWordHuntSolve(username);
@@ -368,7 +368,7 @@ public sealed partial class MainViewModel
             : DisablePiShockTriggers ? $"{username} solved '{answer}' — triggers disabled. Solved {_wgSolvedTotal} this session."
             : $"{username} solved '{answer}'! {action} {intensity}% / {duration:0.#}s. Solved {_wgSolvedTotal} this session.";
         StatusMessage = "🔤 " + WordGameStatus;
-        AddTriggerFeedItem(username, "🔤 WORD HUNT — " + answer, fired ? action : "solved", fired ? intensity : 0, fired ? duration : 0);
+        AddTriggerFeedItem(username, "🔤 WORD HUNT — " + answer, fired ? action : "solved", fired ? intensity : 0, fired ? duration : 0, false);
 
         // Run complete: show the final score, then stop the run for a fresh Start.
         var runLength = WordGameRunLength();
