@@ -62,7 +62,7 @@ namespace FenroDex.Models
                 ? $"max {cfg.MaxTriggersPerWindow} {mode} this window"
                 : $"no limit on {mode}";
 
-            return new Item(feed, scene, wheel, winWedge, underLimit, mode, "ends in",
+            return new Item(feed, scene, wheel, winWedge, underLimit, mode, "Ends in",
                 cfg.DisplayName.ToUpperInvariant(), cfg.MaxTriggersPerWindow, guaranteed);
         }
     }

@@ -335,10 +335,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
-    /// <summary>Saves the ids just learned or handed out (a gift's id on its mapping, a card's id),
-    /// once edits pause, so they survive a restart.</summary>
-    private void ScheduleMappingIdPersist() => SaveSettingsDebounced();
-
     private string CarouselIdFor(Func<string> get, Action<string> set)
     {
         var id = get();

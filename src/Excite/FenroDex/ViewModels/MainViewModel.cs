@@ -362,15 +362,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private bool _tikTokBusy;
     private string _tikTokLoggedInAs = string.Empty;
 
-    /// <summary>Barrage state: events counted since it began, events held back by the rate
-    /// limits, and the lone event's line, posted if no second event follows.</summary>
-    private int _tikTokBurstEvents;
-    private int _tikTokBurstHeld;
-    private string? _tikTokPendingSingle;
-
-    /// <summary>Posted lines not yet seen echoed back in the live chat, with when they went out.</summary>
-    private readonly List<(string text, DateTime sent)> _tikTokAwaitingEcho = new();
-
     /// <summary>The WebView2 profile the login window and the poster share.</summary>
     private readonly TikTokSessionService _tikTokSession = new();
     private TikTokChatPoster? _tikTokPoster;

@@ -36,10 +36,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private readonly System.Threading.Channels.Channel<Func<Task>> _giftQueue = System.Threading.Channels.Channel.CreateBounded<Func<Task>>(500);
     private readonly System.Threading.Channels.Channel<Func<Task>> _likesShockQueue = System.Threading.Channels.Channel.CreateBounded<Func<Task>>(100);
     private readonly System.Threading.Channels.Channel<Func<Task>> _chatFilterQueue = System.Threading.Channels.Channel.CreateBounded<Func<Task>>(500);
-    // OBS source activations: the work, whether it skips the wait for manual sources, whether it
-    // turns the active sources off first.
-    private readonly System.Threading.Channels.Channel<(Func<CancellationToken, Task> Work, bool IsPriority, bool TurnOffActive)> _obsQueue =
-        System.Threading.Channels.Channel.CreateBounded<(Func<CancellationToken, Task> Work, bool IsPriority, bool TurnOffActive)>(100);
 
     private readonly PiShockWebSocketService _piShockWs = new();
     private readonly PiShockWebSocketService _piShockWs2 = new();
