@@ -232,6 +232,8 @@ public sealed partial class MainViewModel
     {
         var settings = SettingsService.Load();
         _settings = settings;
+        // Setters that save or restart something on change stay quiet while the file is applied.
+        _isApplyingSettings = true;
         // Each block is independent and best-effort, so one corrupt or null section can't blank
         // the rest.
         Load("General", () =>
@@ -562,6 +564,7 @@ public sealed partial class MainViewModel
             : "https://tikfinity.zerody.one";
         TikFinityEnabled = settings.TikFinityEnabled;
         });
+        _isApplyingSettings = false;
 
         void Load(string area, Action load)
         {
