@@ -68,6 +68,120 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // ---------------------------------------------------------------
 
         // Services and engines, the settings, then each area's start.
+        _tikFinityServer = new TikFinityServerService(GetTikFinityActionsSnapshot, HandleTikFinityExec);
+        _elevenLabs = new ElevenLabsClient();
+
+        // The lists the pages filter and sort.
+        ChatItemsView = System.Windows.Data.CollectionViewSource.GetDefaultView(ChatItems);
+        ChatItemsView.Filter = FilterChat;
+        GiftCatalogView = System.Windows.Data.CollectionViewSource.GetDefaultView(GiftCatalogItems);
+        GiftCatalogView.Filter = FilterGiftCatalog;
+        ApplyGiftSort();
+        ChatCommandsView = System.Windows.Data.CollectionViewSource.GetDefaultView(ChatCommands);
+        ChatCommandsView.Filter = FilterCommands;
+        GiftMappingsView = System.Windows.Data.CollectionViewSource.GetDefaultView(GiftMappings);
+        GiftMappingsView.Filter = FilterMappings;
+
+        // What the shocker links report goes to the debug log; a broker coming or going
+        // changes how the pulses are paced.
+        _piShockWs.OnLog += line => DebugLog("[PiShock-WS] " + line);
+        _piShockWs2.OnLog += line => DebugLog("[PiShock-WS 2] " + line);
+        _piShockWs.OnConnectionChanged += _ => _dispatcher.BeginInvoke(() => OnPropertyChanged(nameof(PiShockRealtimeConnected)));
+        _piShockWs2.OnConnectionChanged += _ => _dispatcher.BeginInvoke(() => OnPropertyChanged(nameof(PiShockRealtimeConnected)));
+        _piShockUsb.OnLog += line => DebugLog("[PiShock USB] " + line);
+        _openShock.OnLog += line => DebugLog("[OpenShock] " + line);
+        _openShock.OnConnectionChanged += up => DebugLog("[OpenShock] Live link " + (up ? "up" : "down"));
+        _openShock.OnHubStatus += (hub, online) => DebugLog($"[OpenShock] Hub {hub} is {(online ? "online" : "offline")}");
+        _openShock.OnAuthFailed += why => _dispatcher.BeginInvoke(() => ShowError("OpenShock: " + why));
+
+        // Each area's commands and hooks come first: loading the settings fills the lists they watch.
+        InitializeJumpscares();
+        InitializeTikTok();
+        InitializeBattleTwists();
+        InitializeExtraWheels();
+        InitializeCarousel();
+        InitializeWheelShow();
+        InitializeSounds();
+        InitializeTimedEvents();
+        InitializeTens();   // Mega Ultra Rage's too
+        InitializePlinko();
+        InitializeFishing();
+        InitializeShockBox();
+        InitializeShockPass();
+        InitializeFanbase();
+        InitializeDoubleTrouble();
+        InitEmojiHunt();
+        InitHangman();
+
+        _isApplyingSettings = true;
+        LoadSettings();
+        _isApplyingSettings = false;
+        ApplyPiShockUsbSetting();
+
+        _tts = new TtsService(_elevenLabs, LogTts, PlayTtsClipAsync)
+        {
+            Enabled = TtsEnabled,
+            ApiKey = ElevenLabsApiKey,
+            Volume = TtsVolume,
+            Speed = TtsSpeed,
+            PerUserCooldownSeconds = TtsCooldownSeconds,
+            GlobalCooldownSeconds = TtsGlobalCooldownSeconds,
+            RandomCandidateSource = count => RandomVoicePool()
+                .OrderBy(_ => Random.Shared.Next())
+                .Take(count)
+                .Select(v => v.VoiceId)
+                .ToList(),
+        };
+        if (SelectedTtsModel != null) _tts.ModelId = SelectedTtsModel.Id;
+        _tts.Spoken += OnTtsSpoken;
+        _tts.SpendChanged += () => _dispatcher.BeginInvoke(() => OnPropertyChanged(nameof(TtsSpendSummary)));
+
+        _ = SyncBattleLinkAsync();
+    }
+
+    // The saved TTS voices per viewer and the voice catalogue, read off the UI thread; from then
+    // on every change to the viewers' voices is handed to the store, which writes it out.
+    private async Task LoadTtsStoreAsync()
+    {
+        var (assignments, voices) = await Task.Run(() => (_ttsStore.Load(), _ttsStore.LoadVoiceCache())).ConfigureAwait(false);
+        await _dispatcher.InvokeAsync(() =>
+        {
+            foreach (var assignment in assignments)
+            {
+                TtsAssignments.Add(assignment);
+                assignment.PropertyChanged += OnTtsAssignmentEdited;
+            }
+            foreach (var voice in voices) TtsVoices.Add(voice);
+            ApplyTtsVoiceFilter();
+            OnPropertyChanged(nameof(HasTtsAssignments));
+            OnPropertyChanged(nameof(HasTtsVoices));
+
+            TtsAssignments.CollectionChanged += (_, e) =>
+            {
+                foreach (var added in e.NewItems?.OfType<TtsUserVoice>() ?? Enumerable.Empty<TtsUserVoice>())
+                    added.PropertyChanged += OnTtsAssignmentEdited;
+                foreach (var removed in e.OldItems?.OfType<TtsUserVoice>() ?? Enumerable.Empty<TtsUserVoice>())
+                    removed.PropertyChanged -= OnTtsAssignmentEdited;
+                OnPropertyChanged(nameof(HasTtsAssignments));
+                _ttsStore.SaveSnapshot(TtsAssignments);
+            };
+        });
+    }
+
+    private void OnTtsAssignmentEdited(object? sender, PropertyChangedEventArgs e) => _ttsStore.SaveSnapshot(TtsAssignments);
+
+    // The PiShock keys and the OpenShock token, stored encrypted for this Windows user.
+    private async Task LoadSavedShockerSecretsAsync()
+    {
+        var piShockKey = await _secureSecretsService.LoadSecretAsync(PiShockApiKeySecret).ConfigureAwait(false);
+        var piShock2Key = await _secureSecretsService.LoadSecretAsync(PiShock2ApiKeySecret).ConfigureAwait(false);
+        var openShockToken = await _secureSecretsService.LoadSecretAsync(OpenShockApiTokenSecret).ConfigureAwait(false);
+        await _dispatcher.InvokeAsync(() =>
+        {
+            if (!string.IsNullOrWhiteSpace(piShockKey)) PiShockApiKey = piShockKey;
+            if (!string.IsNullOrWhiteSpace(piShock2Key)) PiShockApiKey2 = piShock2Key;
+            if (!string.IsNullOrWhiteSpace(openShockToken)) OpenShockApiToken = openShockToken;
+        });
     }
 
     // The connector link.
@@ -122,11 +236,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         set => SetField(ref _displacementDismissed, value);
     }
 
-    private async Task StartupBackgroundServicesAsync()
+    public async Task StartupBackgroundServicesAsync()
     {
         if (Interlocked.Exchange(ref _backgroundServicesStarted, 1) != 0)
             return;
 
+        await LoadSavedShockerSecretsAsync();
+        await LoadTtsStoreAsync();
         DebugLog($"PiShock configured: user={!string.IsNullOrWhiteSpace(PiShockUsername)}, shockers={PiShockShockers.Count}, key={!string.IsNullOrWhiteSpace(PiShockApiKey)}");
         DebugLog($"PiShock triggers disabled: {DisablePiShockTriggers}");
         DebugLog($"Likes trigger: enabled={LikesShockEnabled}, threshold={LikesPerShock}, action={LikesShockActionType}");
@@ -145,6 +261,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _ = Task.Run(() => ProcessObsQueueAsync(_queueCts.Token));
         _ = Task.Run(() => ProcessLikesShockQueueAsync(_queueCts.Token));
         _ = Task.Run(() => ProcessChatFilterQueueAsync(_queueCts.Token));
+        _ = Task.Run(() => _wheelQueue.RunAsync(LogWheelQueueError, _queueCts.Token));
+        _ = Task.Run(() => _rouletteQueue.RunAsync(LogRouletteQueueError, _queueCts.Token));
+        _ = Task.Run(() => _rageQueue.RunAsync(LogRageQueueError, _queueCts.Token));
+        _ = Task.Run(() => _jumpscareQueue.RunAsync(LogJumpscareQueueError, _queueCts.Token));
         StartExtraWheelQueues();
         StartSoundAlertQueue();
 
@@ -791,6 +911,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             {
                 IsConnected = true;
                 PlaySignInNotice();
+                BeginSessionIfNeeded();
             }
             else if (status == "disconnected" || status == "not_live")
             {
