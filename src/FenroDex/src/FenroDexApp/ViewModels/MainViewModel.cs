@@ -68,6 +68,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // ---------------------------------------------------------------
 
         // Services and engines, the settings, then each area's start.
+        _stats.Load();
         _tikFinityServer = new TikFinityServerService(GetTikFinityActionsSnapshot, HandleTikFinityExec);
         _elevenLabs = new ElevenLabsClient();
 
