@@ -42,7 +42,8 @@ public class PiShockSerialServiceTests
         service.OnLine += shown.Enqueue;
 
         service.Start(PiShockSerialService.AutoPort);
-        await LoopbackServer.Until(() => service.IsConnected);
+        // The hub's reply marks the link connected a moment before its status line is written.
+        await LoopbackServer.Until(() => service.IsConnected && service.StatusText.Contains("hub 4321"));
 
         Assert.Equal("COM7", service.PortName);
         Assert.Equal(4321, service.HubId);
