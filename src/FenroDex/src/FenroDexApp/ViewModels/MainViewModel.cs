@@ -420,6 +420,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         await LoadSavedShockerSecretsAsync();
         await LoadTtsStoreAsync();
+        StartTikTokStatusWatch();
         DebugLog($"PiShock configured: user={!string.IsNullOrWhiteSpace(PiShockUsername)}, shockers={PiShockShockers.Count}, key={!string.IsNullOrWhiteSpace(PiShockApiKey)}");
         DebugLog($"PiShock triggers disabled: {DisablePiShockTriggers}");
         DebugLog($"Likes trigger: enabled={LikesShockEnabled}, threshold={LikesPerShock}, action={LikesShockActionType}");
@@ -570,7 +571,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var stepBudget = TimeSpan.FromSeconds(5);
 
         await Step("shut down TENS", ShutdownTensAsync, TimeSpan.FromSeconds(8));
-        await Step("collect settings", () => { CollectPiShockShockersForSettings(); return Task.CompletedTask; });
+        await Step("collect settings", () => { _dispatcher.Invoke(CollectSettings); return Task.CompletedTask; });
         await Step("save settings", SaveSettingsInternalAsync);
         await Step("save PiShock key", () => { SavePiShockApiKey(); return Task.CompletedTask; });
         await Step("save PiShock key 2", () => { SavePiShock2ApiKey(); return Task.CompletedTask; });
@@ -593,6 +594,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _queueCts?.Dispose();
         _queueCts = null;
         await StepSync("close command audio", CloseCommandAudio);
+        await StepSync("stop TikTok chat", () => _dispatcher.Invoke(ShutdownTikTok));
         await Step("close TikTok windows", CloseTikTokWindows);
         await StepSync("flush Fanbase ledger", () => _fanbase.Dispose());
         await StepSync("flush Shock Pass ledger", () => _shockPassStore.Dispose());
@@ -1341,7 +1343,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         _tiktokIntentionalDisconnect = false;
         DebugLog($"[TikTok] Connecting to @{user}");
-        if (!await SendSidecarAsync(new { type = "connect", username = user }).ConfigureAwait(false))
+        if (await SendSidecarAsync(new { type = "connect", username = user }).ConfigureAwait(false))
+        {
+            RecordUsername(user);
+        }
+        else
         {
             _dispatcher.Invoke(() =>
             {
