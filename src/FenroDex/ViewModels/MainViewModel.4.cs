@@ -263,6 +263,45 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     public RelayCommand SetupValidatePiShockCommand { get; }
     public RelayCommand SetupTestObsCommand { get; }
 
+    // First-run setup: the TikTok username, the PiShock key, then OBS; finished or skipped once.
+    private int _setupStep;
+    private const int SetupStepCount = 3;
+
+    public int SetupStep
+    {
+        get => _setupStep;
+        private set
+        {
+            if (SetField(ref _setupStep, value))
+            {
+                OnPropertyChanged(nameof(SetupStepTitle));
+                SetupBackCommand.RaiseCanExecuteChanged();
+            }
+        }
+    }
+
+    public string SetupStepTitle => SetupStep switch
+    {
+        0 => "Step 1 of 3: your TikTok username",
+        1 => "Step 2 of 3: your PiShock username, API key and shockers",
+        _ => "Step 3 of 3: OBS WebSocket (optional)",
+    };
+
+    public bool IsSetupPending => !_settings.HasCompletedFirstRun;
+
+    private void SetupNext()
+    {
+        if (SetupStep < SetupStepCount - 1) SetupStep++;
+        else FinishSetup();
+    }
+
+    private void FinishSetup()
+    {
+        _settings.HasCompletedFirstRun = true;
+        OnPropertyChanged(nameof(IsSetupPending));
+        SaveSettingsDebounced();
+    }
+
     public AppPage CurrentPage
     {
         get => _currentPage;

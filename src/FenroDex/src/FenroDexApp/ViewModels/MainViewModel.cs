@@ -219,11 +219,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // First-run setup: only its PiShock and OBS checks and its skip have something to act on.
         SetupValidatePiShockCommand = new RelayCommand(ValidatePiShockKey);
         SetupTestObsCommand = new RelayCommand(ConnectObs);
-        SetupSkipCommand = new RelayCommand(() =>
-        {
-            _settings.HasCompletedFirstRun = true;
-            SaveSettingsDebounced();
-        });
+        SetupBackCommand = new RelayCommand(() => SetupStep--, () => SetupStep > 0);
+        SetupNextCommand = new RelayCommand(SetupNext);
+        SetupSkipCommand = new RelayCommand(FinishSetup);
 
         // Text to speech.
         ValidateElevenLabsKeyCommand = new RelayCommand(() => _ = ValidateElevenLabsKeyAsync(), () => HasElevenLabsKey);
