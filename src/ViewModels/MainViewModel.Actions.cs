@@ -249,11 +249,7 @@ public sealed partial class MainViewModel
         DiscordBaseUrl = settings.DiscordBaseUrl ?? "";
         DiscordUsername = settings.LicenseUsername ?? "";
         DiscordAvatarUrl = settings.LicenseAvatarUrl ?? "";
-        SetLicenseFlags(settings.LicenseFlags?.ToArray());
-        _licenseLastPaidTier = settings.LicenseLastPaidTier ?? "";
-        _licenseGraceStartedUtc = settings.LicenseGraceStartedUtc;
-        _licenseLastConfirmedUtc = settings.LicenseLastConfirmedUtc;
-        _legacyPlaintextTier = settings.LicenseEffectiveTier ?? "none";
+        // Tier, flags and the grace clocks come only from the server and its encrypted cache, never from this file.
         });
         Load("Limits", () =>
         {

@@ -233,6 +233,7 @@ namespace FenroDex.ViewModels
             AppPage.BattleTwists    => CanBattleTwists,    // Battle Twists
             AppPage.Dev             => CanDev,             // Developer tools
             AppPage.ShockBox        => CanShockBox,        // Shock Box
+            AppPage.Fishing         => CanFishing,         // Live Bait
 
             _ => true                                      // every free page
         };
