@@ -241,6 +241,10 @@ public sealed partial class MainViewModel
         StartMinimized = settings.StartMinimized;
         LaunchOnStartup = settings.LaunchOnStartup;
         DefaultTikTokUsername = settings.DefaultTikTokUsername ?? string.Empty;
+        Username = settings.LastUsername ?? string.Empty;
+        RecentUsernames.Clear();
+        foreach (var name in settings.RecentUsernames ?? []) RecentUsernames.Add(name);
+        TikTokSigningApiKey = settings.TikTokSigningApiKey ?? string.Empty;
         AutoReconnectEnabled = settings.AutoReconnectEnabled;
         SelectedReconnectBackoff = settings.ReconnectBackoff;
         EnableDebugLogging = settings.EnableDebugLogging;

@@ -106,6 +106,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         s.StartMinimized = StartMinimized;
         s.LaunchOnStartup = LaunchOnStartup;
         s.DefaultTikTokUsername = DefaultTikTokUsername;
+        s.TikTokSigningApiKey = TikTokSigningApiKey;
         s.AutoReconnectEnabled = AutoReconnectEnabled;
         s.ReconnectBackoff = SelectedReconnectBackoff;
         s.EnableDebugLogging = EnableDebugLogging;

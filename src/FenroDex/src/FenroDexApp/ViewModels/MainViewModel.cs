@@ -861,6 +861,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 ConnectionSubStatus = IsConnected ? "Connected" : "Disconnected";
             });
             _ = Task.Run(ListenLoopAsync);
+            if (!string.IsNullOrEmpty(TikTokSigningApiKey)) _ = SendSigningKeyToSidecarAsync();
             return true;
         }
         catch
