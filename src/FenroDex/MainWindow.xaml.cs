@@ -24,6 +24,7 @@ namespace FenroDex
             InitializeComponent();
             _viewModel = App.Services.GetRequiredService<MainViewModel>();
             DataContext = _viewModel;
+            if (_viewModel.StartMinimized) WindowState = WindowState.Minimized;
             Loaded += OnLoaded;
             Closing += OnClosing;
         }
