@@ -315,7 +315,7 @@ namespace FenroDex.ViewModels
                     return;
                 }
 
-                var grant = ShockPassGrants.FirstOrDefault(g => g.Matches(username, userId));
+                var grant = passesOn ? ShockPassGrants.FirstOrDefault(g => g.Matches(username, userId)) : null;
                 bool isDev = grant == null && passesOn && DevCommandsEnabled && userId == DevShockPassUserId;
 
                 // Not granted, i.e. ordinary chat: the page does nothing and
