@@ -450,12 +450,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         if (string.Equals(targetDevice, "All", StringComparison.OrdinalIgnoreCase))
         {
-            return allShockers.Where(s => s.ShockerId > 0 && s.IsValidated).ToList();
+            return allShockers.Where(s => (s.ShockerId > 0 || s.IsOpenShock) && s.IsValidated).ToList();
         }
         else
         {
             var specificDevice = allShockers.FirstOrDefault(s => s.Label.Equals(targetDevice, StringComparison.OrdinalIgnoreCase));
-            if (specificDevice != null && specificDevice.ShockerId > 0 && specificDevice.IsValidated)
+            if (specificDevice != null && (specificDevice.ShockerId > 0 || specificDevice.IsOpenShock) && specificDevice.IsValidated)
             {
                 return new List<PiShockDeviceEntry> { specificDevice };
             }
