@@ -493,6 +493,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             return;
         }
 
+        // The rule's own cooldown, else the app-wide one.
+        if (IsCooldownActive(giftName, mapping.CooldownOverrideSeconds > 0 ? mapping.CooldownOverrideSeconds : CooldownSeconds))
+        {
+            DebugLog($"[PiShock] Skipping trigger for '{giftName}': cooldown active");
+            return;
+        }
+
         mapping.Normalize();
 
         var activations = Math.Max(1, count);
