@@ -617,6 +617,8 @@ public sealed partial class MainViewModel
 
             if (!await SendObsRequestAsync("SetSceneItemEnabled", new { sceneName, sceneItemId, sceneItemEnabled = true }).ConfigureAwait(false))
                 return;
+            // Marked active, so the hide below (and a turn-off of the active sources) takes it down again.
+            BeginObsActivation(sourceName);
 
             // ── Timer runs to the configured duration, unless a rage shock
             //    pack preempts it; then the source stays on.
