@@ -1183,14 +1183,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     private void SavePiShock2ApiKey()
     {
-        var apiKey = TryGetPiShock2Credentials(out _, out var key) ? key : string.Empty;
-        _secureSecretsService.SaveSecretAsync(PiShock2ApiKeySecret, apiKey).GetAwaiter().GetResult();
+        // The key as entered, whether or not the account is switched on: the loader reads it back either way.
+        _secureSecretsService.SaveSecretAsync(PiShock2ApiKeySecret, PiShockApiKey2 ?? string.Empty).GetAwaiter().GetResult();
     }
 
     private void SaveOpenShockApiToken()
     {
-        var token = TryGetOpenShockCredentials(out _, out var t) ? t : string.Empty;
-        _secureSecretsService.SaveSecretAsync(OpenShockApiTokenSecret, token).GetAwaiter().GetResult();
+        _secureSecretsService.SaveSecretAsync(OpenShockApiTokenSecret, OpenShockApiToken ?? string.Empty).GetAwaiter().GetResult();
     }
 
     // The shocker list goes into the settings that are saved next.
