@@ -241,6 +241,11 @@ public sealed partial class MainViewModel
         StartMinimized = settings.StartMinimized;
         LaunchOnStartup = settings.LaunchOnStartup;
         DefaultTikTokUsername = settings.DefaultTikTokUsername ?? string.Empty;
+        // The last username joined (RecordUsername keeps it), else the default one.
+        Username = string.IsNullOrWhiteSpace(settings.LastUsername) ? DefaultTikTokUsername : settings.LastUsername;
+        RecentUsernames.Clear();
+        foreach (var recent in settings.RecentUsernames ?? new()) RecentUsernames.Add(recent);
+        TikTokSigningApiKey = settings.TikTokSigningApiKey ?? string.Empty;
         AutoReconnectEnabled = settings.AutoReconnectEnabled;
         SelectedReconnectBackoff = settings.ReconnectBackoff;
         EnableDebugLogging = settings.EnableDebugLogging;

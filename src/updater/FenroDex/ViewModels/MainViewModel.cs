@@ -108,6 +108,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         s.DefaultTikTokUsername = DefaultTikTokUsername;
         s.AutoReconnectEnabled = AutoReconnectEnabled;
         s.ReconnectBackoff = SelectedReconnectBackoff;
+        s.TikTokSigningApiKey = TikTokSigningApiKey;
         s.EnableDebugLogging = EnableDebugLogging;
         s.EnableSoundNotifications = EnableSoundNotifications;
         s.Theme = SelectedTheme;

@@ -861,6 +861,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 ConnectionSubStatus = IsConnected ? "Connected" : "Disconnected";
             });
             _ = Task.Run(ListenLoopAsync);
+            // A saved signing-service key goes to the connector before any join.
+            if (!string.IsNullOrWhiteSpace(TikTokSigningApiKey))
+                _ = SendSigningKeyToSidecarAsync();
             return true;
         }
         catch
