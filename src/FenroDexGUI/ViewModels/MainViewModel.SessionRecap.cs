@@ -89,6 +89,7 @@ public sealed partial class MainViewModel
         _sessionActions   = 0;
         _sessionRage      = 0;
         _sessionLikes     = 0;
+        Volatile.Write(ref _lastTotalLikes, 0);  // the new LIVE's like total seeds the likes triggers again
         _recapGiftCount   = 0;
         lock (_sessionGiftersLock) _sessionGifters.Clear();
         _stats.BeginSession();
