@@ -925,6 +925,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(JumpscareClipOverlayUrl));
         OnPropertyChanged(nameof(PlinkoOverlayUrl));
         OnPropertyChanged(nameof(PlinkoOverlayLocalUrl));
+        OnPropertyChanged(nameof(FishingOverlayUrl));
+        OnPropertyChanged(nameof(FishingOverlayLocalUrl));
+        OnPropertyChanged(nameof(ShockBoxOverlayUrl));
+        OnPropertyChanged(nameof(ShockBoxOverlayLocalUrl));
+        OnPropertyChanged(nameof(TimedEventOverlayUrl));
         OnPropertyChanged(nameof(IsOverlayServerRunning));
     }
 }
