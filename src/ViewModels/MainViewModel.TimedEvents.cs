@@ -109,20 +109,23 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         SimulateReducerGiftCommand = new RelayCommand<TimedEventConfig>(cfg => SimulateTimedGift(cfg, reducer: true));
         SimulateAddGiftCommand = new RelayCommand<TimedEventConfig>(cfg => SimulateTimedGift(cfg, reducer: false));
 
-        OpenSeason.PropertyChanged += (_, _) =>
+        OpenSeason.PropertyChanged += (_, e) =>
         {
+            if (e.PropertyName == nameof(TimedEventConfig.Enabled)) UpdateOverlayServer();
             OnPropertyChanged(nameof(OpenSeasonRuleText));
             RefreshTimedEventCommands();
             SaveSettingsDebounced();
         };
-        FuzzyBuzzy.PropertyChanged += (_, _) =>
+        FuzzyBuzzy.PropertyChanged += (_, e) =>
         {
+            if (e.PropertyName == nameof(TimedEventConfig.Enabled)) UpdateOverlayServer();
             OnPropertyChanged(nameof(FuzzyBuzzyRuleText));
             RefreshTimedEventCommands();
             SaveSettingsDebounced();
         };
-        TriggerHappy.PropertyChanged += (_, _) =>
+        TriggerHappy.PropertyChanged += (_, e) =>
         {
+            if (e.PropertyName == nameof(TimedEventConfig.Enabled)) UpdateOverlayServer();
             OnPropertyChanged(nameof(TriggerHappyRuleText));
             RefreshTimedEventCommands();
             SaveSettingsDebounced();
