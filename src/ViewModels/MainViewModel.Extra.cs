@@ -661,7 +661,7 @@ public sealed partial class MainViewModel : System.ComponentModel.INotifyPropert
             return false;
         }
         var text = message.Trim();
-        if (text.Length < 4 || text[0] != ShockPassPrefixChar)
+        if (text.Length < 2 || text[0] != ShockPassPrefixChar)
         {
             return false;
         }
