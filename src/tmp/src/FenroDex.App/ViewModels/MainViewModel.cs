@@ -538,7 +538,8 @@ public sealed partial class MainViewModel
                     loaded = loaded,
                     user = user,
                     outcome = hit ? "bang" : "click",
-                    timestamp = DateTime.Now.ToString("HH:mm:ss")
+                    timestamp = DateTime.Now.ToString("HH:mm:ss"),
+                    ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
                 };
                 File.WriteAllText(Path.Combine(folder, "roulette-state.json"), System.Text.Json.JsonSerializer.Serialize(state));
             }
@@ -568,7 +569,7 @@ public sealed partial class MainViewModel
               var s = await (await fetch('__STATE_URL__?t=' + Date.now(), {cache:'no-store'})).json();
               if (s.id !== last){
                 var first = last === -1; last = s.id;
-                if (!first) show(s);
+                if (!first || Date.now() - (s.ts || 0) < __REVEAL_MS__) show(s);
               }
             }catch(e){}
             setTimeout(poll, __POLL_MS__);
