@@ -28,8 +28,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // Exposure ledger — every TENS pass is recorded with its intensity
         // and duration, alongside everything else the ledger counts.
         if (preset is not null)
-            _exposureLedger.Record("tens", ExposureKind.Tens, preset.TargetIntensity,
-                preset.DurationSeconds, Environment.TickCount64);
+            _exposureLedger.Record("tens", ExposureKind.Tens, Math.Min(preset.TargetIntensity, TensCapFor(preset.Program)),
+                Math.Min(preset.DurationSeconds, TensMaxActivationSeconds), Environment.TickCount64);
         _tensActiveTrigger = trigger;
         RefreshTensActivityText();
         if (preset is not null)
@@ -157,7 +157,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     {
         _tensEnabled = settings.TensEnabled;
         OnPropertyChanged(nameof(TensEnabled));
-        _tensUseSimulator = string.Equals(
+        _tensUseSimulator = settings.TensUseSimulator || string.Equals(
             Environment.GetEnvironmentVariable("FENRODEX_TENS_SIMULATOR"), "1", StringComparison.Ordinal);
         OnPropertyChanged(nameof(TensUseSimulator));
         OnPropertyChanged(nameof(TensModeLabel));
