@@ -351,11 +351,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var piShockKey = await _secureSecretsService.LoadSecretAsync(PiShockApiKeySecret).ConfigureAwait(false);
         var piShock2Key = await _secureSecretsService.LoadSecretAsync(PiShock2ApiKeySecret).ConfigureAwait(false);
         var openShockToken = await _secureSecretsService.LoadSecretAsync(OpenShockApiTokenSecret).ConfigureAwait(false);
+        var elevenLabsKey = await _secureSecretsService.LoadSecretAsync(ElevenLabsApiKeySecret).ConfigureAwait(false);
         await _dispatcher.InvokeAsync(() =>
         {
             if (!string.IsNullOrWhiteSpace(piShockKey)) PiShockApiKey = piShockKey;
             if (!string.IsNullOrWhiteSpace(piShock2Key)) PiShockApiKey2 = piShock2Key;
             if (!string.IsNullOrWhiteSpace(openShockToken)) OpenShockApiToken = openShockToken;
+            if (!string.IsNullOrWhiteSpace(elevenLabsKey)) ElevenLabsApiKey = elevenLabsKey;
         });
     }
 
@@ -574,6 +576,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         await Step("save PiShock key", () => { SavePiShockApiKey(); return Task.CompletedTask; });
         await Step("save PiShock key 2", () => { SavePiShock2ApiKey(); return Task.CompletedTask; });
         await Step("save OpenShock token", () => { SaveOpenShockApiToken(); return Task.CompletedTask; });
+        await Step("save ElevenLabs key", () => _secureSecretsService.SaveSecretAsync(ElevenLabsApiKeySecret, ElevenLabsApiKey));
         await Step("save gift catalog", SaveGiftCatalogCacheAsync);
         await Step("disconnect TikTok", DisconnectAsync);
         await Step("disconnect PiShock broker", () => _piShockWs.DisconnectAsync());
@@ -1176,6 +1179,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private const string PiShockApiKeySecret = "pishock_api_key";
     private const string PiShock2ApiKeySecret = "pishock2_api_key";
     private const string OpenShockApiTokenSecret = "openshock_api_token";
+    private const string ElevenLabsApiKeySecret = "elevenlabs_api_key";
 
     // Stores the PiShock API key encrypted for this Windows user (an empty key removes it).
     private void SavePiShockApiKey() =>
