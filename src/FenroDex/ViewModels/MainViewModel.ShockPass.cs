@@ -306,8 +306,125 @@ namespace FenroDex.ViewModels
 
             // Everything past this line touches ShockPassGrants, the log and the
             // page-visible state — all UI-thread-owned, per this class's own rule.
-            _dispatcher.Invoke(() => HandleShockPassCommand(userId ?? string.Empty, username, passesOn, outcome,
-                message, parseError ?? string.Empty, command, nickname));
+            _dispatcher.Invoke(() =>
+            {
+                if (outcome == ShockPassParseOutcome.Invalid)
+                {
+                    if (ShockPassAnnounceDenials)
+                        SendShockPassNoticeAsync(username, parseError ?? "couldn't read that");
+                    return;
+                }
+
+                var grant = ShockPassGrants.FirstOrDefault(g => g.Matches(username, userId));
+                bool isDev = grant == null && passesOn && DevCommandsEnabled && userId == DevShockPassUserId;
+
+                // Not granted, i.e. ordinary chat: the page does nothing and
+                // says nothing, so a stranger finds out exactly nothing by
+                // typing the prefix at our wearer.
+                if (grant == null && !isDev) return;
+
+                string applied;
+                int appliedIntensity;
+                double appliedDuration;
+
+                // A Shock Pass hit bypasses the "fully manual" switch on
+                // purpose: manual-only exists to stop CHANNEL sources, and a
+                // granted pass is the tester's own explicit grant.
+                if (isDev)
+                {
+                    if (!FireShockPass(_devShockPass, username, command, out applied, out appliedIntensity, out appliedDuration))
+                        return;
+                    LogShockPass($"DEV @{username} fired {applied}");
+                    PlayNotificationSound(force: true);
+                    return;
+                }
+
+                // The grant floors are the HARD ceiling, and — exactly like
+                // the hard limits — reject is the default: a command over the
+                // line gets nobody's toys. Clamping to the grant is a choice
+                // (per grant, or globally), never something a 40% commander
+                // can opt into by typing "99".
+                if (!ShockPassClampInsteadOfReject)
+                {
+                    if (grant!.TargetDevice != ShockPassGrant.TargetDeviceAny
+                        && !string.Equals(command.OwnerDevice, grant.TargetDevice, StringComparison.OrdinalIgnoreCase))
+                    {
+                        if (ShockPassAnnounceDenials)
+                            SendShockPassNoticeAsync(username, $"that's aimed at {command.OwnerDevice} and your pass is for {grant.TargetDevice}");
+                        return;
+                    }
+                    if (command.Action != ShockPassActionKind.Beep
+                        && command.Intensity is { } i && i > grant.MaxIntensity)
+                    {
+                        if (ShockPassAnnounceDenials)
+                            SendShockPassNoticeAsync(username, $"{i}% is over your {grant.MaxIntensity}% limit (try /{grant.MaxIntensity})");
+                        return;
+                    }
+                    if (command.DurationSeconds is { } d && d > grant.MaxDurationSeconds)
+                    {
+                        if (ShockPassAnnounceDenials)
+                            SendShockPassNoticeAsync(username, $"{d:0.#}s is over your {grant.MaxDurationSeconds:0.#}s length limit");
+                        return;
+                    }
+                }
+
+                // Checked BEFORE the cooldown is spent: a denied wheel spin
+                // (off, loader missing, visit cap, Multi Wheel busy) is not
+                // a use. Every other action below is allowed by the string
+                // gate above, so this is the one gate a grant command can
+                // trip on its own.
+                if (command.Action == ShockPassActionKind.Spin)
+                {
+                    string? spinDeny = WheelIsOn(1)
+                        ? (_shockPassSpinAvailable = null)
+                        : (_shockPassSpinAvailable = "that wheel's not part of the game right now — fully switched off, or already reserved for a character room");
+                    if (spinDeny != null)
+                    {
+                        // Stated, never spun and never charged — this is
+                        // the confirmation that makes a doorstep denial OK.
+                        StatusMessage = $"🎟️ @{grant.Username}'s {spinDeny}";
+                        if (ShockPassAnnounceDenials)
+                            SendShockPassNoticeAsync(username, spinDeny);
+                        return;
+                    }
+                }
+
+                // One set of spin bounds, whatever the data files happen to
+                // hold: absurd input becomes a real, planned spin with a
+                // defensible number. Wheels 2 and 3 — the two toys' own
+                // wheels — are where tens/spin land, never the reward wheel.
+                if (command.Action == ShockPassActionKind.Spin)
+                    command = ShockPassCommandParser.WithBounds(command, minimumSpins: 11, maximumSpins: 100, maximumWheel: 3);
+
+                // Checked HERE — before the cooldown is spent and before
+                // anything enters the queue — so a grant command against an
+                // unmapped wheel says so instead of paying a stale preset.
+                if (command.Action == ShockPassActionKind.Tens && ShockPassTensPreset() == null)
+                {
+                    StatusMessage = $"🎟️ @{grant.Username}'s !{ShockPassTensPresetLabel} preset isn't mapped to any TENS level on this tab.";
+                    if (ShockPassAnnounceDenials)
+                        SendShockPassNoticeAsync(username, $"the {ShockPassTensPresetLabel} preset isn't set up");
+                    return;
+                }
+
+                if (_shockPassLastUse.TryGetValue(grant.Id, out var last))
+                {
+                    var waited = (DateTime.UtcNow - last).TotalSeconds;
+                    if (waited < ShockPassCooldownSeconds)
+                    {
+                        if (ShockPassAnnounceDenials)
+                            SendShockPassNoticeAsync(username, $"cooldown — {ShockPassCooldownSeconds - waited:0} more seconds");
+                        return;
+                    }
+                }
+
+                if (!FireShockPass(grant!, username, command, out applied, out appliedIntensity, out appliedDuration))
+                    return;
+
+                SpendShockPassUse(grant);
+                LogShockPass($"@{username} fired {applied}");
+                PlayNotificationSound();
+            });
         }
 
         /// <summary>
