@@ -306,8 +306,18 @@ namespace FenroDex.ViewModels
 
             // Everything past this line touches ShockPassGrants, the log and the
             // page-visible state — all UI-thread-owned, per this class's own rule.
-            _dispatcher.Invoke(() =>
-            {
+            _dispatcher.Invoke(() => HandleShockPassCommand(userId ?? string.Empty, username, passesOn, outcome,
+                message, parseError ?? string.Empty, command!, nickname));
+        }
+
+        /// <summary>
+        /// The earlier inline handling of a parsed Shock Pass command. Chat commands now go through
+        /// HandleShockPassCommand, which also refuses a paused pass or an action the pass doesn't allow and
+        /// sends TENS and spins to the TENS preset and the wheel.
+        /// </summary>
+        private void ProcessShockPassCommandInline(string username, string? userId, bool passesOn,
+            ShockPassParseOutcome outcome, ShockPassCommand command, string? parseError)
+        {
                 if (outcome == ShockPassParseOutcome.Invalid)
                 {
                     if (ShockPassAnnounceDenials)
@@ -424,7 +434,6 @@ namespace FenroDex.ViewModels
                 SpendShockPassUse(grant);
                 LogShockPass($"@{username} fired {applied}");
                 PlayNotificationSound();
-            });
         }
 
         /// <summary>
