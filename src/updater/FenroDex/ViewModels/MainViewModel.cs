@@ -106,9 +106,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         s.StartMinimized = StartMinimized;
         s.LaunchOnStartup = LaunchOnStartup;
         s.DefaultTikTokUsername = DefaultTikTokUsername;
-        s.TikTokSigningApiKey = TikTokSigningApiKey;
         s.AutoReconnectEnabled = AutoReconnectEnabled;
         s.ReconnectBackoff = SelectedReconnectBackoff;
+        s.TikTokSigningApiKey = TikTokSigningApiKey;
         s.EnableDebugLogging = EnableDebugLogging;
         s.EnableSoundNotifications = EnableSoundNotifications;
         s.Theme = SelectedTheme;
@@ -491,6 +491,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             DebugLog($"[PiShock] Skipping trigger for '{giftName}': daily limit reached ({_dailyTriggerCount}/{DailyMaxTriggers})");
             _dispatcher.Invoke(() => StatusMessage = $"Daily trigger limit reached ({DailyMaxTriggers}).");
+            return;
+        }
+
+        // The rule's own cooldown, else the app-wide one.
+        if (IsCooldownActive(giftName, mapping.CooldownOverrideSeconds > 0 ? mapping.CooldownOverrideSeconds : CooldownSeconds))
+        {
+            DebugLog($"[PiShock] Skipping trigger for '{giftName}': cooldown active");
             return;
         }
 
