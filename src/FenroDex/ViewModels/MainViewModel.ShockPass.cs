@@ -325,7 +325,7 @@ namespace FenroDex.ViewModels
                     return;
                 }
 
-                var grant = passesOn ? ShockPassGrants.FirstOrDefault(g => g.Matches(username, userId)) : null;
+                var grant = ShockPassGrants.FirstOrDefault(g => g.Matches(username, userId));
                 bool isDev = grant == null && passesOn && DevCommandsEnabled && userId == DevShockPassUserId;
 
                 // Not granted, i.e. ordinary chat: the page does nothing and
