@@ -148,7 +148,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private void HandleShockPassCommand(string userId, string username, bool passesOn, ShockPassParseOutcome outcome,
         string message, string parseError, ShockPassCommand? command, string nickname)
     {
-        var grant = (DevCommandsEnabled ? ShockPassService.Match(new[] { _devShockPass }, userId, username) : null)
+        var grant = (passesOn && DevCommandsEnabled ? ShockPassService.Match(new[] { _devShockPass }, userId, username) : null)
                     ?? (passesOn ? ShockPassService.Match(ShockPassGrants, userId, username) : null);
         bool isDev = ReferenceEquals(grant, _devShockPass);
         if (grant == null) return;

@@ -99,7 +99,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     }
 
     /// <summary>Whether the second PiShock account may be used.</summary>
-    public bool CanPiShock2 => CanProFeatures;
+    public bool CanPiShock2 => _discordTier is "elite" or "owner";
 
     /// <summary>Whether a realtime (broker) link is open, which paces itself.</summary>
     public bool PiShockRealtimeConnected => _piShockWs.IsConnected || _piShockWs2.IsConnected;
