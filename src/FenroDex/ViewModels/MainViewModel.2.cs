@@ -149,8 +149,12 @@ namespace FenroDex.ViewModels
             int finalIntensity = Math.Clamp(intensity, 0, Math.Clamp(_bt.IncomingMaxIntensity, 0, 100));
             double finalDuration = Math.Clamp(duration <= 0 ? 1.0 : duration, 0.1, Math.Clamp(_bt.IncomingMaxDurationSeconds, 0.1, 15.0));
             BattleLogLine($"@{from} → {action} {finalIntensity}% for {finalDuration:0.#}s ({reason})" + (finalIntensity < intensity || finalDuration < duration ? $" — asked {intensity}%/{duration:0.#}s, held to your partner limits" : ""));
-            if (!_piShockQueue.Writer.TryWrite(() => ExecutePiShockActionAsync(action, finalIntensity, finalDuration, "All", false)))
+            Interlocked.Increment(ref _piShockQueuePending);
+            if (!_piShockQueue.Writer.TryWrite(() => ExecutePiShockActionAsync(action, finalIntensity, finalDuration, "All", true)))
+            {
+                Interlocked.Decrement(ref _piShockQueuePending);
                 BattleLogLine("The shock queue is full — dropped it.");
+            }
             StatusMessage = $"⚔ @{from}: {action} {finalIntensity}% ({reason})";
             if (reason.StartsWith("Sniper", StringComparison.Ordinal)) FlashTwistDetail("🎯 Sniped by " + reason[7..] + "!");
         }
@@ -200,8 +204,12 @@ namespace FenroDex.ViewModels
                 BattleLogLine($"(sim) Would fire here: {action} {intensity}% for {duration:0.#}s.");
                 return;
             }
+            Interlocked.Increment(ref _piShockQueuePending);
             if (!_piShockQueue.Writer.TryWrite(() => ExecutePiShockActionAsync(action, intensity, duration, "All", false)))
+            {
+                Interlocked.Decrement(ref _piShockQueuePending);
                 BattleLogLine("The shock queue is full — dropped a twist shock.");
+            }
         }
 
         // --- polling tick, live battle header ---
