@@ -135,9 +135,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     public ObservableCollection<string> VipUsernames { get; } = new();
     public ObservableCollection<string> RagePatternOptions { get; } = new()
     {
-        "Step Up Descent",
-        "Big Punish",
-        "Quick Steps"
+        "Sustained Max",
+        "Ramp to Crescendo",
+        "Random Chaos"
     };
 
     public ICollectionView ChatItemsView { get; }
