@@ -139,6 +139,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         "Ramp to Crescendo",
         "Random Chaos"
     };
+    public ObservableCollection<string> RageActionTypeOptions { get; } = new()
+    {
+        "Shock",
+        "Vibrate",
+        "Beep"
+    };
 
     public ICollectionView ChatItemsView { get; }
     public ICollectionView GiftCatalogView { get; }
