@@ -135,9 +135,15 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     public ObservableCollection<string> VipUsernames { get; } = new();
     public ObservableCollection<string> RagePatternOptions { get; } = new()
     {
-        "Step Up Descent",
-        "Big Punish",
-        "Quick Steps"
+        "Sustained Max",
+        "Ramp to Crescendo",
+        "Random Chaos"
+    };
+    public ObservableCollection<string> RageActionTypeOptions { get; } = new()
+    {
+        "Shock",
+        "Vibrate",
+        "Beep"
     };
 
     public ICollectionView ChatItemsView { get; }
