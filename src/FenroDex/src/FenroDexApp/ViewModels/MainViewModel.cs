@@ -1263,6 +1263,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             var count = SyncShockersFromApi(shockers, account: 1);
             DebugLog($"[PiShock 2] Validated ({source}) — {count} shocker(s) loaded.");
             _dispatcher.Invoke(() => StatusMessage = $"Second PiShock account connected ({source}) — {count} shocker(s).");
+
+            await ConnectPiShockWebSocketAsync(shockers, username, apiKey, _piShockWs2).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
