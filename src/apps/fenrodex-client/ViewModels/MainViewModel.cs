@@ -443,6 +443,7 @@ namespace FenroDex.ViewModels
                     validCount++;
                 }
 
+                RefreshShockerTargetOptions();
                 return validCount;
             });
 
