@@ -78,7 +78,7 @@ public sealed partial class MainViewModel
     public bool OpenShockEnabled
     {
         get => _openShockEnabled;
-        set => SetField(ref _openShockEnabled, value);
+        set { if (SetField(ref _openShockEnabled, value) && value && !_isApplyingSettings) _ = ConnectOpenShockAsync(); }
     }
 
     public string OpenShockServer

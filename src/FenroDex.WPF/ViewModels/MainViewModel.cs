@@ -95,7 +95,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     public string OpenShockApiToken
     {
         get => _openShockApiToken;
-        set => SetField(ref _openShockApiToken, value?.Trim() ?? string.Empty);
+        set { if (SetField(ref _openShockApiToken, value?.Trim() ?? string.Empty) && OpenShockEnabled && !_isApplyingSettings) _ = ConnectOpenShockAsync(); }
     }
 
     /// <summary>Whether the second PiShock account may be used.</summary>
