@@ -29,6 +29,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private FenroDex.Models.TensMappingRule? _selectedTensMapping;
     private FenroDex.Models.GiftCatalogItem? _selectedAddTensGift;
     private FenroDex.Models.TensPreset? _selectedTensPreset;
+    /// <summary>When each TENS mapping last fired, for its cooldown.</summary>
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<TensMappingRule, DateTime> _tensLastFiredUtc = new();
 
     public System.Collections.ObjectModel.ObservableCollection<TensPreset> TensPresets { get; } = new();
     public System.Collections.ObjectModel.ObservableCollection<TensMappingRule> TensMappings { get; } = new();
@@ -615,6 +617,14 @@ private async Task ScanForTensDevicesAsync()
             DebugLog($"[TENS] {what} → preset '{preset.Name}' is disabled.");
             return false;
         }
+        // The mapping's own cooldown, else the TENS-wide one.
+        var cooldown = rule.CooldownSeconds > 0 ? rule.CooldownSeconds : TensGlobalCooldownSeconds;
+        if (cooldown > 0 && _tensLastFiredUtc.TryGetValue(rule, out var last) && (DateTime.UtcNow - last).TotalSeconds < cooldown)
+        {
+            DebugLog($"[TENS] {what} matched '{rule.Label}' but its cooldown is active — nothing sent.");
+            return false;
+        }
+        _tensLastFiredUtc[rule] = DateTime.UtcNow;
 
         var n = Math.Max(1, count);
 
