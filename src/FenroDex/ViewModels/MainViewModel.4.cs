@@ -124,6 +124,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         "TikTok interaction",
         "sound effect"
     };
+    public ObservableCollection<string> LikesActionTypeOptions { get; } = new() { "Shock", "Vibrate", "Beep" };
     public ObservableCollection<string> FanbaseActionTypeOptions { get; } = new()
     {
         "vibrate",
