@@ -186,6 +186,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             Label = "Rose zap",
             IsEnabled = true
         });
+        ExportMappingsCommand.RaiseCanExecuteChanged();
     }
 
     private async Task LoadGiftCatalogCacheAsync()
