@@ -187,6 +187,7 @@ public sealed partial class MainViewModel
         TtsReadUsername = settings.TtsReadUsername;
         TtsSelectedCategory = TtsCategories.FirstOrDefault(c => c.UseCases == settings.TtsVoiceCategory) ?? TtsCategories[0];
         _ttsModelChosen = settings.TtsModelChosen;
+        SelectedTtsModel = TtsModels.FirstOrDefault(m => m.Id == settings.TtsModelId) ?? TtsModels[0];
     }
 
     private void ApplyEmojiHuntSettings(SettingsModel settings)

@@ -96,6 +96,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         new TtsCategoryOption("advertisement", "Advertising", "Announcer and ad-read voices")
     ];
 
+    public static IReadOnlyList<TtsModelOption> TtsModels { get; } =
+    [
+        new TtsModelOption("eleven_flash_v2_5", "Flash v2.5", "Fastest reply, lowest latency — the pick for live chat"),
+        new TtsModelOption("eleven_turbo_v2_5", "Turbo v2.5", "Fast, a little richer than Flash"),
+        new TtsModelOption("eleven_multilingual_v2", "Multilingual v2", "Most lifelike, slower and twice the credits")
+    ];
+
     private static readonly TimeSpan TtsConnectGrace = TimeSpan.FromSeconds(6);
 
     // Wheel style properties that only reflect the running state, not saved settings.

@@ -227,6 +227,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         s.TtsReadUsername = TtsReadUsername;
         s.TtsVoiceCategory = TtsSelectedCategory.UseCases;
         s.TtsModelChosen = _ttsModelChosen;
+        s.TtsModelId = SelectedTtsModel?.Id ?? s.TtsModelId;
         s.RouletteHitSoundPath = RouletteHitSoundPath;
         s.RouletteMissSoundPath = RouletteMissSoundPath;
         s.RouletteSoundVolume = RouletteSoundVolume;
