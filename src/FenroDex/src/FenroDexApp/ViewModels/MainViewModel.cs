@@ -1108,6 +1108,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 _consecutiveTikTokConnectionErrors = 0;
             }
 
+            if (status is "disconnected" or "not_live" or "error" or "auth_required")
+            {
+                StatusText = "Ready";
+                ConnectionSubStatus = "Disconnected";
+            }
+
             if (!isDuplicateBurst && (status == "error" || status == "not_live" || status == "auth_required" || status == "disconnected"))
             {
                 _consecutiveTikTokConnectionErrors++;
