@@ -468,8 +468,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             intensity,
             updated = DateTime.Now.ToString("HH:mm:ss")
         };
-        _ = Task.Run(() => WriteJsonWithBackupAsync(Path.Combine(GetAppDataFolder(), "word-state.json"),
-                                                    JsonSerializer.Serialize(state)));
+        WriteHangmanOverlay(state);
     }
 
     // ===============================

@@ -705,17 +705,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 ? round.Breakdown.Select(b => new { emoji = b.emoji, answer = b.answer }) : Enumerable.Empty<object>(),
             updatedAt = DateTime.Now.ToString("HH:mm:ss")
         };
-        _ = Task.Run(() =>
-        {
-            try
-            {
-                var folder = GetOverlayFolder();
-                Directory.CreateDirectory(folder);
-                var path = Path.Combine(folder, "wordhunt-state.json");
-                File.WriteAllText(path, JsonSerializer.Serialize(state));
-            }
-            catch (Exception ex) { DebugLog($"[EmojiHunt] overlay state write failed: {ex.Message}"); }
-        });
+        WriteEmojiHuntOverlay(state);
     }
 
     // ---------------------------------------------------------------- extra wheels

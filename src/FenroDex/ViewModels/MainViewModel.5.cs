@@ -120,8 +120,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         private set => SetField(ref _tikFinityServerStatus, value, nameof(TikFinityServerStatus));
     }
 
-    public string EmojiHuntOverlayUrl => $"{AppConfig.OverlayBaseUrl}/emojihunt.html?port={OverlayServerPort}";
-    public string EmojiHuntOverlayFilePath => Path.Combine(GetOverlayFolder(), "emojihunt.html");
+    public string EmojiHuntOverlayUrl => $"{AppConfig.OverlayBaseUrl}/wordhunt.html?port={OverlayServerPort}";
+    public string EmojiHuntOverlayFilePath => Path.Combine(GetOverlayFolder(), "wordhunt.html");
 
     // ---- Connector message fields ----
     private static string GetString(JsonElement root, string name) =>

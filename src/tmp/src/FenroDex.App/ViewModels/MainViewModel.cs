@@ -484,23 +484,51 @@ public sealed partial class MainViewModel
         <!doctype html><html><head><meta charset="utf-8"><style>
           html,body{margin:0;background:transparent;font-family:Segoe UI,Arial,sans-serif;color:#fff}
           #box{display:none;margin:20px;padding:18px 24px;border-radius:16px;background:rgba(10,14,30,.85);text-align:center}
-          #word{font-size:48px;letter-spacing:8px;font-weight:800}
-          #meta,#foot{font-size:18px;opacity:.85;margin-top:6px}
+          #word{font-size:48px;letter-spacing:8px;font-weight:800;white-space:pre-wrap}
+          #emo{font-size:56px}#emo img{height:56px;margin:0 4px}
+          #meta,#foot,#info{font-size:18px;opacity:.85;margin-top:6px}
           #flash{font-size:26px;font-weight:700;color:#facc15;margin-top:8px}
-        </style></head><body><div id="box"><div id="meta"></div><div id="word"></div><div id="flash"></div><div id="foot"></div></div>
+        </style></head><body><div id="box"><div id="meta"></div><div id="emo"></div><div id="word"></div><div id="info"></div><div id="flash"></div><div id="foot"></div></div>
         <script>
           var last = -1, box = document.getElementById('box');
           function t(id, v){ document.getElementById(id).textContent = v; }
+          function head(s, n, of){ return (s.category || '') + (s.difficulty ? ' · ' + s.difficulty : '') + ' · ' + n + (of ? '/' + of : '') + ' solved'; }
+          function emojis(s){
+            var el = document.getElementById('emo'); el.textContent = '';
+            (s.emojis || []).forEach(function(e){
+              if (!s.twemojiBase){ el.append(e + ' '); return; }
+              var cp = Array.from(e).map(function(c){ return c.codePointAt(0).toString(16); });
+              if (cp.indexOf('200d') < 0) cp = cp.filter(function(c){ return c !== 'fe0f'; });
+              var i = document.createElement('img'); i.src = s.twemojiBase + cp.join('-') + '.svg'; i.alt = e; el.append(i);
+            });
+          }
           async function poll(){
             try{
-              var s = await (await fetch('__STATE_URL__?t=' + Date.now(), {cache:'no-store'})).json();
-              if (s.id !== last){
-                last = s.id;
-                box.style.display = s.active || s.solved || s.runComplete ? 'block' : 'none';
-                t('meta', (s.category || '') + (s.difficulty ? ' · ' + s.difficulty : '') + ' · ' + s.solvedCount + (s.runLength ? '/' + s.runLength : '') + ' solved');
-                t('word', s.masked || '');
-                t('flash', s.runComplete ? '🏁 Run complete — ' + s.intensity + '%' : s.solved ? '✅ ' + (s.solver || 'Chat') + ' solved it!' + (s.intensity ? ' ⚡ ' + s.intensity + '%' : '') : s.gaveUp ? '🏳 Given up' : s.hintAvailable ? 'Type !hint for a letter' : s.giveUpReady ? 'Stuck? !skipword (' + s.skipVotes + '/' + s.skipVotesNeeded + ')' : '');
-                t('foot', 'Next solve: ' + s.nextIntensity + '%' + (s.topPlayer ? ' · Top: ' + s.topPlayer + ' (' + s.topSolves + ')' : ''));
+              var s = await (await fetch('__STATE_URL__?t=' + Date.now(), {cache:'no-store'})).json(), id = (s.mode || s.game) + (s.id ?? s.stateId);
+              if (id !== last){
+                last = id;
+                box.style.display = s.active || s.running || s.solved || s.runComplete || s.won || s.lost ? 'block' : 'none';
+                emojis(s); t('info', '');
+                if (s.mode === 'hangman'){
+                  t('meta', (s.category || '') + (s.difficulty ? ' · ' + s.difficulty : '') + ' · Type !' + s.triggerWord + ' and a letter');
+                  t('word', s.masked || '');
+                  t('info', s.wrongLetters ? '❌ ' + s.wrongLetters : '');
+                  t('flash', s.won ? '✅ ' + (s.solver || 'Chat') + ' got it!' + (s.intensity ? ' ⚡ ' + s.intensity + '%' : '') : s.lost ? '💀 Hanged!' : '');
+                  t('foot', 'Wrong: ' + s.wrongCount + '/' + s.maxWrong + ' · Win: ' + s.currentPercent + '%');
+                } else if (s.game === 'emoji'){
+                  var pairs = s.answerBreakdown && s.answerBreakdown.length ? s.answerBreakdown.map(function(b){ return b.emoji + ' = ' + b.answer; })
+                    : (s.readings || []).map(function(r, i){ return s.emojis[i] + ' = ' + r; });
+                  t('meta', head(s, s.solvedTotal, s.runLength));
+                  t('word', s.shapeVisible ? (s.shape || []).map(function(r){ return r.map(function(c){ return c.k === 'blank' ? '_' : c.g; }).join(' '); }).join('   ') : '');
+                  t('info', [s.tip ? '💡 ' + s.tip : '', s.lockedParts && s.lockedParts.length ? 'Found: ' + s.lockedParts.join(', ') : ''].concat(pairs).filter(function(x){ return x; }).join(' · '));
+                  t('flash', s.won ? '🏁 Run complete' + (s.wonMax ? ' at max' : '') + ' — ' + s.intensity + '%' : s.solved ? '✅ ' + (s.solver || 'Chat') + ' solved it: ' + s.answer + (s.intensity ? ' ⚡ ' + s.intensity + '%' : '') : s.gaveUp ? '🏳 Given up — ' + s.answer : s.flash || (s.canHint ? 'Type !hint for a hint' : s.stuck ? 'Stuck? !skipword (' + s.skipVotes + '/' + s.skipNeeded + ')' : ''));
+                  t('foot', 'Next solve: ' + s.nextPct + '%' + (s.topGuesser ? ' · Top: ' + s.topGuesser + ' (' + s.topGuesserSolves + ')' : ''));
+                } else {
+                  t('meta', head(s, s.solvedCount, s.runLength));
+                  t('word', s.masked || '');
+                  t('flash', s.runComplete ? '🏁 Run complete — ' + s.intensity + '%' : s.solved ? '✅ ' + (s.solver || 'Chat') + ' solved it!' + (s.intensity ? ' ⚡ ' + s.intensity + '%' : '') : s.gaveUp ? '🏳 Given up' : s.hintAvailable ? 'Type !hint for a letter' : s.giveUpReady ? 'Stuck? !skipword (' + s.skipVotes + '/' + s.skipVotesNeeded + ')' : '');
+                  t('foot', 'Next solve: ' + s.nextIntensity + '%' + (s.topPlayer ? ' · Top: ' + s.topPlayer + ' (' + s.topSolves + ')' : ''));
+                }
               }
             }catch(e){}
             setTimeout(poll, __POLL_MS__);
