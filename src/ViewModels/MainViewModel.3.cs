@@ -473,7 +473,8 @@ namespace FenroDex.ViewModels
                         src = wantClip ? $"http://127.0.0.1:{port}/jumpscare-media?v={id}" : null,
                         volume = volPct,
                         maxMs,
-                        time = DateTime.Now.ToString("HH:mm:ss")
+                        time = DateTime.Now.ToString("HH:mm:ss"),
+                        ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
                     };
                     File.WriteAllText(Path.Combine(folder, "jumpscare-state.json"), JsonSerializer.Serialize(state));
                 }
@@ -497,7 +498,7 @@ namespace FenroDex.ViewModels
                   var s = await (await fetch('__STATE_URL__?t=' + Date.now(), {cache:'no-store'})).json();
                   if (s.id !== last){
                     var first = last === -1; last = s.id;
-                    if (!first && s.user){
+                    if ((!first || Date.now() - (s.ts || 0) < 3000) && s.user){
                       b.textContent = '💀 ' + s.user + ' — ' + (s.clip || 'Jumpscare');
                       b.style.display = 'block';
                       clearTimeout(hide);
@@ -526,7 +527,7 @@ namespace FenroDex.ViewModels
                   var s = await (await fetch('__STATE_URL__?t=' + Date.now(), {cache:'no-store'})).json();
                   if (s.id !== last){
                     var first = last === -1; last = s.id;
-                    if (!first && s.src){
+                    if ((!first || Date.now() - (s.ts || 0) < 3000) && s.src){
                       v.src = s.src; v.volume = Math.max(0, Math.min(1, (s.volume || 0) / 100));
                       v.style.display = 'block'; v.play().catch(end);
                       clearTimeout(stop); stop = setTimeout(end, s.maxMs || 30000);
