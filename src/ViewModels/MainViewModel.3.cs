@@ -109,23 +109,7 @@ namespace FenroDex.ViewModels
         /// <summary>Rescans the jumpscare clips and applies the result on the UI thread.</summary>
         private void RefreshJumpscareClips()
         {
-            var clips = _jumpscareService.Refresh();
-
-            void Apply()
-            {
-                JumpscareClips.Clear();
-                foreach (var clip in clips)
-                    JumpscareClips.Add(clip);
-            }
-
-            if (_dispatcher.CheckAccess())
-            {
-                Apply();
-            }
-            else
-            {
-                _dispatcher.Invoke(Apply);
-            }
+            ApplyJumpscareClips(_jumpscareService.Refresh());
         }
 
         /// <summary>Warms up the jumpscare pack in the background so the first trigger starts quickly.</summary>
