@@ -75,6 +75,7 @@ namespace FenroDex
                 var clash = keys[id] is null ? -1 : Array.FindIndex(keys, 0, id, k => k == keys[id]);
                 var ok = clash < 0 && keys[id] is { } key && RegisterHotKey(_hwnd, id, key.Mods | ModNoRepeat, key.Vk);
                 var clashName = clash < 0 ? "" : HotkeyNames[clash];
+                if (id == 0) _viewModel.ReportPanicHotkeyRegistration(ok, combos[id]);
                 if (id == 1) _viewModel.ReportPlinkoHotkeyRegistration(ok, combos[id], clash == 0, announce: first == 1);
                 if (id == 2) _viewModel.ReportPlinkoStartHotkeyRegistration(ok, combos[id], clashName);
                 if (id == 3) _viewModel.ReportFishingHotkeyRegistration(ok, combos[id], clashName);

@@ -44,6 +44,14 @@ public sealed partial class MainViewModel
         set => SetField(ref _panicHotkey, value ?? string.Empty);
     }
 
+    private string _panicHotkeyStatus = string.Empty;
+    public string PanicHotkeyStatus { get => _panicHotkeyStatus; private set => SetField(ref _panicHotkeyStatus, value); }
+
+    public void ReportPanicHotkeyRegistration(bool ok, string combo) =>
+        PanicHotkeyStatus = ok
+            ? combo + " turns every trigger off and cancels Plinko, from anywhere."
+            : combo + " could not be registered: another app may already use it.";
+
     public bool UseGlobalGiftCatalog
     {
         get => _useGlobalGiftCatalog;
