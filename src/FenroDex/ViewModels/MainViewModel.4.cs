@@ -124,7 +124,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         "TikTok interaction",
         "sound effect"
     };
-    public ObservableCollection<string> LikesActionTypeOptions { get; } = new() { "Shock", "Vibrate", "Beep" };
     public ObservableCollection<string> FanbaseActionTypeOptions { get; } = new()
     {
         "vibrate",
@@ -140,7 +139,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         "Ramp to Crescendo",
         "Random Chaos"
     };
-    public ObservableCollection<string> RageActionTypeOptions { get; } = new()
+    // The actions the likes trigger and rage run on a device.
+    public ObservableCollection<string> DeviceActionTypeOptions { get; } = new()
     {
         "Shock",
         "Vibrate",
