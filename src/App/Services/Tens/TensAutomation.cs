@@ -54,7 +54,7 @@ public sealed class TensPresetEngine : IAsyncDisposable
         _controller = controller;
         _limits     = limits;
         _log        = log;
-        _queue = Channel.CreateUnbounded<QueuedPreset>(new UnboundedChannelOptions { SingleReader = true });
+        _queue = Channel.CreateUnbounded<QueuedPreset>(new UnboundedChannelOptions { SingleReader = false });
         _pump = Task.Run(PumpAsync);
     }
 
@@ -102,10 +102,10 @@ public sealed class TensPresetEngine : IAsyncDisposable
     /// the operator's own use, and for a session end that must not be delayed by a 30s hold.</summary>
     public void CancelAll()
     {
-        var old = Interlocked.Exchange(ref _runCts, new CancellationTokenSource());
-        try { old.Cancel(); } catch { /* disposed underneath us */ }
         int dropped = 0;
         while (_queue.Reader.TryRead(out _)) { Interlocked.Decrement(ref _queued); dropped++; }
+        var old = Interlocked.Exchange(ref _runCts, new CancellationTokenSource());
+        try { old.Cancel(); } catch { /* disposed underneath us */ }
         if (dropped > 0) _log($"[TENS] Cleared {dropped} queued activation(s).");
     }
 
@@ -116,10 +116,10 @@ public sealed class TensPresetEngine : IAsyncDisposable
         try
         {
             while (await _queue.Reader.WaitToReadAsync(_shutdown.Token).ConfigureAwait(false))
-            while (_queue.Reader.TryRead(out var job))
+            for (var token = Volatile.Read(ref _runCts).Token; _queue.Reader.TryRead(out var job); token = Volatile.Read(ref _runCts).Token)
             {
                 Interlocked.Decrement(ref _queued);
-                try { await RunAsync(job, _runCts.Token).ConfigureAwait(false); }
+                try { await RunAsync(job, token).ConfigureAwait(false); }
                 catch (OperationCanceledException) { }
                 catch (Exception ex) { _log($"[TENS] Preset '{job.Preset.Name}' failed: {ex.Message}"); }
             }
