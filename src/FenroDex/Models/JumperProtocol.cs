@@ -119,18 +119,20 @@ public static class JumperProtocol
         if (string.IsNullOrWhiteSpace(frame))
             return null;
 
+        var status = TryParseStatus(frame);
         var batMatch = BatteryRegex.Match(frame);
-        if (!batMatch.Success)
+        if (status is null && !batMatch.Success)
             return null;
 
-        var bat = int.TryParse(batMatch.Groups["bat"].Value, out var b) ? b : -1;
+        var bat = batMatch.Success && int.TryParse(batMatch.Groups["bat"].Value, out var b) ? b : -1;
         return new JumperStatus
         {
             Connected = true,
-            ProgramId = -1,
-            Intensity = 0,
-            RemainingSeconds = 0,
-            State = JumperState.Stopped,
+            ProgramId = status?.ProgramId ?? -1,
+            Intensity = status?.Intensity ?? 0,
+            RemainingSeconds = status?.RemainingSeconds ?? 0,
+            State = status?.State ?? JumperState.Stopped,
+            UnknownBValue = status?.UnknownBValue ?? string.Empty,
             BatteryRaw = bat,
             RawFrame = frame.Trim()
         };
