@@ -31,6 +31,9 @@ namespace FenroDex.Models
             Sides.PropertyChanged += OnPartChanged;
             Jackpot.PropertyChanged += OnPartChanged;
             RightSide.PropertyChanged += OnPartChanged;
+            SplitSides.PropertyChanged += OnPartChanged;
+            SplitCenter.PropertyChanged += OnPartChanged;
+            SplitRight.PropertyChanged += OnPartChanged;
         }
 
         public bool IsGameShow
@@ -231,7 +234,7 @@ namespace FenroDex.Models
 
         private void OnPartChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(WheelSplitPart.Prize)) OnPropertyChanged(nameof(UsesSale));
+            if (e.PropertyName == nameof(WheelSplitPart.Prize) || e.PropertyName == nameof(WheelSegment.Kind)) OnPropertyChanged(nameof(UsesSale));
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;
