@@ -42,6 +42,8 @@ public sealed class OpenShockService : IDisposable
     private CancellationTokenSource? _cts;
     private string _server = DefaultServer;
     private string _token = string.Empty;
+    private string _liveServer = string.Empty;
+    private string _liveToken = string.Empty;
     private bool _disposed;
     private bool _intentionalDisconnect;
     private int _reconnectAttempt;
@@ -369,7 +371,7 @@ public sealed class OpenShockService : IDisposable
     public async Task ConnectAsync(string server, string token)
     {
         server = NormalizeServer(server);
-        if (IsConnected && server == _server && token == _token)
+        if (IsConnected && server == _liveServer && token == _liveToken)
         {
             Log("Already connected with this token — keeping the live connection");
             return;
@@ -414,6 +416,8 @@ public sealed class OpenShockService : IDisposable
             ? "ws://" + _server[7..]
             : "wss://" + _server[(_server.IndexOf("://", StringComparison.Ordinal) + 3)..];
         var uri = scheme + "/1/hubs/user";
+        _liveServer = _server;
+        _liveToken = _token;
 
         try
         {
