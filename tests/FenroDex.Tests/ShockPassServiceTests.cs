@@ -41,7 +41,7 @@ public class ShockPassServiceTests
 
         Assert.Null(ShockPassService.Match(grants, "999", "ann"));        // someone renamed into @ann
         Assert.Same(ann, ShockPassService.Match(grants, "111", "ann_new"));  // ann under a new name
-        Assert.Same(ann, ShockPassService.Match(grants, "unknown", "@Ann")); // no id in chat: by name
+        Assert.Null(ShockPassService.Match(grants, "unknown", "@Ann"));      // no id in chat: a confirmed pass needs one
         Assert.Same(bob, ShockPassService.Match(grants, "222", "bob"));
         Assert.Null(ShockPassService.Match(grants, "", "carol"));
         Assert.Equal([false, true, true], new[] { ann.Matches("ann", "999"), ann.Matches("x", "111"), bob.Matches("@BOB", "222") });

@@ -103,7 +103,7 @@ public sealed class ShockPassService : IDisposable
                 return list.FirstOrDefault(g => !g.IsIdentityConfirmed && g.Username == norm);
             return null;
         }
-        return string.IsNullOrEmpty(norm) ? null : list.FirstOrDefault(g => g.Username == norm);
+        return string.IsNullOrEmpty(norm) ? null : list.FirstOrDefault(g => !g.IsIdentityConfirmed && g.Username == norm);
     }
 
     /// <summary>Write dirty data synchronously — called on app exit. Mirrors
