@@ -749,8 +749,7 @@ public sealed class JumperController : IAsyncDisposable
         {
             var before = Status.Intensity;
             if (!await SendAsync(up ? "esu00" : "esd00", token).ConfigureAwait(false)) return false;
-            await WaitForStatusAsync(s => s.Intensity != before, StepConfirmTimeout, token).ConfigureAwait(false);
-            return true;
+            return await WaitForStatusAsync(s => s.Intensity != before, StepConfirmTimeout, token).ConfigureAwait(false) is not null;
         }, ct);
 
     /// <summary>
