@@ -586,6 +586,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             var finalUser = username;
             var finalPct = shockServed ? intensity : 0;
+            _ehGameWon = true;
             WriteEmojiHuntState(true, finalUser, finalPct);
             _ = Task.Run(async () =>
             {
@@ -616,7 +617,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 if (!ReferenceEquals(_ehRound, round)) return;
                 if (EmojiHuntGameMode == EmojiHuntGameModeId.Puzzle)
                 {
-                    StartNextEmojiPuzzle();
+                    if (_ehRunning) StartNextEmojiPuzzle();
                     return;
                 }
                 // A word round just finished — advance within the looping set or shut
