@@ -200,7 +200,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     private void ResetHangmanLeaderboard()
     {
-        if (_hangmanShowLifetime) { _hmLifetimeScores.Clear(); SaveHangmanLeaderboard(); StatusMessage = "🎯 HANGMAN — lifetime leaderboard reset."; }
+        if (_hangmanShowLifetime) { _hmLifetimeScores.Clear(); _hmLeaderboardLoaded = true; SaveHangmanLeaderboard(); StatusMessage = "🎯 HANGMAN — lifetime leaderboard reset."; }
         else { _hmStreamScores.Clear(); StatusMessage = "🎯 HANGMAN — this-stream leaderboard reset."; }
         RefreshHangmanLeaderboard();
     }

@@ -688,7 +688,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 var t = (double)i / Math.Max(1, pulseCount - 1);
                 int pulseIntensity = pattern switch
                 {
-                    "Ramp to Crescendo" => (int)Math.Round(10 + (peakIntensity - MaxWheels) * t),
+                    "Ramp to Crescendo" => (int)Math.Round(10 + (peakIntensity - 10) * t),
                     "Random Chaos" => Random.Shared.Next(Math.Min(MaxWheels, peakIntensity), peakIntensity + 1),
                     _ => peakIntensity // Sustained Max
                 };
