@@ -203,8 +203,8 @@ public sealed partial class MainViewModel
         int intensity = action == "Beep"
             ? 0
             : Math.Clamp(cat.Intensity, 1, Math.Min(MaxIntensityAllowed, limits.MaxIntensity));
-        int ms = (int)Math.Clamp(cat.Seconds * 1000,
-            2000, Math.Min(15_000, Math.Min(MaxDurationAllowedSeconds * 1000, limits.MaxDurationMs)));
+        int ms = (int)Math.Min(Math.Max(cat.Seconds * 1000, 2000),
+            Math.Min(15_000, Math.Min(MaxDurationAllowedSeconds * 1000, limits.MaxDurationMs)));
         if (!PiShockRealtimeConnected)
         {
             var wait = DateTime.UtcNow - _lastPiShockApiCall;
