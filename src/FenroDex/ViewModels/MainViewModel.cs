@@ -169,7 +169,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             endsInMs > 0 && endsInMs < 3600000)
         {
             var dur = timing.TryGetProperty("duration", out var dEl) && dEl.TryGetInt32(out var d)
-                ? Math.Clamp(d, 60, 3600) : GameShowRevealPadMs;
+                ? Math.Clamp(d, 60, 3600) : 300;
             _twistEndsUtc = now.AddMilliseconds(endsInMs);
             _twistStartUtc = _twistEndsUtc.AddSeconds(-dur);
             BattleLogLine($"Twist timed from @{roll.ProposedBy}'s app ({FormatRemaining(_twistEndsUtc - now)} left) — your TikTok feed hasn't shown this battle yet.");
@@ -465,7 +465,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             var total = _twistEndsUtc > _twistStartUtc
                 ? Math.Max(60, (_twistEndsUtc - _twistStartUtc).TotalSeconds)
-                : Math.Max(60, (_battleTracker.Current ?? _lastBattleSnap)?.DurationSeconds ?? GameShowRevealPadMs);
+                : Math.Max(60, (_battleTracker.Current ?? _lastBattleSnap)?.DurationSeconds ?? 300);
             var at = TimeSpan.FromSeconds(Math.Round(total * SwapSeatsFraction));
             return $"{(int)at.TotalMinutes}:{at.Seconds:00}";
         }
