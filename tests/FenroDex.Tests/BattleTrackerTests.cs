@@ -64,7 +64,7 @@ public class BattleTrackerTests
     }
 
     [Fact]
-    public void IgnoresABattleWithoutMeAndScoresOfAnotherBattle()
+    public void IgnoresABattleWithoutMeAndTheScoresAndEndOfAnotherBattle()
     {
         _t.MyUsername = "someoneelse";
         Start();
@@ -74,6 +74,9 @@ public class BattleTrackerTests
         Send("battle_score", "{\"battleId\":\"other\",\"scores\":[{\"userId\":\"1\",\"score\":99}]}");
         Assert.Equal(0, _t.Current!.MyScore);
         Assert.False(_t.Current.ScoresKnown);
+        Send("battle", "{\"battleId\":\"b0\",\"status\":\"ended\",\"anchors\":[{\"userId\":\"1\",\"username\":\"me\",\"nickname\":\"M\"}],\"results\":[]}");
+        Assert.Equal("b1", _t.Current!.BattleId);
+        Assert.DoesNotContain(_events, e => e.StartsWith("ended"));
     }
 
     [Fact]
