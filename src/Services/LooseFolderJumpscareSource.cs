@@ -45,7 +45,17 @@ public sealed class LooseFolderJumpscareSource : IJumpscareSource
         }
         catch { return results; }
 
-        var manifest = LoadManifest(folder);
+        Dictionary<string, ManifestEntry> manifest;
+        var manifestReadable = true;
+        try
+        {
+            manifest = LoadManifest(folder);
+        }
+        catch
+        {
+            manifest = new Dictionary<string, ManifestEntry>(StringComparer.OrdinalIgnoreCase);
+            manifestReadable = false;
+        }
         var files = Directory.EnumerateFiles(folder)
             .Where(f => SupportedExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
             .OrderBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase)
@@ -89,7 +99,7 @@ public sealed class LooseFolderJumpscareSource : IJumpscareSource
             manifestChanged = true;
         }
 
-        if (manifestChanged)
+        if (manifestChanged && manifestReadable)
             TrySaveManifest(folder, manifest);
 
         return results;
@@ -103,17 +113,13 @@ public sealed class LooseFolderJumpscareSource : IJumpscareSource
     private static Dictionary<string, ManifestEntry> LoadManifest(string folder)
     {
         var path = Path.Combine(folder, ManifestFileName);
-        try
+        if (File.Exists(path))
         {
-            if (File.Exists(path))
-            {
-                var json = File.ReadAllText(path);
-                var parsed = JsonSerializer.Deserialize<ManifestFile>(json, JsonOpts);
-                if (parsed?.Clips != null)
-                    return new Dictionary<string, ManifestEntry>(parsed.Clips, StringComparer.OrdinalIgnoreCase);
-            }
+            var json = File.ReadAllText(path);
+            var parsed = JsonSerializer.Deserialize<ManifestFile>(json, JsonOpts);
+            if (parsed?.Clips != null)
+                return new Dictionary<string, ManifestEntry>(parsed.Clips, StringComparer.OrdinalIgnoreCase);
         }
-        catch { }
         return new Dictionary<string, ManifestEntry>(StringComparer.OrdinalIgnoreCase);
     }
 

@@ -34,6 +34,10 @@ public sealed class JumpscareSourceTests : IDisposable
         Assert.Null(source.ResolvePlayablePath(clips[1]));
         Assert.Equal("B", Assert.Single(source.Discover()).DisplayName);
         Assert.True(File.Exists(manifest));
+
+        File.WriteAllText(manifest, "{ not json");   // an unreadable manifest is not overwritten with defaults
+        Assert.Equal("B", Assert.Single(source.Discover()).DisplayName);
+        Assert.Equal("{ not json", File.ReadAllText(manifest));
     }
 
     [Fact]
