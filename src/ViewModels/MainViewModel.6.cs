@@ -43,6 +43,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private double _hmEscalationPct;
     private DispatcherTimer? _hmTimer;
     private long _hmStateId;
+    private int _hmRound;
     private readonly List<DateTime> _hmShockTimes = new();
     // Letters each viewer revealed in the current word; stream and lifetime solve scores.
     private readonly Dictionary<string, int> _hmWordLetters = new(StringComparer.OrdinalIgnoreCase);
@@ -145,7 +146,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private void EnsureHangmanLeaderboardLoaded()
     {
         if (_hmLeaderboardLoaded) return;
-        _hmLeaderboardLoaded = true;
         try
         {
             var path = Path.Combine(GetAppDataFolder(), "hangman-leaderboard.json");
@@ -155,6 +155,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 if (dict != null)
                     foreach (var kv in dict) _hmLifetimeScores[kv.Key] = kv.Value;
             }
+            _hmLeaderboardLoaded = true;
         }
         catch (Exception ex) { DebugLog($"[Hangman] leaderboard load failed: {ex.Message}"); }
     }
@@ -185,6 +186,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     private void SaveHangmanLeaderboard()
     {
+        if (!_hmLeaderboardLoaded) return;
         try
         {
             var dir = GetAppDataFolder();
@@ -264,6 +266,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (word == null) { StatusMessage = "Hangman: no words available for that filter."; StopHangman(); return; }
 
         _hmWord = word;
+        _hmRound++;
         _hmAnswerNorm = word.Normalized;
         _hmRevealed = new bool[_hmAnswerNorm.Length];
         _hmGuessed = new HashSet<char>();
@@ -403,10 +406,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private void ScheduleNextHangman()
     {
         int delayMs = Math.Max(0, HangmanRoundCooldownSeconds) * 1000 + 1800;
+        int round = _hmRound;
         _ = Task.Run(async () =>
         {
             await Task.Delay(delayMs);
-            _dispatcher.Invoke(() => { if (_hmRunning) StartNextHangmanWord(); });
+            _dispatcher.Invoke(() => { if (_hmRunning && _hmRound == round) StartNextHangmanWord(); });
         });
     }
 
