@@ -166,6 +166,9 @@ public partial class MainViewModel
     /// <summary>Bumped by "Stop all sounds": queued alerts from before the bump are skipped.</summary>
     private int _soundAlertGeneration;
 
+    /// <summary>Overlap-mode alerts taken but not yet handed to a player (still fetching their file).</summary>
+    private int _soundAlertsStarting;
+
     /// <summary>Queued alerts that are playing now, with the task that ends with their sound.</summary>
     private readonly Dictionary<SoundAlertRule, Task> _activeSoundPlayers = new();
 
@@ -908,20 +911,23 @@ public partial class MainViewModel
         int cap = _soundAlertsMaxQueue;
         if (_soundAlertsSimultaneous)
         {
-            int running = _dispatcher.Invoke(() => _alertPlayers.Count);
+            int running = _dispatcher.Invoke(() => _alertPlayers.Count) + Volatile.Read(ref _soundAlertsStarting);
             if (cap > 0 && running >= cap)
             {
                 DebugLog($"[Sounds] {cap} sounds already playing — skipped {rule.SoundName} ({why}).");
                 return false;
             }
+            Interlocked.Increment(ref _soundAlertsStarting);
             _ = EnsureSoundFileAsync(rule).ContinueWith(t =>
             {
                 if (t.IsFaulted)
                 {
+                    Interlocked.Decrement(ref _soundAlertsStarting);
                     DebugLog("[Sounds] download failed for " + rule.SoundName + ": " + t.Exception?.GetBaseException().Message);
                     return;
                 }
                 PlaySoundAlertNow(rule);
+                _dispatcher.BeginInvoke(new Action(() => Interlocked.Decrement(ref _soundAlertsStarting)));
             }, TaskScheduler.Default);
             return true;
         }
