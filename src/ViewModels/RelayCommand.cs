@@ -20,7 +20,12 @@ namespace FenroDex.ViewModels
         {
             if (parameter is not T value)
             {
-                return true;
+                if (parameter != null || default(T) != null)
+                {
+                    return false;
+                }
+
+                value = default!;
             }
 
             return _canExecute?.Invoke(value) ?? true;
@@ -30,7 +35,12 @@ namespace FenroDex.ViewModels
         {
             if (parameter is not T value)
             {
-                return;
+                if (parameter != null || default(T) != null)
+                {
+                    return;
+                }
+
+                value = default!;
             }
 
             _execute.Invoke(value);
