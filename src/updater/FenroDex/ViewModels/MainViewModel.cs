@@ -513,6 +513,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         for (int activation = 0; activation < actionRepetitions; activation++)
         {
+            if (activation > 0 && IsDailyLimitReached())
+            {
+                DebugLog($"[PiShock] Daily limit reached ({_dailyTriggerCount}/{DailyMaxTriggers}), dropping {actionRepetitions - activation} action(s)");
+                _dispatcher.Invoke(() => StatusMessage = $"Daily trigger limit reached ({DailyMaxTriggers}).");
+                return;
+            }
+
             // Per-wheeler PiShock queue: cap how many API calls can pile up
             // so a burst can't leave the wheeler shocking long after the gifts stop.
             var queueLimit = PiShockMaxQueueSize;
