@@ -125,7 +125,7 @@ public sealed class FanbaseService : IDisposable
             if (idMatch != null) return idMatch;
             return string.IsNullOrEmpty(norm) ? null : list.FirstOrDefault(m => !m.IsIdentityConfirmed && m.Username == norm);
         }
-        return string.IsNullOrEmpty(norm) ? null : list.FirstOrDefault(m => m.Username == norm);
+        return string.IsNullOrEmpty(norm) ? null : list.FirstOrDefault(m => !m.IsIdentityConfirmed && m.Username == norm);
     }
 
     /// <summary>Names the period <paramref name="now"/> falls in, e.g. "2025-W07", "2025-07", "2025".</summary>
