@@ -74,7 +74,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                     {
                     }
 
-                    Thread.Sleep(MaxWheels * attempt);
+                    Thread.Sleep(10 * attempt);
                 }
             }
         }
@@ -119,7 +119,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             Command = "command",
             Label = $"Command {ChatCommands.Count + 1}",
-            CooldownSeconds = TriggerHappyFightBackDefault,
+            CooldownSeconds = 30,
             Volume = 80,
             IsEnabled = true
         };
@@ -545,9 +545,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var username = FanbaseMember.Normalize(NewFanbaseMemberUsername);
         if (string.IsNullOrEmpty(username)) return;
 
-        if (group.Members.Count >= TimedEventPollMs)
+        if (group.Members.Count >= 500)
         {
-            StatusMessage = $"\"{group.Name}\" is capped at {TimedEventPollMs} members.";
+            StatusMessage = $"\"{group.Name}\" is capped at 500 members.";
             return;
         }
 

@@ -319,7 +319,7 @@ namespace FenroDex.ViewModels
             RecordTrigger(cooldownKey);
 
             // One jumpscare per gift in the combo; they queue up behind each other.
-            var n = Math.Clamp(count, 1, FuzzyBuzzyFightBackDefault);
+            var n = Math.Clamp(count, 1, 20);
             DebugLog($"[Jumpscare] '{username}' triggered '{giftName}' — queuing {n} clip(s).");
             for (var i = 0; i < n; i++)
                 EnqueueJumpscare(rule, username, "💀 Jumpscare");

@@ -166,16 +166,16 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         { BattleLogLine($"@{from} sent a Go Fishing prize — ignored, partner commands are off."); return; }
         if (DisablePiShockTriggers)
         { BattleLogLine($"@{from} sent a Go Fishing prize — not played, \"Disable triggers\" is on."); return; }
-        // Rate limit: at most MaxWheels partner prizes per 10 seconds.
+        // Rate limit: at most 10 partner prizes per 10 seconds.
         var now = DateTime.UtcNow;
         while (_partnerIncoming.Count > 0 && (now - _partnerIncoming.Peek()).TotalSeconds > 10) _partnerIncoming.Dequeue();
-        if (_partnerIncoming.Count >= MaxWheels) { BattleLogLine($"@{from} is sending too fast — ignored a Go Fishing prize."); return; }
+        if (_partnerIncoming.Count >= 10) { BattleLogLine($"@{from} is sending too fast — ignored a Go Fishing prize."); return; }
         _partnerIncoming.Enqueue(now);
         var p = JStr(data, "text").Split('|');
         if (p.Length < 6) return;
         var kind = p[0].Trim();                                  // wheel | triggerhappy | openseason
         var intensity = JInt(p, 1, 1, 50);
-        var spins = JInt(p, 2, 1, MaxWheels);
+        var spins = JInt(p, 2, 1, 10);
         var who = $"@{from}'s chat ({p[4].Trim()})";
         if (kind is "wheel")
         {
@@ -254,7 +254,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _ = double.TryParse(p[6], NumberStyles.Float, CultureInfo.InvariantCulture, out var total);
         // Clamp the partner's numbers to sane ranges.
         kg = double.IsFinite(kg) ? Math.Clamp(kg, 0, 100_000) : 0;
-        casts = Math.Clamp(casts, 0, MaxTimedAddCount);
+        casts = Math.Clamp(casts, 0, 1000);
         total = double.IsFinite(total) ? Math.Clamp(total, 0, 10_000_000) : 0;
 
         _goFishingTheirCount = casts;
@@ -651,7 +651,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     public double HangmanDurationSeconds
     {
         get => _hangmanDurationSeconds;
-        set => SetField(ref _hangmanDurationSeconds, Math.Clamp(value, 0.1, ShockPassTensMaxSeconds));
+        set => SetField(ref _hangmanDurationSeconds, Math.Clamp(value, 0.1, 15));
     }
 
     public string HangmanIntensityMode

@@ -348,7 +348,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         int intensity = ComputeHangmanIntensity();
         var action = HangmanActionType ?? "Shock";
         var target = HangmanTargetDevice ?? "All";
-        double duration = Math.Clamp(HangmanDurationSeconds, 0.1, ShockPassTensMaxSeconds);
+        double duration = Math.Clamp(HangmanDurationSeconds, 0.1, 15);
 
         bool capped = IsHangmanShockCapped();
         bool didShock = false;

@@ -82,7 +82,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             var (_, _, _, intensity, seconds, kind2) = ResolveMappingAction(r, 1);
             string kind = (kind2 ?? "").ToLowerInvariant() switch { "shock" => "shock", "vibrate" => "vibrate", "beep" => "beep", _ => null };
             if (kind is null) continue;
-            seconds = Math.Clamp(seconds, 0.3, ShockPassTensMaxSeconds);
+            seconds = Math.Clamp(seconds, 0.3, 15);
             string label = kind switch { "shock" => $"Shock {intensity}% · {seconds:0.#}s", "vibrate" => $"Vibrate {intensity}%", _ => "Beep" };
             var prize = new SbPrize
             {
@@ -345,7 +345,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
                     long now = Environment.TickCount64;
                     bool busy = _shockBox.IsRunning || _shockBox.LineCount > 0;
-                    if ((ShockBox.Enabled || busy || wasOn) && ((_shockBoxDirty && now - lastWrite >= 100) || now - lastWrite > (busy ? TimedEventPollMs : CarouselPollMs)))
+                    if ((ShockBox.Enabled || busy || wasOn) && ((_shockBoxDirty && now - lastWrite >= 100) || now - lastWrite > (busy ? 500 : 1000)))
                     {
                         _shockBoxDirty = false;
                         WriteShockBoxState();
@@ -429,7 +429,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         { _dispatcher.BeginInvoke(() => ShockBoxLog(prize.Label + ": no shockers to send to.")); return false; }
         var limits = DeviceLimitsOf(targets);
         int intensity = action == "Beep" ? 0 : Math.Clamp(prize.Intensity, 1, Math.Min(MaxIntensityAllowed, limits.MaxIntensity));
-        int ms = (int)Math.Clamp(prize.Seconds * 1000, Math.Max(GameShowRevealPadMs, limits.MinDurationMs),
+        int ms = (int)Math.Clamp(prize.Seconds * 1000, Math.Max(300, limits.MinDurationMs),
             Math.Min(15000, Math.Min(MaxDurationAllowedSeconds * 1000, limits.MaxDurationMs)));
 
         if (!PiShockRealtimeConnected)

@@ -83,9 +83,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             StatusMessage = "Type the @username you want to give a voice to.";
             return;
         }
-        if (TtsAssignments.Count >= TimedEventPollMs)
+        if (TtsAssignments.Count >= 500)
         {
-            StatusMessage = $"That's the maximum of {TimedEventPollMs} people.";
+            StatusMessage = $"That's the maximum of 500 people.";
             return;
         }
         if (TtsAssignments.FirstOrDefault(a => a.Username == username) is not null)

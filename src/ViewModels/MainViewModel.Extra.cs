@@ -717,7 +717,7 @@ public sealed partial class MainViewModel : System.ComponentModel.INotifyPropert
                     var active = _fishing.Phase != FishingPhase.Idle || !_fishingPayouts.IsEmpty;
                     if (Fishing.Enabled || active || wasOn)
                     {
-                        if ((_fishingDirty && now - lastWrite >= 100) || now - lastWrite > (active ? TimedEventPollMs : CarouselPollMs))
+                        if ((_fishingDirty && now - lastWrite >= 100) || now - lastWrite > (active ? 500 : 1000))
                         {
                             _fishingDirty = false;
                             WriteFishingState();

@@ -689,7 +689,7 @@ public sealed partial class MainViewModel
             {
                 // The request fails when the link is down, which would leave
                 // the source visible. Wait and retry once with a fresh scene.
-                await Task.Delay(CarouselPollMs).ConfigureAwait(false);
+                await Task.Delay(1000).ConfigureAwait(false);
                 sceneName = _obsCurrentSceneName;
                 if (string.IsNullOrEmpty(sceneName))
                 {

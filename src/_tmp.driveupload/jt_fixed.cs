@@ -218,7 +218,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         _soundAlertsEnabled = settings.SoundAlertsEnabled;
         _soundAlertsSimultaneous = settings.SoundAlertsSimultaneous;
-        _soundAlertsMaxQueue = Math.Clamp(settings.SoundAlertsMaxQueue, 0, TimedEventPollMs);
+        _soundAlertsMaxQueue = Math.Clamp(settings.SoundAlertsMaxQueue, 0, 500);
         _soundAlertsMasterVolume = Math.Clamp(settings.SoundAlertsMasterVolume, 0, 100);
         _selectedSoundRegion = DefaultSoundRegion(settings.SoundBrowseRegion);
 

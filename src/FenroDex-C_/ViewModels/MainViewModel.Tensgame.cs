@@ -247,7 +247,7 @@ namespace FenroDex.ViewModels
             var spec = MicTwistSpec(id);
             int lead = _twistIsSim ? _simLeader : _battleTracker.Current == null ? 0 : _battleTracker.ConfirmedLeader;
             bool inTrouble = id == "quietgame" ? lead < 0 : lead > 0;
-            int every = Math.Clamp(spec.Every, 5, GameShowRevealPadMs);
+            int every = Math.Clamp(spec.Every, 5, 300);
 
             if (inTrouble)
             {
@@ -260,7 +260,7 @@ namespace FenroDex.ViewModels
                 {
                     _micTwistNextZapUtc = DateTime.UtcNow.AddSeconds(every);
                     BattleLogLine($"{spec.Name}: {spec.BehindRule.ToLowerInvariant()} — {spec.Percent}% for {spec.Duration:0.#}s.");
-                    QueueTwistShock("Shock", Math.Clamp(spec.Percent, 1, 100), Math.Clamp(spec.Duration, 0.3, ShockPassTensMaxSeconds));
+                    QueueTwistShock("Shock", Math.Clamp(spec.Percent, 1, 100), Math.Clamp(spec.Duration, 0.3, 15));
                     FlashTwistDetail(spec.Icon + " " + spec.BehindRule + " — ZAP!");
                 }
             }

@@ -12,7 +12,7 @@ namespace FenroDex.ViewModels
 {
     public sealed partial class MainViewModel : INotifyPropertyChanged
     {
-        private const int TtsLogMaxLines = ShockBoxPollMs;
+        private const int TtsLogMaxLines = 200;
 
         // ---- Per-gift timed events: status text for one window ----
         private string DescribeTimedWindow(FenroDex.Models.TimedEventConfig cfg, WindowState w)

@@ -315,7 +315,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _dispatcher.BeginInvoke(new Action(() =>
         {
             TikTokLog.Insert(0, $"{DateTime.Now:HH:mm:ss}  {line}");
-            while (TikTokLog.Count > ShockBoxPollMs) TikTokLog.RemoveAt(TikTokLog.Count - 1);
+            while (TikTokLog.Count > 200) TikTokLog.RemoveAt(TikTokLog.Count - 1);
         }));
     }
 }

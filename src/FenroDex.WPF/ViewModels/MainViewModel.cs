@@ -22,8 +22,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     // Every command that reached a device, for the exposure limits.
     private readonly ExposureLedger _exposureLedger = new();
 
-    private const int GameShowRevealPadMs = 300;
-
     private int _maxIntensityAllowed = 40;
     private double _maxDurationAllowedSeconds = 1.5;
     private bool _disablePiShockTriggers;
@@ -621,14 +619,14 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         long startedAt = Environment.TickCount64;
 
-        // OpenShock needs at least GameShowRevealPadMs; a shorter command goes there only when the
+        // OpenShock needs at least DeviceSafetyGate.OpenShockMinDurationMs; a shorter command goes there only when the
         // duration cap allows lengthening it.
         int durationCapMs = (int)Math.Round(MaxDurationAllowedSeconds * 1000);
-        IReadOnlyList<PiShockDeviceEntry> openShockTargets = durationMs >= GameShowRevealPadMs || durationCapMs >= GameShowRevealPadMs
+        IReadOnlyList<PiShockDeviceEntry> openShockTargets = durationMs >= DeviceSafetyGate.OpenShockMinDurationMs || durationCapMs >= DeviceSafetyGate.OpenShockMinDurationMs
             ? targets : Array.Empty<PiShockDeviceEntry>();
         if (openShockTargets.Count == 0 && targets.Any(t => t.IsOpenShock))
         {
-            DebugLog($"[OpenShock] Skipped: {durationMs} ms is below OpenShock's {GameShowRevealPadMs} ms minimum and the duration cap ({durationCapMs} ms) does not allow lengthening it.");
+            DebugLog($"[OpenShock] Skipped: {durationMs} ms is below OpenShock's {DeviceSafetyGate.OpenShockMinDurationMs} ms minimum and the duration cap ({durationCapMs} ms) does not allow lengthening it.");
             if (report != null)
             {
                 report.Error = "below the OpenShock minimum";

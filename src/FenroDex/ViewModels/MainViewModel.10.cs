@@ -153,7 +153,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     public double EmojiHuntDurationSeconds
     {
         get => _emojiHuntDurationSeconds;
-        set => SetField(ref _emojiHuntDurationSeconds, Math.Clamp(value, 0.1, ShockPassTensMaxSeconds));
+        set => SetField(ref _emojiHuntDurationSeconds, Math.Clamp(value, 0.1, 15));
     }
 
     // "flat" = one constant intensity; "escalating" = rising intensity.
@@ -369,7 +369,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     {
         if (!_ehRunning || !CanEmojiHunt) return;
         var raw = message?.Trim();
-        if (string.IsNullOrWhiteSpace(raw) || raw.Length > ShockBoxPollMs) return;
+        if (string.IsNullOrWhiteSpace(raw) || raw.Length > 200) return;
 
         if (raw.StartsWith('!'))
         {
@@ -538,7 +538,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var intensity = ComputeEmojiIntensity();
         var action = EmojiHuntActionType ?? "Shock";
         var target = EmojiHuntTargetDevice ?? "All";
-        var duration = Math.Clamp(EmojiHuntDurationSeconds, 0.1, ShockPassTensMaxSeconds);
+        var duration = Math.Clamp(EmojiHuntDurationSeconds, 0.1, 15);
 
         var emojiCapped = IsEmojiShockCapped();
         var shockServed = false;

@@ -152,7 +152,7 @@ namespace FenroDex.ViewModels
                 double roundChance = 1.0 - none;
                 double pays = balls == 0 || landRate == 0 ? 0
                     : Plinko.Pacing.QueueEffects ? 1 // with the queue on a jackpot that lands always pays
-                    : PlinkoAward.FitRate(limitsProbe, band, GameShowRevealPadMs, 4242u, prizeOn);
+                    : PlinkoAward.FitRate(limitsProbe, band, 300, 4242u, prizeOn);
                 PlinkoJackpotRows.Add(new PlinkoJackpotBandRow
                 {
                     Band = $"{total:#,0} diamond{(total == 1 ? "" : "s")}",
@@ -273,7 +273,7 @@ namespace FenroDex.ViewModels
             // Test prices in diamonds: Doughnut 30, Confetti 100, Galaxy 1000, Lion 29,999.
             var (who, price, count) = (which ?? "").ToLowerInvariant() switch
             {
-                "doughnut" => ("Doughnut", TriggerHappyFightBackDefault, 1),
+                "doughnut" => ("Doughnut", 30, 1),
                 "confetti" => ("Confetti", 100, 1),
                 "galaxy" => ("Galaxy", 1000, 1),
                 "lion" => ("Lion", 29999, 1),
@@ -312,7 +312,7 @@ namespace FenroDex.ViewModels
             int max = Plinko.Pacing.MaxBallsPerRound;
             PlinkoBet Bet(string who, string gift, int i, int n)
                 => new() { Viewer = who, GiftName = gift, UnitDiamonds = i, Count = n, Diamonds = (long)i * n, Mix = PlinkoMix.Trim(Plinko.Balls.MixFor((long)i * n), max).Counts };
-            var bets = new List<PlinkoBet> { Bet("Ava (test)", "Rose", 1, 3), Bet("Ben (test)", "Doughnut", TriggerHappyFightBackDefault, 1), Bet("Cleo (test)", "Confetti", 100, 1) };
+            var bets = new List<PlinkoBet> { Bet("Ava (test)", "Rose", 1, 3), Bet("Ben (test)", "Doughnut", 30, 1), Bet("Cleo (test)", "Confetti", 100, 1) };
             var mix = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (var b in bets) foreach (var kv in b.Mix)
                     mix[kv.Key] = mix.TryGetValue(kv.Key, out int c) ? c + kv.Value : kv.Value;

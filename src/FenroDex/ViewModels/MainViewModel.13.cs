@@ -125,7 +125,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         Replace(PlinkoLeaderboardRows, v.Leaderboard.Take(5)
             .Select((l, i) => $"{i + 1}. {l.Viewer} · {l.Balls} balls" + (l.Jackpots > 0 ? $" · {l.Jackpots} jackpot{(l.Jackpots == 1 ? "" : "s")}" : "") + (l.Best.Length > 0 ? $" · best {l.Best}" : "")), "No balls yet");
         Replace(PlinkoWinRows, v.Wins.Select(w => $"{w.Viewer} · {w.Label} · {w.Gift}"), "No wins yet");
-        Replace(PlinkoJackpotHistoryRows, v.Jackpots.Take(MaxWheels).Select(j => $"{j.Time:HH:mm} · {j.Viewer} · {j.Gift} · {j.Ball} ball · {j.Outcome} → {j.Result}"),
+        Replace(PlinkoJackpotHistoryRows, v.Jackpots.Take(10).Select(j => $"{j.Time:HH:mm} · {j.Viewer} · {j.Gift} · {j.Ball} ball · {j.Outcome} → {j.Result}"),
             "No jackpots yet. Any ball can win one; gold balls are lucky.");
     }
 
@@ -297,7 +297,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (targets.Count == 0) return DeviceLimits.None;
         var intensity = targets.Min(t => t.MaxIntensity > 0 ? t.MaxIntensity : 100);
         var duration = targets.Min(t => t.MaxDurationMs > 0 ? t.MaxDurationMs : 15000);
-        var opens = targets.Any(t => t.IsOpenShock) ? GameShowRevealPadMs : 0;
+        var opens = targets.Any(t => t.IsOpenShock) ? DeviceSafetyGate.OpenShockMinDurationMs : 0;
         return new DeviceLimits(intensity, duration, opens);
     }
 

@@ -519,7 +519,7 @@ poll();draw();
         ShockBoxSayCommand = new RelayCommand<string>(w => { if (!string.IsNullOrEmpty(w)) ShockBoxSay(w, 0); });
         ShockBoxTestBuyInCommand = new RelayCommand(() =>
         {
-            string name = $"viewer{Random.Shared.Next(MaxWheels, 99)} (test)";
+            string name = $"viewer{Random.Shared.Next(10, 99)} (test)";
             if (_shockBox == null) return;
             if (!_shockBox.IsRunning)
             {

@@ -22,12 +22,6 @@ namespace FenroDex.ViewModels
 {
     public sealed partial class MainViewModel : INotifyPropertyChanged
     {
-        /// <summary>Open Season's default: the fight-back seconds, and the level where the shock colours turn amber.</summary>
-        private const int OpenSeasonFightBackDefault = 45;
-
-        /// <summary>Fuzzy Buzzy's default fight-back seconds.</summary>
-        private const int FuzzyBuzzyFightBackDefault = 20;
-
         /// <summary>Plays the roulette spins one at a time, in the order they were asked for.</summary>
         private readonly JobQueue _rouletteQueue = new();
 

@@ -25,7 +25,7 @@ namespace FenroDex.ViewModels
         {
             var gifters = (snap?.MyTopGifters ?? Array.Empty<Services.BattleTwists.BattleGifter>())
                 .Where(g => g.Score > 0)
-                .Take(Math.Clamp(_bt.PassPartyCount, 1, MaxWheels))
+                .Take(Math.Clamp(_bt.PassPartyCount, 1, 10))
                 .ToList();
             if (gifters.Count == 0)
             {
@@ -118,7 +118,7 @@ namespace FenroDex.ViewModels
             // Rate limit: max 10 in 10 s.
             var now = DateTime.UtcNow;
             while (_partnerIncoming.Count > 0 && (now - _partnerIncoming.Peek()).TotalSeconds > 10) _partnerIncoming.Dequeue();
-            if (_partnerIncoming.Count >= MaxWheels) { BattleLogLine("@" + from + " is sending too fast — ignored one."); return; }
+            if (_partnerIncoming.Count >= 10) { BattleLogLine("@" + from + " is sending too fast — ignored one."); return; }
             _partnerIncoming.Enqueue(now);
 
             if (kind == "rage")

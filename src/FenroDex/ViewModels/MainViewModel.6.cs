@@ -344,7 +344,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     {
         var entry = $"{DateTime.Now:HH:mm:ss}  {line}";
         TikFinityLog.Insert(0, entry);
-        while (TikFinityLog.Count > ShockBoxPollMs)
+        while (TikFinityLog.Count > 200)
             TikFinityLog.RemoveAt(TikFinityLog.Count - 1);
     }
 
@@ -357,7 +357,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             ActionId = TikFinityActionRule.NewActionId(),
             ActionName = $"Action {TikFinityActions.Count + 1}",
             ActionType = "Shock",
-            Intensity = FuzzyBuzzyFightBackDefault,
+            Intensity = 20,
             DurationSeconds = 1.5,
         });
     }
@@ -664,7 +664,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             {
                 try
                 {
-                    await SendToShockersAsync(actionType, op, 0, GameShowRevealPadMs, targets, null, "app", null, false).ConfigureAwait(false);
+                    await SendToShockersAsync(actionType, op, 0, 300, targets, null, "app", null, false).ConfigureAwait(false);
                     await Task.Delay(150).ConfigureAwait(false);
                 }
                 catch (Exception ex) { DebugLog("[Rage] Warm-up primer failed (continuing): " + ex.Message); }
@@ -689,7 +689,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 int pulseIntensity = pattern switch
                 {
                     "Ramp to Crescendo" => (int)Math.Round(10 + (peakIntensity - 10) * t),
-                    "Random Chaos" => Random.Shared.Next(Math.Min(MaxWheels, peakIntensity), peakIntensity + 1),
+                    "Random Chaos" => Random.Shared.Next(Math.Min(10, peakIntensity), peakIntensity + 1),
                     _ => peakIntensity // Sustained Max
                 };
                 pulseIntensity = Math.Clamp(pulseIntensity, 0, Math.Max(0, capI));

@@ -181,7 +181,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             GiftName = "Rose",
             ActionType = "Shock",
-            Intensity = FuzzyBuzzyFightBackDefault,
+            Intensity = 20,
             DurationSeconds = 1.5,
             Label = "Rose zap",
             IsEnabled = true

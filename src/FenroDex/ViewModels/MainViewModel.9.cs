@@ -307,8 +307,8 @@ poll();
                     var v = s.Intensity;
                     if (v <= 0) return "#334155";
                     if (v <= 15) return "#22c55e";
-                    if (v <= TriggerHappyFightBackDefault) return "#84cc16";
-                    if (v <= OpenSeasonFightBackDefault) return "#eab308";
+                    if (v <= 30) return "#84cc16";
+                    if (v <= 45) return "#eab308";
                     if (v <= 60) return "#f59e0b";
                     if (v <= 75) return "#f97316";
                     if (v <= 90) return "#ef4444";
@@ -399,7 +399,7 @@ poll();
             var action = RouletteActionType ?? "Shock";
             var target = RouletteTargetDevice ?? "All";
             var intensity = Math.Clamp(RouletteShockIntensity, 1, 100);
-            var duration = Math.Clamp(RouletteShockDurationSeconds, 0.1, ShockPassTensMaxSeconds);
+            var duration = Math.Clamp(RouletteShockDurationSeconds, 0.1, 15);
 
             PlayNotificationSound();
 
@@ -539,7 +539,7 @@ poll();
         public double WordGameDurationSeconds
         {
             get => _wordGameDurationSeconds;
-            set => SetField(ref _wordGameDurationSeconds, Math.Clamp(value, 0.1, ShockPassTensMaxSeconds));
+            set => SetField(ref _wordGameDurationSeconds, Math.Clamp(value, 0.1, 15));
         }
 
         public string WordGameHintGiftName
@@ -735,7 +735,7 @@ poll();
         public int WordGameMaxHints
         {
             get => _wordGameMaxHints;
-            set => SetField(ref _wordGameMaxHints, Math.Clamp(value, 0, MaxWheels));
+            set => SetField(ref _wordGameMaxHints, Math.Clamp(value, 0, 10));
         }
 
         public int WordGameSkipVotes

@@ -99,7 +99,7 @@ public sealed partial class MainViewModel
                     bool sent = await SendFishToPartnerAsync(c).ConfigureAwait(false);
                     c.Pay = sent ? "sent" : "failed";
                     _fishingDirty = true;
-                    await Task.Delay(!sent ? GameShowRevealPadMs
+                    await Task.Delay(!sent ? 300
                         : c.Prize.IsDevice ? (int)(c.Seconds * 1000 + Fishing.PrizeGapSeconds * 1000)
                         : 1000, ct).ConfigureAwait(false);
                     continue;

@@ -310,8 +310,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                     var minI = Math.Clamp(Math.Min(_bt.BargainMinIntensity, _bt.BargainMaxIntensity), 1, 100);
                     var maxI = Math.Clamp(Math.Max(_bt.BargainMinIntensity, _bt.BargainMaxIntensity), 1, 100);
                     var intensity = _twistRandom.Next(minI, maxI + 1);
-                    var minD = Math.Clamp(Math.Min(_bt.BargainMinDurationSeconds, _bt.BargainMaxDurationSeconds), 0.3, ShockPassTensMaxSeconds);
-                    var maxD = Math.Clamp(Math.Max(_bt.BargainMinDurationSeconds, _bt.BargainMaxDurationSeconds), 0.3, ShockPassTensMaxSeconds);
+                    var minD = Math.Clamp(Math.Min(_bt.BargainMinDurationSeconds, _bt.BargainMaxDurationSeconds), 0.3, 15);
+                    var maxD = Math.Clamp(Math.Max(_bt.BargainMinDurationSeconds, _bt.BargainMaxDurationSeconds), 0.3, 15);
                     var duration = Math.Round(minD + _twistRandom.NextDouble() * (maxD - minD), 1);
                     BattleLogLine($"Random Bargain: @{username}'s {giftName} → {action} {intensity}% for {duration:0.#}s on both streamers.");
                     QueueTwistShock(action, intensity, duration);
@@ -450,7 +450,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     /// <summary>The twist's own setting for when swapping happens, as a fraction of the battle.</summary>
     private double SwapSeatsFraction =>
-        Math.Clamp(_bt.SwapSeatsAtPercent, MaxWheels, 90) / 100.0;
+        Math.Clamp(_bt.SwapSeatsAtPercent, 10, 90) / 100.0;
 
     /// <summary>The other streamer's name: the partner's from the link, or — with no
     /// partner — who we're playing, else "partner".</summary>

@@ -132,7 +132,7 @@ public sealed partial class MainViewModel
     public double RouletteShockDurationSeconds
     {
         get => _rouletteShockDurationSeconds;
-        set => SetField(ref _rouletteShockDurationSeconds, Math.Clamp(value, 0.1, ShockPassTensMaxSeconds));
+        set => SetField(ref _rouletteShockDurationSeconds, Math.Clamp(value, 0.1, 15));
     }
     public string RouletteActionType
     {
@@ -286,7 +286,7 @@ public sealed partial class MainViewModel
     public double WheelShockDurationSeconds
     {
         get => _wheelShockDurationSeconds;
-        set => SetField(ref _wheelShockDurationSeconds, Math.Clamp(value, 0.1, ShockPassTensMaxSeconds));
+        set => SetField(ref _wheelShockDurationSeconds, Math.Clamp(value, 0.1, 15));
     }
     public string WheelTargetDevice
     {

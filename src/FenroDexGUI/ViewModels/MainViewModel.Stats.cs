@@ -80,7 +80,7 @@ public sealed partial class MainViewModel
     {
         var lifetime = _statsShowLifetime;
         var s = lifetime ? _stats.Snapshot() : _stats.SessionSnapshot();
-        var top = lifetime ? _stats.TopGifts(MaxWheels) : _stats.SessionTopGifts(MaxWheels);
+        var top = lifetime ? _stats.TopGifts(10) : _stats.SessionTopGifts(10);
         var sessionStart = _sessionStartUtc;
         _dispatcher.Invoke(() =>
         {

@@ -143,7 +143,7 @@ namespace FenroDex.ViewModels
                 {
                     string action = seg.Kind switch { "vibrate" => "Vibrate", "beep" => "Beep", "shock" => "Shock", _ => seg.ActionType ?? "Shock" };
                     int intensity = Math.Clamp(seg.Intensity, 0, 100);
-                    double duration = Math.Clamp(seg.DurationSeconds, 0.1, ShockPassTensMaxSeconds);
+                    double duration = Math.Clamp(seg.DurationSeconds, 0.1, 15);
                     string target = string.IsNullOrWhiteSpace(seg.TargetDevice) ? "All" : seg.TargetDevice;
                     var task = EnqueuePiShockActionAsync(action, intensity, duration, target);
                     RecordRecentShock(username, $"🎡 {wheelName} — {label}", action, intensity, duration, true);

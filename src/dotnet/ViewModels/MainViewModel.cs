@@ -382,21 +382,21 @@ namespace FenroDex.ViewModels
         private void AppendTikTokLogLine(string line)
         {
             TikTokLog.Insert(0, $"{DateTime.Now:HH:mm:ss}  {line}");
-            while (TikTokLog.Count > ShockBoxPollMs) TikTokLog.RemoveAt(TikTokLog.Count - 1);
+            while (TikTokLog.Count > 200) TikTokLog.RemoveAt(TikTokLog.Count - 1);
         }
 
         private void ApplyTikTokSettings(SettingsModel settings)
         {
             TikTokChatEnabled = settings.TikTokChatEnabled;
-            if (((settings.TikTokPostMinIntervalSeconds == 5 && settings.TikTokPostMaxPerMinute == MaxWheels)
-                 || (settings.TikTokPostMinIntervalSeconds == MaxWheels && settings.TikTokPostMaxPerMinute == 6))
+            if (((settings.TikTokPostMinIntervalSeconds == 5 && settings.TikTokPostMaxPerMinute == 10)
+                 || (settings.TikTokPostMinIntervalSeconds == 10 && settings.TikTokPostMaxPerMinute == 6))
                 && !settings.TikTokRateLimitsMigrated)
             {
                 settings.TikTokPostMinIntervalSeconds = 15;
                 settings.TikTokPostMaxPerMinute = 4;
                 if (settings.TikTokDuplicateWindowSeconds == 60)
                 {
-                    settings.TikTokDuplicateWindowSeconds = TriggerHappyFightBackDefault;
+                    settings.TikTokDuplicateWindowSeconds = 30;
                 }
 
                 DebugLog("[TikTok] Migrated untouched chat rate limits to 15s / 4 per minute (the guideline maximum of one message per 15 seconds).");

@@ -109,7 +109,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _dispatcher.BeginInvoke(() =>
         {
             TensLogItems.Insert(0, line);
-            while (TensLogItems.Count > ShockBoxPollMs)
+            while (TensLogItems.Count > 200)
             {
                 TensLogItems.RemoveAt(TensLogItems.Count - 1);
             }
@@ -405,7 +405,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         get => _tikTokPostMaxPerMinute;
         set
         {
-            if (SetField(ref _tikTokPostMaxPerMinute, Math.Clamp(value, 0, ShockBoxPollMs)))
+            if (SetField(ref _tikTokPostMaxPerMinute, Math.Clamp(value, 0, 200)))
             {
                 if (_tikTokPoster is not null)
                 {
@@ -566,7 +566,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 : "the gap is the stricter one";
             var safety = binding >= 30
                 ? "well inside the guidance"
-                : binding >= ShockPassTensMaxSeconds ? "at the guideline maximum"
+                : binding >= 15 ? "at the guideline maximum"
                 : "OVER the guideline maximum — expect TikTok to clamp the account";
             return $"Effectively one message every {binding:0.#}s ({perMinuteBack:0.#} a minute) — {note}; {safety}.";
         }

@@ -1337,7 +1337,7 @@ public sealed class PlinkoRunner
                 Cancelled = round == null || round.Cancelled || e.Cts.IsCancellationRequested,
                 Paused = _host.IsPaused, Allowed = _host.IsAllowed,
                 DailyLimited = round?.DailyLimited ?? false, ExternalRageActive = _host.ExternalRageActive,
-                CapIntensity = kind == GateEffectKind.Rage ? ResetMs : caps.MaxIntensity,
+                CapIntensity = kind == GateEffectKind.Rage ? 100 : caps.MaxIntensity,
                 CapSeconds = kind == GateEffectKind.Rage ? 60 : caps.MaxSeconds,
                 Budget = queue ? null : round?.Budget, Device = device ?? _host.DeviceLimitsFor(e.Outcome.Target),
                 Limits = Limits(), RestUntilMs = _restUntil

@@ -130,7 +130,7 @@ public sealed partial class MainViewModel
         if (_bt.DefaultsVersion < 2)
         {
             if (_bt.IncomingMaxIntensity == 50) _bt.IncomingMaxIntensity = 100;
-            if (Math.Abs(_bt.IncomingMaxDurationSeconds - 3.0) < 0.001) _bt.IncomingMaxDurationSeconds = ShockPassTensMaxSeconds;
+            if (Math.Abs(_bt.IncomingMaxDurationSeconds - 3.0) < 0.001) _bt.IncomingMaxDurationSeconds = 15;
             if (_bt.WildcardMaxCoins == 1000) { _bt.WildcardMinCoins = 1500; _bt.WildcardMaxCoins = 5000; }
             _bt.DefaultsVersion = 2;
         }

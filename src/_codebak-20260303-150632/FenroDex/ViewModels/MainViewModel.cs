@@ -17,9 +17,6 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
-    /// <summary>The longest a TENS activation runs — the same ceiling a Shock Pass grant is held to.</summary>
-    private const double ShockPassTensMaxSeconds = ShockPassCommandParser.TensMaxSeconds;
-
     private TensPresetEngine? _tensEngine;
     private bool _tensArmed;
     private DateTime _tensArmGraceUntilUtc;
@@ -371,11 +368,11 @@ private async Task ScanForTensDevicesAsync()
 
         var defaults = new[]
         {
-            new TensPreset { Name = "Combination", ProgramId = 0, TargetIntensity = 3, DurationSeconds = ShockPassTensMaxSeconds, CooldownSeconds = TriggerHappyFightBackDefault },
-            new TensPreset { Name = "Tapping", ProgramId = 1, TargetIntensity = 3, DurationSeconds = ShockPassTensMaxSeconds, CooldownSeconds = FuzzyBuzzyFightBackDefault },
-            new TensPreset { Name = "Acupuncture", ProgramId = 2, TargetIntensity = 3, DurationSeconds = ShockPassTensMaxSeconds, CooldownSeconds = 25 },
-            new TensPreset { Name = "Scraping", ProgramId = 3, TargetIntensity = 2, DurationSeconds = 12, CooldownSeconds = OpenSeasonFightBackDefault },
-            new TensPreset { Name = "Massage", ProgramId = 4, TargetIntensity = 3, DurationSeconds = ShockPassTensMaxSeconds, CooldownSeconds = FuzzyBuzzyFightBackDefault },
+            new TensPreset { Name = "Combination", ProgramId = 0, TargetIntensity = 3, DurationSeconds = 15, CooldownSeconds = 30 },
+            new TensPreset { Name = "Tapping", ProgramId = 1, TargetIntensity = 3, DurationSeconds = 15, CooldownSeconds = 20 },
+            new TensPreset { Name = "Acupuncture", ProgramId = 2, TargetIntensity = 3, DurationSeconds = 15, CooldownSeconds = 25 },
+            new TensPreset { Name = "Scraping", ProgramId = 3, TargetIntensity = 2, DurationSeconds = 12, CooldownSeconds = 45 },
+            new TensPreset { Name = "Massage", ProgramId = 4, TargetIntensity = 3, DurationSeconds = 15, CooldownSeconds = 20 },
         };
         TensPresets.Clear();
         foreach (var d in defaults)
@@ -395,7 +392,7 @@ private async Task ScanForTensDevicesAsync()
             Label = "New TENS mapping",
             ProgramId = 4,
             TargetIntensity = 3,
-            DurationSeconds = ShockPassTensMaxSeconds,
+            DurationSeconds = 15,
         };
         if (SelectedAddTensGift is not null)
         {

@@ -685,7 +685,7 @@ namespace FenroDex.ViewModels
                 GiftName = giftName,
                 GiftId = gift?.GiftId ?? 0,
                 ActionType = "Shock",
-                Intensity = FuzzyBuzzyFightBackDefault,
+                Intensity = 20,
                 DurationSeconds = 1.5,
                 Label = "New mapping",
                 IsEnabled = true,

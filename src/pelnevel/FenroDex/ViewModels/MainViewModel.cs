@@ -54,9 +54,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     private static readonly Brush NeutralBrush = (Brush)new BrushConverter().ConvertFromString("#9CA3AF");
 
-    // Trigger Happy fight-back default: 30 (also a Doughnut's price in diamonds in the Plinko test gifts).
-    private const int TriggerHappyFightBackDefault = 30;
-
     private static readonly long PlinkoWallOffset = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - Environment.TickCount64;
 
     // ==================================================================== Plinko tests

@@ -1092,7 +1092,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _settings.RecentUsernames.Insert(0, normalized);
         _settings.RecentUsernames = _settings.RecentUsernames
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .Take(MaxWheels)
+            .Take(10)
             .ToList();
 
         // Persist in background so callers (e.g. delete flows) never

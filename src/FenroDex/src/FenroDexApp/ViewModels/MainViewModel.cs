@@ -691,7 +691,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             // The pulse goes no further, so it is no longer pending.
             Interlocked.Decrement(ref _piShockQueuePending);
             done.TrySetResult();
-            DebugLog($"[PiShock] Queue full ({ShockBoxPollMs}) — DROPPED {action} {intensity}% for {durationSeconds:0.#}s.");
+            DebugLog($"[PiShock] Queue full (200) — DROPPED {action} {intensity}% for {durationSeconds:0.#}s.");
         }
         return done.Task;
     }

@@ -336,7 +336,7 @@ public sealed partial class MainViewModel
         var intensity = ComputeWordIntensity();
         var action = WordGameActionType ?? "Shock";
         var target = WordGameTargetDevice ?? "All";
-        var duration = Math.Clamp(WordGameDurationSeconds, 0.1, ShockPassTensMaxSeconds);
+        var duration = Math.Clamp(WordGameDurationSeconds, 0.1, 15);
         var capped = IsWordShockCapped();
         var fired = false;
         if (!capped && !DisablePiShockTriggers && WordGameShocksEnabled) {
