@@ -168,7 +168,7 @@ public sealed class MegaUltraRageRule : INotifyPropertyChanged
     public int TensIntensity
     {
         get => _tensIntensity;
-        set { if (SetField(ref _tensIntensity, System.Math.Clamp(value, 0, 15))) OnSummariesChanged(); }
+        set { if (SetField(ref _tensIntensity, System.Math.Clamp(value, JumperProtocol.MinIntensity, JumperProtocol.MaxIntensity))) OnSummariesChanged(); }
     }
 
     public double TensDurationSeconds

@@ -124,9 +124,9 @@ public sealed class PlinkoConfig
         if (Presets.Count > 1 || Presets[0].Mode != PlinkoPreset.ModeClassic)
         {
             var keep = ActivePreset;
-            var pick = keep.Mode == PlinkoPreset.ModeClassic && keep.Id != PlinkoPreset.ModeChaos && keep.Id != PlinkoPreset.ModeJackpot
+            var pick = keep.Mode == PlinkoPreset.ModeClassic && keep.Id != PlinkoDefaults.ChaosId && keep.Id != PlinkoPreset.ModeJackpot
                 ? keep
-                : FindPreset(PlinkoPreset.ModeClassic) is { Mode: PlinkoPreset.ModeClassic } classic ? classic : PlinkoDefaults.Classic();
+                : FindPreset(PlinkoDefaults.ClassicId) is { Mode: PlinkoPreset.ModeClassic } classic ? classic : PlinkoDefaults.Classic();
             pick.Mode = PlinkoPreset.ModeClassic;
             pick.Normalize();
             Presets = [pick];
@@ -144,11 +144,11 @@ public sealed class PlinkoConfig
         {
             p.Rows = 10;
             p.MirrorSlots = true;
-            p.MaxInFlight = 6;
+            p.MaxInFlight = PlinkoDefaults.BallsAtOnce;
             p.ShowOddsStrip = true;
-            p.Jackpot.OneIn = 2048;
-            p.Jackpot.LuckyMultiplier = 4;
-            p.Jackpot.SparkMultiplier = 2;
+            p.Jackpot.OneIn = PlinkoDefaults.JackpotOneIn;
+            p.Jackpot.LuckyMultiplier = PlinkoDefaults.GoldLuck;
+            p.Jackpot.SparkMultiplier = PlinkoDefaults.SparkLuck;
             p.Jackpot.RepeatWindowSeconds = 300;
             p.Jackpot.SlowMotion = true;
             p.Normalize();
@@ -249,7 +249,7 @@ public sealed class PlinkoPreset
         {
             IsJackpot = true,
             IsMystery = random,
-            Animation = ModeJackpot,
+            Animation = PlinkoDefaults.JackpotId,
             Action = pick.Action,
             Extra = pick.Extra,
             BonusBalls = pick.BonusBalls,

@@ -354,7 +354,7 @@ public static class PlinkoDefaults
 
     public static PlinkoPreset Classic() => new()
     {
-        Id = ClassicId, Name = "Classic", Mode = ClassicId, Rows = 10, MaxInFlight = BallsAtOnce,
+        Id = ClassicId, Name = "Classic", Mode = PlinkoPreset.ModeClassic, Rows = 10, MaxInFlight = BallsAtOnce,
         ShowOddsStrip = true, Theme = "arc",
         Jackpot = new PlinkoJackpotRules { Prize = PlinkoJackpotPrizes.Random, OneIn = 0, TeaseChance = 0.0 },
         Slots = Mirror(
