@@ -137,14 +137,14 @@ public sealed class DeviceSafetyGate
 
         if (r.Kind == GateEffectKind.Rage)
         {
-            var (rage, ragePeak, peakClamped) = Clamp(r.RagePeak, r.RageOnMs, r.CapIntensity, r.CapSeconds, r.Device);
-            if (ragePeak <= 0 || r.RagePulses <= 0)
+            var (peak, onMs, peakClamped) = Clamp(r.RagePeak, r.RageOnMs, r.CapIntensity, r.CapSeconds, r.Device);
+            if (onMs <= 0 || r.RagePulses <= 0)
                 return PlinkoGateDecision.Of(GateOutcome.Held, "Rage has nothing to send under the caps");
-            var pulseSeconds = ragePeak / 1000.0;
+            var pulseSeconds = onMs / 1000.0;
             var rageKind = ExposureKindOf(r.RageAction);
             var reserveR = Ledger.TryReserve(new ExposureReserveRequest
             {
-                Source = "plinko", Kind = rageKind, Intensity = rage,
+                Source = "plinko", Kind = rageKind, Intensity = peak,
                 ShockSeconds = rageKind == ExposureKind.Shock ? r.RagePulses * pulseSeconds : 0,
                 DeviceSeconds = r.RagePulses * pulseSeconds, PulseSeconds = pulseSeconds,
                 ShockLike = rageKind == ExposureKind.Shock,
@@ -155,12 +155,12 @@ public sealed class DeviceSafetyGate
             var granted = Math.Max(1, reserveR.GrantedPulses);
             return new PlinkoGateDecision
             {
-                Outcome = GateOutcome.Admit, Intensity = rage, DurationMs = ragePeak,
-                Pulses = granted, OnMs = ragePeak, OffMs = r.RageOffMs,
-                Capped = peakClamped || rage < r.RagePeak,
+                Outcome = GateOutcome.Admit, Intensity = peak, DurationMs = onMs,
+                Pulses = granted, OnMs = onMs, OffMs = r.RageOffMs,
+                Capped = peakClamped || peak < r.RagePeak,
                 Trimmed = reserveR.Trimmed || granted < r.RagePulses,
                 Reservation = reserveR.Reservation,
-                BusyMs = granted * (ragePeak + r.RageOffMs) - r.RageOffMs,
+                BusyMs = granted * (onMs + r.RageOffMs) - r.RageOffMs,
                 Action = NormalAction(r.RageAction),
             };
         }

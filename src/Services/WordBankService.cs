@@ -102,8 +102,7 @@ public sealed class WordBankService
         _loaded = true;
         try
         {
-            var json = ReadBankJson();
-            ParseInto(json, _all);
+            ParseInto(ReadBankJson(), _all);
         }
         catch (Exception ex)
         {

@@ -321,14 +321,14 @@ public sealed class ExposureLedger
     // Lock must already be held.
     private double SumShock(long nowMs, long windowMs)
     {
-        double ms = 0;
+        double sum = 0;
         foreach (var e in _entries)
         {
             if (e.ShockSeconds <= 0) continue;
             if (e.StartMs > nowMs - windowMs && e.StartMs <= nowMs + Window60Ms)
-                ms += e.ShockSeconds;
+                sum += e.ShockSeconds;
         }
-        return ms;
+        return sum;
     }
 
     private long LastShockEndLocked()

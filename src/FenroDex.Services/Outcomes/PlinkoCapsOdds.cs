@@ -123,7 +123,6 @@ public static class PlinkoOdds
     public static string StripText(double x)
     {
         double pct = x * 100;
-        string s = pct.ToString(x < 0.01 ? "0.00" : "0.0", CultureInfo.InvariantCulture) + "%";
-        return s;
+        return pct.ToString(x < 0.01 ? "0.00" : "0.0", CultureInfo.InvariantCulture) + "%";
     }
 }

@@ -114,9 +114,9 @@ public static class TtsAccessRules
         if (text is null) return TtsDecision.Deny(TtsDenyReason.None); // not for us — silence, not a denial
 
         var bypass = assignment?.AlwaysAllow == true;
-        var hostDone = request.IsHost && rules.ReadHostMessages;
+        var hostBypass = request.IsHost && rules.ReadHostMessages;
 
-        if (!bypass && !hostDone)
+        if (!bypass && !hostBypass)
         {
             if (rules.AssignedUsersOnly && assignment is null)
                 return TtsDecision.Deny(TtsDenyReason.NotOnAllowList);

@@ -214,43 +214,43 @@ public sealed class PlinkoOverlayState
                 Kind = PlinkoOutcomes.KindName(q.Kind), Wait = q.Reason.Length > 0
             }).ToList()
         };
-        var e = view.Game;
+        var g = view.Game;
         st.Game = new OGame
         {
             Mode = cfg.Game.IsTimed ? "timed" : "always",
-            Phase = e.Phase switch
+            Phase = g.Phase switch
             {
                 PlinkoGamePhase.Betting => "betting",
                 PlinkoGamePhase.Dropping => "dropping",
                 PlinkoGamePhase.Results => "results",
                 _ => "off"
             },
-            StartedAt = Wall(e.StartedAt),
-            EndsAt = e.EndsAt == long.MaxValue ? 0 : Wall(e.EndsAt),
-            BetEndsAt = Wall(e.BetEndsAt),
-            ResultsUntil = Wall(e.ResultsUntil),
-            LastCall = e.LastCall,
+            StartedAt = Wall(g.StartedAt),
+            EndsAt = g.EndsAt == long.MaxValue ? 0 : Wall(g.EndsAt),
+            BetEndsAt = Wall(g.BetEndsAt),
+            ResultsUntil = Wall(g.ResultsUntil),
+            LastCall = g.LastCall,
             Finale = cfg.Game.FinaleDoubleBalls,
-            Drops = e.Drops,
-            Balls = e.Balls,
-            Jackpots = e.Jackpots,
-            PoolBalls = e.PoolBalls,
-            Pool = e.Pool.Take(8).Select(p => new OPlayer
+            Drops = g.Drops,
+            Balls = g.Balls,
+            Jackpots = g.Jackpots,
+            PoolBalls = g.PoolBalls,
+            Pool = g.Pool.Take(8).Select(p => new OPlayer
             {
                 User = p.Viewer, Balls = p.Balls, Gold = p.Gold
             }).ToList(),
-            Top = e.Top.Take(5).Select(v => new OLeader
+            Top = g.Top.Take(5).Select(v => new OLeader
             {
                 User = v.Viewer, Balls = v.Balls, Jackpots = v.Jackpots, Best = v.Best
             }).ToList(),
-            Winners = e.JackpotWinners.Take(5).Select(w => new OWinner
+            Winners = g.JackpotWinners.Take(5).Select(w => new OWinner
             {
                 User = w.Viewer, Label = w.Label
             }).ToList(),
-            Reason = e.EndReason,
-            Holding = e.Holding,
-            Banked = e.JackpotsBanked,
-            Paying = e.JackpotPaying
+            Reason = g.EndReason,
+            Holding = g.Holding,
+            Banked = g.JackpotsBanked,
+            Paying = g.JackpotPaying
         };
 
         for (var r = 0; r <= shown.Rows; r++)

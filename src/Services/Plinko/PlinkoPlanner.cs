@@ -8,7 +8,7 @@ public static class PlinkoPlanner
     public static int[] FairPath(PlinkoRng rng, int rows)
     {
         var p = new int[rows];
-        for (int f = 0; f < rows; f++) p[f] = rng.NextBit();
+        for (int i = 0; i < rows; i++) p[i] = rng.NextBit();
         return p;
     }
 

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace FenroDex.Services.BattleTwists;
 
 /// <summary>
-/// Der Zustand einer Battle-Kopplung zweier Kanaele.
+/// The state of a Battle Link pairing of two channels.
 /// </summary>
 public sealed record BattleLinkState(
     string User,
@@ -22,6 +22,6 @@ public sealed record BattleLinkState(
 }
 
 /// <summary>
-/// Ein Twist-Wurf einer Battle-Kopplung samt Vorschlaegen.
+/// One twist roll of a Battle Link pairing, with its proposals.
 /// </summary>
 public sealed record BattleTwistRoll(string BattleId, string Twist, long Seed, int Chance, JsonElement Proposals, string ProposedBy);

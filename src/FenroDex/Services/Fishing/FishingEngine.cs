@@ -41,7 +41,7 @@ public sealed class FishingEngine
     private readonly Dictionary<string, long> _freeCastAt = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Per viewer: the times of the two most recent #reel sends. A send
     /// within a second of the earlier one is dropped as spam.</summary>
-    private readonly Dictionary<string, (long Last, long Prev)> _reelTimes = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (long Prev, long Last)> _reelTimes = new(StringComparer.OrdinalIgnoreCase);
 
     private long _nextId;
     private long _gameId;
@@ -303,8 +303,8 @@ public sealed class FishingEngine
             string key = viewer ?? "";
             if (_reelTimes.TryGetValue(key, out var times))
             {
-                if (now - times.Last < 1000) return false;  // too soon: spam, not effort
-                _reelTimes[key] = (times.Prev, now);
+                if (now - times.Prev < 1000) return false;  // too soon: spam, not effort
+                _reelTimes[key] = (times.Last, now);
             }
             else _reelTimes[key] = (long.MinValue / 4, now);  // the first send sets the rate window's base
             FishingConfig c = Cfg;
@@ -614,7 +614,7 @@ public sealed class FishingEngine
     private void Land(FishingLine l, long now)
     {
         FishSpecies fish = l.Fish!;
-        var (intensity, seconds, spins, _prizeText) = Resolve(fish.Prize, l.Fraction, WheelName);
+        var (intensity, seconds, spins, prizeText) = Resolve(fish.Prize, l.Fraction, WheelName);
         int helpers = l.Reelers.Count(r => !r.Equals(l.Viewer, StringComparison.OrdinalIgnoreCase));
         var cat = new FishCatch
         {
@@ -623,7 +623,7 @@ public sealed class FishingEngine
             Kg = l.Kg, Fraction = l.Fraction, Bait = l.Bait,
             Helpers = helpers, At = now, Dry = l.Dry,
             Prize = fish.Prize.Clone(), Intensity = intensity, Seconds = seconds, Spins = spins,
-            PrizeText = _prizeText, Pay = l.Dry ? "dry" : "queued",
+            PrizeText = prizeText, Pay = l.Dry ? "dry" : "queued",
         };
         _catches.Add(cat);
         if (SessionBest == null || cat.Kg > SessionBest.Kg) SessionBest = cat;
@@ -633,7 +633,7 @@ public sealed class FishingEngine
         string article = "aeiou".Contains(char.ToLowerInvariant(fish.Name.FirstOrDefault())) ? "an" : "a";
         string who = fish.IsBoss ? $"@{l.Viewer} and {l.Reelers.Count} reelers landed THE KRAKEN"
                                   : $"@{l.Viewer} landed {article} {fish.Name}";
-        Emit(FishingEventKind.Landed, l.Viewer, $"{who} ({FormatKg(l.Kg)} kg) → {_prizeText}", catch_: cat, line: l);
+        Emit(FishingEventKind.Landed, l.Viewer, $"{who} ({FormatKg(l.Kg)} kg) → {prizeText}", catch_: cat, line: l);
     }
 
     private void Lose(FishingLine l, long now)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace FenroDex.Services.Fishing;
 
 /// <summary>
-/// Ein fertiger Momentschnitt des Angelspiels.
+/// A finished snapshot of the fishing game.
 /// </summary>
 public sealed class FishingSnapshot
 {
@@ -27,7 +27,7 @@ public sealed class FishingSnapshot
     public FishCatch? SessionBest { get; init; }
 }
 
-/// <summary>Eine Angelschnur im Snapshot.</summary>
+/// <summary>One fishing line in the snapshot.</summary>
 public sealed class FishingLineView
 {
     public long Id { get; init; }

@@ -6,7 +6,7 @@ using FenroDex.Models;
 namespace FenroDex.Services.Fishing;
 
 /// <summary>
-/// Ein Preis als positionelles Wertebuendel fuer die Uebertragung.
+/// A prize as a positional bundle of values for sending.
 /// </summary>
 public sealed record GoFishingPrize(string Kind, int Intensity, double Seconds, int Spins, int WheelId, int Rage, int TensLevel);
 
@@ -15,7 +15,7 @@ public static class GoFishingWire
     public static string Fields(GoFishingPrize p) =>
         string.Join("|", p.Kind, I(p.Intensity), p.Seconds.ToString("0.#", CultureInfo.InvariantCulture), I(p.Spins), I(p.WheelId), I(p.Rage), I(p.TensLevel));
 
-    /// <summary>Liest die Felder ab Index 7 zurueck. Ungueltiges Buendel → null.</summary>
+    /// <summary>Reads the fields back from index 7. An invalid bundle → null.</summary>
     public static GoFishingPrize Parse(string[] p)
     {
         int N(int i, int lo, int hi) =>
@@ -25,14 +25,13 @@ public static class GoFishingWire
         if (p.Length < 14) { return null; }
         var kind = p[7].Trim();
         if (!FishPrize.Kinds.Contains(kind)) { return null; }
-        var s = p[9];
-        var seconds = double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var dv) && double.IsFinite(dv)
+        var seconds = double.TryParse(p[9], NumberStyles.Float, CultureInfo.InvariantCulture, out var dv) && double.IsFinite(dv)
             ? Math.Clamp(dv, 2, 15)
             : 2;
         return new GoFishingPrize(kind, N(8, 1, 100), seconds, N(10, 1, 10), N(11, 1, 50), N(12, 1, 3), N(13, 0, 15));
     }
 
-    /// <summary>Bildet das Buendel auf einen FishPrize ab.</summary>
+    /// <summary>Maps the bundle onto a FishPrize.</summary>
     public static FishPrize ToFishPrize(GoFishingPrize w)
     {
         var p = new FishPrize

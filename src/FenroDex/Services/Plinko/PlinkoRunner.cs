@@ -46,7 +46,7 @@ public sealed class PlinkoRunner
     private string _pendingPresetId = string.Empty;
     private string _lastMessage = string.Empty;
 
-    // Viewer-pooled timed game (design decision 11). All under _lock.
+    // Viewer-pooled timed game. All under _lock.
     public const double QueueHoldSeconds = 15;
     private PlinkoGamePhase _phase;
     private long _gameStartedAt, _betEndsAt, _gameEndsAt = long.MaxValue, _resultsUntil;
@@ -204,10 +204,10 @@ public sealed class PlinkoRunner
         if (!effect.IsDevice)
         {
             // No device to release: the prize pays directly, after the game.
-            string nw = _host.Unavailable(effect.Outcome);
-            if (nw != null)
+            string why = _host.Unavailable(effect.Outcome);
+            if (why != null)
             {
-                SetFinal(effect, PlinkoEffectState.Held, nw);
+                SetFinal(effect, PlinkoEffectState.Held, why);
                 return true;
             }
             SetFinal(effect, PlinkoEffectState.Shown, "Paid after the game");
@@ -228,7 +228,7 @@ public sealed class PlinkoRunner
         return true;
     }
 
-    // === The game (design decision 11) ===
+    // === The game ===
 
     public PlinkoGamePhase Phase { get { lock(_lock) return _phase; } }
     public bool AcceptingBets { get { lock (_lock) return AcceptingLocked(_clock.NowMs); } }
@@ -351,8 +351,8 @@ public sealed class PlinkoRunner
             changed = true;
         }
         // Start the next drop when the board is clear, the window is up and the pool
-        // qualifies. The device queue is checked WITHOUT updating _laneBusyUntil
-        // (decision 13): each ball still writes into an empty pipe when due.
+        // qualifies. The device queue is checked WITHOUT updating _laneBusyUntil:
+        // each ball still writes into an empty pipe when due.
         bool boardClear = _current == null && _waiting.Count == 0 && (_inLane == null || QueueOn);
         bool queueOk = !QueueOn || QueueSecondsLocked(now) <= QueueHoldSeconds;
         bool forced = now >= _gameEndsAt;
@@ -394,8 +394,8 @@ public sealed class PlinkoRunner
     }
 
     /// <summary>
-    /// Pull one drop from the pool: fair round-robin trim to the per-round ball cap
-    /// (decision 1). Diamonds stay at buy time; each player keeps their remainder,
+    /// Pull one drop from the pool: fair round-robin trim to the per-round ball cap.
+    /// Diamonds stay at buy time; each player keeps their remainder,
     /// balls first. The kept balls run as one round; the rest carries over to the next drop.
     /// </summary>
     private PlinkoRoundRequest? TakeDropLocked()
@@ -418,7 +418,7 @@ public sealed class PlinkoRunner
         _pool.Clear();
         // One unit at a time, rotating viewer order, gold first (keeps fairness and
         // packs the drop like a mixed buy). Leftovers become bets for the next pool.
-        var order3 = new[] { "gold", "spark", "standard" };
+        var unitOrder = new[] { "gold", "spark", "standard" };
         var taken = order.ToDictionary(v => v, _ => new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase),
             StringComparer.OrdinalIgnoreCase);
         int room = cfg.Pacing.MaxBallsPerRound;
@@ -430,7 +430,7 @@ public sealed class PlinkoRunner
             {
                 if (room <= 0) break;
                 var left = kept[viewer].Mix;
-                var unit = order3.FirstOrDefault(t => left.TryGetValue(t, out var v) && v > 0
+                var unit = unitOrder.FirstOrDefault(t => left.TryGetValue(t, out var v) && v > 0
                                                       && (t == "spark" ? 2 : 1) <= room);
                 if (unit == null) continue;
                 left[unit]--;
@@ -528,12 +528,11 @@ public sealed class PlinkoRunner
                     _stats.GiftsIgnored++;
                     return Say(false, $"Triggers are disabled. {r.Viewer}'s {r.GiftName} dropped nothing.", 0, 0);
                 }
-                // The timed game (decision 11): a gift outside the bet window is told,
+                // The timed game: a gift outside the bet window is told,
                 // not queued, and the cooldown is unused.
                 if (cfg.Game.IsTimed)
                 {
-                    var done = PlaceBetLocked(r, cfg, now, out bool placed);
-                    return done;
+                    return PlaceBetLocked(r, cfg, now, out bool placed);
                 }
                 if (cfg.Pacing.CooldownSeconds > 0 && now - _lastRealRequestAt < cfg.Pacing.CooldownSeconds * 1000L)
                 {
@@ -587,7 +586,7 @@ public sealed class PlinkoRunner
     }
 
     /// <summary>
-    /// A gift in the bet window: add it to the viewer's pooled bet (decision 11). The
+    /// A gift in the bet window: add it to the viewer's pooled bet. The
     /// diamond threshold is cumulative per player for the whole window, so nothing
     /// settles here; finale double applies only inside the final-call seconds.
     /// </summary>
@@ -634,8 +633,7 @@ public sealed class PlinkoRunner
         {
             Counts = bet.Mix, Cost = PlinkoMix.CostOf(bet.Mix), WantedCost = PlinkoMix.CostOf(bet.Mix)
         };
-        int caps = 0;
-        return new PlinkoRequestResult(true, _lastMessage, m.Balls, caps);
+        return new PlinkoRequestResult(true, _lastMessage, m.Balls, 0);
     }
 
     private void Remember(string key, long now)
@@ -717,7 +715,7 @@ public sealed class PlinkoRunner
             // Finish the running round once its balls are down.
             if (_current is { } after) changed |= TryFinishLocked(after, now, post);
 
-            // Timed game: phase transitions, final call, next drop (decision 11).
+            // Timed game: phase transitions, final call, next drop.
             changed |= GameTickLocked(now, post);
 
             // Release banked jackpots after a game.
@@ -774,7 +772,7 @@ public sealed class PlinkoRunner
     }
 
     /// <summary>
-    /// One random jackpot per drop (decision 3): pick among the jackpots that can pay
+    /// One random jackpot per drop: pick among the jackpots that can pay
     /// right now.
     /// </summary>
     private PlinkoSlot PickRandomJackpotLocked(PlinkoPreset preset, PlinkoRng rng, long now,
@@ -833,7 +831,7 @@ public sealed class PlinkoRunner
         uint seed = PlinkoRng.Derive(_sessionSeed, roundId);
         var rng = new PlinkoRng(seed);
 
-        // The Random pick (decision 3): one actual jackpot, drawn at round start.
+        // The Random pick: one actual jackpot, drawn at round start.
         if (preset.Jackpot.Prize == "random")
             preset.RandomPick = PickRandomJackpotLocked(preset, new PlinkoRng(seed ^ 0x5bd1e995u), now, req.Dry, post);
 
@@ -937,8 +935,7 @@ public sealed class PlinkoRunner
                 if (why != null)
                 {
                     var back = preset.SlotAt(ball.Slot);
-                    int slot = ball.Slot;
-                    outcome = PlinkoOutcomes.FromSlot(back, slot, false, true,
+                    outcome = PlinkoOutcomes.FromSlot(back, ball.Slot, false, true,
                         back.Fallback ?? new WheelSegment { Kind = "nothing", Label = "Near miss" });
                     post.Add(() => _host.Log("[Plinko] Jackpot prize unavailable (" + why + "); paid the slot's fallback."));
                 }
@@ -975,7 +972,7 @@ public sealed class PlinkoRunner
                 Label = PlinkoOutcomes.FiresAs(outcome, caps, _host.RageSpec) + (req.Dry ? " (dry run)" : "")
             };
             // A game is running: jackpot outcomes that would steal the board wait for
-            // the end of the game (decision 11).
+            // the end of the game.
             if (!req.Dry && round.Root.DropNumber > 0 && cfgCopy.Game.JackpotsAfterGame
                 && QueueOn && BanksAfterGame(outcome)
                 && _phase is PlinkoGamePhase.Betting or PlinkoGamePhase.Dropping)
@@ -1017,7 +1014,7 @@ public sealed class PlinkoRunner
         e.Landed = true;
         var o = e.Outcome;
 
-        // A jackpot banked after the game (decision 11): keep it out of the running
+        // A jackpot banked after the game: keep it out of the running
         // round, held until the flurry pays it. (Dry rounds never bank.)
         if (e.Banked && e.State == PlinkoEffectState.Scheduled && !r.Cancelled)
         {
@@ -1028,7 +1025,7 @@ public sealed class PlinkoRunner
         {
             if (r.Cancelled) SetFinal(e, PlinkoEffectState.Cancelled, r.CancelReason.Length > 0 ? r.CancelReason : "Cancelled");
             else if (o.IsDevice && r.IsDry) SetFinal(e, PlinkoEffectState.Shown, "Dry run: nothing sent");
-            else if (!r.IsDry && _host.Unavailable(o) is { } nw) SetFinal(e, PlinkoEffectState.Held, nw);
+            else if (!r.IsDry && _host.Unavailable(o) is { } why) SetFinal(e, PlinkoEffectState.Held, why);
             else
             {
                 // Activation limit: every activation counts per round.
@@ -1431,7 +1428,7 @@ public sealed class PlinkoRunner
                     int left = rep.PulsesSent > 0 && rep.PulsesSent < d.Pulses
                         ? rep.PulsesSent * (d.OnMs + d.OffMs) - d.OffMs : d.BusyMs;
                     long free = Math.Max(now, e.SentAt + left);
-                    _laneBusyUntil = Math.Max(_laneBusyUntil, free + 100);
+                    _laneBusyUntil = Math.Max(_laneBusyUntil, free + ResetMs);
 
                     // Consecutive shocks past the configured count earn a rest.
                     if (DeviceSafetyGate.IsShock(d.Action))
@@ -1499,8 +1496,7 @@ public sealed class PlinkoRunner
         if (pending.Count > 0 && now > lastLand + lateLimit + 1000)
             foreach (var e in pending) SetFinal(e, PlinkoEffectState.Late, "Round time up");
 
-        bool wantsDevice = laneOurs;
-        if (wantsDevice) return false;
+        if (laneOurs) return false;
         bool outstanding = r.Effects.Any(x => x.IsDevice && x.State == PlinkoEffectState.Scheduled);
         if (outstanding) return false;
         if (now < lastLand + 500) return false;
@@ -1588,11 +1584,11 @@ public sealed class PlinkoRunner
     {
         int effects = 0, gifts = 0, balls = 0;
         bool wasSent = false;
-        bool pendingEffects = false;
+        bool dryRound = false;
 
         if (_current is { } r && (!realOnly || !r.IsDry))
         {
-            pendingEffects = r.IsDry && !r.Cancelled;
+            dryRound = r.IsDry && !r.Cancelled;
             if (!r.Cancelled) { r.Cancelled = true; r.CancelReason = reason; }
             foreach (var e in r.Effects.Where(e => e.State == PlinkoEffectState.Scheduled && (e.IsDevice || !e.Landed)))
             {
@@ -1645,7 +1641,7 @@ public sealed class PlinkoRunner
         gifts += _pool.Count;
         balls += _pool.Sum(b => b.Balls);
         _pool.Clear();
-        return new PlinkoCancelResult(effects, gifts, balls, wasSent, pendingEffects);
+        return new PlinkoCancelResult(effects, gifts, balls, wasSent, dryRound);
     }
 
     /// <summary>Everything the dashboard needs, as a copy.</summary>
@@ -1715,7 +1711,7 @@ public sealed class PlinkoRunner
                 Viewer = x.First().Viewer, Balls = x.Sum(b => b.Balls), Gold = x.Any(b => b.Mix.ContainsKey("gold"))
             })
             .OrderByDescending(x => x.Balls).ToList();
-        var v = new PlinkoGameView
+        return new PlinkoGameView
         {
             Phase = _phase, Accepting = AcceptingLocked(now), StartedAt = _gameStartedAt,
             EndsAt = _gameEndsAt, BetEndsAt = _betEndsAt, ResultsUntil = _resultsUntil,
@@ -1732,9 +1728,8 @@ public sealed class PlinkoRunner
             EndReason = _gameEndReason,
             // Banked jackpots live in no device queue: the confirmations show them.
             JackpotsBanked = _bank.Count,
-            JackpotPaying = _paying is { } pay ? pay.Item2.Viewer + ": " + pay.Item2.Label : string.Empty
+            JackpotPaying = _paying is { } pay ? pay.Effect.Viewer + ": " + pay.Effect.Label : string.Empty
         };
-        return v;
     }
 
     /// <summary>Rounds still lit on the overlay: the active one and ones that ended very recently.</summary>

@@ -791,17 +791,17 @@ public sealed class JumperController : IAsyncDisposable
             token.ThrowIfCancellationRequested();
             // Integrity gates BEFORE any send: connection, electrode state, and never raise
             // intensity unless a program is running.
-            var detachedNow = Status;
+            var current = Status;
             if (!IsConnected) { L("[TENS] Intensity change abandoned — device disconnected."); return false; }
-            if (detachedNow.State == JumperState.ElectrodeDetached) { L("[TENS] Intensity change abandoned — electrode detached."); return false; }
-            if (detachedNow.Intensity == target) return true;
-            if (detachedNow.Intensity < target && detachedNow.State != JumperState.Running)
+            if (current.State == JumperState.ElectrodeDetached) { L("[TENS] Intensity change abandoned — electrode detached."); return false; }
+            if (current.Intensity == target) return true;
+            if (current.Intensity < target && current.State != JumperState.Running)
             {
                 L("[TENS] Intensity change abandoned — no program is running.");
                 return false;
             }
 
-            var before = detachedNow.Intensity;
+            var before = current.Intensity;
             if (!await SendAsync(before < target ? "esu00" : "esd00", token).ConfigureAwait(false)) return false;
 
             var confirmed = await WaitForStatusAsync(s => s.Intensity != before, StepConfirmTimeout, token).ConfigureAwait(false);

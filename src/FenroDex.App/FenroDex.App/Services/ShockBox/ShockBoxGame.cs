@@ -222,7 +222,7 @@ public sealed class ShockBoxGame
     public static (string cmd, int n)? Parse(string? text, char prefix)
     {
         var s = (text ?? string.Empty).Trim();
-        if (s.Length == 0 || s.Length > CaseCount) return null;
+        if (s.Length == 0 || s.Length > 16) return null;
         if (s[0] == prefix) s = s[1..].TrimStart();
         var parts = s.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0 || parts.Length > 2) return null;
@@ -456,13 +456,13 @@ public sealed class ShockBoxGame
 
     private void DoFinal(bool swap, long now, bool timedOut)
     {
-        var best = swap ? _finalOther : _mine;
+        var chosen = swap ? _finalOther : _mine;
         var other = swap ? _mine : _finalOther;
-        var prize = _cases[best - 1].Prize;
+        var prize = _cases[chosen - 1].Prize;
         // Every case is laid bare once the game has an answer.
         foreach (var c in _cases) if (!c.Open) { c.Open = true; c.OpenedAt = now; }
         Emit(SbEventKind.FinalChoice, $"{(timedOut ? "No answer in time: that counts as keep." : $"@{_player} chose to {(swap ? "swap" : "keep")}.")}");
-        Finish(new SbResult { How = swap ? "swapped" : "kept", Prize = prize, MineNo = best, OtherNo = other, BestRefused = _offers.DefaultIfEmpty(0).Max() }, now);
+        Finish(new SbResult { How = swap ? "swapped" : "kept", Prize = prize, MineNo = chosen, OtherNo = other, BestRefused = _offers.DefaultIfEmpty(0).Max() }, now);
     }
 
     private void Finish(SbResult result, long now)
