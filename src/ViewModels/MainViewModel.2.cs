@@ -37,7 +37,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         return builder.ToString();
     }
 
-    // --- GHOST-PROTOCOL SUBROUTINES ---
+    // --- FOLDERS ---
     private static string GetAppDataFolder() => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FenroDex");
     
@@ -103,8 +103,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private readonly Dictionary<string, PlayingSound> _playingSounds = new(StringComparer.OrdinalIgnoreCase);
     private DispatcherTimer? _soundVolumeTimer;
 
-    /// <summary>How often the timed-event overlay polls its state, in ms; also the cap on
-    /// list sizes (fanbase members, TTS people, sound alert queue).</summary>
+    /// <summary>How often the timed-event overlay polls its state, in ms.</summary>
     private const int TimedEventPollMs = 500;
 
     private void AddChatCommand()
@@ -369,7 +368,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             var remaining = cmd.CooldownSeconds - (int)(DateTime.UtcNow - cmd.LastTriggeredUtc).TotalSeconds;
             DebugLog($"[Commands] !{commandText} cooldown active ({remaining}s remaining)");
-            // NEON-PULSE: Show cooldown on status bar
+            // Show cooldown on status bar
             _dispatcher.Invoke(() => StatusMessage = $"!{commandText} on cooldown ({remaining}s left)");
             return;
         }
@@ -382,7 +381,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         DebugLog($"[Commands] !{commandText} triggered by {username}");
         
-        // NEON-PULSE: Show trigger on status bar
+        // Show trigger on status bar
         _dispatcher.Invoke(() => StatusMessage = $"!{commandText} triggered by {username}");
         
         PlayCommandAudio(cmd);

@@ -528,7 +528,7 @@ namespace FenroDex.ViewModels
         private string BuildJumpscareBannerHtml() =>
             JumpscareBannerHtmlTemplate
                 .Replace("__STATE_URL__", $"http://127.0.0.1:{OverlayServerPort}/jumpscare-state.json")
-                .Replace("__TPL__", 2.ToString());
+                .Replace("__TPL__", "2");
 
         /// <summary>Writes the full-screen clip overlay to the overlay folder.</summary>
         private void WriteJumpscareFullscreenHtml()

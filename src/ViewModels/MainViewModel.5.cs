@@ -174,13 +174,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var p = JStr(data, "text").Split('|');
         if (p.Length < 6) return;
         var kind = p[0].Trim();                                  // wheel | triggerhappy | openseason
-        var intensity = JInt(p, 1, 1, 50);
+        var wheelId = JInt(p, 1, 1, 50);
         var spins = JInt(p, 2, 1, 10);
         var who = $"@{from}'s chat ({p[4].Trim()})";
         if (kind is "wheel")
         {
-            BattleLogLine($"@{from} → {spins} spin{(spins == 1 ? "" : "s")} on {WheelNameById(intensity)} (Go Fishing: {p[4].Trim()}).");
-            _ = Task.Run(() => PlayWheel(intensity, spins, who, default, "cheer"));
+            BattleLogLine($"@{from} → {spins} spin{(spins == 1 ? "" : "s")} on {WheelNameById(wheelId)} (Go Fishing: {p[4].Trim()}).");
+            _ = Task.Run(() => PlayWheel(wheelId, spins, who, default, "cheer"));
         }
         else if (kind is "triggerhappy" or "openseason")
         {
@@ -295,7 +295,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var bid = _goFishingBattleId;
         _ = Task.Run(async () =>
         {
-            await SendFriendRequestAsync().ConfigureAwait(false);
+            await RequestGoFishingFinalAsync().ConfigureAwait(false);
             await AwaitBattleReply(bid, 9000);
         });
     }
@@ -303,7 +303,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     // Pick the winner from both best records; when the partner won, take their fish here.
     private void DecideGoFishing()
     {
-        var usMe = BattleMyUsername;
+        var me = BattleMyUsername;
         var them = _goFishingSim ? "partner" : BattleIsLinked ? _linkState.Partner : "partner";
         var mine = _goFishingMine;
         var theirs = _goFishingTheirs;
@@ -330,15 +330,15 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
         else if (d > 0)
         {
-            _goFishingResult = $"@{usMe} wins with a {FishingEngine.FormatKg(mine!.Kg)} kg {mine.Name}!";
+            _goFishingResult = $"@{me} wins with a {FishingEngine.FormatKg(mine!.Kg)} kg {mine.Name}!";
             BattleLogLine($"Go Fishing: you win — {mine!.Name} {FishingEngine.FormatKg(mine.Kg)} kg{(theirs is null ? " (they caught nothing)." : $" beats their {theirs.Name} {FishingEngine.FormatKg(theirs.Kg)} kg.")} @{them} takes your fish.");
-            ShowBattleTwistResult($"@{usMe} wins Go Fishing", $"{mine.Name} · {FishingEngine.FormatKg(mine.Kg)} kg — @{them} takes it!");
+            ShowBattleTwistResult($"@{me} wins Go Fishing", $"{mine.Name} · {FishingEngine.FormatKg(mine.Kg)} kg — @{them} takes it!");
         }
         else
         {
-            _goFishingResult = $"@{them} wins with a {FishingEngine.FormatKg(theirs!.Kg)} kg {theirs.Name} — @{usMe} takes it!";
+            _goFishingResult = $"@{them} wins with a {FishingEngine.FormatKg(theirs!.Kg)} kg {theirs.Name} — @{me} takes it!";
             BattleLogLine($"Go Fishing: they win — their {theirs.Name} {FishingEngine.FormatKg(theirs.Kg)} kg{(mine is null ? " (you caught nothing)." : $" beats your {mine.Name} {FishingEngine.FormatKg(mine.Kg)} kg.")} You take their fish.");
-            ShowBattleTwistResult($"@{them} wins Go Fishing", $"{theirs.Name} · {FishingEngine.FormatKg(theirs.Kg)} kg — @{usMe} takes it!");
+            ShowBattleTwistResult($"@{them} wins Go Fishing", $"{theirs.Name} · {FishingEngine.FormatKg(theirs.Kg)} kg — @{me} takes it!");
             TakeWinnersFish(theirs, them);
         }
         StatusMessage = "🎣 Go Fishing: " + _goFishingResult;
@@ -475,7 +475,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     }
 
     // Ask the partner's app for its final record: it answers once its own lake has closed.
-    private Task SendFriendRequestAsync()
+    private Task RequestGoFishingFinalAsync()
     {
         SendGoFishing("request");
         return Task.CompletedTask;

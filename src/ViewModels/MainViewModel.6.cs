@@ -372,17 +372,17 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             _hmEscalationPct = Math.Min(Math.Clamp(HangmanMaxIntensity, 1, 100), _hmEscalationPct + Math.Max(0, HangmanStepIntensity));
         OnPropertyChanged(nameof(HangmanCurrentPercent));
 
-        var topScore = TopHangmanContributor(username);
-        var topLetters = _hmWordLetters.GetValueOrDefault(topScore); // letters by the player with the most on this word
-        var who = HangmanShowGuesserNames ? topScore : "chat";       // privacy toggle (letters still count regardless)
+        var topPlayer = TopHangmanContributor(username);
+        var topLetters = _hmWordLetters.GetValueOrDefault(topPlayer); // letters by the player with the most on this word
+        var who = HangmanShowGuesserNames ? topPlayer : "chat";       // privacy toggle (letters still count regardless)
         HangmanStatus = capped
             ? $"{who} won '{answer}' ({topLetters} letters) — shock skipped (hourly cap). {_hmWinsTotal} this session."
             : (!HangmanShocksEnabled || DisablePiShockTriggers)
                 ? $"{who} won '{answer}' ({topLetters} letters) — no shock. {_hmWinsTotal} this session."
                 : $"{who} won '{answer}' ({topLetters} letters)! {action} {intensity}% / {duration:0.#}s. {_hmWinsTotal} this session.";
         StatusMessage = "🎯 " + HangmanStatus;
-        AddTriggerFeedItem(topScore, "🎯 HANGMAN — " + answer, didShock ? action : "won", didShock ? intensity : 0, didShock ? duration : 0, false);
-        WriteHangmanState(true, false, HangmanShowGuesserNames ? topScore : string.Empty, didShock ? intensity : 0);
+        AddTriggerFeedItem(topPlayer, "🎯 HANGMAN — " + answer, didShock ? action : "won", didShock ? intensity : 0, didShock ? duration : 0, false);
+        WriteHangmanState(true, false, HangmanShowGuesserNames ? topPlayer : string.Empty, didShock ? intensity : 0);
         ScheduleNextHangman();
     }
 

@@ -38,8 +38,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private string? _shockBoxTemplate;
     private long _shockBoxWriteId;
 
-    /// <summary>How often the overlay page polls its state file, and the idle rewrite period.</summary>
+    /// <summary>How often the Shock Box overlay page polls its state file.</summary>
     private const int ShockBoxPollMs = 200;
+    /// <summary>How often the carousel overlay page polls its state file.</summary>
     private const int CarouselPollMs = 1000;
 
     public System.Collections.ObjectModel.ObservableCollection<string> ShockBoxCaseRows { get; } = new();
@@ -99,7 +100,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (c.DayTens && TensEnabled && CanTens)
             foreach (var t in TensMappings.Where(t => t.IsEnabled).ToList())
                 p.Day.Add(new SbPrize { Kind = "tens", Group = "day", Label = "TENS · " + t.EffectSummary,
-                    Points = SbPrize.PointsFor("tens", t.TargetIntensity * 100 / Math.Max(1, 15), 0, 1), Tag = t });
+                    Points = SbPrize.PointsFor("tens", t.TargetIntensity * 100 / Math.Max(1, JumperProtocol.MaxIntensity), 0, 1), Tag = t });
         // …jumpscares, if one is configured…
         if (c.DayJumpscares && JumpscareEnabled && CanJumpscares && JumpscareMappings.Any(j => j.IsEnabled))
             p.Day.Add(new SbPrize { Kind = "jumpscare", Group = "day", Label = "Jumpscare",

@@ -15,7 +15,6 @@ using Microsoft.Win32;
 using FenroDex.Models;
 using FenroDex.Services;
 using FenroDex.Services.Plinko;
-using CollectionDataProtection = System.Security.Cryptography.ProtectedData;
 
 namespace FenroDex.ViewModels;
 

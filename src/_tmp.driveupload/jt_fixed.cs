@@ -57,8 +57,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             try
             {
                 var downloaded = await _myInstants.DownloadAsync(rule.SourceUrl, SoundsFolder).ConfigureAwait(false);
-                var path = downloaded;
-                _dispatcher.BeginInvoke(new Func<string>(() => rule.SoundPath = path));
+                _dispatcher.BeginInvoke(new Func<string>(() => rule.SoundPath = downloaded));
                 DebugLog($"[Sounds] '{rule.SoundName}' was missing on this PC — downloaded it again.");
                 return downloaded;
             }

@@ -62,7 +62,7 @@ namespace FenroDex.ViewModels
         private string RevolverRuleNow()
         {
             string next = _revolverNext.Length > 0
-                ? $" Next pull: @{_revolverNext}, chamber {_revolverNextChamber} of {6}."
+                ? $" Next pull: @{_revolverNext}, chamber {_revolverNextChamber} of 6."
                 : "";
             return $"One gun for both of you — every roulette pull takes the next chamber.{next}";
         }
@@ -185,9 +185,9 @@ namespace FenroDex.ViewModels
             ExtraWheel[] others = ConfusedOtherWheels();
             if (others.Length == 0) return false;
 
-            int mine = Math.Max(1, count), spins = 0;
+            int pulls = Math.Max(1, count), spins = 0;
             int[] otherSpins = new int[others.Length];
-            for (int i = 0; i < mine; i++)
+            for (int i = 0; i < pulls; i++)
             {
                 if (_twistRandom.NextDouble() < 0.5) spins++;
                 else otherSpins[_twistRandom.Next(others.Length)]++;
@@ -289,10 +289,10 @@ namespace FenroDex.ViewModels
             if (muted.Count > 0) SaveMicMuteMarker();
             string until = id == "quietgame"
                 ? "until you take the lead" : "while you stay ahead";
-            string verb = muted.Count > 0
+            string report = muted.Count > 0
                 ? $"{spec.Name}: {spec.LeadRule} — {muted.Count} microphone{(muted.Count == 1 ? "" : "s")} MUTED in Windows. {spec.Percent}% every {spec.Every}s {until}."
                 : spec.Name + ": " + spec.LeadRule + " — but there was no unmuted microphone to mute. The zaps still come.";
-            BattleLogLine(verb);
+            BattleLogLine(report);
             StatusMessage = id == "quietgame" ? $"{spec.Icon} Quiet Game — you're behind, your mic is muted" : $"{spec.Icon} Cannot Rage — you're in the lead, your mic is muted";
             FlashTwistDetail(line);
         }
@@ -379,8 +379,8 @@ namespace FenroDex.ViewModels
                 Directory.CreateDirectory(dir);
                 string html = BattleTwistHtmlTemplate
                     .Replace("__STATE_URL__", $"http://127.0.0.1:{OverlayServerPort}/battle-twist-state.json")
-                    .Replace("__POLL_MS__", 400.ToString())
-                    .Replace("__TPL__",      2.ToString());
+                    .Replace("__POLL_MS__", "400")
+                    .Replace("__TPL__",      "2");
                 File.WriteAllText(Path.Combine(dir, "battle-twist.html"), html);
             }
             catch (Exception ex) { DebugLog("[BattleTwists] overlay html write failed: " + ex.Message); }

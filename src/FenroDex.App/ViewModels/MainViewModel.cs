@@ -284,13 +284,13 @@ namespace FenroDex.ViewModels
                 {
                     throw new Exception("OBS requires a password. Set it in Settings > OBS.");
                 }
-                string s;
+                string identify;
                 if (needsAuth)
                 {
                     var challenge = element.GetProperty("challenge").GetString();
                     var salt = element.GetProperty("salt").GetString();
                     var authentication = GenerateObsAuthString(ObsPassword, salt, challenge);
-                    s = JsonSerializer.Serialize(new
+                    identify = JsonSerializer.Serialize(new
                     {
                         op = 1,
                         d = new
@@ -302,7 +302,7 @@ namespace FenroDex.ViewModels
                 }
                 else
                 {
-                    s = JsonSerializer.Serialize(new
+                    identify = JsonSerializer.Serialize(new
                     {
                         op = 1,
                         d = new
@@ -311,7 +311,7 @@ namespace FenroDex.ViewModels
                         }
                     });
                 }
-                byte[] bytes = Encoding.UTF8.GetBytes(s);
+                byte[] bytes = Encoding.UTF8.GetBytes(identify);
                 _dispatcher.Invoke(() => ReportObsSendingIdentify());
                 await _obsSocket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _obsCts.Token).ConfigureAwait(false);
                 _dispatcher.Invoke(() => ReportObsWaitingForIdentified());

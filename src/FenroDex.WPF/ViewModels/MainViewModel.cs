@@ -438,7 +438,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
 
         // Without OpenShock credentials the OpenShock shockers can't be reached.
-        if (!TryGetOpenShockCredentials(out _, out string openShockUser))
+        if (!TryGetOpenShockCredentials(out _, out string openShockToken))
         {
             allShockers.RemoveAll(s => s.IsOpenShock);
         }

@@ -513,8 +513,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         WriteEmojiHuntState(false, string.Empty, 0);
         RefreshEmojiCard();
 
-        var cooldown = Math.Max(0, EmojiHuntRoundCooldownSeconds);
-        ScheduleNextEmojiPuzzle(cooldown * 1000 + 3500);
+        ScheduleNextEmojiPuzzle(Math.Max(0, EmojiHuntRoundCooldownSeconds) * 1000 + 3500);
     }
 
     /// <summary>Streamer manually awards the win to the given viewer.</summary>
@@ -570,12 +569,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             _ehEscalationPct = Math.Min(maxPct, _ehEscalationPct + Math.Max(0, EmojiHuntStepIntensity));
         }
 
-        var via2 = via == null ? "solved" : $"solved ({via})";
+        var solvedText = via == null ? "solved" : $"solved ({via})";
         EmojiHuntStatus = emojiCapped
-            ? $"{username} {via2} '{answer}' — shock skipped (hourly cap). {_ehSolvedTotal} this session."
+            ? $"{username} {solvedText} '{answer}' — shock skipped (hourly cap). {_ehSolvedTotal} this session."
             : DisablePiShockTriggers || !EmojiHuntShocksEnabled
-            ? $"{username} {via2} '{answer}' — no shock. {_ehSolvedTotal} this session."
-            : $"{username} {via2} '{answer}'! {action} {intensity}% / {duration:0.#}s. {_ehSolvedTotal} this session.";
+            ? $"{username} {solvedText} '{answer}' — no shock. {_ehSolvedTotal} this session."
+            : $"{username} {solvedText} '{answer}'! {action} {intensity}% / {duration:0.#}s. {_ehSolvedTotal} this session.";
         StatusMessage = "🧩 " + EmojiHuntStatus;
         AddTriggerFeedItem(username, $"🧩 EMOJI HUNT — {answer}", shockServed ? action : "solved",
             shockServed ? intensity : 0, shockServed ? duration : 0, false);
@@ -584,10 +583,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var runLength = EmojiHuntRunLength();
         if (EmojiHuntEndAfterRun && runLength > 0 && _ehSolvedTotal >= runLength)
         {
-            var finalUser = username;
-            var finalPct = shockServed ? intensity : 0;
             _ehGameWon = true;
-            WriteEmojiHuntState(true, finalUser, finalPct);
+            WriteEmojiHuntState(true, username, shockServed ? intensity : 0);
             _ = Task.Run(async () =>
             {
                 await Task.Delay(EmojiHuntRoundCooldownSeconds * 1000 + 4000);
@@ -659,7 +656,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     {
         var round = _ehRound;
         var givenUp = _ehGaveUp;
-        var version = unchecked((long)Interlocked.Increment(ref _ehStateId));
+        var version = Interlocked.Increment(ref _ehStateId);
         var showAnswer = solved || givenUp || _ehGameWon;
         var canHint = !showAnswer && EmojiHintAvailable();
         var stuck = !showAnswer && !canHint && _ehSkipVoters.Count == 0 && round != null

@@ -484,8 +484,7 @@ namespace FenroDex.ViewModels
             get => Plinko.CancelHotkey;
             set
             {
-                var trimmed = value?.Trim() ?? "";
-                if (Plinko.CancelHotkey == trimmed) return;
+                if (Plinko.CancelHotkey == (value?.Trim() ?? "")) return;
                 Plinko.CancelHotkey = value ?? "";
                 OnPropertyChanged();
                 SaveSettingsDebounced();
@@ -592,7 +591,7 @@ namespace FenroDex.ViewModels
             private set => SetField(ref _plinkoJackpotPrizeNote, value);
         }
 
-        public string PlinkoOverlayUrl => $"https://overlay-host.example/overlays/plinko.html?port={OverlayServerPort}";
+        public string PlinkoOverlayUrl => $"{AppConfig.OverlayBaseUrl}/plinko.html?port={OverlayServerPort}";
 
         public string PlinkoOverlayLocalUrl => $"http://127.0.0.1:{OverlayServerPort}/plinko.html";
 
@@ -768,10 +767,10 @@ namespace FenroDex.ViewModels
 
         private void AddPlinkoGift()
         {
-            var matching = SelectedPlinkoCatalogGift;
-            if (matching == null) { StatusMessage = "🟡 Pick a gift from the catalog first."; return; }
-            if (Plinko.Triggers.Gifts.Any(g => g.GiftId == matching.GiftId && matching.GiftId > 0)) return;
-            var entry = new PlinkoGiftRef { GiftId = matching.GiftId, GiftName = matching.Name };
+            var gift = SelectedPlinkoCatalogGift;
+            if (gift == null) { StatusMessage = "🟡 Pick a gift from the catalog first."; return; }
+            if (Plinko.Triggers.Gifts.Any(g => g.GiftId == gift.GiftId && gift.GiftId > 0)) return;
+            var entry = new PlinkoGiftRef { GiftId = gift.GiftId, GiftName = gift.Name };
             Plinko.Triggers.Gifts.Add(entry);
             PlinkoTriggerGifts.Add(entry);
             OnPlinkoEdited();

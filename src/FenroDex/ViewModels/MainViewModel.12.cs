@@ -53,7 +53,7 @@ namespace FenroDex.ViewModels
                 ? "No slot on this board is a jackpot."
                 : $"Every ball can win the jackpot. Each ball: {PlinkoOdds.OneIn(standardJackpot)}" +
                     (preset.Jackpot.OneIn == 0 ? " (the board's own odds)"
-                     : preset.Jackpot.OneIn == 2048 ? " (fixed, so a gift's jackpot chance is about the same as a wheel spin's)"
+                     : preset.Jackpot.OneIn == PlinkoDefaults.JackpotOneIn ? " (fixed, so a gift's jackpot chance is about the same as a wheel spin's)"
                      : $" (set by you; the board alone gives {PlinkoOdds.OneIn(jackpot)})") +
                     $". Gold balls are lucky: {PlinkoOdds.OneIn(goldJackpot)}. " +
                     $"Spark balls: {PlinkoOdds.OneIn(PlinkoOdds.JackpotChance(preset, "spark"))}, and the half it splits off {PlinkoOdds.OneIn(jackpot)}.";
@@ -171,7 +171,7 @@ namespace FenroDex.ViewModels
                         ? "No slot on this board is a jackpot."
                         : (preset.Jackpot.OneIn == 0
                             ? $"The jackpot uses the board's own odds: {PlinkoOdds.OneIn(natural)} per ball, exactly like a real board. "
-                            : preset.Jackpot.OneIn == 2048
+                            : preset.Jackpot.OneIn == PlinkoDefaults.JackpotOneIn
                                 ? $"The jackpot is fixed at 1 in {preset.Jackpot.OneIn:N0} per standard ball (gold balls {preset.Jackpot.LuckyMultiplier}× luckier, spark balls {preset.Jackpot.SparkMultiplier}×), so a Hammer's worth of gifts has about the same jackpot chance as one wheel spin. "
                                 : $"You set 1 in {preset.Jackpot.OneIn} per ball (the board alone gives {PlinkoOdds.OneIn(natural)}). ") +
                             (jackpotPayout is not null && (PlinkoOutcomes.IsDeviceHeavy(jackpotPayout) || preset.Jackpot.Prize == "random")
@@ -271,7 +271,7 @@ namespace FenroDex.ViewModels
         private void TestPlinkoGift(string which)
         {
             // Test prices in diamonds: Doughnut 30, Confetti 100, Galaxy 1000, Lion 29,999.
-            var (who, price, count) = (which ?? "").ToLowerInvariant() switch
+            var (gift, price, count) = (which ?? "").ToLowerInvariant() switch
             {
                 "doughnut" => ("Doughnut", 30, 1),
                 "confetti" => ("Confetti", 100, 1),
@@ -284,7 +284,7 @@ namespace FenroDex.ViewModels
             var mix = PlinkoMix.Trim(Plinko.Balls.MixFor((long)price * count), Plinko.Pacing.MaxBallsPerRound);
             var res = _plinkoRunner.Request(new PlinkoRoundRequest
             {
-                Viewer = "You (test)", GiftName = who, UnitDiamonds = price, Count = count,
+                Viewer = "You (test)", GiftName = gift, UnitDiamonds = price, Count = count,
                 Dry = true, Mix = mix.Counts,
             });
             ReportDry(res);
@@ -310,8 +310,8 @@ namespace FenroDex.ViewModels
         {
             if (_plinkoRunner is null) return;
             int max = Plinko.Pacing.MaxBallsPerRound;
-            PlinkoBet Bet(string who, string gift, int i, int n)
-                => new() { Viewer = who, GiftName = gift, UnitDiamonds = i, Count = n, Diamonds = (long)i * n, Mix = PlinkoMix.Trim(Plinko.Balls.MixFor((long)i * n), max).Counts };
+            PlinkoBet Bet(string who, string gift, int price, int n)
+                => new() { Viewer = who, GiftName = gift, UnitDiamonds = price, Count = n, Diamonds = (long)price * n, Mix = PlinkoMix.Trim(Plinko.Balls.MixFor((long)price * n), max).Counts };
             var bets = new List<PlinkoBet> { Bet("Ava (test)", "Rose", 1, 3), Bet("Ben (test)", "Doughnut", 30, 1), Bet("Cleo (test)", "Confetti", 100, 1) };
             var mix = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (var b in bets) foreach (var kv in b.Mix)

@@ -76,9 +76,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         ]);
 
         // Whether an overlay is actually reading the board.
-        var r2 = _overlayServer.LastPlinkoReadUtc;
+        var lastRead = _overlayServer.LastPlinkoReadUtc;
         PlinkoOverlayReadText = _overlayServer.IsRunning
-            ? (r2.HasValue ? $"Overlay last read {(DateTime.UtcNow - r2.Value).TotalSeconds:0.0} s ago ({_overlayServer.PlinkoReads:#,0} reads)." : "No overlay has read the board yet.")
+            ? (lastRead.HasValue ? $"Overlay last read {(DateTime.UtcNow - lastRead.Value).TotalSeconds:0.0} s ago ({_overlayServer.PlinkoReads:#,0} reads)." : "No overlay has read the board yet.")
             : "The overlay server is not running.";
         PlinkoLaneText = v.Now < v.LaneBusyUntil ? $"Device busy {(v.LaneBusyUntil - v.Now) / 1000d:0.0} s"
                        : v.Now < v.RestUntil ? $"Resting {(v.RestUntil - v.Now) / 1000d:0.0} s"

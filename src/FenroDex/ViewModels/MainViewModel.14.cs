@@ -59,10 +59,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // we let the ball fall again.
         long fire = Stopwatch.GetTimestamp();
 
-        var r = await SendToShockersAsync(d.Action, mode, d.Intensity, d.DurationMs, targets,
+        var results = await SendToShockersAsync(d.Action, mode, d.Intensity, d.DurationMs, targets,
                 d.Reservation, "plinko", report, true)
             .ConfigureAwait(false);
-        int ok = r.Count(x => x);
+        int ok = results.Count(x => x);
 
         if (report.Attempted && ok > 0)
         {
@@ -131,8 +131,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         if (r.IsDry || e.IsDevice || e.State != PlinkoEffectState.Shown) return;
 
-        string name = b.Viewer.Length > 0 ? b.Viewer : r.Viewer;
-        FirePlinkoPrize(name, e);
+        FirePlinkoPrize(b.Viewer.Length > 0 ? b.Viewer : r.Viewer, e);
     }
 
     // The prize itself, identical to a spin-wheel result. Longer work runs on a
@@ -283,9 +282,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private string BuildPlinkoHtml()
     {
         return PlinkoHtmlTemplate
-            .Replace("__STATE_URL__", $"http://127.0.0.1:{OverlayServerPort}/{"plinko-state.json"}")
-            .Replace("__POLL_MS__", 150.ToString())
-            .Replace("__TPL__", 6.ToString());
+            .Replace("__STATE_URL__", $"http://127.0.0.1:{OverlayServerPort}/plinko-state.json")
+            .Replace("__POLL_MS__", "150")
+            .Replace("__TPL__", "6");
     }
 
     // The Plinko overlay page: polls the state file and draws the board, the balls along their
@@ -462,8 +461,8 @@ poll();draw();
         private set => SetField(ref _shockBoxOverlayReadText, value);
     }
 
-    public string ShockBoxOverlayUrl => $"{"https://fenrodex.example/overlays"}/{"shockbox.html"}?port={OverlayServerPort}";
-    public string ShockBoxOverlayLocalUrl => $"http://127.0.0.1:{OverlayServerPort}/{"shockbox.html"}";
+    public string ShockBoxOverlayUrl => $"https://fenrodex.example/overlays/shockbox.html?port={OverlayServerPort}";
+    public string ShockBoxOverlayLocalUrl => $"http://127.0.0.1:{OverlayServerPort}/shockbox.html";
     public string ShockBoxOverlaySizeText =>
         $"Browser source size: 1080 × {ShockBox.OverlayHeight}. On a 1080 × 1920 canvas put it at x 0, y 730: it runs from under your camera down over your bottom panel. A taller source means bigger cases.";
 

@@ -126,10 +126,10 @@ namespace FenroDex.ViewModels
                     string folder = GetOverlayFolder();
                     Directory.CreateDirectory(folder);
                     var windows = new List<object>();
-                    Five(OpenSeason, _openSeasonWindow);
-                    Five(FuzzyBuzzy, _fuzzyBuzzyWindow);
-                    Five(TriggerHappy, _triggerHappyWindow);
-                    void Five(TimedEventConfig cfg, WindowState w)
+                    AddOpenWindow(OpenSeason, _openSeasonWindow);
+                    AddOpenWindow(FuzzyBuzzy, _fuzzyBuzzyWindow);
+                    AddOpenWindow(TriggerHappy, _triggerHappyWindow);
+                    void AddOpenWindow(TimedEventConfig cfg, WindowState w)
                     {
                         if (!w.IsOpen) return;
                         var item = TimedEventFeed.Describe(cfg);

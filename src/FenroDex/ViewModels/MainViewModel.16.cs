@@ -19,29 +19,28 @@ namespace FenroDex.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
-    private string GetJsonString(System.Text.Json.JsonElement m, string n)
+    private string GetJsonString(System.Text.Json.JsonElement data, string name)
     {
-        System.Text.Json.JsonElement s;
-        if (!m.TryGetProperty(n, out s) || s.ValueKind != System.Text.Json.JsonValueKind.String)
+        System.Text.Json.JsonElement value;
+        if (!data.TryGetProperty(name, out value) || value.ValueKind != System.Text.Json.JsonValueKind.String)
         {
             return "";
         }
-        return s.GetString() ?? "";
+        return value.GetString() ?? "";
     }
-    private int GetJsonInt(System.Text.Json.JsonElement m, string n)
+    private int GetJsonInt(System.Text.Json.JsonElement data, string name)
     {
-        System.Text.Json.JsonElement _s;
-        int i;
-        if (!m.TryGetProperty(n, out _s) || !_s.TryGetInt32(out i))
+        System.Text.Json.JsonElement value;
+        int result;
+        if (!data.TryGetProperty(name, out value) || !value.TryGetInt32(out result))
         {
             return 0;
         }
-        return i;
+        return result;
     }
     private void FlashBangChamberUpdate(bool bang, string target, int chamber, int chambers)
     {
-        string e = ((!bang) ? $"🔫 click — @{target} survived ({chamber}/{chambers})" : $"💥 BANG — @{target} took the bullet!");
-        FlashTwistDetail(e);
+        FlashTwistDetail(!bang ? $"🔫 click — @{target} survived ({chamber}/{chambers})" : $"💥 BANG — @{target} took the bullet!");
     }
     private System.Threading.Tasks.Task RunQueuedRevolverSpinAsync(string label, RevolverShot shot)
     {

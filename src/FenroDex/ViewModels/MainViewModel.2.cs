@@ -177,7 +177,7 @@ namespace FenroDex.ViewModels
             {
                 Name = "@" + from + ": " + reason,
                 ProgramId = Math.Clamp(program, 0, 4),
-                TargetIntensity = Math.Clamp(level, 0, 15),
+                TargetIntensity = Math.Clamp(level, JumperProtocol.MinIntensity, JumperProtocol.MaxIntensity),
                 DurationSeconds = Math.Clamp(seconds, 1, 60),
                 CooldownSeconds = 0
             };

@@ -249,7 +249,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         string message = GetString(root, "message") ?? string.Empty;
         string timestamp = ParseTimestamp(GetString(root, "timestamp"));
         string role = GetString(root, "role") ?? string.Empty;
-        // Routing identity (#114), handed to the chat handlers below.
+        // Routing identity, handed to the chat handlers below.
         string userId = GetString(root, "userId") ?? string.Empty;
         string nickname = GetString(root, "nickname") ?? string.Empty;
         bool isMod = GetBool(root, "isMod") || string.Equals(role, "mod", StringComparison.OrdinalIgnoreCase);
@@ -302,12 +302,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         ProcessTtsMessage(username, userId, message, memberLevel, isSubscriber, isMod, memberBadgesPresent);
 
-        // Per-chat-message command counter → PiShock (mods exempt, #139).
+        // Per-chat-message command counter → PiShock (mods exempt).
         ProcessChatCommand(username, message, isMod);
     }
 
 
-    // -- The core chat-redemption flows (#265) --
+    // -- The core chat-redemption flows --
     // HandleGift logs and forwards every gift; AddGiftEvent does the
     // gift -> action dispatch; HandleViewer / HandleLike update the live counters.
 
@@ -324,7 +324,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         string giftImageUrl = GetString(root, "imageUrl");
         string timestamp = ParseTimestamp(GetString(root, "timestamp"));
 
-        // Box-gift indicator (#237). TikTok's extension swaps
+        // Box-gift indicator. TikTok's extension swaps
         // webcastGiftMessage.to_user_id with common.user_id for Box Gifts, so
         // isForHost is the only reliable signal. We pass it through and let
         // AddGiftEvent decide whether to skip mapped actions when the toggle
@@ -332,7 +332,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         string receiverUserId = GetString(root, "receiverUserId");
         string receiverNickname = GetString(root, "receiverName");
         string hostUserId = GetString(root, "hostUserId");
-        bool isForHost = !root.TryGetProperty("isForHost", out var _ri) || _ri.ValueKind != JsonValueKind.False;
+        bool isForHost = !root.TryGetProperty("isForHost", out var forHostEl) || forHostEl.ValueKind != JsonValueKind.False;
 
         DebugLog($"[Gift] {username} sent '{giftName}' (id={giftId}, hash={(string.IsNullOrEmpty(giftImageHash) ? "(none)" : giftImageHash)}) x{count} ({diamonds} diamonds)");
         DebugLog($"[Gift] Target: receiver={(string.IsNullOrEmpty(receiverUserId) ? "(none)" : receiverUserId)}" +

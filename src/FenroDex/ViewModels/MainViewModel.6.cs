@@ -342,8 +342,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// <summary>TikFinity log tab — a rolling, newest-first list of received triggers.</summary>
     private void AddTikFinityLog(string line)
     {
-        var entry = $"{DateTime.Now:HH:mm:ss}  {line}";
-        TikFinityLog.Insert(0, entry);
+        TikFinityLog.Insert(0, $"{DateTime.Now:HH:mm:ss}  {line}");
         while (TikFinityLog.Count > 200)
             TikFinityLog.RemoveAt(TikFinityLog.Count - 1);
     }

@@ -102,7 +102,7 @@ namespace FenroDex.ViewModels
         {
             using var cws = new ClientWebSocket();
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-            try { await cws.ConnectAsync(new Uri($"ws://127.0.0.1:{21213}/"), cts.Token).ConfigureAwait(false); }
+            try { await cws.ConnectAsync(new Uri("ws://127.0.0.1:21213/"), cts.Token).ConfigureAwait(false); }
             catch { return null; }
 
             var buf = new byte[1 << 14];
@@ -233,7 +233,6 @@ poll();
 
         private string BuildWheelHtml()
         {
-            var inv = CultureInfo.InvariantCulture;
             var ids = new List<int> { 1 };
             ids.AddRange(_extraWheelSnapshot.Select(w => w.Id));
             var idsJson = "[" + string.Join(",", ids) + "]";
@@ -241,9 +240,9 @@ poll();
                 .Replace("__STATE_BASE__", $"http://127.0.0.1:{OverlayServerPort}/")
                 .Replace("__WHEEL_IDS__", idsJson)
                 .Replace("__TPL__", WheelTemplateVersion.ToString())
-                .Replace("__SPIN_S__", 4.2.ToString("0.###", inv))
+                .Replace("__SPIN_S__", "4.2")
                 .Replace("__REVEAL_MS__", WheelRevealMs.ToString())
-                .Replace("__POLL_MS__", 150.ToString());
+                .Replace("__POLL_MS__", "150");
         }
 
         private void WriteWheelState(string user, List<WheelSegment> segments, int landed)

@@ -473,8 +473,8 @@ public sealed partial class MainViewModel
         }
         return _fishingTemplate
             .Replace("__STATE_URL__", $"http://127.0.0.1:{OverlayServerPort}/fishing-state.json")
-            .Replace("__POLL_MS__", 150.ToString())
-            .Replace("__TPL__", 3.ToString());
+            .Replace("__POLL_MS__", "150")
+            .Replace("__TPL__", "3");
     }
 
     /// Write fishing-state.json next to the HTML: the snapshot the overlay page polls.
@@ -483,8 +483,7 @@ public sealed partial class MainViewModel
         if (_fishing == null) return;
         try
         {
-            var state = BuildFishingState();
-            string json = JsonSerializer.Serialize(state);
+            string json = JsonSerializer.Serialize(BuildFishingState());
             string folder = GetOverlayFolder();
             Directory.CreateDirectory(folder);
             WriteOverlayStateAtomic(Path.Combine(folder, "fishing-state.json"), json);

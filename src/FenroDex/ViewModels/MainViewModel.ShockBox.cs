@@ -194,7 +194,7 @@ namespace FenroDex.ViewModels;
             return _shockBoxTemplate
                 .Replace("__STATE_URL__", $"http://127.0.0.1:{OverlayServerPort}/shockbox-state.json")
                 .Replace("__POLL_MS__", ShockBoxPollMs.ToString())
-                .Replace("__TPL__", 4.ToString());
+                .Replace("__TPL__", "4");
         }
 
         private void WriteShockBoxState()
@@ -203,7 +203,7 @@ namespace FenroDex.ViewModels;
                 return;
             try
             {
-                string json = JsonSerializer.Serialize<object>(BuildShockBoxState());
+                string json = JsonSerializer.Serialize(BuildShockBoxState());
                 string folder = GetOverlayFolder();
                 Directory.CreateDirectory(folder);
                 WriteOverlayStateAtomic(Path.Combine(folder, "shockbox-state.json"), json);

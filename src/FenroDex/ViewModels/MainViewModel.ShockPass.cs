@@ -50,7 +50,7 @@ namespace FenroDex.ViewModels
         private string DevShockPassUserId => _devShockPass.UserId;
 
         /// <summary>Why the last spin command was refused; null when the first wheel could take it.</summary>
-        private string? _shockPassSpinAvailable;
+        private string? _shockPassSpinDenial;
 
         /// <summary>The chat word for the TENS preset command, as the denials name it.</summary>
         private string ShockPassTensPresetLabel => ShockPassTensPreset()?.Name ?? "tens";
@@ -245,7 +245,7 @@ namespace FenroDex.ViewModels
 
             if (ShockPassGrants.Count >= 100)
             {
-                StatusMessage = $"Shock Pass is capped at {100} people.";
+                StatusMessage = "Shock Pass is capped at 100 people.";
                 return;
             }
 
@@ -386,8 +386,8 @@ namespace FenroDex.ViewModels
                 if (command.Action == ShockPassActionKind.Spin)
                 {
                     string? spinDeny = WheelIsOn(1)
-                        ? (_shockPassSpinAvailable = null)
-                        : (_shockPassSpinAvailable = "that wheel's not part of the game right now — fully switched off, or already reserved for a character room");
+                        ? (_shockPassSpinDenial = null)
+                        : (_shockPassSpinDenial = "that wheel's not part of the game right now — fully switched off, or already reserved for a character room");
                     if (spinDeny != null)
                     {
                         // Stated, never spun and never charged — this is

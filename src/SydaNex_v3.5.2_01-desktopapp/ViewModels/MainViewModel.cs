@@ -74,7 +74,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private string BuildCarouselHtml(string stateFile) =>
         CarouselHtmlTemplate.Replace("__STATE_URL__", $"http://127.0.0.1:{OverlayServerPort}/{stateFile}")
                             .Replace("__POLL_MS__", CarouselPollMs.ToString())
-                            .Replace("__TPL__", 3.ToString());
+                            .Replace("__TPL__", "3");
 
     /// <summary>
     /// Rebuild what every board currently holds and what the overlay should be showing.

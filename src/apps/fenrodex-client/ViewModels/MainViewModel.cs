@@ -35,13 +35,13 @@ namespace FenroDex.ViewModels
 
         private void ValidatePiShockKey()
         {
-            bool validatedAdditional = TryGetPiShock2Credentials(out string apiKey2, out string username2);
+            bool validatedAdditional = TryGetPiShock2Credentials(out _, out _);
             if (validatedAdditional)
             {
                 ValidatePiShock2Async();
             }
 
-            if (!TryGetPiShockCredentials(out apiKey2, out username2))
+            if (!TryGetPiShockCredentials(out _, out _))
             {
                 IsPiShockApiValidated = false;
                 if (!validatedAdditional)
@@ -725,7 +725,7 @@ namespace FenroDex.ViewModels
             var fileInfo = new FileInfo(dlg.FileName);
             if (fileInfo.Length > 10 * 1024 * 1024)
             {
-                ShowError($"File too large ({fileInfo.Length / 1024 / 1024} MB). Maximum is {10} MB.");
+                ShowError($"File too large ({fileInfo.Length / 1024 / 1024} MB). Maximum is 10 MB.");
                 return;
             }
 

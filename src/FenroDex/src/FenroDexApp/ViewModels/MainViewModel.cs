@@ -589,7 +589,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         await StepSync("stop TikFinity server", () => _tikFinityServer.Dispose());
         await StepSync("stop overlay server", () => _overlayServer.Dispose());
         await StepSync("close jumpscare window", CloseJumpscareWindow);
-        await StepSync("clear jumpscare cache", () => ClearShockScareMemory(deleteTemp: true));
+        await StepSync("clear jumpscare cache", () => ClearJumpscareCache(deleteTemp: true));
         await Step("disconnect OBS", DisconnectObsAsync);
         await Step("close sidecar socket", ShutdownSocketAsync);
         _queueCts?.Dispose();
@@ -850,10 +850,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             // With a token set, the sidecar expects this handshake first.
             if (!string.IsNullOrEmpty(App.SidecarToken))
             {
-                var hello = JsonSerializer.Serialize(new { type = "hello", token = App.SidecarToken });
-                var helloJson = Encoding.UTF8.GetBytes(hello);
+                var hello = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { type = "hello", token = App.SidecarToken }));
                 await _sendLock.WaitAsync().ConfigureAwait(false);
-                try { await _socket.SendAsync(new ArraySegment<byte>(helloJson), WebSocketMessageType.Text, true, _socketCts.Token).ConfigureAwait(false); }
+                try { await _socket.SendAsync(new ArraySegment<byte>(hello), WebSocketMessageType.Text, true, _socketCts.Token).ConfigureAwait(false); }
                 finally { _sendLock.Release(); }
             }
             _dispatcher.Invoke(() =>
@@ -1022,9 +1021,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         DebugLog($"[TikTok] Status changed: {status} — {message}");
 
         // Remember the TikTok room id while connected.
-        var roomById = GetString(root, "roomId");
-        _connectedRoomId = status == "connected" && !string.IsNullOrWhiteSpace(roomById)
-            ? roomById.Trim()
+        var roomId = GetString(root, "roomId");
+        _connectedRoomId = status == "connected" && !string.IsNullOrWhiteSpace(roomId)
+            ? roomId.Trim()
             : null;
         if (_connectedRoomId is not null)
         {
@@ -1233,7 +1232,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     }
 
     // Deletes the decrypted jumpscare clips; with deleteTemp, the jumpscare window's browser data too.
-    private void ClearShockScareMemory(bool deleteTemp)
+    private void ClearJumpscareCache(bool deleteTemp)
     {
         var folders = deleteTemp
             ? new[] { GetJumpscareCacheFolder(), GetJumpscareWebViewFolder() }

@@ -464,11 +464,11 @@ public sealed partial class MainViewModel
             topSolves = top.Value,
             timestamp = DateTime.Now.ToString("HH:mm:ss")
         };
-        Task.Run(() => EditOverlayState(state));
+        Task.Run(() => WriteWordGameStateFile(state));
     }
 
     /// <summary>Writes the Word Hunt state the overlay polls (wordhunt-state.json), atomically.</summary>
-    private void EditOverlayState(object state) {
+    private void WriteWordGameStateFile(object state) {
         try {
             var folder = GetOverlayFolder();
             Directory.CreateDirectory(folder);
@@ -629,8 +629,8 @@ public sealed partial class MainViewModel
     private string BuildRouletteHtml() {
         return RouletteHtmlTemplate
             .Replace("__STATE_URL__", $"http://127.0.0.1:{OverlayServerPort}/roulette-state.json")
-            .Replace("__TPL__", 5.ToString())
-            .Replace("__SPIN_S__", 2.1.ToString("0.###", CultureInfo.InvariantCulture))
+            .Replace("__TPL__", "5")
+            .Replace("__SPIN_S__", "2.1")
             .Replace("__REVEAL_MS__", RouletteRevealMs.ToString())
             .Replace("__POLL_MS__", "150");
     }
@@ -645,7 +645,7 @@ public sealed partial class MainViewModel
             var safe = Array.Find(KnownThemes, t => string.Equals(t, theme, StringComparison.OrdinalIgnoreCase)) ?? "Dark";
             var dicts = app.Resources.MergedDictionaries;
             if (dicts.Count <= 0) {
-                DebugLog($"[Theme] Expected a palette at merged dictionary {0} but found {dicts.Count} dictionaries; skipping.");
+                DebugLog($"[Theme] Expected a palette at merged dictionary 0 but found {dicts.Count} dictionaries; skipping.");
                 return;
             }
 
