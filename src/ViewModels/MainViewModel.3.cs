@@ -618,7 +618,7 @@ namespace FenroDex.ViewModels
         public bool IsDoubleTroubleOn => _doubleTroubleEndsUtc is { } end && end > DateTime.UtcNow;
 
         /// <summary>Time left on Double Trouble; zero when it is off or runs until ended by hand.</summary>
-        private TimeSpan _doubleTroubleRemaining =>
+        private TimeSpan DoubleTroubleRemaining =>
             _doubleTroubleEndsUtc is { } end && end != DateTime.MaxValue && end > DateTime.UtcNow ? end - DateTime.UtcNow : TimeSpan.Zero;
 
         public string DoubleTroubleStatus

@@ -94,7 +94,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         else
         {
             var casting = (int)Math.Ceiling((ends - DateTime.UtcNow).TotalSeconds);
-            var dry = _twistSimDry || Fishing.DryRun;
+            var dry = TwistSimDry || Fishing.DryRun;
             if (_fishing.IsRunning)
             {
                 _fishing.ExtendCasting(Environment.TickCount64 + casting * 1000L);
@@ -371,7 +371,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             return;
         }
         var (intensity, seconds, spins, text) = FishingEngine.Resolve(prize, fraction, WheelNameById);
-        var dry = _twistSimDry || Fishing.DryRun;
+        var dry = TwistSimDry || Fishing.DryRun;
         var cat = new FishCatch
         {
             Id = -Environment.TickCount64,

@@ -201,7 +201,7 @@ namespace FenroDex.ViewModels
             BattleLogLine($"Confused: @{username}'s wheel gift spins {where}.");
             _dispatcher.BeginInvoke(() => FlashTwistDetail("😵 Confused! → " + where));
 
-            if (_twistSimDry)
+            if (TwistSimDry)
             {
                 BattleLogLine("(sim) Those wheels would spin now.");
                 return true;
@@ -278,7 +278,7 @@ namespace FenroDex.ViewModels
             _micTwistName = spec.Name;
             WriteBattleTwistState();                 // tells the overlay WHICH twist, before the detail card lands
 
-            if (_twistSimDry)
+            if (TwistSimDry)
             {
                 BattleLogLine($"(sim) {spec.Name}: {spec.LeadRule} — your mic would be muted now.");
                 FlashTwistDetail(line);
@@ -563,7 +563,7 @@ namespace FenroDex.ViewModels
         }
 
         /// <summary>A simulated battle that only pretends: the "simulate for real" switch is off.</summary>
-        private bool _twistSimDry => _twistIsSim && !_bt.SimulateForReal;
+        private bool TwistSimDry => _twistIsSim && !_bt.SimulateForReal;
 
         /// <summary>The "simulate for real" switch: simulated battles become the real thing.</summary>
         public bool BattleSimulateForReal

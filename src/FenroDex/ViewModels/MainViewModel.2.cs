@@ -199,7 +199,7 @@ namespace FenroDex.ViewModels
 
         private void QueueTwistShock(string action, int intensity, double duration)
         {
-            if (_twistSimDry)
+            if (TwistSimDry)
             {
                 BattleLogLine($"(sim) Would fire here: {action} {intensity}% for {duration:0.#}s.");
                 return;
@@ -332,7 +332,7 @@ namespace FenroDex.ViewModels
             if (twistNow.Id == "winnersrevenge")
             {
                 _twistWaitingForResult = false;
-                if (weWon && !_twistSimDry)
+                if (weWon && !TwistSimDry)
                 {
                     BattleLogLine("(test) You won — sending @" + partner + " Winner's Revenge.");
                     _ = SendToPartnerAsync("shock", Math.Clamp(_bt.RevengeIntensity, 1, 100), Math.Clamp(_bt.RevengeDurationSeconds, 0.1, 15.0),

@@ -134,7 +134,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// page entitles.</summary>
     private void OpenTwistWindow(TimedEventConfig cfg)
     {
-        if (_twistSimDry) { BattleLogLine($"(sim) {cfg.DisplayName} would open now."); return; }
+        if (TwistSimDry) { BattleLogLine($"(sim) {cfg.DisplayName} would open now."); return; }
         if (!cfg.Enabled || !EntitledFor(cfg)) { BattleLogLine(cfg.DisplayName + " is switched off here, so it didn't open."); return; }
         if (WindowFor(cfg).IsOpen) { BattleLogLine(cfg.DisplayName + " was already running — left as it is."); return; }
         var dur = _twistEndsUtc - DateTime.UtcNow + TimeSpan.FromSeconds(30);
@@ -258,7 +258,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (!CanJumpscares) { BattleLogLine("Jumpscare Lead: they went ahead, but Jumpscares isn't available on this plan."); return; }
         var synth = new JumpscareMappingRule { GiftName = "Battle Twist", UseRandomClip = true, Volume = JumpscareLikesVolume, CooldownSeconds = 0, IsEnabled = true };
         if (PickClipFor(synth) == null) { BattleLogLine("Jumpscare Lead: they went ahead, but there are no jumpscare clips to play — add some on the Jumpscares page."); return; }
-        if (_twistSimDry) { BattleLogLine("(sim) Jumpscare Lead: they went ahead — a jumpscare would play now."); return; }
+        if (TwistSimDry) { BattleLogLine("(sim) Jumpscare Lead: they went ahead — a jumpscare would play now."); return; }
         BattleLogLine("Jumpscare Lead: they went ahead — jumpscare!");
         EnqueueJumpscare(synth, "Battle Twist", "💀 Jumpscare Lead", false);
         FlashTwistDetail("They took the lead — jumpscare!");
@@ -279,7 +279,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (!FrenzyActiveNow) return 1;
         var n = Math.Clamp(_bt.FrenzyRepeat, 1, 5);
         if (n <= 1) return 1;
-        if (_twistSimDry) { BattleLogLine($"(sim) Frenzy: @{username}'s {giftName} would count x{n}."); return 1; }
+        if (TwistSimDry) { BattleLogLine($"(sim) Frenzy: @{username}'s {giftName} would count x{n}."); return 1; }
         BattleLogLine($"Frenzy: @{username}'s {giftName} counts x{n} (TikTok bonus round).");
         return n;
     }
@@ -321,7 +321,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 break;
             case "wildcardrage":
                 BattleLogLine($"Wildcard Rage: @{username} sent {giftName} — RAGE MODE on both streamers!");
-                if (_twistSimDry) BattleLogLine("(sim) RAGE MODE would fire here now.");
+                if (TwistSimDry) BattleLogLine("(sim) RAGE MODE would fire here now.");
                 else TriggerRageMode(username, count, fromPartner: false);
                 SendToPartnerAsync("rage", 0, 0, "Wildcard Rage @" + username, "wildcardrage",
                     repeat: Math.Min(count, 3), program: 0, profile: 1);
@@ -403,7 +403,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _dispatcher.BeginInvoke(() =>
         {
             if (!TwistIs("crossfire") || level <= 0) return;
-            if (!BattleTensBoth && !_twistSimDry) return;
+            if (!BattleTensBoth && !TwistSimDry) return;
             SendToPartnerAsync("tens", level, secs, "Crossfire", "crossfire", repeat: 1, program: program, profile: 1);
         });
     }
@@ -412,7 +412,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// same preset at the partner instead.</summary>
     private bool TrySwapTens(TensPreset preset, string what, int count = 1)
     {
-        if (!SwapSeatsActive || (!BattleTensBoth && !_twistSimDry)) return false;
+        if (!SwapSeatsActive || (!BattleTensBoth && !TwistSimDry)) return false;
         var level = Math.Min(preset.TargetIntensity, TensCapFor(preset.Program));
         if (level <= 0) return false;
         var secs = Math.Min(preset.DurationSeconds, TensMaxActivationSeconds);

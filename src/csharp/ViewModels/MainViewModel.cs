@@ -78,7 +78,7 @@ namespace FenroDex.ViewModels
                     {
                         break;
                     }
-                    _dispatcher.Invoke(() => WheelStatus = $"{wheelName} → ⚡ DOUBLE TROUBLE ({(int)_doubleTroubleRemaining.TotalSeconds}s)");
+                    _dispatcher.Invoke(() => WheelStatus = $"{wheelName} → ⚡ DOUBLE TROUBLE ({(int)DoubleTroubleRemaining.TotalSeconds}s)");
                     break;
                 case "shockbox":
                     StartShockBoxFromWheel(username, wheelName);

@@ -338,7 +338,7 @@ public sealed partial class MainViewModel
     private void SpinBattleWheel(string id, string who)
     {
         var name = BattleWheelName(id);
-        if (_twistSimDry) { BattleLogLine($"(sim) {name} would spin now."); return; }
+        if (TwistSimDry) { BattleLogLine($"(sim) {name} would spin now."); return; }
         if (DisablePiShockTriggers)
         {
             BattleLogLine($"{name} didn't spin — \"Disable triggers\" is on.");
