@@ -94,7 +94,6 @@ public sealed class TikTokChatPoster : IDisposable
     /// <summary>The rate-limit verdict for a line now, or null when it may go.</summary>
     private PostResult? HeldBack(string text, DateTime now)
     {
-        _sentUtc.RemoveAll(t => now - t >= TimeSpan.FromMinutes(1));
         if (DuplicateWindowSeconds > 0 && _lastTextUtc.TryGetValue(text, out var last)
             && (now - last).TotalSeconds < DuplicateWindowSeconds)
             return new PostResult(false, false, $"same message sent {(now - last).TotalSeconds:0}s ago");
@@ -103,6 +102,7 @@ public sealed class TikTokChatPoster : IDisposable
             var wait = MinIntervalSeconds - (now - _sentUtc[^1]).TotalSeconds;
             if (wait > 0) return new PostResult(false, true, $"rate limit: next post in {Math.Ceiling(wait):0}s");
         }
+        _sentUtc.RemoveAll(t => now - t >= TimeSpan.FromMinutes(1));
         if (MaxPerMinute > 0 && _sentUtc.Count >= MaxPerMinute)
             return new PostResult(false, true, $"rate limit: {MaxPerMinute} posts a minute");
         return null;
